@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+using SdlUtils;
+using HelperClass = TorteBex.SdlUtilsHelper.HelperClass;
+using CurrencyCodes;
+using TorteBex.ReportConverter;
+using DatabaseHandlers;
+using SBase;
+
+namespace TorteBex.Companies
+{
+    /// <summary>
+    /// This report lists Agent rates vs Agents
+    /// </summary>
+    public class AgentRates
+    {
+        private ClosedXML mExcelView;
+        private SdlUtils.SdhAccountRates mAccountRates;
+
+        /// <summary>
+        /// This method creates an excel sheet that summarises Agent rates
+        /// </summary>
+        /// <returns></returns>
+        public Report GetAgentRatesReport()
+        {
+            int lRow = 1;
+            mExcelView = new ClosedXML("Agent Rates");
+
+            List<string> lExtraInfo = new List<string>() {
+                "This report generates a list of all rates linked to the existing company/ travel agent / tour operator accounts, ",
+                "as well as the commission basis associated with each rate per account that was set up until the: " + System.DateTime.Now.ToString("dd/MM/yyyy  HH:mm:ss")};
+
+            //Set up the headers
+            mExcelView.setRowFontBold(lRow);
+            mExcelView.setColFontSize(1, 8);
+            mExcelView.setCellValue(lRow, 1, "Account");
+            mExcelView.setColFontSize(2, 8);
+            mExcelView.setCellValue(lRow, 2, "Ratename");
+            mExcelView.setColAlignment(3, System.Windows.Forms.HorizontalAlignment.Right);
+            mExcelView.setColFontSize(3, 8);
+            mExcelView.setCellValue(lRow, 3, "Commission");
+
+            //Column widths
+            mExcelView.setColWidth(1, 40);
+            mExcelView.setColWidth(2, 20);
+            mExcelView.setColWidth(3, 12);
+
+            lRow++;
+            //output all accounts and their ratenames
+            if (SdlUtils.SdlCache.Accounts != null)
+            {
+                foreach (SdlUtils.Structs.AccountsStruct lAccount in SdlUtils.SdlCache.Accounts)
+                {
+                    if (lAccount.mIsActive && lAccount.mAccountTypeID >= 2)
+                    {
+                        mAccountRates = new SdlUtils.SdhAccountRates(lAccount.mAccountID);
+
+                        if (mAccountRates != null)
+                        {
+                            if (mAccountRates.AgentRates != null)
+                            {
+                                foreach (SdlUtils.Structs.AccountRatesInfo lAccountRate in mAccountRates.AgentRates)
+                                {
+                                    if (SdlUtils.SdlCache.RateNames != null)
+                                    {
+                                        foreach (SdlUtils.SdhRateName lRatename in SdlUtils.SdlCache.RateNames)
+                                        {
+                                            if (lAccountRate.mRateNameID == lRatename.RateNameID)
+                                            {
+                                                mExcelView.setCellValue(lRow, 1, lAccount.mName);
+                                                mExcelView.setCellValue(lRow, 2, lRatename.Name);
+                                                mExcelView.setCellValue(lRow, 3, lAccountRate.mCommission);
+                                                lRow++;
+                                                break;
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+
+            return Converter.ConvertFromExcel(mExcelView, "Agent Rates", lExtraInfo, System.DateTime.Now, System.DateTime.Now);
+        }
+    }
+}
