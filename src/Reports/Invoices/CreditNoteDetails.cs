@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
-using ClosedXML_Report;
 using DatabaseHandlers;
 using SBase;
 using GarletorUtils;
@@ -58,13 +57,13 @@ namespace TorteBex.Invoices
 													" FROM SdTransactions Trans (NOLOCK) WHERE Trans.Expensetypeid = "+ ((int)GarletorCache.StaticClass.ExpenseType.CreditNote) +
 													" AND Trans.DateCreated >= @StartDate AND Trans.DateCreated <= @EndDate AND Trans.Cancel_TransactionID IS NULL " +
 													" GROUP BY Trans.CreditNote_InvoiceID,Trans.ReservationID,Trans.DateCreated,Trans.ContactID,Trans.AccountID";
-		List<Structs.DBParam> dbParams = new List<Structs.DBParam>();
-		Structs.DBParam param = new Structs.DBParam();
+		List<GarletorUtils.Structs.DBParam> dbParams = new List<GarletorUtils.Structs.DBParam>();
+		GarletorUtils.Structs.DBParam param = new GarletorUtils.Structs.DBParam();
 		param.Name = "@StartDate";
 		param.DBType = DbType.DateTime;
 		param.Value = mStartDate;
 		dbParams.Add(param);
-		param = new Structs.DBParam();
+		param = new GarletorUtils.Structs.DBParam();
 		param.Name = "@EndDate";
 		param.DBType = DbType.DateTime;
 		param.Value = mEndDate;

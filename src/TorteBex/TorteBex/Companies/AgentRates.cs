@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using SdlUtils;
-using HelperClass = TorteBex.SdlUtilsHelper.HelperClass;
-using CurrencyCodes;
+using GarletorUtils;
 using TorteBex.ReportConverter;
 using DatabaseHandlers;
 using SBase;
@@ -16,7 +14,7 @@ namespace TorteBex.Companies
     public class AgentRates
     {
         private ClosedXML mExcelView;
-        private SdlUtils.SdhAccountRates mAccountRates;
+        private GarletorUtils.SdhAccountRates mAccountRates;
 
         /// <summary>
         /// This method creates an excel sheet that summarises Agent rates
@@ -48,23 +46,23 @@ namespace TorteBex.Companies
 
             lRow++;
             //output all accounts and their ratenames
-            if (SdlUtils.SdlCache.Accounts != null)
+            if (GarletorUtils.GarletorCache.Accounts != null)
             {
-                foreach (SdlUtils.Structs.AccountsStruct lAccount in SdlUtils.SdlCache.Accounts)
+                foreach (GarletorUtils.Structs.AccountsStruct lAccount in GarletorUtils.GarletorCache.Accounts)
                 {
                     if (lAccount.mIsActive && lAccount.mAccountTypeID >= 2)
                     {
-                        mAccountRates = new SdlUtils.SdhAccountRates(lAccount.mAccountID);
+                        mAccountRates = new GarletorUtils.SdhAccountRates(lAccount.mAccountID);
 
                         if (mAccountRates != null)
                         {
                             if (mAccountRates.AgentRates != null)
                             {
-                                foreach (SdlUtils.Structs.AccountRatesInfo lAccountRate in mAccountRates.AgentRates)
+                                foreach (GarletorUtils.Structs.AccountRatesInfo lAccountRate in mAccountRates.AgentRates)
                                 {
-                                    if (SdlUtils.SdlCache.RateNames != null)
+                                    if (GarletorUtils.GarletorCache.RateNames != null)
                                     {
-                                        foreach (SdlUtils.SdhRateName lRatename in SdlUtils.SdlCache.RateNames)
+                                        foreach (GarletorUtils.SdhRateName lRatename in GarletorUtils.GarletorCache.RateNames)
                                         {
                                             if (lAccountRate.mRateNameID == lRatename.RateNameID)
                                             {

@@ -1,0 +1,90 @@
+-- The PMS database: every table and column the reports name, in SQL Server types.
+-- A new database: sqlite3 hotel.db < db/schema.sql
+
+CREATE TABLE SdVenues (
+    VenueID INT PRIMARY KEY,
+    Name NVARCHAR(100),
+    CurrencySymbol NVARCHAR(10)
+);
+
+CREATE TABLE SdUsers (
+    UserID INT PRIMARY KEY,
+    Firstname NVARCHAR(50),
+    Lastname NVARCHAR(50)
+);
+
+CREATE TABLE SdAccounts (
+    AccountID INT PRIMARY KEY,
+    Name NVARCHAR(100),
+    AccountTypeID INT,
+    IsActive BIT
+);
+
+CREATE TABLE SdContacts (
+    ContactID INT PRIMARY KEY,
+    Firstname NVARCHAR(50),
+    Lastname NVARCHAR(50)
+);
+
+CREATE TABLE SdlRateNames (
+    RateNameID INT PRIMARY KEY,
+    Name NVARCHAR(100),
+    IsActive BIT
+);
+
+CREATE TABLE SxAccountRates (
+    AccountID INT,
+    RateNameID INT,
+    Commission DECIMAL(18,4)
+);
+
+CREATE TABLE GarletorProducts (
+    ProductID INT PRIMARY KEY,
+    Name NVARCHAR(100),
+    Description NVARCHAR(255)
+);
+
+CREATE TABLE SdReservations (
+    ReservationID INT PRIMARY KEY,
+    VenueID INT,
+    ProductID INT,
+    Group_ReservationID INT,
+    GroupName NVARCHAR(100),
+    Adults INT,
+    Child1 INT,
+    Child2 INT,
+    Child3 INT,
+    DateArrival DATETIME,
+    DateDepart DATETIME,
+    IsActive BIT,
+    IsConference BIT,
+    IsConfRoom BIT,
+    NoShow BIT
+);
+
+CREATE TABLE SdPosTabs (
+    PosTabID INT PRIMARY KEY,
+    Name NVARCHAR(100),
+    Closed_Date DATETIME,
+    ExternalReservationID INT,
+    ExternalAccountID INT
+);
+
+CREATE TABLE SdTransactions (
+    TransactionID INT PRIMARY KEY,
+    ReservationID INT,
+    AccountID INT,
+    ContactID INT,
+    ExpenseTypeID INT,
+    Amount MONEY,
+    Quantity DECIMAL(18,4),
+    Comments NVARCHAR(500),
+    DateCreated DATETIME,
+    UserID INT,
+    Originator_UserID INT,
+    Cancel_TransactionID INT,
+    CreditNote_InvoiceID INT,
+    PosTabID INT,
+    POSReceipt NVARCHAR(50),
+    POSTerminalIDs INT
+);

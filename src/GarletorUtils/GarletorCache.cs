@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using System.Data;
+using GarletorUtils.Structs;
+using SBase;
+using TorteBex;
+
+namespace GarletorUtils
+{
+    /// <summary>
+    /// Reference data of the active venue, read from the database once and kept until the venue changes.
+    /// </summary>
+    public static class GarletorCache
+    {
+        public static class StaticClass
+        {
+            public enum ExpenseType
+            {
+                CreditNote = 26
+            }
+        }
+
+        private static GarletorVenue mActiveVenue;
+        private static List<AccountsStruct> mAccounts;
+        private static List<SdhRateName> mRateNames;
+
+        public static GarletorVenue ActiveVenue
+        {
+            get { return mActiveVenue; }
+        }
+
+        public static List<AccountsStruct> Accounts
+        {
+            get
+            {
+                if (mAccounts == null)
+                {
+                    mAccounts = new List<AccountsStruct>();
+                    foreach (DataRow lRow in getRows("SELECT AccountID, Name, AccountTypeID, IsActive FROM " + GetSharedTableName("SdAccounts") + " ORDER BY Name"))
+                    {
+                        mAccounts.Add(new AccountsStruct { mAccountID = Utils.SQLObjectGetId(lRow[0]), mName = Utils.SQLObjectGetString(lRow[1]), mAccountTypeID = Utils.SQLObjectGetId(lRow[2]), mIsActive = (bool)lRow[3] });
+                    }
+                }
+                return mAccounts;
+            }
+        }
+
+        public static List<SdhRateName> RateNames
+        {
+            get
+            {
+                if (mRateNames == null)
+                {
+                    mRateNames = new List<SdhRateName>();
+                    foreach (DataRow lRow in getRows("SELECT RateNameID, Name, IsActive FROM SdlRateNames ORDER BY Name"))
+                    {
+                        mRateNames.Add(new SdhRateName { RateNameID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), IsActive = (bool)lRow[2] });
+                    }
+                }
+                return mRateNames;
+            }
+        }
+
+        /// <summary>
+        /// Makes pVenueID the active venue and drops what was cached for the one before.
+        /// </summary>
+        public static void SetActiveVenue(int pVenueID)
+        {
+            mActiveVenue = null;
+            mAccounts = null;
+            mRateNames = null;
+            foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
+            {
+                mActiveVenue = new GarletorVenue { VenueID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), CurrencySymbol = Utils.SQLObjectGetString(lRow[2]) };
+            }
+        }
+
+        /// <summary>
+        /// Name of a table that all venues share; they share one database.
+        /// </summary>
+        public static string GetSharedTableName(string pTableName)
+        {
+            return pTableName;
+        }
+
+        private static DataRowCollection getRows(string pSQL)
+        {
+            return HelperClass.GetDataSetTable(HelperClass.GetDataSet1(pSQL)).Rows;
+        }
+    }
+}

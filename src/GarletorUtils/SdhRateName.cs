@@ -1,0 +1,9 @@
+namespace GarletorUtils
+{
+    public class SdhRateName
+    {
+        public int RateNameID;
+        public string Name;
+        public bool IsActive;
+    }
+}

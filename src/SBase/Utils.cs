@@ -1,0 +1,59 @@
+using System;
+using System.Data.SqlTypes;
+using System.Drawing;
+
+namespace SBase
+{
+    /// <summary>
+    /// Reads database values the way the reports expect them, and writes the log.
+    /// </summary>
+    public static class Utils
+    {
+        public enum LogType
+        {
+            Error,
+            Fatal,
+            Always
+        }
+
+        public static int SQLObjectGetId(this object pValue)
+        {
+            return isNull(pValue) ? -1 : Convert.ToInt32(pValue);
+        }
+
+        public static string SQLObjectGetString(this object pValue)
+        {
+            return isNull(pValue) ? "" : pValue.ToString();
+        }
+
+        public static decimal SQLObjectGetDecimal(this object pValue)
+        {
+            return isNull(pValue) ? 0 : Convert.ToDecimal(pValue);
+        }
+
+        public static DateTime SQLObjectGetDateTime(this object pValue)
+        {
+            return isNull(pValue) ? SqlDateTime.MinValue.Value : Convert.ToDateTime(pValue);
+        }
+
+        public static string ToHtmlColor(this Color pColor)
+        {
+            return ColorTranslator.ToHtml(pColor);
+        }
+
+        public static void WriteLog(string pText, LogType pLogType)
+        {
+            Console.Error.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " [" + pLogType + "] " + pText);
+        }
+
+        public static void WriteLog(Exception pException, LogType pLogType)
+        {
+            WriteLog(pException.ToString(), pLogType);
+        }
+
+        private static bool isNull(object pValue)
+        {
+            return pValue == null || pValue == DBNull.Value;
+        }
+    }
+}

@@ -1,0 +1,333 @@
+// Stands in for Microsoft SQL Server so the reports run without one: rewrites one T-SQL statement into SQLite's
+// dialect by applying general rules over its tokens, in order. A later T-SQL construct is one more rule in the list.
+using System;
+using System.Collections.Generic;
+
+namespace SqlServer
+{
+    internal class RewriteContext
+    {
+        public SqlSchema Schema;
+        public TypeInference Types;
+    }
+
+    /// <summary>One rewrite over a statement's tokens. A rule returns the new list and never changes a Token object.</summary>
+    internal interface IRewriteRule
+    {
+        List<Token> Apply(List<Token> pTokens, RewriteContext pContext);
+    }
+
+    internal class TSqlRewriter
+    {
+        private readonly List<IRewriteRule> mRules = new List<IRewriteRule>
+        {
+            new TableHintRule(),
+            new TopRule(),
+            new StringConcatRule(),
+            new IsNullRule(),
+            new DateAddRule()
+        };
+
+        public List<Token> Rewrite(List<Token> pTokens, RewriteContext pContext)
+        {
+            var returnValue = new List<Token>(pTokens);
+            foreach (var rule in this.mRules) returnValue = rule.Apply(returnValue, pContext);
+            return returnValue;
+        }
+    }
+
+    /// <summary>Table hints go: WITH (NOLOCK), WITH(NOLOCK), (NOLOCK) after a table or alias, Table(NOLOCK).</summary>
+    internal class TableHintRule : IRewriteRule
+    {
+        private static readonly HashSet<string> mHints = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "NOLOCK", "READUNCOMMITTED", "READCOMMITTED", "REPEATABLEREAD", "SERIALIZABLE", "ROWLOCK", "PAGLOCK", "TABLOCK",
+            "TABLOCKX", "UPDLOCK", "XLOCK", "HOLDLOCK", "NOWAIT", "READPAST", "READCOMMITTEDLOCK", "NOEXPAND"
+        };
+
+        public List<Token> Apply(List<Token> pTokens, RewriteContext pContext)
+        {
+            for (int i = pTokens.Count - 1; i >= 0; i--)
+            {
+                if (pTokens[i].Kind != TokenKind.OpenParen || !isHintList(pTokens, i)) continue;
+                int close = TSqlSyntax.MatchParen(pTokens, i);
+                int start = i > 0 && pTokens[i - 1].IsWord("WITH") ? i - 1 : i;
+                pTokens.RemoveRange(start, close - start + 1);
+                i = start;
+            }
+            return pTokens;
+        }
+
+        private static bool isHintList(List<Token> pTokens, int pOpen)
+        {
+            int close = TSqlSyntax.MatchParen(pTokens, pOpen);
+            if (close == pOpen + 1) return false;
+            for (int i = pOpen + 1; i < close; i++)
+            {
+                bool hint = (i - pOpen) % 2 == 1 ? pTokens[i].Kind == TokenKind.Word && mHints.Contains(pTokens[i].Text) : pTokens[i].Kind == TokenKind.Comma;
+                if (!hint) return false;
+            }
+            return true;
+        }
+    }
+
+    /// <summary>TOP n, TOP (n), TOP 1(expr), TOP 1 SUM(…) become LIMIT n at the end of the SELECT they belong to.</summary>
+    internal class TopRule : IRewriteRule
+    {
+        public List<Token> Apply(List<Token> pTokens, RewriteContext pContext)
+        {
+            for (int i = pTokens.Count - 1; i >= 0; i--)
+            {
+                if (!pTokens[i].IsWord("SELECT")) continue;
+                int top = i + 1;
+                if (top < pTokens.Count && (pTokens[top].IsWord("DISTINCT") || pTokens[top].IsWord("ALL"))) top++;
+                if (top + 1 >= pTokens.Count || !pTokens[top].IsWord("TOP")) continue;
+
+                int countEnd = pTokens[top + 1].Kind == TokenKind.OpenParen ? TSqlSyntax.MatchParen(pTokens, top + 1) + 1 : top + 2;
+                if (countEnd < pTokens.Count && (pTokens[countEnd].IsWord("PERCENT") || pTokens[countEnd].IsWord("WITH")))
+                {
+                    throw new NotSupportedException("TOP … " + pTokens[countEnd].Text.ToUpperInvariant() + " is not supported by the SQL Server stand-in.");
+                }
+                var limit = new List<Token> { new Token(TokenKind.Word, "LIMIT") };
+                limit.AddRange(pTokens.GetRange(top + 1, countEnd - top - 1));
+                limit[1] = new Token(limit[1].Kind, limit[1].Text, true);
+                pTokens.RemoveRange(top, countEnd - top);
+                pTokens.InsertRange(TSqlSyntax.SelectEnd(pTokens, i, pTokens.Count), limit);
+            }
+            return pTokens;
+        }
+    }
+
+    /// <summary>
+    /// String '+': in a chain of operands joined by '+' at one parenthesis level, when any operand is text (a string
+    /// literal, a text function such as ISNULL(x,'') or CAST(… AS NVARCHAR), a text column of the schema, a text variable),
+    /// every '+' of the chain becomes '||' and operands with operators of their own are put in parentheses.
+    /// </summary>
+    internal class StringConcatRule : IRewriteRule
+    {
+        public List<Token> Apply(List<Token> pTokens, RewriteContext pContext)
+        {
+            if (!pTokens.Exists(t => t.IsOperator("+"))) return pTokens;
+            return this.transformLevel(pTokens, 0, pTokens.Count, new SqlScope(pContext.Schema, null), pContext);
+        }
+
+        private List<Token> transformLevel(List<Token> pTokens, int pStart, int pEnd, SqlScope pParent, RewriteContext pContext)
+        {
+            var scope = SqlScope.Build(pTokens, pStart, pEnd, pContext.Schema, pParent);
+            var output = new List<Token>();
+            var region = new List<KeyValuePair<int, int>>();
+            bool expectOperand = true;
+            int i = pStart;
+            while (i < pEnd)
+            {
+                var token = pTokens[i];
+                if (token.Kind == TokenKind.Operator && TSqlSyntax.ArithmeticOperators.Contains(token.Text))
+                {
+                    region.Add(new KeyValuePair<int, int>(i, i + 1));
+                    expectOperand = true;
+                    i++;
+                }
+                else if (TSqlSyntax.IsOperandStart(token))
+                {
+                    if (!expectOperand) this.flush(pTokens, region, output, scope, pContext);
+                    int unitEnd = TSqlSyntax.UnitEnd(pTokens, i, pEnd);
+                    region.Add(new KeyValuePair<int, int>(i, unitEnd));
+                    expectOperand = false;
+                    i = unitEnd;
+                }
+                else
+                {
+                    this.flush(pTokens, region, output, scope, pContext);
+                    output.Add(token);
+                    expectOperand = true;
+                    i++;
+                }
+            }
+            this.flush(pTokens, region, output, scope, pContext);
+            return output;
+        }
+
+        /// <summary>Writes out one region (operands and operators); a '+' chain with a text operand is joined with '||'.</summary>
+        private void flush(List<Token> pTokens, List<KeyValuePair<int, int>> pRegion, List<Token> pOutput, SqlScope pScope, RewriteContext pContext)
+        {
+            if (pRegion.Count == 0) return;
+            var operands = new List<List<KeyValuePair<int, int>>> { new List<KeyValuePair<int, int>>() };
+            for (int k = 0; k < pRegion.Count; k++)
+            {
+                var item = pRegion[k];
+                bool binaryPlus = pTokens[item.Key].IsOperator("+") && k > 0 && !isOperator(pTokens, pRegion[k - 1]);
+                if (binaryPlus) operands.Add(new List<KeyValuePair<int, int>>());
+                else operands[operands.Count - 1].Add(item);
+            }
+
+            bool text = false;
+            if (operands.Count > 1)
+            {
+                foreach (var operand in operands)
+                {
+                    if (operand.Count > 0 && pContext.Types.Infer(pTokens, operand[0].Key, operand[operand.Count - 1].Value, pScope) == SqlType.Text)
+                    {
+                        text = true;
+                        break;
+                    }
+                }
+            }
+
+            for (int k = 0; k < operands.Count; k++)
+            {
+                if (k > 0) pOutput.Add(new Token(TokenKind.Operator, text ? "||" : "+"));
+                bool wrap = text && operands[k].Count > 1;
+                if (wrap) pOutput.Add(new Token(TokenKind.OpenParen, "("));
+                int first = pOutput.Count;
+                foreach (var item in operands[k]) pOutput.AddRange(this.transformUnit(pTokens, item.Key, item.Value, pScope, pContext));
+                if (wrap) pOutput[first] = new Token(pOutput[first].Kind, pOutput[first].Text, false);
+                if (wrap) pOutput.Add(new Token(TokenKind.CloseParen, ")", false));
+            }
+            pRegion.Clear();
+        }
+
+        private static bool isOperator(List<Token> pTokens, KeyValuePair<int, int> pItem)
+        {
+            return pItem.Value == pItem.Key + 1 && pTokens[pItem.Key].Kind == TokenKind.Operator;
+        }
+
+        /// <summary>A unit with its inner levels transformed: ( … ), f( … ), CASE … END; other units as they are.</summary>
+        private List<Token> transformUnit(List<Token> pTokens, int pStart, int pEnd, SqlScope pScope, RewriteContext pContext)
+        {
+            int innerStart;
+            if (pTokens[pStart].Kind == TokenKind.OpenParen) innerStart = pStart + 1;
+            else if (pTokens[pStart].IsWord("CASE")) innerStart = pStart + 1;
+            else if (TSqlSyntax.IsFunctionCall(pTokens, pStart, pEnd)) innerStart = pStart + 2;
+            else return pTokens.GetRange(pStart, pEnd - pStart);
+
+            var returnValue = pTokens.GetRange(pStart, innerStart - pStart);
+            returnValue.AddRange(this.transformLevel(pTokens, innerStart, pEnd - 1, pScope, pContext));
+            returnValue.Add(pTokens[pEnd - 1]);
+            return returnValue;
+        }
+    }
+
+    /// <summary>Base of the rules that replace one T-SQL function call, innermost first, given its arguments.</summary>
+    internal abstract class FunctionRule : IRewriteRule
+    {
+        protected abstract string FunctionName { get; }
+
+        /// <summary>The replacement tokens for a call with these arguments (each a token list).</summary>
+        protected abstract List<Token> Replace(List<List<Token>> pArguments, RewriteContext pContext);
+
+        public List<Token> Apply(List<Token> pTokens, RewriteContext pContext)
+        {
+            for (int i = pTokens.Count - 2; i >= 0; i--)
+            {
+                if (!pTokens[i].IsWord(this.FunctionName) || pTokens[i + 1].Kind != TokenKind.OpenParen) continue;
+                int close = TSqlSyntax.MatchParen(pTokens, i + 1);
+                var arguments = new List<List<Token>>();
+                foreach (var argument in TSqlSyntax.SplitTopLevel(pTokens, i + 2, close))
+                {
+                    arguments.Add(pTokens.GetRange(argument.Key, argument.Value - argument.Key));
+                }
+                var replacement = this.Replace(arguments, pContext);
+                if (replacement.Count > 0) replacement[0] = new Token(replacement[0].Kind, replacement[0].Text, pTokens[i].SpaceBefore);
+                pTokens.RemoveRange(i, close - i + 1);
+                pTokens.InsertRange(i, replacement);
+            }
+            return pTokens;
+        }
+
+        /// <summary>Tokens from SQL text with the arguments' SQL filled in for {0}, {1} ….</summary>
+        protected static List<Token> Sql(string pFormat, params List<Token>[] pArguments)
+        {
+            var texts = new object[pArguments.Length];
+            for (int i = 0; i < pArguments.Length; i++) texts[i] = Tokenizer.ToSql(pArguments[i]);
+            return Tokenizer.Tokenize(string.Format(pFormat, texts));
+        }
+
+        protected void RequireArguments(List<List<Token>> pArguments, int pCount)
+        {
+            if (pArguments.Count != pCount || pArguments.Exists(a => a.Count == 0))
+            {
+                throw new FormatException(this.FunctionName + " takes " + pCount + " arguments.");
+            }
+        }
+    }
+
+    /// <summary>ISNULL(a, b) (any case) becomes IFNULL(a, b).</summary>
+    internal class IsNullRule : FunctionRule
+    {
+        protected override string FunctionName
+        {
+            get { return "ISNULL"; }
+        }
+
+        protected override List<Token> Replace(List<List<Token>> pArguments, RewriteContext pContext)
+        {
+            this.RequireArguments(pArguments, 2);
+            return Sql("IFNULL({0}, {1})", pArguments[0], pArguments[1]);
+        }
+    }
+
+    /// <summary>The date parts T-SQL's DATEADD, DATEDIFF and DATEPART name, with their abbreviations.</summary>
+    internal static class DateParts
+    {
+        private static readonly Dictionary<string, string> mParts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "YEAR", "year" }, { "YY", "year" }, { "YYYY", "year" },
+            { "QUARTER", "quarter" }, { "QQ", "quarter" }, { "Q", "quarter" },
+            { "MONTH", "month" }, { "MM", "month" }, { "M", "month" },
+            { "DAYOFYEAR", "dayofyear" }, { "DY", "dayofyear" }, { "Y", "dayofyear" },
+            { "DAY", "day" }, { "DD", "day" }, { "D", "day" },
+            { "WEEK", "week" }, { "WK", "week" }, { "WW", "week" },
+            { "WEEKDAY", "weekday" }, { "DW", "weekday" }, { "W", "weekday" },
+            { "HOUR", "hour" }, { "HH", "hour" },
+            { "MINUTE", "minute" }, { "MI", "minute" }, { "N", "minute" },
+            { "SECOND", "second" }, { "SS", "second" }, { "S", "second" },
+            { "MILLISECOND", "millisecond" }, { "MS", "millisecond" }
+        };
+
+        /// <summary>The canonical part name (year, quarter, month, dayofyear, day, week, weekday, hour, minute, second, millisecond).</summary>
+        public static string Canonical(List<Token> pPart)
+        {
+            string name;
+            string text = pPart.Count == 1 ? (pPart[0].Kind == TokenKind.String ? pPart[0].StringValue : pPart[0].Name) : "";
+            if (!mParts.TryGetValue(text, out name)) throw new FormatException("Unknown date part '" + Tokenizer.ToSql(pPart) + "'.");
+            return name;
+        }
+    }
+
+    /// <summary>DATEADD(part, n, date) becomes datetime(date, n || ' days') (day, dayofyear, weekday, week, hour, minute, second).</summary>
+    internal class DateAddRule : FunctionRule
+    {
+        protected override string FunctionName
+        {
+            get { return "DATEADD"; }
+        }
+
+        protected override List<Token> Replace(List<List<Token>> pArguments, RewriteContext pContext)
+        {
+            this.RequireArguments(pArguments, 3);
+            string part = DateParts.Canonical(pArguments[0]);
+            string unit;
+            string factor = "";
+            switch (part)
+            {
+                case "day":
+                case "dayofyear":
+                case "weekday":
+                    unit = "days";
+                    break;
+                case "week":
+                    unit = "days";
+                    factor = " * 7";
+                    break;
+                case "hour":
+                case "minute":
+                case "second":
+                    unit = part + "s";
+                    break;
+                default:
+                    throw new NotSupportedException("DATEADD(" + part + ", …) is not supported by the SQL Server stand-in yet.");
+            }
+            return Sql("datetime({1}, (CAST(({0}) AS INTEGER)" + factor + ") || ' " + unit + "')", pArguments[1], pArguments[2]);
+        }
+    }
+}
