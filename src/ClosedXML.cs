@@ -90,13 +90,20 @@ namespace TorteBex
 
         public byte[] GetAsStreamBytes()
         {
+            // ClosedXML reads the stream it saved to last on its next save, so that stream is left open,
+            // and the charts go into a copy of it.
+            var lSaved = new MemoryStream();
+            mWorkBook.SaveAs(lSaved);
+            if (mCharts.Count == 0)
+            {
+                return lSaved.ToArray();
+            }
+
             using (var lStream = new MemoryStream())
             {
-                mWorkBook.SaveAs(lStream);
-                if (mCharts.Count > 0)
-                {
-                    addCharts(lStream);
-                }
+                lSaved.Position = 0;
+                lSaved.CopyTo(lStream);
+                addCharts(lStream);
                 return lStream.ToArray();
             }
         }
@@ -601,11 +608,12 @@ namespace TorteBex
             return lSymbol + pAmountFormat + ";" + lSymbol + "-" + pAmountFormat;
         }
 
-        // A string goes in as text when the cell is formatted "@", as a number when it reads as one (invariant culture), else as text.
+        // A string goes in as text when the cell is formatted "@" or it has a leading zero (a telephone number, a code),
+        // as a number when it reads as one (invariant culture), else as text.
         private static void setCellText(global::ClosedXML.Excel.IXLCell pCell, string pText)
         {
             double lNumber;
-            var lIsText = pCell.Style.NumberFormat.Format == "@" || pCell.Style.NumberFormat.NumberFormatId == 49;
+            var lIsText = pCell.Style.NumberFormat.Format == "@" || pCell.Style.NumberFormat.NumberFormatId == 49 || Regex.IsMatch(pText, @"^\s*0\d");
             if (!lIsText && double.TryParse(pText, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out lNumber)
                 && !double.IsNaN(lNumber) && !double.IsInfinity(lNumber))
             {
