@@ -54,6 +54,22 @@ namespace TorteBex.Tests
         }
 
         [Fact]
+        public void NumericTextIsWrittenAsANumberUnlessItHasALeadingZero()
+        {
+            TorteBex.ClosedXML lExcel = new TorteBex.ClosedXML("Contacts");
+            lExcel.setCellValue(1, 1, "Telephone");
+            lExcel.setCellValue(1, 2, "Rooms");
+            lExcel.setCellValue(2, 1, "0821234567");
+            lExcel.setCellValue(2, 2, "12");
+
+            Assert.Equal(XLDataType.Text, lExcel.WorkBook.Worksheet(1).Cell(2, 1).DataType);
+            Assert.Equal(XLDataType.Number, lExcel.WorkBook.Worksheet(1).Cell(2, 2).DataType);
+            Report lReport = Converter.ConvertFromExcel(lExcel, "", new List<string>(), DateTime.Today, DateTime.Today);
+            Assert.Equal(new[] { "0821234567", "12" }, Cells(lReport.Sections[0].Rows.Single()));
+            Assert.Equal("Contacts", lReport.Header);
+        }
+
+        [Fact]
         public void SheetNamesAreCleanedToExcelsRules()
         {
             TorteBex.ClosedXML lExcel = new TorteBex.ClosedXML("Posted to Accounts: 01/03/2026 - 31/03/2026");
