@@ -63,6 +63,10 @@ namespace ReportRunner
         /// </summary>
         public static object Run(string[] pArgs)
         {
+            if (DatabaseHandler.Connection != null)
+            {
+                DatabaseHandler.Connection.Dispose();
+            }
             DatabaseHandler.Connection = new SqlServerConnection(pArgs[0]);
             GarletorCache.SetActiveVenue(Convert.ToInt32(HelperClass.GetDataSetTable(HelperClass.GetDataSet1("SELECT MIN(VenueID) FROM SdVenues")).Rows[0][0]));
 
