@@ -17,7 +17,8 @@ CREATE TABLE SdAccounts (
     AccountID INT PRIMARY KEY,
     Name NVARCHAR(100),
     AccountTypeID INT,
-    IsActive BIT
+    IsActive BIT,
+    ContactID INT
 );
 
 CREATE TABLE SdContacts (
@@ -41,7 +42,8 @@ CREATE TABLE SxAccountRates (
 CREATE TABLE GarletorProducts (
     ProductID INT PRIMARY KEY,
     Name NVARCHAR(100),
-    Description NVARCHAR(255)
+    Description NVARCHAR(255),
+    ProductTypeID INT
 );
 
 CREATE TABLE SdReservations (
@@ -59,7 +61,12 @@ CREATE TABLE SdReservations (
     IsActive BIT,
     IsConference BIT,
     IsConfRoom BIT,
-    NoShow BIT
+    NoShow BIT,
+    ContactID INT,
+    Other_AccountID INT,
+    Agent_AccountID INT,
+    ReservationTypeID INT,
+    Conf_ReservationID INT
 );
 
 CREATE TABLE SdPosTabs (
@@ -86,5 +93,60 @@ CREATE TABLE SdTransactions (
     CreditNote_InvoiceID INT,
     PosTabID INT,
     POSReceipt NVARCHAR(50),
-    POSTerminalIDs INT
+    POSTerminalIDs INT,
+    ProductID INT,
+    LevyID INT,
+    PaymentTypeID INT,
+    Tax1 MONEY,
+    DateEffective DATETIME,
+    BankDate DATETIME,
+    VenueID INT,
+    Comm_TransactionID INT,
+    IsIncome BIT,
+    CommissionPaid BIT
+);
+
+CREATE TABLE SdInvoices (
+    InvoiceID INT PRIMARY KEY,
+    IssueDate DATETIME,
+    DateCreated DATETIME,
+    UserID INT,
+    AccountID INT,
+    Comments NVARCHAR(500),
+    IsCancelled BIT,
+    CancelDate DATETIME,
+    Cancel_UserID INT,
+    CancelReason NVARCHAR(255)
+);
+
+CREATE TABLE SxInvoiceTransaction (
+    InvoiceID INT,
+    TransactionID INT,
+    Amount MONEY,
+    IsCancelled BIT
+);
+
+CREATE TABLE SdlAccountTypes (
+    AccountTypeID INT PRIMARY KEY
+);
+
+CREATE TABLE GarletorPaymentTypes (
+    PaymentTypeID INT PRIMARY KEY,
+    Name NVARCHAR(50)
+);
+
+CREATE VIEW SdlPaymentTypes AS SELECT * FROM GarletorPaymentTypes;
+
+CREATE TABLE GarletorProductTypes (
+    ProductTypeID INT PRIMARY KEY,
+    ProductTypeType INT
+);
+
+CREATE VIEW SdlProducts AS SELECT * FROM GarletorProducts;
+
+CREATE VIEW SdlProductTypes AS SELECT * FROM GarletorProductTypes;
+
+CREATE TABLE SxReservationContacts (
+    ReservationID INT,
+    ContactID INT
 );

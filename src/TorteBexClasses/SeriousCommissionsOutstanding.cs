@@ -113,7 +113,7 @@ namespace TorteBex.Companies
 
         foreach( DataRow RowData in HelperClass.GetDataSetTable(ds).Rows)
         {
-          mExcelView.setCellValue(mRow, mCol++, Utils.SQLObjectGetString(RowData[0]) == null ? "n/a":Utils.SQLObjectGetString(RowData[0]).Trim());
+          mExcelView.setCellValue(mRow, mCol++, string.IsNullOrEmpty(Utils.SQLObjectGetString(RowData[0])) ? "n/a":Utils.SQLObjectGetString(RowData[0]).Trim());
           mExcelView.setCellValue(mRow, mCol++, Utils.SQLObjectGetId(RowData[1]) <= 0 ? "" : Convert.ToString(Utils.SQLObjectGetId(RowData[1])));
           mExcelView.setCellValue(mRow, mCol++, Utils.SQLObjectGetId(RowData[2]));
           mExcelView.setCellValue(mRow, mCol++, (Utils.SQLObjectGetDateTime(RowData[3])==SqlDateTime.MinValue.Value)?"n/a":Utils.SQLObjectGetDateTime(RowData[3]).ToString());
@@ -121,7 +121,7 @@ namespace TorteBex.Companies
           mExcelView.setCellValue(mRow, mCol++, (Utils.SQLObjectGetDateTime(RowData[5])==SqlDateTime.MinValue.Value)?"n/a":Utils.SQLObjectGetDateTime(RowData[5]).ToString());
           mExcelView.setCellValue(mRow, mCol++, (Utils.SQLObjectGetDateTime(RowData[6])==SqlDateTime.MinValue.Value)?"n/a":Utils.SQLObjectGetDateTime(RowData[6]).ToString());
           mExcelView.setCellValue(mRow, mCol++, (Utils.SQLObjectGetDateTime(RowData[7])==SqlDateTime.MinValue.Value)?"n/a":Utils.SQLObjectGetDateTime(RowData[7]).ToString());
-          mExcelView.setCellValue(mRow, mCol++, Utils.SQLObjectGetString(RowData[8]) == null ? "Guest" : Utils.SQLObjectGetString(RowData[8]).Trim());
+          mExcelView.setCellValue(mRow, mCol++, string.IsNullOrEmpty(Utils.SQLObjectGetString(RowData[8])) ? "Guest" : Utils.SQLObjectGetString(RowData[8]).Trim());
 
           lAmount = (Utils.SQLObjectGetDecimal(RowData[9]));
           mTotalUnInvTax += lAmount;
@@ -133,7 +133,7 @@ namespace TorteBex.Companies
           mExcelView.setColAlignment(mCol, HorizontalAlignment.Right);
           mExcelView.setCellValue(mRow, mCol++, lAmount);
 
-          mExcelView.setCellValue(mRow, mCol++, Utils.SQLObjectGetString(RowData[11]) == null ? "n/a":Utils.SQLObjectGetString(RowData[11]).Trim());
+          mExcelView.setCellValue(mRow, mCol++, string.IsNullOrEmpty(Utils.SQLObjectGetString(RowData[11])) ? "n/a":Utils.SQLObjectGetString(RowData[11]).Trim());
 
           mRow++;
           mCol = 1;

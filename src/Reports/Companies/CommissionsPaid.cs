@@ -177,7 +177,7 @@ namespace TorteBex.Companies {
                 lParams.Add(lParam);
 
                 foreach (DataRow lReader in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(lQuery, lParams)).Rows) {
-                    this.mExcelView.setCellValue(this.mRow, this.mCol++, Utils.SQLObjectGetString(lReader[0]) == null ? "n/a" : Utils.SQLObjectGetString(lReader[0]).Trim());
+                    this.mExcelView.setCellValue(this.mRow, this.mCol++, string.IsNullOrEmpty(Utils.SQLObjectGetString(lReader[0])) ? "n/a" : Utils.SQLObjectGetString(lReader[0]).Trim());
                     this.mExcelView.setCellValue(this.mRow, this.mCol++, Utils.SQLObjectGetId(lReader[1]) <= 0 ? "" : Convert.ToString(Utils.SQLObjectGetId(lReader[1])));
                     this.mExcelView.setCellValue(this.mRow, this.mCol++, Utils.SQLObjectGetId(lReader[2]));
                     this.mExcelView.setCellValue(this.mRow, this.mCol++, Utils.SQLObjectGetDateTime(lReader[3]) != SqlDateTime.MinValue.Value ? Utils.SQLObjectGetDateTime(lReader[3]).ToString() : "n/a");
@@ -185,7 +185,7 @@ namespace TorteBex.Companies {
                     this.mExcelView.setCellValue(this.mRow, this.mCol++, Utils.SQLObjectGetDateTime(lReader[5]) != SqlDateTime.MinValue.Value ? Utils.SQLObjectGetDateTime(lReader[5]).ToString() : "n/a");
                     this.mExcelView.setCellValue(this.mRow, this.mCol++, Utils.SQLObjectGetDateTime(lReader[6]) != SqlDateTime.MinValue.Value ? Utils.SQLObjectGetDateTime(lReader[6]).ToString() : "n/a");
                     this.mExcelView.setCellValue(this.mRow, this.mCol++, Utils.SQLObjectGetDateTime(lReader[7]) != SqlDateTime.MinValue.Value ? Utils.SQLObjectGetDateTime(lReader[7]).ToString() : "n/a");
-                    this.mExcelView.setCellValue(this.mRow, this.mCol++, Utils.SQLObjectGetString(lReader[8]) == null ? "Guest" : Utils.SQLObjectGetString(lReader[8]).Trim());
+                    this.mExcelView.setCellValue(this.mRow, this.mCol++, string.IsNullOrEmpty(Utils.SQLObjectGetString(lReader[8])) ? "Guest" : Utils.SQLObjectGetString(lReader[8]).Trim());
 
                     lValue = Utils.SQLObjectGetDecimal(lReader[9]);
                     this.mTotalUnInvTax += lValue;
@@ -195,7 +195,7 @@ namespace TorteBex.Companies {
                     this.mTotalUnInvAmount += lValue;
                     this.mExcelView.setCellValue(this.mRow, this.mCol++, lValue);
 
-                    this.mExcelView.setCellValue(this.mRow, this.mCol++, Utils.SQLObjectGetString(lReader[11]) == null ? "n/a" : Utils.SQLObjectGetString(lReader[11]).Trim());
+                    this.mExcelView.setCellValue(this.mRow, this.mCol++, string.IsNullOrEmpty(Utils.SQLObjectGetString(lReader[11])) ? "n/a" : Utils.SQLObjectGetString(lReader[11]).Trim());
 
                     this.mRow += 1;
                     this.mCol = 1;

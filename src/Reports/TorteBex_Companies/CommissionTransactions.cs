@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using DatabaseHandlers;
 using SBase;
 using SBase.Classes;
-using SBase.SHDClasses;
 using TorteBex.ReportConverter;
 using GarletorUtils;
 using GarletorUtils.Structs;
@@ -185,7 +184,7 @@ namespace TorteBex.Companies
                 Params.Add(Param);
                 foreach (DataRow dr in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sqlStr, Params)).Rows)
                 {
-                    mExcelView.setCellValue(mRow, mCol++, dr[0].SQLObjectGetString() == null ? "n/a" : dr[0].SQLObjectGetString().Trim());
+                    mExcelView.setCellValue(mRow, mCol++, string.IsNullOrEmpty(dr[0].SQLObjectGetString()) ? "n/a" : dr[0].SQLObjectGetString().Trim());
                     mExcelView.setCellValue(mRow, mCol++, dr[1].SQLObjectGetId() > 0 ? Convert.ToString(dr[1].SQLObjectGetId()) : "");
                     mExcelView.setCellValue(mRow, mCol++, dr[2].SQLObjectGetId());
                     mExcelView.setCellValue(mRow, mCol++, dr[3].SQLObjectGetDateTime() == SqlDateTime.MinValue.Value ? "n/a" : dr[3].SQLObjectGetDateTime().ToString());
@@ -193,14 +192,14 @@ namespace TorteBex.Companies
                     mExcelView.setCellValue(mRow, mCol++, dr[5].SQLObjectGetDateTime() == SqlDateTime.MinValue.Value ? "n/a" : dr[5].SQLObjectGetDateTime().ToString());
                     mExcelView.setCellValue(mRow, mCol++, dr[6].SQLObjectGetDateTime() == SqlDateTime.MinValue.Value ? "n/a" : dr[6].SQLObjectGetDateTime().ToString());
                     mExcelView.setCellValue(mRow, mCol++, dr[7].SQLObjectGetDateTime() == SqlDateTime.MinValue.Value ? "n/a" : dr[7].SQLObjectGetDateTime().ToString());
-                    mExcelView.setCellValue(mRow, mCol++, dr[8].SQLObjectGetString() == null ? "Guest" : dr[8].SQLObjectGetString().Trim());
+                    mExcelView.setCellValue(mRow, mCol++, string.IsNullOrEmpty(dr[8].SQLObjectGetString()) ? "Guest" : dr[8].SQLObjectGetString().Trim());
                     decAmount = dr[9].SQLObjectGetDecimal();
                     mTotalUnInvTax += decAmount;
                     mExcelView.setCellValue(mRow, mCol++, decAmount);
                     decAmount = dr[10].SQLObjectGetDecimal();
                     mTotalUnInvAmount += decAmount;
                     mExcelView.setCellValue(mRow, mCol++, decAmount);
-                    mExcelView.setCellValue(mRow, mCol++, dr[11].SQLObjectGetString() == null ? "n/a" : dr[11].SQLObjectGetString().Trim());
+                    mExcelView.setCellValue(mRow, mCol++, string.IsNullOrEmpty(dr[11].SQLObjectGetString()) ? "n/a" : dr[11].SQLObjectGetString().Trim());
                     if (dr[12].SQLObjectGetId() == (int) ExpenseType.ExpenseTypes.kCommissionReceivableWriteOff)
                     {
                         decAmount = dr[10].SQLObjectGetDecimal();
