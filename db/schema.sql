@@ -18,13 +18,19 @@ CREATE TABLE SdAccounts (
     Name NVARCHAR(100),
     AccountTypeID INT,
     IsActive BIT,
-    ContactID INT
+    ContactID INT,
+    TelNumberWork NVARCHAR(50),
+    FaxNumberWork NVARCHAR(50),
+    Email NVARCHAR(255)
 );
 
 CREATE TABLE SdContacts (
     ContactID INT PRIMARY KEY,
     Firstname NVARCHAR(50),
-    Lastname NVARCHAR(50)
+    Lastname NVARCHAR(50),
+    EmailAddress NVARCHAR(255),
+    TelNumberWork NVARCHAR(50),
+    FaxNumberWork NVARCHAR(50)
 );
 
 CREATE TABLE SdlRateNames (
@@ -66,7 +72,9 @@ CREATE TABLE SdReservations (
     Other_AccountID INT,
     Agent_AccountID INT,
     ReservationTypeID INT,
-    Conf_ReservationID INT
+    Conf_ReservationID INT,
+    Account_ContactID INT,
+    ReservationStatusID INT
 );
 
 CREATE TABLE SdPosTabs (
@@ -111,6 +119,7 @@ CREATE TABLE SdInvoices (
     IssueDate DATETIME,
     DateCreated DATETIME,
     UserID INT,
+    ReservationID INT,
     AccountID INT,
     Comments NVARCHAR(500),
     IsCancelled BIT,
@@ -139,12 +148,27 @@ CREATE VIEW SdlPaymentTypes AS SELECT * FROM GarletorPaymentTypes;
 
 CREATE TABLE GarletorProductTypes (
     ProductTypeID INT PRIMARY KEY,
-    ProductTypeType INT
+    ProductTypeType INT,
+    Name NVARCHAR(100)
 );
 
 CREATE VIEW SdlProducts AS SELECT * FROM GarletorProducts;
 
 CREATE VIEW SdlProductTypes AS SELECT * FROM GarletorProductTypes;
+
+CREATE TABLE GarletorExpenseTypes (
+    ExpenseTypeID INT PRIMARY KEY,
+    Name NVARCHAR(100)
+);
+
+CREATE VIEW SdlExpenseTypes AS SELECT * FROM GarletorExpenseTypes;
+
+CREATE TABLE GarletorLevies (
+    LevyID INT PRIMARY KEY,
+    Name NVARCHAR(100)
+);
+
+CREATE VIEW SdlLevies AS SELECT * FROM GarletorLevies;
 
 CREATE TABLE SxReservationContacts (
     ReservationID INT,

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlTypes;
 using System.Windows.Forms;
-using ClosedXML_Report;
 using DatabaseHandlers;
 using SBase;
 using GarletorUtils;
@@ -174,13 +173,13 @@ namespace TorteBex.Invoices
                                                                       pDateStr + " AND SdInvoices.IsCancelled   =  "+
                                                                       DatabaseHandler.SQLBoolean(pIsCancelled);
 
-                List<Structs.DBParam> dbParams = new List<Structs.DBParam>();
-                Structs.DBParam param = new Structs.DBParam();
+                List<GarletorUtils.Structs.DBParam> dbParams = new List<GarletorUtils.Structs.DBParam>();
+                GarletorUtils.Structs.DBParam param = new GarletorUtils.Structs.DBParam();
                 param.Name = "@StartDate";
                 param.DBType = DbType.DateTime;
                 param.Value = pStartDate.Date;
                 dbParams.Add(param);
-                param = new Structs.DBParam();
+                param = new GarletorUtils.Structs.DBParam();
                 param.Name = "@EndDate";
                 param.DBType = DbType.DateTime;
                 param.Value = pEndDate.Date.AddDays(1).AddSeconds(-1);
