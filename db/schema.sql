@@ -30,7 +30,8 @@ CREATE TABLE SdContacts (
     Lastname NVARCHAR(50),
     EmailAddress NVARCHAR(255),
     TelNumberWork NVARCHAR(50),
-    FaxNumberWork NVARCHAR(50)
+    FaxNumberWork NVARCHAR(50),
+    Title NVARCHAR(20)
 );
 
 CREATE TABLE SdlRateNames (
@@ -74,7 +75,12 @@ CREATE TABLE SdReservations (
     ReservationTypeID INT,
     Conf_ReservationID INT,
     Account_ContactID INT,
-    ReservationStatusID INT
+    ReservationStatusID INT,
+    Cancel_UserID INT,
+    DateCreated DATETIME,
+    DepositAmount MONEY,
+    DepositDate DATETIME,
+    ChargeMaster BIT
 );
 
 CREATE TABLE SdPosTabs (
@@ -111,7 +117,9 @@ CREATE TABLE SdTransactions (
     VenueID INT,
     Comm_TransactionID INT,
     IsIncome BIT,
-    CommissionPaid BIT
+    CommissionPaid BIT,
+    Original_AccountID INT,
+    Pastel_ExportID INT
 );
 
 CREATE TABLE SdInvoices (
@@ -132,7 +140,9 @@ CREATE TABLE SxInvoiceTransaction (
     InvoiceID INT,
     TransactionID INT,
     Amount MONEY,
-    IsCancelled BIT
+    IsCancelled BIT,
+    IsPayment BIT,
+    IsAllocated BIT
 );
 
 CREATE TABLE SdlAccountTypes (
@@ -141,7 +151,8 @@ CREATE TABLE SdlAccountTypes (
 
 CREATE TABLE GarletorPaymentTypes (
     PaymentTypeID INT PRIMARY KEY,
-    Name NVARCHAR(50)
+    Name NVARCHAR(50),
+    Description NVARCHAR(100)
 );
 
 CREATE VIEW SdlPaymentTypes AS SELECT * FROM GarletorPaymentTypes;
@@ -158,7 +169,9 @@ CREATE VIEW SdlProductTypes AS SELECT * FROM GarletorProductTypes;
 
 CREATE TABLE GarletorExpenseTypes (
     ExpenseTypeID INT PRIMARY KEY,
-    Name NVARCHAR(100)
+    Name NVARCHAR(100),
+    IsActive BIT,
+    ShowRefund BIT
 );
 
 CREATE VIEW SdlExpenseTypes AS SELECT * FROM GarletorExpenseTypes;
@@ -173,4 +186,9 @@ CREATE VIEW SdlLevies AS SELECT * FROM GarletorLevies;
 CREATE TABLE SxReservationContacts (
     ReservationID INT,
     ContactID INT
+);
+
+CREATE TABLE SdlReservationStatuses (
+    ReservationStatusID INT PRIMARY KEY,
+    Description NVARCHAR(100)
 );

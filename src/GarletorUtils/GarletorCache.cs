@@ -82,6 +82,29 @@ namespace GarletorUtils
             return pTableName;
         }
 
+        /// <summary>
+        /// SQL predicate that holds for the deposits among the transactions of pTableName (a table name or alias):
+        /// payments taken before the day they take effect on.
+        /// </summary>
+        public static string GetIsDepositString(string pTableName)
+        {
+            return "(" + pTableName + ".PaymentTypeID IS NOT NULL AND " + pTableName + ".Amount < 0 AND " +
+                "DATEADD(dd, DATEDIFF(dd, 0, " + pTableName + ".DateEffective), 0) > DATEADD(dd, DATEDIFF(dd, 0, " + pTableName + ".DateCreated), 0))";
+        }
+
+        /// <summary>
+        /// The reservation status with its description; an empty description when the status is not defined.
+        /// </summary>
+        public static ReservationStatusInfo GetReservationStatus(int pReservationStatusID)
+        {
+            ReservationStatusInfo lStatus = new ReservationStatusInfo { ReservationStatusID = pReservationStatusID, Description = "" };
+            foreach (DataRow lRow in getRows("SELECT Description FROM SdlReservationStatuses WHERE ReservationStatusID = " + pReservationStatusID.ToString()))
+            {
+                lStatus.Description = Utils.SQLObjectGetString(lRow[0]);
+            }
+            return lStatus;
+        }
+
         private static DataRowCollection getRows(string pSQL)
         {
             return HelperClass.GetDataSetTable(HelperClass.GetDataSet1(pSQL)).Rows;

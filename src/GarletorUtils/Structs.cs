@@ -22,4 +22,18 @@ namespace GarletorUtils.Structs
         public int mRateNameID;
         public decimal mCommission;
     }
+
+    /// <summary>
+    /// Products that the system itself books on: the accommodation charge.
+    /// </summary>
+    public enum GarletorProducts
+    {
+        Accommodation = 1
+    }
+
+    public struct ReservationStatusInfo
+    {
+        public int ReservationStatusID;
+        public string Description;
+    }
 }

@@ -36,6 +36,11 @@ namespace SBase
             return isNull(pValue) ? SqlDateTime.MinValue.Value : Convert.ToDateTime(pValue);
         }
 
+        public static bool SQLGetObjectBoolean(this object pValue)
+        {
+            return !isNull(pValue) && Convert.ToBoolean(pValue);
+        }
+
         public static string ToHtmlColor(this Color pColor)
         {
             return ColorTranslator.ToHtml(pColor);

@@ -2,6 +2,7 @@
 // dialect by applying general rules over its tokens, in order. A later T-SQL construct is one more rule in the list.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace SqlServer
 {
@@ -24,8 +25,10 @@ namespace SqlServer
             new TableHintRule(),
             new TopRule(),
             new StringConcatRule(),
+            new DecimalDivisionRule(),
             new IsNullRule(),
-            new DateAddRule()
+            new DateAddRule(),
+            new DateDiffRule()
         };
 
         public List<Token> Rewrite(List<Token> pTokens, RewriteContext pContext)
@@ -207,6 +210,66 @@ namespace SqlServer
         }
     }
 
+    /// <summary>
+    /// '/' with a decimal or money operand divides exactly in SQL Server; SQLite holds whole amounts as integers and would
+    /// divide them as integers, so such a '/' gets '* 1.0' before it. A division of two ints stays an integer division.
+    /// </summary>
+    internal class DecimalDivisionRule : IRewriteRule
+    {
+        public List<Token> Apply(List<Token> pTokens, RewriteContext pContext)
+        {
+            if (!pTokens.Exists(t => t.IsOperator("/"))) return pTokens;
+            return this.transformLevel(pTokens, 0, pTokens.Count, new SqlScope(pContext.Schema, null), pContext);
+        }
+
+        private List<Token> transformLevel(List<Token> pTokens, int pStart, int pEnd, SqlScope pParent, RewriteContext pContext)
+        {
+            var scope = SqlScope.Build(pTokens, pStart, pEnd, pContext.Schema, pParent);
+            var output = new List<Token>();
+            int previous = -1;
+            int previousEnd = -1;
+            int i = pStart;
+            while (i < pEnd)
+            {
+                if (!TSqlSyntax.IsOperandStart(pTokens[i]))
+                {
+                    output.Add(pTokens[i++]);
+                    continue;
+                }
+                int unitEnd = TSqlSyntax.UnitEnd(pTokens, i, pEnd);
+                if (previous >= 0 && previousEnd == i - 1 && pTokens[i - 1].IsOperator("/")
+                    && (this.isExact(pTokens, previous, previousEnd, scope, pContext) || this.isExact(pTokens, i, unitEnd, scope, pContext)))
+                {
+                    output.InsertRange(output.Count - 1, new[] { new Token(TokenKind.Operator, "*"), new Token(TokenKind.Number, "1.0") });
+                }
+                output.AddRange(this.transformUnit(pTokens, i, unitEnd, scope, pContext));
+                previous = i;
+                previousEnd = unitEnd;
+                i = unitEnd;
+            }
+            return output;
+        }
+
+        private bool isExact(List<Token> pTokens, int pStart, int pEnd, SqlScope pScope, RewriteContext pContext)
+        {
+            var type = pContext.Types.Infer(pTokens, pStart, pEnd, pScope);
+            return type == SqlType.Decimal || type == SqlType.Float;
+        }
+
+        private List<Token> transformUnit(List<Token> pTokens, int pStart, int pEnd, SqlScope pScope, RewriteContext pContext)
+        {
+            int innerStart;
+            if (pTokens[pStart].Kind == TokenKind.OpenParen || pTokens[pStart].IsWord("CASE")) innerStart = pStart + 1;
+            else if (TSqlSyntax.IsFunctionCall(pTokens, pStart, pEnd)) innerStart = pStart + 2;
+            else return pTokens.GetRange(pStart, pEnd - pStart);
+
+            var returnValue = pTokens.GetRange(pStart, innerStart - pStart);
+            returnValue.AddRange(this.transformLevel(pTokens, innerStart, pEnd - 1, pScope, pContext));
+            returnValue.Add(pTokens[pEnd - 1]);
+            return returnValue;
+        }
+    }
+
     /// <summary>Base of the rules that replace one T-SQL function call, innermost first, given its arguments.</summary>
     internal abstract class FunctionRule : IRewriteRule
     {
@@ -292,6 +355,14 @@ namespace SqlServer
             if (!mParts.TryGetValue(text, out name)) throw new FormatException("Unknown date part '" + Tokenizer.ToSql(pPart) + "'.");
             return name;
         }
+
+        /// <summary>A date argument as SQLite takes it: a bare number n is SQL Server's day n after 1900-01-01.</summary>
+        public static List<Token> DateArgument(List<Token> pDate)
+        {
+            double days;
+            if (pDate.Count != 1 || pDate[0].Kind != TokenKind.Number || !double.TryParse(pDate[0].Text, NumberStyles.Float, CultureInfo.InvariantCulture, out days)) return pDate;
+            return Tokenizer.Tokenize("'" + new DateTime(1900, 1, 1).AddDays(days).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'");
+        }
     }
 
     /// <summary>DATEADD(part, n, date) becomes datetime(date, n || ' days') (day, dayofyear, weekday, week, hour, minute, second).</summary>
@@ -327,7 +398,47 @@ namespace SqlServer
                 default:
                     throw new NotSupportedException("DATEADD(" + part + ", …) is not supported by the SQL Server stand-in yet.");
             }
-            return Sql("datetime({1}, (CAST(({0}) AS INTEGER)" + factor + ") || ' " + unit + "')", pArguments[1], pArguments[2]);
+            return Sql("datetime({1}, (CAST(({0}) AS INTEGER)" + factor + ") || ' " + unit + "')", pArguments[1], DateParts.DateArgument(pArguments[2]));
+        }
+    }
+
+    /// <summary>DATEDIFF(part, start, end) becomes the count of part boundaries between the two dates, as SQL Server counts them
+    /// (year, quarter, month, day, week, hour, minute, second).</summary>
+    internal class DateDiffRule : FunctionRule
+    {
+        protected override string FunctionName
+        {
+            get { return "DATEDIFF"; }
+        }
+
+        protected override List<Token> Replace(List<List<Token>> pArguments, RewriteContext pContext)
+        {
+            this.RequireArguments(pArguments, 3);
+            var start = DateParts.DateArgument(pArguments[1]);
+            var end = DateParts.DateArgument(pArguments[2]);
+            string days = "CAST(julianday(date({1})) - julianday(date({0})) AS INTEGER)";
+            switch (DateParts.Canonical(pArguments[0]))
+            {
+                case "year":
+                    return Sql("(CAST(strftime('%Y', {1}) AS INTEGER) - CAST(strftime('%Y', {0}) AS INTEGER))", start, end);
+                case "quarter":
+                    return Sql("((CAST(strftime('%Y', {1}) AS INTEGER) * 4 + (CAST(strftime('%m', {1}) AS INTEGER) - 1) / 3) - (CAST(strftime('%Y', {0}) AS INTEGER) * 4 + (CAST(strftime('%m', {0}) AS INTEGER) - 1) / 3))", start, end);
+                case "month":
+                    return Sql("((CAST(strftime('%Y', {1}) AS INTEGER) * 12 + CAST(strftime('%m', {1}) AS INTEGER)) - (CAST(strftime('%Y', {0}) AS INTEGER) * 12 + CAST(strftime('%m', {0}) AS INTEGER)))", start, end);
+                case "day":
+                case "dayofyear":
+                    return Sql(days, start, end);
+                case "week":
+                    return Sql("((" + days + " + CAST(strftime('%w', {0}) AS INTEGER)) / 7)", start, end);
+                case "hour":
+                    return Sql("(" + days + " * 24 + CAST(strftime('%H', {1}) AS INTEGER) - CAST(strftime('%H', {0}) AS INTEGER))", start, end);
+                case "minute":
+                    return Sql("CAST(round((julianday(strftime('%Y-%m-%d %H:%M', {1})) - julianday(strftime('%Y-%m-%d %H:%M', {0}))) * 1440) AS INTEGER)", start, end);
+                case "second":
+                    return Sql("CAST(round((julianday(strftime('%Y-%m-%d %H:%M:%S', {1})) - julianday(strftime('%Y-%m-%d %H:%M:%S', {0}))) * 86400) AS INTEGER)", start, end);
+                default:
+                    throw new NotSupportedException("DATEDIFF(" + Tokenizer.ToSql(pArguments[0]) + ", …) is not supported by the SQL Server stand-in yet.");
+            }
         }
     }
 }

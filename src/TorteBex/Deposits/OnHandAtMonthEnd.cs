@@ -1,4 +1,3 @@
-using GarletorUtils.App;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using System.Data;
+using GarletorUtils.Structs;
+using SBase;
+using TorteBex;
+
+namespace GarletorUtils
+{
+    /// <summary>
+    /// One reservation, read from the database.
+    /// </summary>
+    public class SdhReservation
+    {
+        public int ReservationID;
+        public int ContactID;
+
+        public SdhReservation(int pReservationID)
+        {
+            List<DBParam> lParams = new List<DBParam> { new DBParam { Name = "@ReservationID", DBType = DbType.Int32, Value = pReservationID } };
+            DataTable lRows = HelperClass.GetDataSetTable(HelperClass.GetDataSet2("SELECT ReservationID, ContactID FROM SdReservations WHERE ReservationID = @ReservationID", lParams));
+            this.ReservationID = -1;
+            this.ContactID = -1;
+            foreach (DataRow lRow in lRows.Rows)
+            {
+                this.ReservationID = Utils.SQLObjectGetId(lRow[0]);
+                this.ContactID = Utils.SQLObjectGetId(lRow[1]);
+            }
+        }
+    }
+}
