@@ -101,20 +101,44 @@ namespace SqlServer
         }
     }
 
+    /// <summary>Base of the rules that rewrite each parenthesis level of a statement, innermost levels through TransformUnit.</summary>
+    internal abstract class LevelRule : IRewriteRule
+    {
+        public abstract List<Token> Apply(List<Token> pTokens, RewriteContext pContext);
+
+        /// <summary>The tokens [pStart, pEnd) of one parenthesis level, rewritten; pParent is the scope around the level.</summary>
+        protected abstract List<Token> TransformLevel(List<Token> pTokens, int pStart, int pEnd, SqlScope pParent, RewriteContext pContext);
+
+        /// <summary>A unit with its inner levels transformed: ( … ), f( … ), CASE … END; other units as they are.</summary>
+        protected List<Token> TransformUnit(List<Token> pTokens, int pStart, int pEnd, SqlScope pScope, RewriteContext pContext)
+        {
+            int innerStart;
+            if (pTokens[pStart].Kind == TokenKind.OpenParen) innerStart = pStart + 1;
+            else if (pTokens[pStart].IsWord("CASE")) innerStart = pStart + 1;
+            else if (TSqlSyntax.IsFunctionCall(pTokens, pStart, pEnd)) innerStart = pStart + 2;
+            else return pTokens.GetRange(pStart, pEnd - pStart);
+
+            var returnValue = pTokens.GetRange(pStart, innerStart - pStart);
+            returnValue.AddRange(this.TransformLevel(pTokens, innerStart, pEnd - 1, pScope, pContext));
+            returnValue.Add(pTokens[pEnd - 1]);
+            return returnValue;
+        }
+    }
+
     /// <summary>
     /// String '+': in a chain of operands joined by '+' at one parenthesis level, when any operand is text (a string
     /// literal, a text function such as ISNULL(x,'') or CAST(… AS NVARCHAR), a text column of the schema, a text variable),
     /// every '+' of the chain becomes '||' and operands with operators of their own are put in parentheses.
     /// </summary>
-    internal class StringConcatRule : IRewriteRule
+    internal class StringConcatRule : LevelRule
     {
-        public List<Token> Apply(List<Token> pTokens, RewriteContext pContext)
+        public override List<Token> Apply(List<Token> pTokens, RewriteContext pContext)
         {
             if (!pTokens.Exists(t => t.IsOperator("+"))) return pTokens;
-            return this.transformLevel(pTokens, 0, pTokens.Count, new SqlScope(pContext.Schema, null), pContext);
+            return this.TransformLevel(pTokens, 0, pTokens.Count, new SqlScope(pContext.Schema, null), pContext);
         }
 
-        private List<Token> transformLevel(List<Token> pTokens, int pStart, int pEnd, SqlScope pParent, RewriteContext pContext)
+        protected override List<Token> TransformLevel(List<Token> pTokens, int pStart, int pEnd, SqlScope pParent, RewriteContext pContext)
         {
             var scope = SqlScope.Build(pTokens, pStart, pEnd, pContext.Schema, pParent);
             var output = new List<Token>();
@@ -182,7 +206,7 @@ namespace SqlServer
                 bool wrap = text && operands[k].Count > 1;
                 if (wrap) pOutput.Add(new Token(TokenKind.OpenParen, "("));
                 int first = pOutput.Count;
-                foreach (var item in operands[k]) pOutput.AddRange(this.transformUnit(pTokens, item.Key, item.Value, pScope, pContext));
+                foreach (var item in operands[k]) pOutput.AddRange(this.TransformUnit(pTokens, item.Key, item.Value, pScope, pContext));
                 if (wrap) pOutput[first] = new Token(pOutput[first].Kind, pOutput[first].Text, false);
                 if (wrap) pOutput.Add(new Token(TokenKind.CloseParen, ")", false));
             }
@@ -194,35 +218,21 @@ namespace SqlServer
             return pItem.Value == pItem.Key + 1 && pTokens[pItem.Key].Kind == TokenKind.Operator;
         }
 
-        /// <summary>A unit with its inner levels transformed: ( … ), f( … ), CASE … END; other units as they are.</summary>
-        private List<Token> transformUnit(List<Token> pTokens, int pStart, int pEnd, SqlScope pScope, RewriteContext pContext)
-        {
-            int innerStart;
-            if (pTokens[pStart].Kind == TokenKind.OpenParen) innerStart = pStart + 1;
-            else if (pTokens[pStart].IsWord("CASE")) innerStart = pStart + 1;
-            else if (TSqlSyntax.IsFunctionCall(pTokens, pStart, pEnd)) innerStart = pStart + 2;
-            else return pTokens.GetRange(pStart, pEnd - pStart);
-
-            var returnValue = pTokens.GetRange(pStart, innerStart - pStart);
-            returnValue.AddRange(this.transformLevel(pTokens, innerStart, pEnd - 1, pScope, pContext));
-            returnValue.Add(pTokens[pEnd - 1]);
-            return returnValue;
-        }
     }
 
     /// <summary>
     /// '/' with a decimal or money operand divides exactly in SQL Server; SQLite holds whole amounts as integers and would
     /// divide them as integers, so such a '/' gets '* 1.0' before it. A division of two ints stays an integer division.
     /// </summary>
-    internal class DecimalDivisionRule : IRewriteRule
+    internal class DecimalDivisionRule : LevelRule
     {
-        public List<Token> Apply(List<Token> pTokens, RewriteContext pContext)
+        public override List<Token> Apply(List<Token> pTokens, RewriteContext pContext)
         {
             if (!pTokens.Exists(t => t.IsOperator("/"))) return pTokens;
-            return this.transformLevel(pTokens, 0, pTokens.Count, new SqlScope(pContext.Schema, null), pContext);
+            return this.TransformLevel(pTokens, 0, pTokens.Count, new SqlScope(pContext.Schema, null), pContext);
         }
 
-        private List<Token> transformLevel(List<Token> pTokens, int pStart, int pEnd, SqlScope pParent, RewriteContext pContext)
+        protected override List<Token> TransformLevel(List<Token> pTokens, int pStart, int pEnd, SqlScope pParent, RewriteContext pContext)
         {
             var scope = SqlScope.Build(pTokens, pStart, pEnd, pContext.Schema, pParent);
             var output = new List<Token>();
@@ -242,7 +252,7 @@ namespace SqlServer
                 {
                     output.InsertRange(output.Count - 1, new[] { new Token(TokenKind.Operator, "*"), new Token(TokenKind.Number, "1.0") });
                 }
-                output.AddRange(this.transformUnit(pTokens, i, unitEnd, scope, pContext));
+                output.AddRange(this.TransformUnit(pTokens, i, unitEnd, scope, pContext));
                 previous = i;
                 previousEnd = unitEnd;
                 i = unitEnd;
@@ -256,18 +266,6 @@ namespace SqlServer
             return type == SqlType.Decimal || type == SqlType.Float;
         }
 
-        private List<Token> transformUnit(List<Token> pTokens, int pStart, int pEnd, SqlScope pScope, RewriteContext pContext)
-        {
-            int innerStart;
-            if (pTokens[pStart].Kind == TokenKind.OpenParen || pTokens[pStart].IsWord("CASE")) innerStart = pStart + 1;
-            else if (TSqlSyntax.IsFunctionCall(pTokens, pStart, pEnd)) innerStart = pStart + 2;
-            else return pTokens.GetRange(pStart, pEnd - pStart);
-
-            var returnValue = pTokens.GetRange(pStart, innerStart - pStart);
-            returnValue.AddRange(this.transformLevel(pTokens, innerStart, pEnd - 1, pScope, pContext));
-            returnValue.Add(pTokens[pEnd - 1]);
-            return returnValue;
-        }
     }
 
     /// <summary>Base of the rules that replace one T-SQL function call, innermost first, given its arguments.</summary>
