@@ -22,6 +22,7 @@ namespace GarletorUtils
         private static GarletorVenue mActiveVenue;
         private static List<AccountsStruct> mAccounts;
         private static List<SdhRateName> mRateNames;
+        private static List<GarletorPaymentType> mPaymentTypes;
 
         public static GarletorVenue ActiveVenue
         {
@@ -61,6 +62,33 @@ namespace GarletorUtils
         }
 
         /// <summary>
+        /// The payment types (cash, card, transfer …), by name.
+        /// </summary>
+        public static List<GarletorPaymentType> PaymentTypes
+        {
+            get
+            {
+                if (mPaymentTypes == null)
+                {
+                    mPaymentTypes = new List<GarletorPaymentType>();
+                    foreach (DataRow lRow in getRows("SELECT PaymentTypeID, Name FROM GarletorPaymentTypes ORDER BY Name"))
+                    {
+                        mPaymentTypes.Add(new GarletorPaymentType { PaymentTypeID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]) });
+                    }
+                }
+                return mPaymentTypes;
+            }
+        }
+
+        /// <summary>
+        /// True when the list is null or holds nothing.
+        /// </summary>
+        public static bool ListIsNullOrEmpty<T>(List<T> pList)
+        {
+            return pList == null || pList.Count == 0;
+        }
+
+        /// <summary>
         /// Makes pVenueID the active venue and drops what was cached for the one before.
         /// </summary>
         public static void SetActiveVenue(int pVenueID)
@@ -68,6 +96,7 @@ namespace GarletorUtils
             mActiveVenue = null;
             mAccounts = null;
             mRateNames = null;
+            mPaymentTypes = null;
             foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
             {
                 mActiveVenue = new GarletorVenue { VenueID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), CurrencySymbol = Utils.SQLObjectGetString(lRow[2]) };

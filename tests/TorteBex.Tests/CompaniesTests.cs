@@ -30,11 +30,52 @@ namespace TorteBex.Tests
             "INSERT INTO SdInvoices (InvoiceID, IssueDate, DateCreated, UserID, AccountID, IsCancelled) VALUES (301, '2026-03-06 09:00:00', '2026-03-06 09:00:00', 7, 1, 0);" +
             "INSERT INTO SxInvoiceTransaction (InvoiceID, TransactionID, Amount, IsCancelled) VALUES (301, 8, 60, 0);";
 
+        // Invoices to accounts of every type: Company (2) and Agent (7) accounts and guests stay out of the company invoice reports.
+        private const string cInvoices =
+            "INSERT INTO SdAccounts (AccountID, Name, AccountTypeID, IsActive) VALUES (1, 'Acme Tours', 2, 1), (2, 'Blue Safaris', 7, 1), (3, 'Cape Corp', 3, 1), (4, 'Delta Ltd', 4, 1);" +
+            "INSERT INTO SdUsers (UserID, Firstname, Lastname) VALUES (7, 'Sam', 'Cook'), (8, 'Lee', 'Ward');" +
+            "INSERT INTO SdInvoices (InvoiceID, IssueDate, DateCreated, UserID, AccountID, Comments, IsCancelled, CancelDate, Cancel_UserID, CancelReason) VALUES " +
+            "(401, '2026-03-05 10:00:00', '2026-03-05 10:00:00', 7, 3, 'March stay', 0, NULL, NULL, NULL)," +
+            "(402, '2026-03-31 00:00:00', '2026-04-01 08:00:00', 8, 4, 'Year-end function', 0, NULL, NULL, NULL)," +
+            "(403, '2026-03-06 10:00:00', '2026-03-06 10:00:00', 7, 1, 'Tour group', 0, NULL, NULL, NULL)," +
+            "(404, '2026-03-07 10:00:00', '2026-03-07 10:00:00', 7, NULL, 'Walk-in guest', 0, NULL, NULL, NULL)," +
+            "(405, '2026-03-10 09:00:00', '2026-03-10 09:00:00', 7, 3, 'Spa day', 1, '2026-04-02 11:00:00', 8, 'Wrong account')," +
+            "(406, '2026-02-20 09:00:00', '2026-02-20 09:00:00', 8, 4, 'Golf outing', 1, '2026-03-15 16:00:00', 7, 'Duplicate')," +
+            "(407, '2026-03-12 09:00:00', '2026-03-12 09:00:00', 7, 2, 'Agent group', 1, '2026-03-13 09:00:00', 7, 'Agent pays');" +
+            "INSERT INTO SdTransactions (TransactionID, AccountID, ProductID, LevyID, Comments, Amount) VALUES " +
+            "(21, 3, 100, NULL, 'Room 12 - 3 nights', 1500), (22, 3, 200, NULL, 'Dinner', 320), (23, 3, NULL, 1, 'Tourism levy', 15), (24, 4, 300, NULL, 'Conference room', 2000)," +
+            "(25, 1, 100, NULL, 'Room 14', 900), (26, 3, 400, NULL, 'Spa', 450), (27, 4, 500, NULL, 'Golf', 300), (28, 4, 600, NULL, 'Lunch', 120), (29, NULL, 200, NULL, 'Breakfast', 95), (30, 2, 100, NULL, 'Room 15', 700);" +
+            "INSERT INTO SxInvoiceTransaction (InvoiceID, TransactionID, Amount, IsCancelled) VALUES " +
+            "(401, 21, 1500, 0), (401, 22, 320, 0), (401, 23, 15, 1), (402, 24, 2000, 0), (403, 25, 900, 0), (404, 29, 95, 0), (405, 26, 450, 1), (406, 27, 300, 1), (406, 28, 120, 1), (407, 30, 700, 1);";
+
+        // Payments (negative amounts) by bank date; a payment type without company payments gives no block.
+        private const string cPayments =
+            "INSERT INTO SdVenues (VenueID, Name, CurrencySymbol) VALUES (2, 'Hilltop Inn', 'R');" +
+            "INSERT INTO SdAccounts (AccountID, Name, AccountTypeID, IsActive) VALUES (1, 'Acme Tours', 2, 1), (3, 'Cape Corp', 3, 1), (4, 'Delta Ltd', 4, 1);" +
+            "INSERT INTO SdUsers (UserID, Firstname, Lastname) VALUES (7, 'Sam', 'Cook'), (8, 'Lee', 'Ward');" +
+            "INSERT INTO GarletorPaymentTypes (PaymentTypeID, Name) VALUES (1, 'Cash'), (2, 'Credit Card'), (3, 'EFT');" +
+            "INSERT INTO SdTransactions (TransactionID, VenueID, ReservationID, AccountID, PaymentTypeID, Comments, Amount, DateEffective, DateCreated, BankDate, UserID, Cancel_TransactionID) VALUES " +
+            "(41, 1, 10, 3, 3, 'Inv 401', -1500, '2026-03-05 00:00:00', '2026-03-05 10:30:00', '2026-03-05 00:00:00', 7, NULL)," +
+            "(42, 1, NULL, 4, 3, 'Deposit function', -2000, '2026-03-19 00:00:00', '2026-03-19 15:00:00', '2026-03-20 00:00:00', 8, NULL)," +
+            "(43, 1, 10, 3, 2, 'Spa', -450, '2026-03-10 00:00:00', '2026-03-10 09:30:00', '2026-03-10 00:00:00', 7, NULL)," +
+            "(44, 1, NULL, 1, 3, 'Tour group', -900, '2026-03-06 00:00:00', '2026-03-06 10:00:00', '2026-03-06 00:00:00', 7, NULL)," +
+            "(45, 1, NULL, NULL, 1, 'Walk-in', -95, '2026-03-07 00:00:00', '2026-03-07 08:00:00', '2026-03-07 00:00:00', 7, NULL)," +
+            "(46, 1, NULL, 3, 1, 'Cancelled cash', -100, '2026-03-08 00:00:00', '2026-03-08 08:00:00', '2026-03-08 00:00:00', 7, 90)," +
+            "(47, 1, NULL, 4, 2, 'April card', -300, '2026-04-01 00:00:00', '2026-04-01 08:00:00', '2026-04-01 00:00:00', 7, NULL)," +
+            "(48, 2, NULL, 4, 3, 'Other venue', -700, '2026-03-11 00:00:00', '2026-03-11 08:00:00', '2026-03-11 00:00:00', 7, NULL);";
+
         /// <summary>Company, invoice, folio, guest, tax, amount, user and, where the report has them, written off and paid.</summary>
         private static string commissionLine(Report.Row pRow)
         {
             string[] lCells = Cells(pRow);
             return string.Join("|", new[] { 0, 1, 2, 8, 9, 10, 11, 12, 13 }.Where(i => i < lCells.Length).Select(i => lCells[i]));
+        }
+
+        /// <summary>The section's first sheet row (its columns) and its rows, each as its cells (all, or those at pCells) joined with "|".</summary>
+        private static string[] sheetLines(Report.Section pSection, params int[] pCells)
+        {
+            var lLines = new[] { pSection.Columns.Select(c => c.Text).ToArray() }.Concat(pSection.Rows.Select(Cells));
+            return lLines.Select(l => string.Join("|", pCells.Length == 0 ? l : pCells.Select(i => l[i]))).ToArray();
         }
 
         [Fact]
@@ -84,6 +125,60 @@ namespace TorteBex.Tests
             Report lReport = new TestDatabase(cCommissions).Run("CommissionTransactions", "CommissionTransactionsReport", "2026-03-01", "2026-03-31", "true");
 
             Assert.Equal(new[] { "R 60.00", "R 200.00", "R 40.00", "R 80.00", "R 380.00" }, lReport.Sections.Single().Rows.Select(r => r.Cells[10].Text));
+        }
+            [Fact]
+        public void ActiveCompanyInvoicesListEachInvoiceWithItsLinesAndTotal()
+        {
+            Report lReport = new TestDatabase(cInvoices).Run("ActiveCompanyInvoices", "ActiveCompanyInvoicesReport", "2026-03-01", "2026-03-31", "true");
+
+            Assert.Equal(new[]
+            {
+                "Invoice No. 401|", "March stay - Generated on : 05/03/2026 - By: Sam Cook|", "Room 12 - 3 nights|R 1,500.00", "Dinner|R 320.00", "Total|R 1,820.00", "|",
+                "Invoice No. 402|", "Year-end function - Generated on : 01/04/2026 - By: Lee Ward|", "Conference room|R 2,000.00", "Total|R 2,000.00"
+            }, sheetLines(lReport.Sections.Single()));
+        }
+
+        [Fact]
+        public void ActiveCompanyInvoicesByCreationDateLeaveOutAnInvoiceCreatedAfterThePeriod()
+        {
+            Report lReport = new TestDatabase(cInvoices).Run("ActiveCompanyInvoices", "ActiveCompanyInvoicesReport", "2026-03-01", "2026-03-31", "false");
+
+            Assert.Equal(new[] { "Invoice No. 401", "Total" }, sheetLines(lReport.Sections.Single(), 0).Where(t => t.StartsWith("Invoice") || t == "Total"));
+        }
+
+        [Fact]
+        public void CancelledCompanyInvoicesByIssueDateListTheCancelledInvoicesIssuedInThePeriod()
+        {
+            Report lReport = new TestDatabase(cInvoices).Run("CancelledCompanyInvoices", "GetCancelledCompanyInvoicesReport", "2026-03-01", "2026-03-31", "1");
+
+            Assert.Equal("Detailed Cancelled Company Invoices", lReport.Header);
+            Assert.Equal(new[] { "Invoice No. 405|", "Spa day - Generated on : 10/03/2026 - By: Sam Cook", "Spa|R 450.00", "Total|R 450.00" },
+                sheetLines(lReport.Sections.Single()));
+        }
+
+        [Fact]
+        public void CancelledCompanyInvoicesByCancelDateAddWhoCancelledAndWhy()
+        {
+            Report lReport = new TestDatabase(cInvoices).Run("CancelledCompanyInvoices", "GetCancelledCompanyInvoicesReport", "2026-03-01", "2026-03-31", "3");
+
+            Assert.Equal(new[]
+            {
+                "Invoice No. 406|", "Golf outing - Generated on : 20/02/2026 - By: Lee Ward", "Cancelled on : 15/03/2026 - By: Sam Cook - Reason: Duplicate|",
+                "Golf|R 300.00", "Lunch|R 120.00", "Total|R 420.00"
+            }, sheetLines(lReport.Sections.Single()));
+        }
+
+        [Fact]
+        public void PaymentsReceivedFromCompaniesGiveABlockAndTotalPerPaymentType()
+        {
+            Report lReport = new TestDatabase(cPayments).Run("PaymentsReceivedFromCompanies", "GetCompaniesPaymentsReceivedReport", "2026-03-01", "2026-03-31");
+
+            Assert.Equal(new[]
+            {
+                "Credit Card||||", "Folio|Company|Comment|Amount|User", "10|Cape Corp|Spa|R -450.00|Sam Cook", "Total|||R -450.00|", "||||",
+                "EFT||||", "Folio|Company|Comment|Amount|User", "10|Cape Corp|Inv 401|R -1,500.00|Sam Cook", "|Delta Ltd|Deposit function|R -2,000.00|Lee Ward", "Total|||R -3,500.00|", "||||",
+                "Grand Total|||R -3,950.00|"
+            }, sheetLines(lReport.Sections.Single(), 0, 4, 5, 6, 7));
         }
     }
 }

@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data;
 using System.Windows.Forms;
-using SdlUtils;
-using HelperClass = TorteBex.SdlUtilsHelper.HelperClass;
-using Invoice = TorteBex.SdlUtilsHelper.Invoice;
-using CurrencyCodes;
+using GarletorUtils;
 using TorteBex.ReportConverter;
 using SBase;
 using DatabaseHandlers;
-using SdlUtils.Structs;
+using GarletorUtils.Structs;
 
 namespace TorteBex.Companies
 {
@@ -61,17 +58,17 @@ namespace TorteBex.Companies
             string lJoinStr = "";
             //spwcial join so we could filter out the company and agent accounts
             lJoinStr = " LEFT OUTER JOIN " + 
-                            SdlCache.GetSharedTableName("SdAccounts") 
+                            GarletorCache.GetSharedTableName("SdAccounts") 
                             + " (NOLOCK) ON "
-                            + SdlCache.GetSharedTableName("SdAccounts") 
+                            + GarletorCache.GetSharedTableName("SdAccounts") 
                             + ".AccountID = SdInvoices.AccountID "
                             + " LEFT OUTER JOIN SdlAccountTypes (NOLOCK) ON "
-                            + SdlCache.GetSharedTableName("SdAccounts") 
+                            + GarletorCache.GetSharedTableName("SdAccounts") 
                             + ".AccountTypeID = SdlAccountTypes.AccountTypeID ";
             //filter out any account which is Agent or Company
             lWhereStr = " AND SdInvoices.AccountID IS NOT NULL " 
-                        + " AND "  + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> "+ (int)AccountTypes.Company 
-                        + " AND " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)AccountTypes.Agent;
+                        + " AND "  + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> "+ (int)GarletorUtils.Enums.AccountTypes.Company 
+                        + " AND " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)GarletorUtils.Enums.AccountTypes.Agent;
  
             getInvTransactions(mStartDate, mEndDate, lWhereStr, lJoinStr, pIsCancelled);
         }

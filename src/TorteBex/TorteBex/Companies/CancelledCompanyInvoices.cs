@@ -4,14 +4,11 @@ using System.Linq;
 using System.Data;
 using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
-using SdlUtils;
-using HelperClass = TorteBex.SdlUtilsHelper.HelperClass;
-using Invoice = TorteBex.SdlUtilsHelper.Invoice;
+using GarletorUtils;
 using SBase;
 using TorteBex.ReportConverter;
 using DatabaseHandlers;
-using CurrencyCodes;
-using SdlUtils.Structs;
+using GarletorUtils.Structs;
 
 namespace TorteBex.Companies
 {
@@ -41,18 +38,18 @@ namespace TorteBex.Companies
             string lJoinStr = "";
             //spwcial join so we could filter out the company and agent accounts
             lJoinStr = " LEFT OUTER JOIN " + 
-                                SdlCache.GetSharedTableName("SdAccounts") 
+                                GarletorCache.GetSharedTableName("SdAccounts") 
                                 + " (NOLOCK) ON "
-                                + SdlCache.GetSharedTableName("SdAccounts") 
+                                + GarletorCache.GetSharedTableName("SdAccounts") 
                                 + ".AccountID = SdInvoices.AccountID " 
                                 + " LEFT OUTER JOIN SdlAccountTypes (NOLOCK) ON "
-                                + SdlCache.GetSharedTableName("SdAccounts") 
+                                + GarletorCache.GetSharedTableName("SdAccounts") 
                                 + ".AccountTypeID = SdlAccountTypes.AccountTypeID ";
             //filter out any account which is Agent or Company
             
             lWhereStr = " AND SdInvoices.AccountID IS NOT NULL " + 
-                           " AND "  + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> "+ (int)AccountTypes.Company + 
-                           " AND " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)AccountTypes.Agent;
+                           " AND "  + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> "+ (int)GarletorUtils.Enums.AccountTypes.Company + 
+                           " AND " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)GarletorUtils.Enums.AccountTypes.Agent;
 
             //SetUpCancelled sheets
             mExcelView.setColAlignment(1, HorizontalAlignment.Left);

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
 using TorteBex.ReportConverter;
-using SdlUtils;
-using SdlUtils.Structs;
+using GarletorUtils;
+using GarletorUtils.Structs;
 
 namespace TorteBex.Companies
 {
@@ -33,17 +33,17 @@ namespace TorteBex.Companies
             string lOrderByStr = "";
 
             //Join 
-            lJoinStr = " LEFT OUTER JOIN " + SdlCache.GetSharedTableName("SdAccounts") + " (NOLOCK) ON " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountID = SdTransactions.AccountID "
-                + " LEFT OUTER JOIN SdlAccountTypes (NOLOCK) ON " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = SdlAccountTypes.AccountTypeID ";
+            lJoinStr = " LEFT OUTER JOIN " + GarletorCache.GetSharedTableName("SdAccounts") + " (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountID = SdTransactions.AccountID "
+                + " LEFT OUTER JOIN SdlAccountTypes (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = SdlAccountTypes.AccountTypeID ";
             //Where
             lOrderByStr = " AND SdTransactions.AccountID IS NOT NULL "
-                + " AND " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + 2
-                + " AND " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <>  " + 7
-                + " ORDER BY " + SdlCache.GetSharedTableName("SdAccounts") + ".Name ";
+                + " AND " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + 2
+                + " AND " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <>  " + 7
+                + " ORDER BY " + GarletorCache.GetSharedTableName("SdAccounts") + ".Name ";
 
-            if (SdlCache.PaymentTypes != null)
+            if (GarletorCache.PaymentTypes != null)
             {
-                foreach (var item in SdlCache.PaymentTypes)
+                foreach (var item in GarletorCache.PaymentTypes)
                 {
                     lWhereStr = " AND SdTransactions.PaymentTypeID = " + item.PaymentTypeID;
                     GrandTotal += getBankDateDetailsAmount(pStartDate, pEndDate, lJoinStr, lWhereStr + lOrderByStr, item.Name);
@@ -80,13 +80,13 @@ namespace TorteBex.Companies
                                         + ", SdTransactions.DateEffective"
                                         + ", SdTransactions.DateCreated"
                                         + ", SdTransactions.BankDate"
-                                        + ", (SELECT " + SdlCache.GetSharedTableName("SdAccounts") + ".Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountID = SdTransactions.AccountID) AS AccountName"
+                                        + ", (SELECT " + GarletorCache.GetSharedTableName("SdAccounts") + ".Name FROM " + GarletorCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountID = SdTransactions.AccountID) AS AccountName"
                                         + ", SdTransactions.Comments"
                                         + ", SdTransactions.Amount"
                                         + ", (SELECT (SdUsers.Firstname + ' ' + SdUsers.Lastname) FROM SdUsers WITH (NOLOCK) WHERE SdUsers.UserID = SdTransactions.UserID " +
                                         ") AS UserName "
 					                    +" FROM SdTransactions WITH (NOLOCK) LEFT OUTER JOIN SdlPaymentTypes WITH (NOLOCK) ON SdlPaymentTypes.PaymentTypeID = SdTransactions.PaymentTypeID " +
-                                        " "+ pJoinStr + " WHERE SdTransactions.BankDate >= @StartDate AND SdTransactions.BankDate <= @EndDate AND SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.VenueID="+ SdlCache.ActiveVenue.VenueID
+                                        " "+ pJoinStr + " WHERE SdTransactions.BankDate >= @StartDate AND SdTransactions.BankDate <= @EndDate AND SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.VenueID="+ GarletorCache.ActiveVenue.VenueID
                                         + " AND SdTransactions.PaymentTypeID IS NOT NULL " + pWhereStr;
 
                 List<DBParam> lParams = new List<DBParam>();
