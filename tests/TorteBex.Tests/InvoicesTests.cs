@@ -79,5 +79,63 @@ namespace TorteBex.Tests
             Assert.Equal(new[] { "903", "904", "Total" }, lSection.Rows.Select(r => r.Cells[0].Text));
             Assert.Equal(new[] { "R 2,130.00", "R -120.00", "R 0.00", "R 2,010.00" }, Cells(lSection.Rows[2]).Skip(7).Take(4));
         }
+
+        [Fact]
+        public void DepartmentalIncomeTotalsInvoicedTransactionsPerProductLevyExpenseAndPaymentType()
+        {
+            Report lReport = new TestDatabase(cInvoices).Run("DepartmentalInvoices", "GetDepartmentalIncomeForAllReport", "2026-03-01", "2026-03-31", "0", "0");
+
+            Report.Section lSection = lReport.Sections.Single();
+            Assert.Equal("Departmental Income Report - Including Guests, Accounts and Companies", lReport.Header);
+            Assert.Equal(new[]
+            {
+                "Room 12 - Sea view|5|R 1,826.09|R 273.91|R 2,100.00", "Burger - Kitchen|4|R 350.00|R 45.00|R 395.00", "Totals|9|R 2,176.09|R 318.91|R 2,495.00", "||||",
+                "Levies||||", "Tourism levy|3|R 30.00|R 0.00|R 30.00", "Totals|3|R 30.00|R 0.00|R 30.00", "||||",
+                "Expenses||||", "Commission|1|R -120.00|R 0.00|R -120.00", "Totals|1|R -120.00|R 0.00|R -120.00", "||||",
+                "Payments||||", "Cash|1|R -500.00|R 0.00|R -500.00", "Card|1|R -230.00|R 0.00|R -230.00", "Totals|2|R -730.00|R 0.00|R -730.00"
+            }, lSection.Rows.Select(r => string.Join("|", Cells(r))));
+        }
+
+        [Fact]
+        public void DepartmentalIncomeForCompaniesByCreationDateTakesOnlyCompanyInvoices()
+        {
+            Report lReport = new TestDatabase(cInvoices).Run("DepartmentalInvoices", "GetDepartmentalIncomeForAllReport", "2026-03-01", "2026-03-31", "3", "1");
+
+            Assert.Equal(new[] { "Burger - Kitchen|2|R 200.00|R 30.00|R 230.00", "Totals|2|R 200.00|R 30.00|R 230.00", "||||", "Payments||||", "Card|1|R -230.00|R 0.00|R -230.00", "Totals|1|R -230.00|R 0.00|R -230.00" },
+                lReport.Sections[0].Rows.Select(r => string.Join("|", Cells(r))));
+        }
+
+        [Fact]
+        public void AllInvoicesGivesAColumnPerProductLevyExpenseAndPaymentWithTotals()
+        {
+            Report lReport = new TestDatabase(cInvoices).Run("AlInvoices", "GetAllInvoicesReport", "2026-03-01", "2026-03-31", "{\"ByDate\":0,\"Entity\":0,\"SummarisedBy\":0}");
+
+            Report.Section lSection = lReport.Sections.Single();
+            Assert.Equal(new[] { "Room 12 - Sea view", "Burger - Kitchen", "Total", "Tourism levy", "Total", "Commission", "Total", "Cash", "Card", "Total" }, lSection.Columns.Skip(6).Select(c => c.Text));
+            Assert.Equal(new[] { "900", "10", "Jane Smith", "R 900.00", "R 115.00", "R 1,015.00", "R 30.00", "R 30.00", "R 0.00", "R 0.00", "R -500.00", "R 0.00", "R -500.00" }, Cells(lSection.Rows[0]).Where((c, i) => i == 0 || i >= 4));
+            Assert.Equal(new[] { "901", "11", "Acme Tours", "R 1,200.00", "R 50.00", "R 1,250.00", "R 0.00", "R 0.00", "R -120.00", "R -120.00", "R 0.00", "R 0.00", "R 0.00" }, Cells(lSection.Rows[1]).Where((c, i) => i == 0 || i >= 4));
+            Assert.Equal(new[] { "902", "", "Big Corp", "R 0.00", "R 230.00", "R 230.00", "R 0.00", "R 0.00", "R 0.00", "R 0.00", "R 0.00", "R -230.00", "R -230.00" }, Cells(lSection.Rows[2]).Where((c, i) => i == 0 || i >= 4));
+            Assert.Equal(new[] { "R 2,100.00", "R 395.00", "R 2,495.00", "R 30.00", "R 30.00", "R -120.00", "R -120.00", "R -500.00", "R -230.00", "R -730.00" }, Cells(lSection.Rows[3]).Skip(6));
+            Assert.Equal(4, lSection.Rows.Count);
+        }
+
+        [Fact]
+        public void AllInvoicesSummarisedByProductTypeGivesAColumnPerProductType()
+        {
+            Report lReport = new TestDatabase(cInvoices).Run("AlInvoices", "GetAllInvoicesReport", "2026-03-01", "2026-03-31", "{\"ByDate\":0,\"Entity\":1,\"SummarisedBy\":1}");
+
+            Report.Section lSection = lReport.Sections.Single();
+            Assert.Equal(new[] { "Food", "Rooms", "Total", "Tourism levy", "Total", "Cash", "Total" }, lSection.Columns.Skip(6).Select(c => c.Text));
+            Assert.Equal(new[] { "900", "R 115.00", "R 900.00", "R 1,015.00" }, Cells(lSection.Rows[0]).Where((c, i) => i == 0 || (i >= 6 && i <= 8)));
+            Assert.Equal(2, lSection.Rows.Count);
+        }
+
+        [Fact]
+        public void AllInvoicesByArrivalKeepsOutCancelledInvoicesOfReservationsArrivingInThePeriod()
+        {
+            Report lReport = new TestDatabase(cInvoices).Run("AlInvoices", "GetAllInvoicesReport", "2026-03-01", "2026-03-31", "{\"ByDate\":2,\"Entity\":0,\"SummarisedBy\":0}");
+
+            Assert.Equal(new[] { "900", "902", "" }, lReport.Sections[0].Rows.Select(r => r.Cells[0].Text));
+        }
     }
 }

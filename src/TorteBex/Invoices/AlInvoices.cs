@@ -6,8 +6,8 @@ using System.Data.SqlClient;
 using System.Windows.Forms;
 using System.ComponentModel;
 
-using SdlUtils;
-using SdlUtils.Structs;
+using GarletorUtils;
+using GarletorUtils.Structs;
 
 using DatabaseHandlers;
 
@@ -150,11 +150,11 @@ namespace TorteBex.Invoices
 			string			vWhereStr	= "";
 			string			vJoinStr	= "";
 			
-			vJoinStr =	" LEFT OUTER JOIN " + SdlCache.GetSharedTableName("SdAccounts") + " (NOLOCK) ON " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountID = SdInvoices.AccountID " +
-						" LEFT OUTER JOIN SdlAccountTypes (NOLOCK) ON " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = SdlAccountTypes.AccountTypeID ";
+			vJoinStr =	" LEFT OUTER JOIN " + GarletorCache.GetSharedTableName("SdAccounts") + " (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountID = SdInvoices.AccountID " +
+						" LEFT OUTER JOIN SdlAccountTypes (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = SdlAccountTypes.AccountTypeID ";
 			
 			vWhereStr =	" AND SdInvoices.AccountID IS NOT NULL " +
-						" AND ( " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = " + 2 + " OR " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID    = " + 7 + " ) ";
+						" AND ( " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = " + 2 + " OR " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID    = " + 7 + " ) ";
 
 			getInvoices(vWhereStr, vJoinStr);
 		}
@@ -168,12 +168,12 @@ namespace TorteBex.Invoices
 			string		vWhereStr	= "";
 			string		vJoinStr	= "";
 
-			vJoinStr =	" LEFT OUTER JOIN " + SdlCache.GetSharedTableName("SdAccounts") + " (NOLOCK) ON " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountID = SdInvoices.AccountID " +
-						" LEFT OUTER JOIN SdlAccountTypes (NOLOCK) ON " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = SdlAccountTypes.AccountTypeID ";
+			vJoinStr =	" LEFT OUTER JOIN " + GarletorCache.GetSharedTableName("SdAccounts") + " (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountID = SdInvoices.AccountID " +
+						" LEFT OUTER JOIN SdlAccountTypes (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = SdlAccountTypes.AccountTypeID ";
 			
 			vWhereStr =	" AND SdInvoices.AccountID IS NOT NULL " +
-						" AND " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + 2  + 
-						" AND " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <>  " + 7;
+						" AND " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + 2  + 
+						" AND " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <>  " + 7;
 
 			getInvoices(vWhereStr, vJoinStr);
 		}
@@ -620,7 +620,7 @@ namespace TorteBex.Invoices
 			}
 			else if(mByDates ==  (int) ByDate.Cancelled)
 			{
-				vWhereDates = " AND (ReservationID IS NULL AND SdInvoices.DateCreated  >=@StartDate AND SdInvoices.DateCreated  <=@EndDate) OR SdInvoices.ReservationID in (Select ReservationID From SdReservations (NOLOCK) Where  SdReservations.DateArrival  >=@StartDate AND SdReservations.DateArrival  <=@EndDate) ";
+				vWhereDates = " AND ((ReservationID IS NULL AND SdInvoices.DateCreated  >=@StartDate AND SdInvoices.DateCreated  <=@EndDate) OR SdInvoices.ReservationID in (Select ReservationID From SdReservations (NOLOCK) Where  SdReservations.DateArrival  >=@StartDate AND SdReservations.DateArrival  <=@EndDate)) ";
             }
 			else
             {
@@ -631,9 +631,9 @@ namespace TorteBex.Invoices
 			{
 				string vSqlString = "SELECT SdInvoices.InvoiceID, SdInvoices.DateCreated , SdInvoices.IssueDate ," +
 					"(SELECT SdReservations.DateArrival FROM SdReservations (NOLOCK) WHERE SdReservations.ReservationID = SdInvoices.ReservationID) AS Arrival," +
-					"SdInvoices.ReservationID, (SELECT " + SdlCache.GetSharedTableName("SdAccounts") + ".Name FROM " + SdlCache.GetSharedTableName("SdAccounts") +
-					" (NOLOCK) WHERE SdInvoices.AccountID = " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountID AND SdInvoices.AccountID IS NOT NULL), " +
-					" (SELECT Firstname + ' ' + Lastname From " + SdlCache.GetSharedTableName("SdContacts") + " (NOLOCK) WHERE ContactID =" +
+					"SdInvoices.ReservationID, (SELECT " + GarletorCache.GetSharedTableName("SdAccounts") + ".Name FROM " + GarletorCache.GetSharedTableName("SdAccounts") +
+					" (NOLOCK) WHERE SdInvoices.AccountID = " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountID AND SdInvoices.AccountID IS NOT NULL), " +
+					" (SELECT Firstname + ' ' + Lastname From " + GarletorCache.GetSharedTableName("SdContacts") + " (NOLOCK) WHERE ContactID =" +
 					"(Select ContactID From SdReservations (NOLOCK) Where ReservationID = SdInvoices.ReservationID)), " +
 					pSqlString + " FROM SdInvoices (NOLOCK) " + pJoinString +
 					" WHERE SdInvoices.IsCancelled = " +  DatabaseHandler.SQLBoolean(pIsCancelled) + vWhereDates + pWhereStr + " ORDER BY SdInvoices.InvoiceID ";

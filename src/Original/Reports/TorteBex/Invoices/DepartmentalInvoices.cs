@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using System.Data;
-using SdlUtils;
+using GarletorUtils;
 using SBase;
-using DBParam = SdlUtils.Structs.DBParam;
+using DBParam = GarletorUtils.Structs.DBParam;
 
 namespace TorteBex.Invoices
 {
@@ -146,8 +146,8 @@ namespace TorteBex.Invoices
         {
             string vWhereStr = "";
             string vJoinStr = "";
-            vJoinStr = " LEFT OUTER JOIN " + SdlCache.GetSharedTableName("SdAccounts") + " (NOLOCK) ON " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountID = SdInvoices.AccountID  LEFT OUTER JOIN SdlAccountTypes (NOLOCK) ON " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = SdlAccountTypes.AccountTypeID ";
-            vWhereStr = @" AND SdInvoices.AccountID IS NOT NULL " + @" AND ( " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = " + 2.ToString() + " OR " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID    = " + 7.ToString() + " ) ";
+            vJoinStr = " LEFT OUTER JOIN " + GarletorCache.GetSharedTableName("SdAccounts") + " (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountID = SdInvoices.AccountID  LEFT OUTER JOIN SdlAccountTypes (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = SdlAccountTypes.AccountTypeID ";
+            vWhereStr = @" AND SdInvoices.AccountID IS NOT NULL " + @" AND ( " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = " + 2.ToString() + " OR " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID    = " + 7.ToString() + " ) ";
             InvoiceDepartmentalTax(mStartDate, mEndDate, vWhereStr, vJoinStr, false);
         }
 
@@ -155,9 +155,9 @@ namespace TorteBex.Invoices
         {
             string vWhereStr = "";
             string vJoinStr = "";
-            vJoinStr = " LEFT OUTER JOIN " + SdlCache.GetSharedTableName("SdAccounts") + " (NOLOCK) ON " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountID = SdInvoices.AccountID  LEFT OUTER JOIN SdlAccountTypes (NOLOCK) ON " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = SdlAccountTypes.AccountTypeID ";
-            vWhereStr = @" AND SdInvoices.AccountID IS NOT NULL " + @" AND " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> "
-                                                                + 2.ToString() + @" AND " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <>  " + 7.ToString();
+            vJoinStr = " LEFT OUTER JOIN " + GarletorCache.GetSharedTableName("SdAccounts") + " (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountID = SdInvoices.AccountID  LEFT OUTER JOIN SdlAccountTypes (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = SdlAccountTypes.AccountTypeID ";
+            vWhereStr = @" AND SdInvoices.AccountID IS NOT NULL " + @" AND " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> "
+                                                                + 2.ToString() + @" AND " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <>  " + 7.ToString();
             InvoiceDepartmentalTax(mStartDate, mEndDate,
                                             vWhereStr, vJoinStr, false);
         }
