@@ -4,13 +4,15 @@
 CREATE TABLE SdVenues (
     VenueID INT PRIMARY KEY,
     Name NVARCHAR(100),
-    CurrencySymbol NVARCHAR(10)
+    CurrencySymbol NVARCHAR(10),
+    DefaultRateNameID INT
 );
 
 CREATE TABLE SdUsers (
     UserID INT PRIMARY KEY,
     Firstname NVARCHAR(50),
-    Lastname NVARCHAR(50)
+    Lastname NVARCHAR(50),
+    Username NVARCHAR(50)
 );
 
 CREATE TABLE SdAccounts (
@@ -50,7 +52,126 @@ CREATE TABLE GarletorProducts (
     ProductID INT PRIMARY KEY,
     Name NVARCHAR(100),
     Description NVARCHAR(255),
-    ProductTypeID INT
+    ProductTypeID INT,
+    CategoryID2 INT,
+    CategoryID3 INT,
+    CategoryID4 INT,
+    CategoryID5 INT,
+    SubCategoryID INT NOT NULL DEFAULT 0,
+    SubCategoryID2 INT NOT NULL DEFAULT 0,
+    SubCategoryID3 INT NOT NULL DEFAULT 0,
+    SubCategoryID4 INT NOT NULL DEFAULT 0,
+    SubCategoryID5 INT NOT NULL DEFAULT 0,
+    IsActive BIT NOT NULL DEFAULT 1,
+    IsBulkProduct BIT NOT NULL DEFAULT 0,
+    IsSmallProduct BIT NOT NULL DEFAULT 0,
+    IsRecipe BIT NOT NULL DEFAULT 0,
+    StockItem BIT NOT NULL DEFAULT 0,
+    IsTaxable BIT NOT NULL DEFAULT 0,
+    MasterProductID INT,
+    MeasurementTypeID INT NOT NULL DEFAULT 0,
+    SalesQuantity DECIMAL(18,4) NOT NULL DEFAULT 0,
+    SmallUnitsProductID INT NOT NULL DEFAULT -1,
+    CostPrice MONEY NOT NULL DEFAULT 0
+);
+
+CREATE TABLE GarletorProductTypes (
+    ProductTypeID INT PRIMARY KEY,
+    Name NVARCHAR(100),
+    ProductTypeType INT,
+    IsActive BIT NOT NULL DEFAULT 1,
+    StorageAreas INT
+);
+
+CREATE TABLE GarletorSubCategories (
+    SubCategoryID INT PRIMARY KEY,
+    Name NVARCHAR(100)
+);
+
+CREATE TABLE GarletorTaxes (
+    TaxID INT PRIMARY KEY,
+    Percentage DECIMAL(18,4)
+);
+
+CREATE TABLE SxProductTypeTax (
+    ProductTypeID INT,
+    TaxID INT
+);
+
+CREATE TABLE SdMonthRates (
+    ProductID INT,
+    RateNameID INT,
+    MonthVal INT,
+    YearVal INT,
+    IsActive BIT NOT NULL DEFAULT 1,
+    Unit NVARCHAR(4000)
+);
+
+CREATE TABLE GarletorStorageAreas (
+    AreaID INT PRIMARY KEY,
+    Name NVARCHAR(100)
+);
+
+CREATE TABLE GarletorGoodsOnHand (
+    ProductID INT,
+    StorageAreaID INT,
+    BalanceAvail DECIMAL(18,4),
+    DateTimeReceived DATETIME,
+    UnitPrice MONEY,
+    StockTransferID INT
+);
+
+CREATE TABLE GarletorStockTransfer (
+    StockTransferID INT PRIMARY KEY,
+    TransferDate DATETIME,
+    ProductID INT,
+    Units DECIMAL(18,4),
+    FromStorageAreaID INT,
+    ToStorageAreaID INT,
+    UserID INT
+);
+
+CREATE TABLE GarletorIssuedStock (
+    ReceivingUserID INT,
+    ProductID INT,
+    Quantity DECIMAL(18,4) NOT NULL,
+    StorageAreaID INT,
+    DateIssued DATETIME,
+    ProductName NVARCHAR(100),
+    Measurement NVARCHAR(50),
+    CostPrice MONEY NOT NULL DEFAULT 0,
+    Reason NVARCHAR(255),
+    RecipeID INT
+);
+
+CREATE TABLE GarletorStockLoss (
+    ProductID INT,
+    StorageAreaID INT,
+    PosTabID INT,
+    Quantity DECIMAL(18,4),
+    DateCreated DATETIME,
+    Reason NVARCHAR(255),
+    TransactionID INT
+);
+
+CREATE TABLE GarletorStockTake (
+    ProductID INT,
+    StorageAreaID INT,
+    BalanceAvailable DECIMAL(18,4) NOT NULL,
+    UnitsRecorded DECIMAL(18,4) NOT NULL,
+    StockTakeDateTime DATETIME,
+    Reason NVARCHAR(255),
+    CostPrice MONEY,
+    VarianceCost MONEY
+);
+
+-- The ingredients of a recipe product, in the base units of each ingredient (ml, mg or units),
+-- valid from DateEffective until a later version of the same recipe.
+CREATE TABLE GarletorRecipeProducts (
+    RecipeID INT,
+    ProductID INT,
+    Qty DECIMAL(18,4),
+    DateEffective DATETIME
 );
 
 CREATE TABLE SdReservations (
@@ -99,6 +220,7 @@ CREATE TABLE SdTransactions (
     ExpenseTypeID INT,
     Amount MONEY,
     Quantity DECIMAL(18,4),
+    CostPrice MONEY,
     Comments NVARCHAR(500),
     DateCreated DATETIME,
     UserID INT,
@@ -156,12 +278,6 @@ CREATE TABLE GarletorPaymentTypes (
 );
 
 CREATE VIEW SdlPaymentTypes AS SELECT * FROM GarletorPaymentTypes;
-
-CREATE TABLE GarletorProductTypes (
-    ProductTypeID INT PRIMARY KEY,
-    ProductTypeType INT,
-    Name NVARCHAR(100)
-);
 
 CREATE VIEW SdlProducts AS SELECT * FROM GarletorProducts;
 

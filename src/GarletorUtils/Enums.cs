@@ -8,4 +8,36 @@ namespace GarletorUtils.Enums
         Company = 2,
         Agent = 7
     }
+
+    /// <summary>
+    /// How a product is measured (GarletorProducts.MeasurementTypeID): in units, in millilitres (sold by the litre)
+    /// or in milligrams (sold by the kilogram).
+    /// </summary>
+    public enum MeasurementTypes
+    {
+        Units = 0,
+        Millilitres = 1,
+        Liquid = 1,
+        Litres = 1,
+        Milligrams = 2,
+        Grams = 2,
+        Solid = 2,
+        Kilograms = 2
+    }
+
+    /// <summary>
+    /// The kind of a product type (GarletorProductTypes.ProductTypeType).
+    /// </summary>
+    public enum ProductTypeTypes
+    {
+        Accommodation = 0,
+        RoomBased = 0,
+        Residential = 0,
+        Extra = 1,
+        Conference = 2,
+        ConferenceVenue = 2,
+        EventSpace = 2,
+        Product = 3,
+        enmProduct = 3
+    }
 }

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
+using GarletorUtils.Enums;
 using GarletorUtils.Structs;
 using SBase;
 using TorteBex;
@@ -17,6 +19,16 @@ namespace GarletorUtils
             {
                 CreditNote = 26
             }
+        }
+
+        /// <summary>
+        /// A selling price split into its amount excluding tax and the gross profit on a cost price.
+        /// </summary>
+        public struct CalculationType
+        {
+            public decimal mGpAmount;
+            public decimal mGpPercentage;
+            public decimal mPriceExcl;
         }
 
         private static GarletorVenue mActiveVenue;
@@ -97,9 +109,9 @@ namespace GarletorUtils
             mAccounts = null;
             mRateNames = null;
             mPaymentTypes = null;
-            foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
+            foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol, DefaultRateNameID FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
             {
-                mActiveVenue = new GarletorVenue { VenueID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), CurrencySymbol = Utils.SQLObjectGetString(lRow[2]) };
+                mActiveVenue = new GarletorVenue { VenueID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), CurrencySymbol = Utils.SQLObjectGetString(lRow[2]), DefaultRateNameID = Utils.SQLObjectGetId(lRow[3]) };
             }
         }
 
@@ -132,6 +144,161 @@ namespace GarletorUtils
                 lStatus.Description = Utils.SQLObjectGetString(lRow[0]);
             }
             return lStatus;
+        }
+
+        /// <summary>
+        /// The product with this id, or null when there is none.
+        /// </summary>
+        public static SdhProduct GetProduct(int pProductID)
+        {
+            DataRowCollection lRows = getRows("SELECT ProductID, Name, Description, IsActive, ProductTypeID, IsBulkProduct, IsSmallProduct, IsRecipe, StockItem, MasterProductID, MeasurementTypeID, SalesQuantity, SmallUnitsProductID, CostPrice," +
+                " CategoryID2, CategoryID3, CategoryID4, CategoryID5, SubCategoryID, SubCategoryID2, SubCategoryID3, SubCategoryID4, SubCategoryID5 FROM GarletorProducts WHERE ProductID = " + pProductID.ToString());
+            if (lRows.Count == 0)
+            {
+                return null;
+            }
+            DataRow lRow = lRows[0];
+            return new SdhProduct
+            {
+                ProductID = Utils.SQLObjectGetId(lRow[0]),
+                Name = Utils.SQLObjectGetString(lRow[1]),
+                Description = Utils.SQLObjectGetString(lRow[2]),
+                IsActive = Utils.SQLGetObjectBoolean(lRow[3]),
+                ProductTypeID = Utils.SQLObjectGetId(lRow[4]),
+                IsBulkProduct = Utils.SQLGetObjectBoolean(lRow[5]),
+                IsSmallProduct = Utils.SQLGetObjectBoolean(lRow[6]),
+                IsRecipe = Utils.SQLGetObjectBoolean(lRow[7]),
+                IsStockItem = Utils.SQLGetObjectBoolean(lRow[8]),
+                MasterProductID = Utils.SQLObjectGetId(lRow[9]),
+                MeasurementTypeID = Utils.SQLObjectGetId(lRow[10]),
+                SalesQuantity = Utils.SQLObjectGetDecimal(lRow[11]),
+                SmallUnitsProductID = Utils.SQLObjectGetId(lRow[12]),
+                CostPrice = Utils.SQLObjectGetDecimal(lRow[13]),
+                CategoryID2 = nullableId(lRow[14]),
+                CategoryID3 = nullableId(lRow[15]),
+                CategoryID4 = nullableId(lRow[16]),
+                CategoryID5 = nullableId(lRow[17]),
+                SubCategoryID = Utils.SQLObjectGetId(lRow[18]),
+                SubCategoryID2 = Utils.SQLObjectGetId(lRow[19]),
+                SubCategoryID3 = Utils.SQLObjectGetId(lRow[20]),
+                SubCategoryID4 = Utils.SQLObjectGetId(lRow[21]),
+                SubCategoryID5 = Utils.SQLObjectGetId(lRow[22])
+            };
+        }
+
+        /// <summary>
+        /// Splits pUnits (whole and part units of pProduct) into the whole units, left in pUnits, and the part unit counted
+        /// in its smaller-unit product (a tot of a bottle, a slice of a cake), put in pFractionUnits. pSmallerUnitProduct is
+        /// loaded when the caller has not. Without a smaller-unit product nothing is split.
+        /// </summary>
+        public static void doStockProductFractionUnits(SdhProduct pProduct, ref decimal pUnits, ref decimal pFractionUnits, ref SdhProduct pSmallerUnitProduct)
+        {
+            pFractionUnits = 0;
+            if (pSmallerUnitProduct == null && pProduct.SmallUnitsProductID > 0)
+            {
+                pSmallerUnitProduct = GetProduct(pProduct.SmallUnitsProductID);
+            }
+            if (pSmallerUnitProduct == null)
+            {
+                return;
+            }
+            decimal lWholeUnits = Math.Truncate(pUnits);
+            decimal lSmallerSize = pSmallerUnitProduct.SalesQuantity > 0 ? pSmallerUnitProduct.SalesQuantity : 1;
+            pFractionUnits = (pUnits - lWholeUnits) * pProduct.baseUnitsPerUnit() / lSmallerSize;
+            pUnits = lWholeUnits;
+        }
+
+        /// <summary>
+        /// What one unit of the product is, as shown after "x": "Units", "750 ml", "1 litre", "500 g", "1 kg".
+        /// </summary>
+        public static string GetProductMeasurementString(SdhProduct pProduct)
+        {
+            decimal lSize = pProduct.baseUnitsPerUnit();
+            switch ((MeasurementTypes)pProduct.MeasurementTypeID)
+            {
+                case MeasurementTypes.Millilitres:
+                    return lSize >= 1000 ? (lSize / 1000).ToString("0.####") + " litre" : lSize.ToString("0.####") + " ml";
+                case MeasurementTypes.Milligrams:
+                    if (lSize >= 1000000)
+                    {
+                        return (lSize / 1000000).ToString("0.####") + " kg";
+                    }
+                    return lSize >= 1000 ? (lSize / 1000).ToString("0.####") + " g" : lSize.ToString("0.####") + " mg";
+                default:
+                    return "Units";
+            }
+        }
+
+        public static MeasurementTypes GetProductMeasurementType(int pProductID)
+        {
+            SdhProduct lProduct = GetProduct(pProductID);
+            return lProduct == null ? MeasurementTypes.Units : (MeasurementTypes)lProduct.MeasurementTypeID;
+        }
+
+        /// <summary>
+        /// The average cost per unit of the product's goods on hand in all storage areas, over a balance of pBalance base units.
+        /// </summary>
+        public static decimal GetAvgPrice(SdhProduct pProduct, decimal pBalance)
+        {
+            if (pBalance == 0)
+            {
+                return 0;
+            }
+            DataRowCollection lRows = getRows("SELECT SUM(BalanceAvail * UnitPrice) FROM GarletorGoodsOnHand WHERE BalanceAvail > 0 AND ProductID = " + pProduct.ProductID.ToString());
+            return Utils.SQLObjectGetDecimal(lRows[0][0]) / pBalance;
+        }
+
+        public static string GetStorageAreaName(int pStorageAreaID)
+        {
+            return firstString("SELECT Name FROM GarletorStorageAreas WHERE AreaID = " + pStorageAreaID.ToString());
+        }
+
+        public static string GetProductTypeNameFromProductTypeID(int pProductTypeID)
+        {
+            return firstString("SELECT Name FROM GarletorProductTypes WHERE ProductTypeID = " + pProductTypeID.ToString());
+        }
+
+        public static string GetProductTypeNameFromProductID(int pProductID)
+        {
+            SdhProduct lProduct = GetProduct(pProductID);
+            return lProduct == null ? "" : GetProductTypeNameFromProductTypeID(lProduct.ProductTypeID);
+        }
+
+        /// <summary>
+        /// A selling price split by the tax percentage when it includes tax, with the gross profit on pCostPrice.
+        /// </summary>
+        public static CalculationType CalculateAmountsFromPriceIncl(decimal pPriceIncl, decimal pCostPrice, decimal pTaxPercentage, bool pIsPriceIncl)
+        {
+            CalculationType lCalc = new CalculationType();
+            lCalc.mPriceExcl = pIsPriceIncl ? pPriceIncl / (1 + pTaxPercentage / 100) : pPriceIncl;
+            lCalc.mGpAmount = lCalc.mPriceExcl - pCostPrice;
+            lCalc.mGpPercentage = lCalc.mPriceExcl == 0 ? 0 : lCalc.mGpAmount / lCalc.mPriceExcl * 100;
+            return lCalc;
+        }
+
+        public static string GetUserFirstLastName(int pUserID)
+        {
+            return firstString("SELECT ISNULL(Firstname, '') + ' ' + ISNULL(Lastname, '') FROM SdUsers WHERE UserID = " + pUserID.ToString()).Trim();
+        }
+
+        /// <summary>
+        /// The name a user is shown by: first and last name, or the user name when those are empty.
+        /// </summary>
+        public static string UserDisplayName(int pUserID)
+        {
+            string lName = GetUserFirstLastName(pUserID);
+            return lName.Length > 0 ? lName : firstString("SELECT Username FROM SdUsers WHERE UserID = " + pUserID.ToString());
+        }
+
+        private static int? nullableId(object pValue)
+        {
+            return pValue == DBNull.Value ? (int?)null : Convert.ToInt32(pValue);
+        }
+
+        private static string firstString(string pSQL)
+        {
+            DataRowCollection lRows = getRows(pSQL);
+            return lRows.Count == 0 ? "" : Utils.SQLObjectGetString(lRows[0][0]);
         }
 
         private static DataRowCollection getRows(string pSQL)

@@ -8,5 +8,6 @@ namespace GarletorUtils
         public int VenueID;
         public string Name;
         public string CurrencySymbol;
+        public int DefaultRateNameID;
     }
 }

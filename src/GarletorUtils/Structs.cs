@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Data;
 
 namespace GarletorUtils.Structs
@@ -35,5 +36,41 @@ namespace GarletorUtils.Structs
     {
         public int ReservationStatusID;
         public string Description;
+    }
+
+    /// <summary>
+    /// The cost of the goods on hand of one product in one storage area, per master unit.
+    /// </summary>
+    public struct ProductCostPrices
+    {
+        public decimal TotalCostPrice;
+        public decimal AverageCostPrice;
+    }
+
+    /// <summary>
+    /// A recipe product with the ingredients it holds at a date.
+    /// </summary>
+    public struct RecipeStruct
+    {
+        public string Name;
+        public int RecipeID;
+        public int ProductTypeID;
+        public List<RecipeProductDetails> Products;
+    }
+
+    /// <summary>
+    /// One ingredient of a recipe: Qty in the ingredient's base units, Units in its master units, CostPrice per master unit.
+    /// </summary>
+    public struct RecipeProductDetails
+    {
+        public int ProductId;
+        public decimal Qty;
+        public decimal Units;
+        public decimal CostPrice;
+    }
+
+    public struct SubCategoryInfo
+    {
+        public string Name;
     }
 }

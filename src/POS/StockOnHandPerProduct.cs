@@ -312,8 +312,8 @@ namespace TorteBex.POS_And_Stock
                     decimal BalanceAvailCost = lBalanceAvail0;
                     switch (GarletorCache.GetProductMeasurementType(lProd.ProductID))
                     {
-                        case Enums.MeasurementTypes.Millilitres:
-                        case Enums.MeasurementTypes.Grams:
+                        case MeasurementTypes.Millilitres:
+                        case MeasurementTypes.Grams:
                             if (!GarletorCache.GetProduct(lProd.ProductID).IsBulkProduct)
                             {
                                 BalanceAvailCost = lBalanceAvail0 / lProd.SalesQuantity;
@@ -342,13 +342,13 @@ namespace TorteBex.POS_And_Stock
                         decimal pSmallestPackSales = (pAdjProd.SalesQuantity > 0 ? pAdjProd.SalesQuantity : 0);
                         if (lProd.IsBulkProduct == true)
                         {
-                            switch (((Enums.MeasurementTypes)lProd.MeasurementTypeID))
+                            switch (((MeasurementTypes)lProd.MeasurementTypeID))
                             {
-                                case Enums.MeasurementTypes.Millilitres:
+                                case MeasurementTypes.Millilitres:
                                     //ltr to ml
                                     TotalCostSmaller = pSmallestPackSales / 1000 * lLastPrice;
                                     break;
-                                case Enums.MeasurementTypes.Grams:
+                                case MeasurementTypes.Grams:
                                     //kg to grams
                                     TotalCostSmaller = pSmallestPackSales / 1000000 * lLastPrice;
                                     break;

@@ -41,6 +41,14 @@ namespace SBase
             return !isNull(pValue) && Convert.ToBoolean(pValue);
         }
 
+        /// <summary>
+        /// An id as it is written into SQL text.
+        /// </summary>
+        public static string SQLSetIdStr(this int pID)
+        {
+            return pID.ToString();
+        }
+
         public static string ToHtmlColor(this Color pColor)
         {
             return ColorTranslator.ToHtml(pColor);

@@ -143,7 +143,7 @@ namespace TorteBex.POS_And_Stock
                 decimal lUnitPrice = 0; decimal lTotalPrice = 0;
                 if (dr[6] == System.DBNull.Value || dr[6] == null)
                 {
-                    Structs.ProductCostPrices PCP = GoodsOnHand.GetCostPricesForProducts(new List<int> { Prod.ProductID }, dr[4].SQLObjectGetId())[Prod.ProductID];
+                    ProductCostPrices PCP = GoodsOnHand.GetCostPricesForProducts(new List<int> { Prod.ProductID }, dr[4].SQLObjectGetId())[Prod.ProductID];
                     if (PCP.AverageCostPrice <= 0)
                         lUnitPrice = SdhProduct.GetProductLastPrice(Prod.ProductID);
                     else

@@ -146,7 +146,7 @@ namespace TorteBex.POS_And_Stock
 
             GarletorUtils.GarletorCache.CalculationType p = default(GarletorUtils.GarletorCache.CalculationType);
             GarletorUtils.GarletorCache.CalculationType tCalc = default(GarletorUtils.GarletorCache.CalculationType);
-            GarletorUtils.BrameviaMonthRates tMonthRates = new GarletorUtils.BrameviaMonthRates();
+            GarletorUtils.SdhMonthRates tMonthRates = new GarletorUtils.SdhMonthRates();
             DataTable main = HelperClass.GetDataSetTable(HelperClass.GetDataSet1("SELECT DISTINCT GarletorGoodsOnHand.ProductID ,StorageAreaID ,GarletorProducts.Name ,GarletorProducts.IsBulkProduct " +
                                             "FROM GarletorGoodsOnHand INNER JOIN GarletorProducts ON GarletorGoodsOnHand.ProductID = GarletorProducts.ProductID " +
                                             "WHERE BalanceAvail <> 0 " + ReportSql + "ORDER BY GarletorProducts.IsBulkProduct,GarletorProducts.Name", ""));
@@ -166,10 +166,10 @@ namespace TorteBex.POS_And_Stock
                 String tDefaultCategory = "";
                 foreach (DataRow dataTableRow in dataTable.Rows)
                 {
-                    BrameviaProduct smallProd = null;
-                    BrameviaProduct product = GarletorCache.GetProduct(SBase.Utils.SQLObjectGetId(unit[0]));
-                    Decimal stockAvail = BrameviaProducts.GetCurrentBalanceInStorageArea(product.ProductID, SBase.Utils.SQLObjectGetId(unit[1]));
-                    Decimal stockAvailAllAreas = BrameviaProducts.GetCurrentBalanceInAllStorageAreas(product.ProductID);
+                    SdhProduct smallProd = null;
+                    SdhProduct product = GarletorCache.GetProduct(SBase.Utils.SQLObjectGetId(unit[0]));
+                    Decimal stockAvail = SdhProducts.GetCurrentBalanceInStorageArea(product.ProductID, SBase.Utils.SQLObjectGetId(unit[1]));
+                    Decimal stockAvailAllAreas = SdhProducts.GetCurrentBalanceInAllStorageAreas(product.ProductID);
                     Decimal totalSmallUnits=0;
 
                         //Non-bulk listing in full unities displaytype (enum)
@@ -320,7 +320,7 @@ namespace TorteBex.POS_And_Stock
                                 }
                             }
 
-                            Decimal priceFromSupplier = BrameviaProduct.GetProductLastPrice(product.ProductID);
+                            Decimal priceFromSupplier = SdhProduct.GetProductLastPrice(product.ProductID);
                             Decimal priceSoldAtFullUnit;
                             //getting the tax percentage
                             Decimal taxpercent = getTaxPercent(product.ProductTypeID);
@@ -413,7 +413,7 @@ namespace TorteBex.POS_And_Stock
             return ReportConverter.Converter.ConvertFromExcel(excelView, tStoreOpeningsReportName, tReportHeaders, DateTime.Now, DateTime.Now);
 
         }
-        private bool loadMonthRates(ref BrameviaMonthRates pMonthRates, int pRateNameID, int pMonth, int pYear)
+        private bool loadMonthRates(ref SdhMonthRates pMonthRates, int pRateNameID, int pMonth, int pYear)
         {
             return pMonthRates.Load(pRateNameID, pMonth, pYear);
         }
@@ -436,7 +436,7 @@ namespace TorteBex.POS_And_Stock
             return pAmmount / (1 + (pTaxPercentage / 100));
         }
 
-        public decimal getValue(GarletorUtils.BrameviaProduct pProduct, decimal pTotalBalance, int pStorageAreaID)
+        public decimal getValue(GarletorUtils.SdhProduct pProduct, decimal pTotalBalance, int pStorageAreaID)
         {
             decimal totalSmallUnits = 0;
             switch (GarletorCache.GetProductMeasurementType(pProduct.ProductID))
@@ -444,14 +444,14 @@ namespace TorteBex.POS_And_Stock
                 case GarletorUtils.Enums.MeasurementTypes.Millilitres:
                 case GarletorUtils.Enums.MeasurementTypes.Milligrams:
                     if (GarletorCache.GetProduct(pProduct.ProductID).IsBulkProduct == false)
-                        totalSmallUnits = BrameviaProducts.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID) / GarletorCache.GetProduct(pProduct.ProductID).SalesQuantity;
+                        totalSmallUnits = SdhProducts.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID) / GarletorCache.GetProduct(pProduct.ProductID).SalesQuantity;
                     else
-                        totalSmallUnits = BrameviaProducts.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID) /
+                        totalSmallUnits = SdhProducts.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID) /
                             ((GarletorCache.GetProduct(pProduct.ProductID).MeasurementTypeID == ((int)GarletorUtils.Enums.MeasurementTypes.Millilitres))
                             ? 1000 : 1000000);
                     break;
                 default:
-                    totalSmallUnits = BrameviaProducts.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID);
+                    totalSmallUnits = SdhProducts.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID);
                     break;
             }
             return GoodsOnHand.GetCostPricesForProducts(new List<int>() { pProduct.ProductID }, pStorageAreaID)[pProduct.ProductID].AverageCostPrice * totalSmallUnits;

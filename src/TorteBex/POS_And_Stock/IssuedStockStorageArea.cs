@@ -6,7 +6,6 @@ using SBase;
 using GarletorUtils;
 using GarletorUtils.Structs;
 
-using ClosedXML_Report;
 using TorteBex.ReportConverter;
 
 namespace TorteBex.POS_And_Stock

@@ -7,6 +7,7 @@ using System.IO.Compression;
 using DatabaseHandlers;
 using TorteBex.ReportConverter;
 using GarletorUtils;
+using GarletorUtils.Enums;
 using SBase;
 
 namespace TorteBex.POS_And_Stock
@@ -148,7 +149,7 @@ namespace TorteBex.POS_And_Stock
                 + "ON GarletorProducts.ProductTypeID = GarletorProductTypes.ProductTypeID "
                 + "FULL JOIN GarletorStorageAreas "
                 + "ON GarletorProductTypes.StorageAreas = GarletorStorageAreas.AreaID "
-                + "WHERE  GarletorProducts.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND GarletorProductTypes.ProductTypeType=" + (int)ProductType.enmProduct;
+                + "WHERE  GarletorProducts.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND GarletorProductTypes.ProductTypeType=" + (int)ProductTypeTypes.enmProduct;
 
             if (!pIsAllProducts)
             {
@@ -178,7 +179,7 @@ namespace TorteBex.POS_And_Stock
             _query += " ORDER BY GarletorProducts.Name";
 
             DataTable _dataTable = HelperClass.GetDataSetTable(HelperClass.GetDataSet1(_query, ""));
-            BrameviaMonthRates _monthRates = new BrameviaMonthRates();
+            SdhMonthRates _monthRates = new SdhMonthRates();
 
             string _formattedString = "";
             string _string = "";
@@ -192,9 +193,9 @@ namespace TorteBex.POS_And_Stock
 
             foreach (DataRow _dataRow in _dataTable.Rows)
             {
-                BrameviaProduct _smallProduct = null;
+                SdhProduct _smallProduct = null;
 
-                BrameviaProduct _product = GarletorCache.GetProduct(Utils.SQLObjectGetId(_dataRow[0]));
+                SdhProduct _product = GarletorCache.GetProduct(Utils.SQLObjectGetId(_dataRow[0]));
                 int _storageAreaID = Utils.SQLObjectGetId(_dataRow[1]);
 
                 string _storageAreaName = GarletorCache.GetStorageAreaName(_storageAreaID > 0 ? _storageAreaID : Utils.SQLObjectGetId(_dataRow[3]));
@@ -214,11 +215,11 @@ namespace TorteBex.POS_And_Stock
                     decimal _availablePortions = 0;
                     if (pStorageAreaID > 0)
                     {
-                        _availableUnits = BrameviaProducts.GetCurrentBalanceInStorageArea((_product.IsSmallProduct && _product.MasterProductID > 0 && _product.SalesQuantity > 0) ? _product.MasterProductID : _product.ProductID, pStorageAreaID);
+                        _availableUnits = SdhProducts.GetCurrentBalanceInStorageArea((_product.IsSmallProduct && _product.MasterProductID > 0 && _product.SalesQuantity > 0) ? _product.MasterProductID : _product.ProductID, pStorageAreaID);
                     }
                     else
                     {
-                        _availableUnits = BrameviaProducts.GetCurrentBalanceInAllStorageAreas((_product.IsSmallProduct && _product.MasterProductID > 0 && _product.SalesQuantity > 0) ? _product.MasterProductID : _product.ProductID);
+                        _availableUnits = SdhProducts.GetCurrentBalanceInAllStorageAreas((_product.IsSmallProduct && _product.MasterProductID > 0 && _product.SalesQuantity > 0) ? _product.MasterProductID : _product.ProductID);
                     }
                     if (_product.MeasurementTypeID > 0 && _product.SalesQuantity > 0) _availableUnits = Math.Round((_availableUnits / _product.SalesQuantity), 2);
 
@@ -240,11 +241,11 @@ namespace TorteBex.POS_And_Stock
 
                     if (_product.IsBulkProduct)
                     {                        
-                        if (_product.MeasurementTypeID == (int)ProductMeasurementType.Litres)
+                        if (_product.MeasurementTypeID == (int)MeasurementTypes.Litres)
                         {
                             _availableUnits = _availableUnits / 1000;
                         }
-                        else if (_product.MeasurementTypeID == (int)ProductMeasurementType.Kilograms)
+                        else if (_product.MeasurementTypeID == (int)MeasurementTypes.Kilograms)
                         {
                             _availableUnits = _availableUnits / 1000000;
                         }
@@ -343,7 +344,7 @@ namespace TorteBex.POS_And_Stock
 
                         string _smallunitName = (_smallProduct != null ? " x " + _smallProduct.Name + GarletorCache.GetProductMeasurementType(_product.ProductID).ToString() : " ");
 
-                        if (_product.MeasurementTypeID == (int)ProductMeasurementType.Litres && _product.SmallUnitsProductID < 0)
+                        if (_product.MeasurementTypeID == (int)MeasurementTypes.Litres && _product.SmallUnitsProductID < 0)
                         {
                             if (_product.IsBulkProduct)
                             {
@@ -356,7 +357,7 @@ namespace TorteBex.POS_And_Stock
                                 excelView.setCellValue(row, col++, " x " + (_product.SalesQuantity < 1000 ? _product.SalesQuantity + " ml" : (_product.SalesQuantity / 1000) + " litre"));
                             }
                         }
-                        else if (_product.MeasurementTypeID == (int)ProductMeasurementType.Kilograms && _product.SmallUnitsProductID < 0)
+                        else if (_product.MeasurementTypeID == (int)MeasurementTypes.Kilograms && _product.SmallUnitsProductID < 0)
                         {
                             if (_product.IsBulkProduct)
                             {
@@ -404,20 +405,20 @@ namespace TorteBex.POS_And_Stock
                         }
                     }
 
-                    decimal _lastcost = BrameviaProduct.GetProductLastPrice((_product.IsSmallProduct && _product.MasterProductID > 0 && _product.SalesQuantity > 0) ? _product.MasterProductID : _product.ProductID);
+                    decimal _lastcost = SdhProduct.GetProductLastPrice((_product.IsSmallProduct && _product.MasterProductID > 0 && _product.SalesQuantity > 0) ? _product.MasterProductID : _product.ProductID);
 
                     if (_product.IsSmallProduct && _product.MasterProductID > 0 && _product.SalesQuantity > 0)
                     {
-                        BrameviaProduct _masterProduct = GarletorCache.GetProduct(_product.MasterProductID);
+                        SdhProduct _masterProduct = GarletorCache.GetProduct(_product.MasterProductID);
 
                         if (_masterProduct.IsBulkProduct)
                         {
                             switch (_masterProduct.MeasurementTypeID)
                             {
-                                case (int)ProductMeasurementType.Litres:
+                                case (int)MeasurementTypes.Litres:
                                     _lastcost = _lastcost / (1000 / _product.SalesQuantity);
                                     break;
-                                case (int)ProductMeasurementType.Kilograms:
+                                case (int)MeasurementTypes.Kilograms:
                                     _lastcost = _lastcost / (1000000 / _product.SalesQuantity);
                                     break;
                             }
@@ -450,7 +451,7 @@ namespace TorteBex.POS_And_Stock
             return ReportConverter.Converter.ConvertFromExcel(excelView, _title, subReports, DateTime.Now, DateTime.Now);
         }
 
-        private bool loadMonthRates(ref BrameviaMonthRates pMonthRates, int pRateNameID, int pMonth, int pYear)
+        private bool loadMonthRates(ref SdhMonthRates pMonthRates, int pRateNameID, int pMonth, int pYear)
         {
             return pMonthRates.Load(pRateNameID, pMonth, pYear);
         }
