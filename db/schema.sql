@@ -72,7 +72,9 @@ CREATE TABLE GarletorProducts (
     MeasurementTypeID INT NOT NULL DEFAULT 0,
     SalesQuantity DECIMAL(18,4) NOT NULL DEFAULT 0,
     SmallUnitsProductID INT NOT NULL DEFAULT -1,
-    CostPrice MONEY NOT NULL DEFAULT 0
+    CostPrice MONEY NOT NULL DEFAULT 0,
+    Responsible_UserID INT,
+    DispSequence INT
 );
 
 CREATE TABLE GarletorProductTypes (
@@ -80,7 +82,8 @@ CREATE TABLE GarletorProductTypes (
     Name NVARCHAR(100),
     ProductTypeType INT,
     IsActive BIT NOT NULL DEFAULT 1,
-    StorageAreas INT
+    StorageAreas INT,
+    Is24Hours BIT
 );
 
 CREATE TABLE GarletorSubCategories (
@@ -201,7 +204,24 @@ CREATE TABLE SdReservations (
     DateCreated DATETIME,
     DepositAmount MONEY,
     DepositDate DATETIME,
-    ChargeMaster BIT
+    ChargeMaster BIT,
+    ReferalID INT,
+    CancelDate DATETIME,
+    CancelReason NVARCHAR(255)
+);
+
+CREATE TABLE SdlReferals (
+    ReferalID INT PRIMARY KEY,
+    Name NVARCHAR(100)
+);
+
+CREATE VIEW GarletorReferals AS SELECT * FROM SdlReferals;
+
+CREATE TABLE GuestOnlineComments (
+    DateCreated DATETIME,
+    ContactID INT,
+    ReservationID INT,
+    Comments NVARCHAR(4000)
 );
 
 CREATE TABLE SdPosTabs (
@@ -241,7 +261,8 @@ CREATE TABLE SdTransactions (
     IsIncome BIT,
     CommissionPaid BIT,
     Original_AccountID INT,
-    Pastel_ExportID INT
+    Pastel_ExportID INT,
+    ChangeReason NVARCHAR(255)
 );
 
 CREATE TABLE SdInvoices (

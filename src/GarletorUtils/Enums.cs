@@ -40,4 +40,20 @@ namespace GarletorUtils.Enums
         Product = 3,
         enmProduct = 3
     }
+
+    /// <summary>
+    /// The status of a reservation (SdReservations.ReservationStatusID); the statuses before arrival lie below Inhouse.
+    /// </summary>
+    public enum ReservationStatusEnum
+    {
+        Provisional = 0,
+        Confirmed = 1,
+        Waiting = 2,
+        Inhouse = 3,
+        CheckedOut = 4,
+        Cancelled = 5,
+        Canceled = 5,
+        Unavailable = 5,
+        Forgotten = 6
+    }
 }

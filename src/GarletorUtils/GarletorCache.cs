@@ -35,6 +35,9 @@ namespace GarletorUtils
         private static List<AccountsStruct> mAccounts;
         private static List<SdhRateName> mRateNames;
         private static List<GarletorPaymentType> mPaymentTypes;
+        private static List<SdhProduct> mProducts;
+        private static List<SdhProductType> mProductTypes;
+        private static List<GarletorUser> mUsers;
 
         public static GarletorVenue ActiveVenue
         {
@@ -93,11 +96,71 @@ namespace GarletorUtils
         }
 
         /// <summary>
+        /// The products, in their display order.
+        /// </summary>
+        public static List<SdhProduct> Products
+        {
+            get
+            {
+                if (mProducts == null)
+                {
+                    mProducts = new List<SdhProduct>();
+                    foreach (DataRow lRow in getRows("SELECT ProductID, Name, Description, IsActive, ProductTypeID FROM GarletorProducts ORDER BY DispSequence, ProductID"))
+                    {
+                        mProducts.Add(new SdhProduct { ProductID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), Description = Utils.SQLObjectGetString(lRow[2]), IsActive = Utils.SQLGetObjectBoolean(lRow[3]), ProductTypeID = Utils.SQLObjectGetId(lRow[4]) });
+                    }
+                }
+                return mProducts;
+            }
+        }
+
+        public static List<SdhProductType> ProductTypes
+        {
+            get
+            {
+                if (mProductTypes == null)
+                {
+                    mProductTypes = new List<SdhProductType>();
+                    foreach (DataRow lRow in getRows("SELECT ProductTypeID, Name, IsActive, Is24Hours, ProductTypeType FROM GarletorProductTypes ORDER BY Name"))
+                    {
+                        mProductTypes.Add(new SdhProductType { ProductTypeID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), IsActive = Utils.SQLGetObjectBoolean(lRow[2]), Is24Hours = Utils.SQLGetObjectBoolean(lRow[3]), ProductTypeType = (ProductTypeTypes)Utils.SQLObjectGetId(lRow[4]) });
+                    }
+                }
+                return mProductTypes;
+            }
+        }
+
+        public static List<GarletorUser> Users
+        {
+            get
+            {
+                if (mUsers == null)
+                {
+                    mUsers = new List<GarletorUser>();
+                    foreach (DataRow lRow in getRows("SELECT UserID FROM SdUsers ORDER BY UserID"))
+                    {
+                        mUsers.Add(new GarletorUser { UserID = Utils.SQLObjectGetId(lRow[0]) });
+                    }
+                }
+                return mUsers;
+            }
+        }
+
+        /// <summary>
         /// True when the list is null or holds nothing.
         /// </summary>
         public static bool ListIsNullOrEmpty<T>(List<T> pList)
         {
             return pList == null || pList.Count == 0;
+        }
+
+        /// <summary>
+        /// Whether a product is a room: its product type is of the accommodation kind.
+        /// </summary>
+        public static bool IsAccommodation(int pProductID)
+        {
+            SdhProduct lProduct = Products.Find(p => p.ProductID == pProductID);
+            return lProduct != null && ProductTypes.Exists(t => t.ProductTypeID == lProduct.ProductTypeID && t.ProductTypeType == ProductTypeTypes.Accommodation);
         }
 
         /// <summary>
@@ -109,6 +172,9 @@ namespace GarletorUtils
             mAccounts = null;
             mRateNames = null;
             mPaymentTypes = null;
+            mProducts = null;
+            mProductTypes = null;
+            mUsers = null;
             foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol, DefaultRateNameID FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
             {
                 mActiveVenue = new GarletorVenue { VenueID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), CurrencySymbol = Utils.SQLObjectGetString(lRow[2]), DefaultRateNameID = Utils.SQLObjectGetId(lRow[3]) };

@@ -19,6 +19,11 @@ namespace GarletorUtils
             return getBalance("ProductID = " + pProductID.ToString());
         }
 
+        public static string GetProductTypeName(int pProductTypeID)
+        {
+            return GarletorCache.GetProductTypeNameFromProductTypeID(pProductTypeID);
+        }
+
         private static decimal getBalance(string pWhere)
         {
             DataTable lTable = HelperClass.GetDataSetTable(HelperClass.GetDataSet1("SELECT SUM(BalanceAvail) FROM GarletorGoodsOnHand WHERE " + pWhere));

@@ -46,10 +46,12 @@ namespace TorteBex.Tests
         }
 
         /// <summary>
-        /// Runs ReportRunner's arguments after the database file: class, method, arguments.
+        /// Runs ReportRunner's arguments after the database file: class, method, arguments; from the repository root,
+        /// as the README runs it, so that stored procedures are found in db/procedures.
         /// </summary>
         public Report Run(params string[] pArgs)
         {
+            Directory.SetCurrentDirectory(RepositoryRoot);
             return (Report)ReportRunner.Program.Run(new[] { mFile }.Concat(pArgs).ToArray());
         }
 

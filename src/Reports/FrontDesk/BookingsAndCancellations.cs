@@ -1,14 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SBale;
 using SBase;
 using TorteBex;
 using DatabaseHandlers;
 using System.Data;
 using GarletorUtils;
 using GarletorUtils.Structs;
-using SRef;
+using ProductTypeType = GarletorUtils.Enums.ProductTypeTypes;
+using ReservationStatus = GarletorUtils.Enums.ReservationStatusEnum;
 using System.Drawing;
 using System.Data.SqlClient;
 using System.Windows.Forms;

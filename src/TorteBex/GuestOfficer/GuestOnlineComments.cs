@@ -94,7 +94,7 @@ namespace TorteBex.FrontDesk
             foreach (System.Data.DataRow lGO in lDT1.Rows)
             {
                mCol = 1;
-                mExcelView.setCellValue(mRow, mCol++, SBase.Utils.SQLObjectGetDateTime(lGO[0]));
+                mExcelView.setCellValue(mRow, mCol++, SBase.Utils.SQLObjectGetDateTime(lGO[0]).ToString());
                 mExcelView.setCellValue(mRow, mCol++, SBase.Utils.SQLObjectGetString(lGO[1]));
                 mExcelView.setCellValue(mRow, mCol++, SBase.Utils.SQLObjectGetId(lGO[2]));
                 mExcelView.setCellValue(mRow, mCol++, SBase.Utils.SQLObjectGetString(lGO[3]));

@@ -45,7 +45,7 @@ namespace TorteBex.FrontDesk
 
             mExcelView = new ClosedXML("Sumarised Housekeeping");
             mRow = 1;
-            mCol = 1;
+            mCol = 2;
             mExcelView.setColWidth(1, 20);
             mExcelView.setRowFontBold(mRow);
 
