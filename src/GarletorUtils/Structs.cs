@@ -73,4 +73,12 @@ namespace GarletorUtils.Structs
     {
         public string Name;
     }
+
+    /// <summary>
+    /// One type the user picked in a report's selection (a product type: TypeID = ProductTypeID).
+    /// </summary>
+    public struct TypeStruct
+    {
+        public int TypeID;
+    }
 }

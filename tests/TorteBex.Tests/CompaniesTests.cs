@@ -64,6 +64,21 @@ namespace TorteBex.Tests
             "(47, 1, NULL, 4, 2, 'April card', -300, '2026-04-01 00:00:00', '2026-04-01 08:00:00', '2026-04-01 00:00:00', 7, NULL)," +
             "(48, 2, NULL, 4, 3, 'Other venue', -700, '2026-03-11 00:00:00', '2026-03-11 08:00:00', '2026-03-11 00:00:00', 7, NULL);";
 
+        // Bookings by company account over accommodation product types 1 and 2 (type 5 is not picked); reservation type 1 is complimentary.
+        private const string cBookings =
+            "INSERT INTO SdContacts (ContactID, Firstname, Lastname) VALUES (5, 'Jane', 'Smith'), (6, 'Tom', 'Reed');" +
+            "INSERT INTO SdAccounts (AccountID, Name, AccountTypeID, IsActive, ContactID) VALUES (1, 'Acme Tours', 2, 1, 5), (2, 'Blue Safaris', 7, 1, NULL), (3, 'Cape Corp', 3, 1, NULL);" +
+            "INSERT INTO GarletorProductTypes (ProductTypeID, ProductTypeType) VALUES (1, 0), (2, 0), (4, 1), (5, 0);" +
+            "INSERT INTO GarletorProducts (ProductID, Name, ProductTypeID) VALUES (100, 'Room 12', 1), (101, 'Room 14', 1), (102, 'Suite 1', 2), (200, 'Dinner', 4), (300, 'Bungalow', 5);" +
+            "INSERT INTO SdReservations (ReservationID, VenueID, ProductID, Other_AccountID, ReservationTypeID, Adults, Child1, Child2, Child3, DateArrival, DateDepart, IsActive) VALUES " +
+            "(20, 1, 100, 1, 2, 2, 0, 0, 0, '2026-03-01 14:00:00', '2026-03-04 10:00:00', 1), (21, 1, 102, 1, 2, 2, 1, 0, 0, '2026-03-10 14:00:00', '2026-03-12 10:00:00', 1)," +
+            "(22, 1, 101, 2, 2, 1, 0, 0, 0, '2026-03-15 14:00:00', '2026-03-20 10:00:00', 1), (23, 1, 100, 3, 1, 2, 0, 0, 0, '2026-03-20 14:00:00', '2026-03-22 10:00:00', 1)," +
+            "(24, 1, 101, 2, 2, 2, 0, 0, 0, '2026-03-05 14:00:00', '2026-03-08 10:00:00', 0), (25, 1, 100, 1, 2, 2, 0, 0, 0, '2026-04-05 14:00:00', '2026-04-08 10:00:00', 1)," +
+            "(26, 1, 300, 3, 2, 4, 0, 0, 0, '2026-03-05 14:00:00', '2026-03-08 10:00:00', 1);" +
+            "INSERT INTO SxReservationContacts (ReservationID, ContactID) VALUES (22, 6);" +
+            "INSERT INTO SdTransactions (TransactionID, ReservationID, ProductID, Amount, Cancel_TransactionID) VALUES " +
+            "(51, 20, 100, 3000, NULL), (52, 20, 200, 400, NULL), (53, 21, 102, 2400, NULL), (54, 22, 101, 2500, NULL), (55, 22, 101, 800, 99), (56, 23, 100, 500, NULL), (57, 24, 101, 900, NULL), (58, 25, 100, 1200, NULL), (59, 26, 300, 1600, NULL);";
+
         /// <summary>Company, invoice, folio, guest, tax, amount, user and, where the report has them, written off and paid.</summary>
         private static string commissionLine(Report.Row pRow)
         {
@@ -179,6 +194,27 @@ namespace TorteBex.Tests
                 "EFT||||", "Folio|Company|Comment|Amount|User", "10|Cape Corp|Inv 401|R -1,500.00|Sam Cook", "|Delta Ltd|Deposit function|R -2,000.00|Lee Ward", "Total|||R -3,500.00|", "||||",
                 "Grand Total|||R -3,950.00|"
             }, sheetLines(lReport.Sections.Single(), 0, 4, 5, 6, 7));
+        }
+            [Fact]
+        public void TopTourOperatorsRankTheBookingCompaniesByBedNightsRevenueAndYieldOnThreePages()
+        {
+            Report lReport = new TestDatabase(cBookings).Run("TopTourOperators", "GetTopTourOperatorReport", "false", "2026-03-01", "2026-03-31", "[{\"TypeID\":1},{\"TypeID\":2}]");
+
+            Assert.Equal(new[] { "TOP BEDNIGHT PERFORMING", "TOP REVENUE PERFORMING", "TOP YIELD PERFORMING" }, lReport.Pages.Select(p => p.Name));
+            Assert.Equal(new[]
+            {
+                "BOOKING COMPANY|PAX|BEDS SOLD|ROOMS SOLD|TOTAL REVENUE|YIELD / ACHIEVED RATE PER PERSON",
+                "Acme Tours|5|12|2|R 5,400.00|R 450.00", "Blue Safaris|1|5|1|R 2,500.00|R 500.00", "|6|17|3|R 7,900.00|"
+            }, sheetLines(lReport.Pages[0].Sections.Single()).Take(4));
+            Assert.Equal(new[] { "Blue Safaris", "Acme Tours", "" }, sheetLines(lReport.Pages[2].Sections.Single(), 0).Skip(1).Take(3));
+        }
+
+        [Fact]
+        public void TopTourOperatorsTakeComplimentaryBookingsOnlyWhenAskedTo()
+        {
+            Report lReport = new TestDatabase(cBookings).Run("TopTourOperators", "GetTopTourOperatorReport", "true", "2026-03-01", "2026-03-31", "[{\"TypeID\":1},{\"TypeID\":2}]");
+
+            Assert.Equal(new[] { "Acme Tours|5|12", "Blue Safaris|1|5", "Cape Corp|2|4", "|8|21" }, sheetLines(lReport.Pages[0].Sections.Single(), 0, 1, 2).Skip(1).Take(4));
         }
     }
 }

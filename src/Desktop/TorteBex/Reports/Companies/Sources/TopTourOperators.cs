@@ -5,8 +5,8 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using TorteBex.ReportConverter;
-using SdlUtils;
-using SdlUtils.Structs;
+using GarletorUtils;
+using GarletorUtils.Structs;
 using DatabaseHandlers;
 
 namespace TorteBex.Companies
@@ -46,8 +46,8 @@ namespace TorteBex.Companies
             var lSql = new StringBuilder();
             lSql.Append("SELECT A.Name," +
                 "(case when (A.ContactID > 0) " +
-                     " then (SELECT ISNULL(" + SdlCache.GetSharedTableName("SdContacts") + ".Firstname,'') + ' ' + ISNULL(" + SdlCache.GetSharedTableName("SdContacts") + ".Lastname,'') from " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID=A.ContactID) " +
-                     " else (SELECT ISNULL(" + SdlCache.GetSharedTableName("SdContacts") + ".Firstname,'') + ' ' + ISNULL(" + SdlCache.GetSharedTableName("SdContacts") + ".Lastname,'') from " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID=(SELECT TOP 1 (ContactID) FROM SxReservationContacts X WITH (NOLOCK) WHERE X.ReservationID = R.ReservationID )) end) " +
+                     " then (SELECT ISNULL(" + GarletorCache.GetSharedTableName("SdContacts") + ".Firstname,'') + ' ' + ISNULL(" + GarletorCache.GetSharedTableName("SdContacts") + ".Lastname,'') from " + GarletorCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID=A.ContactID) " +
+                     " else (SELECT ISNULL(" + GarletorCache.GetSharedTableName("SdContacts") + ".Firstname,'') + ' ' + ISNULL(" + GarletorCache.GetSharedTableName("SdContacts") + ".Lastname,'') from " + GarletorCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID=(SELECT TOP 1 (ContactID) FROM SxReservationContacts X WITH (NOLOCK) WHERE X.ReservationID = R.ReservationID )) end) " +
                 "AS Agent," +
                 "(R.Adults + R.Child1 + R.Child2 + R.Child3) " +
                 ",(SELECT SUM(Amount) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID = R.ReservationID AND T.Cancel_TransactionID IS NULL " +
@@ -55,14 +55,14 @@ namespace TorteBex.Companies
                                                                  "FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (SELECT PT.ProductTypeID " +
                                                                                                                     "FROM SdlProductTypes PT WITH (NOLOCK) WHERE PT.ProductTypeType <> " + 1 + ")))" +
                 ",((R.Adults + R.Child1 + R.Child2 + R.Child3) * DATEDIFF(DAY,R.DateArrival,R.DateDepart)) FROM SdReservations R WITH (NOLOCK) " +
-                                " INNER JOIN " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) on A.AccountID = R.Other_AccountID " +
+                                " INNER JOIN " + GarletorCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) on A.AccountID = R.Other_AccountID " +
                                 " WHERE R.DateArrival <= @EndDate AND R.DateDepart > @StartDate AND R.IsActive = " + DatabaseHandler.SQLBoolean(true));
             if (!pIncludeCompTypes)
             {
                 lSql.Append(" AND R.ReservationTypeID <>" + 1);
             }
             lSql.Append(" AND R.ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (");
-            if (!SdlCache.ListIsNullOrEmpty(pProductTypes))
+            if (!GarletorCache.ListIsNullOrEmpty(pProductTypes))
             {
                 for (int i = 0; i < pProductTypes.Count; i++)
                 {
@@ -143,7 +143,7 @@ namespace TorteBex.Companies
                 }
             }
 
-            if (!SdlCache.ListIsNullOrEmpty(lList))
+            if (!GarletorCache.ListIsNullOrEmpty(lList))
             {
                 for (int t = 0; t < 3; t++)
                 {
