@@ -49,6 +49,14 @@ namespace SBase
             return pID.ToString();
         }
 
+        /// <summary>
+        /// T-SQL expression for the date part (midnight) of the column or parameter pSQLExpression.
+        /// </summary>
+        public static string SQLSetDateNoTimeStr(string pSQLExpression)
+        {
+            return "DATEADD(dd, DATEDIFF(dd, 0, " + pSQLExpression + "), 0)";
+        }
+
         public static string ToHtmlColor(this Color pColor)
         {
             return ColorTranslator.ToHtml(pColor);

@@ -7,8 +7,6 @@ using Newtonsoft.Json;
 using SBase;
 using GarletorUtils;
 using DatabaseHandlers;
-using CurrencyCodes;
-using SHDClasses.Import;
 using ClosedXML;
 
 namespace TorteBex.Accounting_Close_and_Post
