@@ -329,3 +329,9 @@ CREATE TABLE SdlReservationStatuses (
     ReservationStatusID INT PRIMARY KEY,
     Description NVARCHAR(100)
 );
+
+-- An accounting close: it exports the transactions up to CloseDate; they carry its ExportID in SdTransactions.Pastel_ExportID.
+CREATE TABLE GarletorAccountingExports (
+    ExportID INT PRIMARY KEY,
+    CloseDate DATETIME
+);

@@ -81,4 +81,29 @@ namespace GarletorUtils.Structs
     {
         public int TypeID;
     }
+
+    /// <summary>
+    /// What a row of the accounting summary export stands for: its GL code and section, the transaction, reservation
+    /// and account behind a detail row, and the flags that tell the payment, deposit and expense sections apart.
+    /// </summary>
+    public struct TagStruct
+    {
+        public string GLCode;
+        public int TransactionID;
+        public int ReservationID;
+        public int AccountID;
+        public bool IsPayment;
+        public bool isPayment;
+        public bool IsDeposit;
+        public bool IsPaymentMade;
+        public bool IsInvoiced;
+        public bool ExcludeOthers;
+        public bool IsExpense;
+        public bool IsSalesSection;
+        public bool IsExpenseSection;
+        public double TaxPercentage;
+        public string SupplierName;
+        public string Parent;
+        public string Description;
+    }
 }

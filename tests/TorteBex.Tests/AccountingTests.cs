@@ -16,6 +16,43 @@ namespace TorteBex.Tests
             "(4, 13, NULL, 5, 1, -700, '2026-04-20 09:00:00', '2026-04-20 00:00:00', '2026-06-10 00:00:00', NULL, 1);" +
             "INSERT INTO SxInvoiceTransaction (InvoiceID, TransactionID, Amount, IsCancelled) VALUES (9000, 1, -500, 1), (9001, 1, -500, 0);";
 
+        private const string cCloses = "INSERT INTO GarletorAccountingExports (ExportID, CloseDate) VALUES (1, '2026-03-31 23:59:59'), (2, '2026-04-30 23:59:59');";
+
+        private const string cPrintingData =
+            "{\"itemData\":{\"Rows\":[" +
+            "{\"Debtor\":\"Sales\",\"GLCode\":\"1000\",\"GLDescription\":\"Accommodation\",\"ExclTax\":\"1000.00\",\"Tax\":\"150.00\",\"InclTax\":\"1150.00\",\"TaxPercentage\":\"15.00\",\"TotalCredit\":\"1150.00\",\"FontBold\":true,\"Tag\":{\"Description\":\"Accommodation\"}}," +
+            "{\"Debtor\":\"Payments\",\"GLCode\":\"8400\",\"GLDescription\":\"Cash\",\"TotalCredit\":\"-500.00\",\"Tag\":{\"Description\":\"Cash\"}}]}," +
+            "\"SubItemData\":[[" +
+            "{\"Debtor\":\"Jane Smith\",\"GLCode\":\"1000\",\"Folio\":\"10\",\"ExclTax\":\"600.00\",\"Tax\":\"90.00\",\"InclTax\":\"690.00\",\"TaxPercentage\":\"15.00\",\"TotalCredit\":\"690.00\",\"SubRowDropDownName\":\"Accommodation\"}]," +
+            "[{\"Debtor\":\"Acme Tours\",\"GLCode\":\"8400\",\"TotalCredit\":\"-500.00\",\"SubRowDropDownName\":\"Cash\"}," +
+            "{\"Debtor\":\"Elsewhere\",\"GLCode\":\"9999\",\"TotalCredit\":\"-1.00\",\"SubRowDropDownName\":\"Not printed\"}]]}";
+
+        [Fact]
+        public void ExportDetailPrintsEachRowWithTheDetailRowsItsTagNames()
+        {
+            Report lReport = new TestDatabase(cCloses).Run("ExportDetail", "doExportDetailPrint", "2", cPrintingData);
+
+            Assert.Equal("Sales", lReport.Header);
+            Assert.StartsWith("Period Closed Off : ", lReport.SubHeaders[0]);
+            Assert.Equal(new[]
+            {
+                "Sales|1000|Accommodation|||||1000.00|150.00|1150.00|15.00|1150.00",
+                "Jane Smith|1000||10||||600.00|90.00|690.00|15.00|690.00",
+                "Payments|8400|Cash|||||||||-500.00",
+                "Acme Tours|8400||||||||||-500.00"
+            }, lReport.Sections.Single().Rows.Select(r => string.Join("|", Cells(r))));
+        }
+
+        [Fact]
+        public void ExportSummaryPutsTheCurrencyBeforeTheDetailAmountsAndShowsTheFirstCloseUpToItsDate()
+        {
+            Report lReport = new TestDatabase(cCloses).Run("ExportSummary", "doExportSummaryPrint", "1", cPrintingData);
+
+            Assert.StartsWith("Period Closed Off : Up until ", lReport.SubHeaders[0]);
+            Assert.Equal(new[] { "R600.00", "R90.00", "R690.00", "R15.00", "R690.00" }, Cells(lReport.Sections[0].Rows[1]).Skip(7));
+            Assert.Equal(new[] { "R", "R", "R", "R", "R-500.00" }, Cells(lReport.Sections[0].Rows[3]).Skip(7));
+        }
+
         [Fact]
         public void DepositsReceivedAndAppliedOnALaterCloseShowsTheDepositsAppliedInItsPeriod()
         {
