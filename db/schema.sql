@@ -200,6 +200,7 @@ CREATE TABLE SdReservations (
     Conf_ReservationID INT,
     Account_ContactID INT,
     ReservationStatusID INT,
+    VoucherNo NVARCHAR(50),
     Cancel_UserID INT,
     DateCreated DATETIME,
     DepositAmount MONEY,

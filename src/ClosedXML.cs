@@ -464,8 +464,9 @@ namespace TorteBex
         public void Sort(int pFirstRow, int pFirstCol, int pLastRow, int pLastCol, int pSortCol, bool pAscending)
         {
             // pSortCol is a sheet column inside the range; ClosedXML counts it from the range's first column.
+            // A range of empty rows stays as it is, as in Excel (ClosedXML throws on it).
             var lRange = getRange(pFirstRow, pFirstCol, pLastRow, pLastCol);
-            if (lRange != null && pSortCol >= pFirstCol && pSortCol <= pLastCol)
+            if (lRange != null && !lRange.IsEmpty() && pSortCol >= pFirstCol && pSortCol <= pLastCol)
             {
                 lRange.Sort(pSortCol - pFirstCol + 1, pAscending ? global::ClosedXML.Excel.XLSortOrder.Ascending : global::ClosedXML.Excel.XLSortOrder.Descending);
             }

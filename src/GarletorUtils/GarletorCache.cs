@@ -164,6 +164,22 @@ namespace GarletorUtils
         }
 
         /// <summary>
+        /// True when an amount rounds to zero cents.
+        /// </summary>
+        public static bool IsZero(decimal pAmount)
+        {
+            return decimal.Round(pAmount, 2) == 0;
+        }
+
+        /// <summary>
+        /// The name a contact is shown by: first name and surname.
+        /// </summary>
+        public static string DisplayName(GarletorContact pContact)
+        {
+            return (pContact.Firstname + " " + pContact.Lastname).Trim();
+        }
+
+        /// <summary>
         /// Makes pVenueID the active venue and drops what was cached for the one before.
         /// </summary>
         public static void SetActiveVenue(int pVenueID)

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using GarletorUtils.Structs;
@@ -11,6 +12,30 @@ namespace GarletorUtils
     /// </summary>
     public class GarletorContact
     {
+        public string Firstname;
+        public string Lastname;
+        public string TelNumberWork;
+        public string FaxNumberWork;
+        public string EmailAddress;
+
+        /// <summary>
+        /// Reads the contact; throws when there is no such contact.
+        /// </summary>
+        public GarletorContact(int pContactID)
+        {
+            List<DBParam> lParams = new List<DBParam> { new DBParam { Name = "@ContactID", DBType = DbType.Int32, Value = pContactID } };
+            DataTable lRows = HelperClass.GetDataSetTable(HelperClass.GetDataSet2("SELECT Firstname, Lastname, TelNumberWork, FaxNumberWork, EmailAddress FROM " + GarletorCache.GetSharedTableName("SdContacts") + " WHERE ContactID = @ContactID", lParams));
+            if (lRows.Rows.Count == 0)
+            {
+                throw new ArgumentException("There is no contact " + pContactID.ToString() + ".");
+            }
+            this.Firstname = Utils.SQLObjectGetString(lRows.Rows[0][0]).Trim();
+            this.Lastname = Utils.SQLObjectGetString(lRows.Rows[0][1]).Trim();
+            this.TelNumberWork = Utils.SQLObjectGetString(lRows.Rows[0][2]);
+            this.FaxNumberWork = Utils.SQLObjectGetString(lRows.Rows[0][3]);
+            this.EmailAddress = Utils.SQLObjectGetString(lRows.Rows[0][4]);
+        }
+
         /// <summary>
         /// Title and surname of the contact ("Mrs Smith"); "" when there is no such contact.
         /// </summary>

@@ -13,17 +13,20 @@ namespace GarletorUtils
     {
         public int ReservationID;
         public int ContactID;
+        public int BookedByContactID;
 
         public SdhReservation(int pReservationID)
         {
             List<DBParam> lParams = new List<DBParam> { new DBParam { Name = "@ReservationID", DBType = DbType.Int32, Value = pReservationID } };
-            DataTable lRows = HelperClass.GetDataSetTable(HelperClass.GetDataSet2("SELECT ReservationID, ContactID FROM SdReservations WHERE ReservationID = @ReservationID", lParams));
+            DataTable lRows = HelperClass.GetDataSetTable(HelperClass.GetDataSet2("SELECT ReservationID, ContactID, Account_ContactID FROM SdReservations WHERE ReservationID = @ReservationID", lParams));
             this.ReservationID = -1;
             this.ContactID = -1;
+            this.BookedByContactID = -1;
             foreach (DataRow lRow in lRows.Rows)
             {
                 this.ReservationID = Utils.SQLObjectGetId(lRow[0]);
                 this.ContactID = Utils.SQLObjectGetId(lRow[1]);
+                this.BookedByContactID = Utils.SQLObjectGetId(lRow[2]);
             }
         }
     }

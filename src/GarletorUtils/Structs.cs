@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 
@@ -105,5 +106,36 @@ namespace GarletorUtils.Structs
         public string SupplierName;
         public string Parent;
         public string Description;
+    }
+
+    /// <summary>
+    /// One debtor of the ageing analysis: an account, or a guest's reservation without an account, with its balance.
+    /// </summary>
+    public struct DebtorAgeing
+    {
+        public int accountID;
+        public int reservationID;
+        public decimal balance;
+        public string debtorName;
+    }
+
+    /// <summary>
+    /// One open item of a debtor: an invoice with what was charged and allocated to it, or a payment or expense not yet allocated.
+    /// </summary>
+    public struct DebtorInvoice
+    {
+        public decimal balance;
+        public DateTime mDate;
+        public int mReservationID;
+        public int mInvoiceID;
+        public string mVoucher;
+        public string mDescription;
+        public decimal mCharges;
+        public decimal mPayments;
+        public decimal mExpenses;
+        public DateTime mArrivalDate;
+        public DateTime mDateDeparture;
+        public string mPayResp;
+        public string mGuestName;
     }
 }

@@ -1,12 +1,11 @@
 using ClosedXML;
-using TorteBex.Interfaces;
 using TorteBex.ReportConverter;
 using GarletorUtils;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using static GarletorUtils.Structs;
+using GarletorUtils.Structs;
 namespace TorteBex.Debtors
 {
     public class AgedAnalysisInvoices
