@@ -5,7 +5,13 @@ CREATE TABLE SdVenues (
     VenueID INT PRIMARY KEY,
     Name NVARCHAR(100),
     CurrencySymbol NVARCHAR(10),
-    DefaultRateNameID INT
+    DefaultRateNameID INT,
+    ContactText1 NVARCHAR(50),
+    ContactText2 NVARCHAR(50),
+    ReservationText1 NVARCHAR(50),
+    ReservationText2 NVARCHAR(50),
+    ReservationText3 NVARCHAR(50),
+    ReservationText4 NVARCHAR(50)
 );
 
 CREATE TABLE SdUsers (
@@ -33,7 +39,12 @@ CREATE TABLE SdContacts (
     EmailAddress NVARCHAR(255),
     TelNumberWork NVARCHAR(50),
     FaxNumberWork NVARCHAR(50),
-    Title NVARCHAR(20)
+    Title NVARCHAR(20),
+    TelNumberCell NVARCHAR(50),
+    ContactText1ID INT,
+    ContactText2ID INT,
+    AddressPostalCity NVARCHAR(100),
+    AddressHomeCity NVARCHAR(100)
 );
 
 CREATE TABLE SdlRateNames (
@@ -83,7 +94,8 @@ CREATE TABLE GarletorProductTypes (
     ProductTypeType INT,
     IsActive BIT NOT NULL DEFAULT 1,
     StorageAreas INT,
-    Is24Hours BIT
+    Is24Hours BIT,
+    Description NVARCHAR(255)
 );
 
 CREATE TABLE GarletorSubCategories (
@@ -208,7 +220,18 @@ CREATE TABLE SdReservations (
     ChargeMaster BIT,
     ReferalID INT,
     CancelDate DATETIME,
-    CancelReason NVARCHAR(255)
+    CancelReason NVARCHAR(255),
+    MarketCategoryID INT,
+    ReservationText3ID INT,
+    ConferenceTypeID INT,
+    Responsible_UserID INT,
+    StartTime DATETIME,
+    ETA DATETIME,
+    Remarks NVARCHAR(1000),
+    UserField1 NVARCHAR(255),
+    UserField3 NVARCHAR(255),
+    BalanceGuest MONEY,
+    BalanceCompany MONEY
 );
 
 CREATE TABLE SdlReferals (
@@ -263,7 +286,10 @@ CREATE TABLE SdTransactions (
     CommissionPaid BIT,
     Original_AccountID INT,
     Pastel_ExportID INT,
-    ChangeReason NVARCHAR(255)
+    ChangeReason NVARCHAR(255),
+    Conf_ReservationID INT,
+    TransferedFrom_ReservationID INT,
+    Package_RateNameID INT
 );
 
 CREATE TABLE SdInvoices (
@@ -277,7 +303,9 @@ CREATE TABLE SdInvoices (
     IsCancelled BIT,
     CancelDate DATETIME,
     Cancel_UserID INT,
-    CancelReason NVARCHAR(255)
+    CancelReason NVARCHAR(255),
+    Conf_ReservationID INT,
+    IsProforma BIT
 );
 
 CREATE TABLE SxInvoiceTransaction (
@@ -335,4 +363,41 @@ CREATE TABLE SdlReservationStatuses (
 CREATE TABLE GarletorAccountingExports (
     ExportID INT PRIMARY KEY,
     CloseDate DATETIME
+);
+
+CREATE TABLE SdlReservationTypes (
+    ReservationTypeID INT PRIMARY KEY,
+    Code NVARCHAR(20),
+    Description NVARCHAR(100),
+    IsComplimentary BIT,
+    IsActive BIT
+);
+
+CREATE VIEW GarletorReservationTypes AS SELECT * FROM SdlReservationTypes;
+
+CREATE TABLE SdlConferenceTypes (
+    ConferenceTypeID INT PRIMARY KEY,
+    Name NVARCHAR(100)
+);
+
+CREATE VIEW GarletorConferenceTypes AS SELECT * FROM SdlConferenceTypes;
+
+CREATE TABLE SdlMarketCategories (
+    MarketCategoryID INT PRIMARY KEY,
+    Name NVARCHAR(100)
+);
+
+CREATE TABLE SdlContactText1s (
+    ContactText1ID INT PRIMARY KEY,
+    Name NVARCHAR(100)
+);
+
+CREATE TABLE SdlContactText2s (
+    ContactText2ID INT PRIMARY KEY,
+    Name NVARCHAR(100)
+);
+
+CREATE TABLE SdlReservationText3s (
+    ReservationText3ID INT PRIMARY KEY,
+    Name NVARCHAR(100)
 );

@@ -191,9 +191,21 @@ namespace GarletorUtils
             mProducts = null;
             mProductTypes = null;
             mUsers = null;
-            foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol, DefaultRateNameID FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
+            foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol, DefaultRateNameID, ContactText1, ContactText2, ReservationText1, ReservationText2, ReservationText3, ReservationText4 FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
             {
-                mActiveVenue = new GarletorVenue { VenueID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), CurrencySymbol = Utils.SQLObjectGetString(lRow[2]), DefaultRateNameID = Utils.SQLObjectGetId(lRow[3]) };
+                mActiveVenue = new GarletorVenue
+                {
+                    VenueID = Utils.SQLObjectGetId(lRow[0]),
+                    Name = Utils.SQLObjectGetString(lRow[1]),
+                    CurrencySymbol = Utils.SQLObjectGetString(lRow[2]),
+                    DefaultRateNameID = Utils.SQLObjectGetId(lRow[3]),
+                    ContactText1 = Utils.SQLObjectGetString(lRow[4]),
+                    ContactText2 = Utils.SQLObjectGetString(lRow[5]),
+                    ReservationText1 = Utils.SQLObjectGetString(lRow[6]),
+                    ReservationText2 = Utils.SQLObjectGetString(lRow[7]),
+                    ReservationText3 = Utils.SQLObjectGetString(lRow[8]),
+                    ReservationText4 = Utils.SQLObjectGetString(lRow[9])
+                };
             }
         }
 

@@ -83,5 +83,11 @@ namespace GarletorUtils
             }
             return lReturnValue;
         }
+        public string ContactText1;
+        public string ContactText2;
+        public string ReservationText1;
+        public string ReservationText2;
+        public string ReservationText3;
+        public string ReservationText4;
     }
 }

@@ -138,4 +138,21 @@ namespace GarletorUtils.Structs
         public string mPayResp;
         public string mGuestName;
     }
+
+    public struct ForecastingGroupStruct
+    {
+        public int GroupID;
+        public int Folio;
+        public string GroupName;
+        public string BookedBy;
+        public string Paymentresposibility;
+        public DateTime DateArrival;
+        public DateTime DateDeparture;
+        public int Adults;
+        public int children;
+        public string Remarks;
+        public decimal BalanceGuest;
+        public decimal BalanceCompany;
+        public decimal TotOutstanding;
+    }
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using GarletorUtils;
 using GarletorUtils.Structs;
-using Base;
 using DatabaseHandlers;
 
 namespace TorteBex.Reservations

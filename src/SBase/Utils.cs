@@ -26,6 +26,11 @@ namespace SBase
             return isNull(pValue) ? "" : pValue.ToString();
         }
 
+        public static int SQLGetObjectZeroId(object pValue)
+        {
+            return isNull(pValue) ? 0 : Convert.ToInt32(pValue);
+        }
+
         public static decimal SQLObjectGetDecimal(this object pValue)
         {
             return isNull(pValue) ? 0 : Convert.ToDecimal(pValue);

@@ -363,7 +363,10 @@ namespace SqlServer
         }
     }
 
-    /// <summary>DATEADD(part, n, date) becomes datetime(date, n || ' days') (day, dayofyear, weekday, week, hour, minute, second).</summary>
+    /// <summary>
+    /// DATEADD(part, n, date) becomes datetime(date, n || ' days') (day, dayofyear, weekday, week, hour, minute, second);
+    /// by month, quarter and year a day past the end of the new month falls back to its last day, as SQL Server does.
+    /// </summary>
     internal class DateAddRule : FunctionRule
     {
         protected override string FunctionName
@@ -393,10 +396,22 @@ namespace SqlServer
                 case "second":
                     unit = part + "s";
                     break;
+                case "month":
+                case "quarter":
+                case "year":
+                    return addMonths(part == "year" ? " * 12" : part == "quarter" ? " * 3" : "", pArguments[1], DateParts.DateArgument(pArguments[2]));
                 default:
                     throw new NotSupportedException("DATEADD(" + part + ", …) is not supported by the SQL Server stand-in yet.");
             }
             return Sql("datetime({1}, (CAST(({0}) AS INTEGER)" + factor + ") || ' " + unit + "')", pArguments[1], DateParts.DateArgument(pArguments[2]));
+        }
+
+        /// <summary>SQLite carries Jan 31 + 1 month over to Mar 3; going back by the carried days gives SQL Server's Feb 28.</summary>
+        private static List<Token> addMonths(string pFactor, List<Token> pCount, List<Token> pDate)
+        {
+            string added = "datetime({1}, (CAST(({0}) AS INTEGER)" + pFactor + ") || ' months')";
+            return Sql("CASE WHEN strftime('%d', " + added + ") <> strftime('%d', {1}) THEN datetime(" + added + ", '-' || CAST(strftime('%d', " + added
+                + ") AS INTEGER) || ' days') ELSE " + added + " END", pCount, pDate);
         }
     }
 

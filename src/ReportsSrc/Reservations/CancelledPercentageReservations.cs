@@ -5,7 +5,6 @@ using GarletorUtils;
 using DatabaseHandlers;
 using System.Data;
 using TorteBex.ReportConverter;
-using TorteBex.Miscellaneous;
 using GarletorUtils.Structs;
 using System.Collections.Generic;
 

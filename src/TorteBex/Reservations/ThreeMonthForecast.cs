@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using GarletorUtils;
 using DatabaseHandlers;
-using SHDClasses;
 using GarletorUtils.Structs;
 using SBase;
 using VerticalAlignment = System.Windows.Forms.VisualStyles.VerticalAlignment;
@@ -195,7 +194,7 @@ namespace TorteBex.Reservations
                         gQuery.Append("INNER JOIN GarletorProducts WITH (NOLOCK) ");
                         gQuery.Append("ON SdTransactions.ProductID = GarletorProducts.ProductID INNER JOIN GarletorProductTypes WITH (NOLOCK) ");
                         gQuery.Append("ON GarletorProducts.ProductTypeID = GarletorProductTypes.ProductTypeID ");
-                        gQuery.Append("WHERE GarletorProductTypes.ProductTypeType = " + (int)ProductTypes.Accommodation);
+                        gQuery.Append("WHERE GarletorProductTypes.ProductTypeType = " + (int)GarletorUtils.Enums.ProductTypeTypes.Accommodation);
                         gQuery.Append(" AND SdTransactions.TransferedFrom_ReservationID IS NOT NULL AND SdTransactions.ProductID ");
                         gQuery.Append("IS NOT NULL AND SdTransactions.ProductID > 1 AND SdTransactions.Cancel_TransactionID IS NULL ");
                         gQuery.Append("AND SdTransactions.VenueID = " + GarletorUtils.GarletorCache.ActiveVenue.VenueID + " AND ");
@@ -248,7 +247,7 @@ namespace TorteBex.Reservations
                         gQuery.Append("FROM sdlproducts WITH (NOLOCK) WHERE IsActive = " + DatabaseHandler.SQLBoolean(true));
                         gQuery.Append(" AND producttypeid in ");
                         gQuery.Append("(SELECT Producttypeid FROM sdlproducttypes WITH (NOLOCK) WHERE sdlproducts.producttypeid = sdlproducttypes.producttypeid ");
-                        gQuery.Append("AND sdlproducttypes.ProductTypeType = " + (int)ProductTypes.Accommodation + ")) AS 'total Rooms',");
+                        gQuery.Append("AND sdlproducttypes.ProductTypeType = " + (int)GarletorUtils.Enums.ProductTypeTypes.Accommodation + ")) AS 'total Rooms',");
 
                         // Double Occupanancy
                         gQuery.Append("(SELECT ISNULL(SUM((DATEDIFF(DAY,");

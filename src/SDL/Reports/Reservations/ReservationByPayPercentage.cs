@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using TorteBex.Classes;
 using DatabaseHandlers;
 using System.Windows.Forms;
 using System.Data;
-using SdlUtils.Structs;
+using GarletorUtils.Structs;
 using TorteBex.ReportConverter;
 
 namespace TorteBex.Reservations
@@ -135,15 +134,15 @@ namespace TorteBex.Reservations
                 lSql.Append(" SELECT SdReservations.ReservationID");
                 lSql.Append(",SdlProducts.Name");
                 lSql.Append(",case when SdReservations.IsConference = 1 then SdReservations.GroupName else SdlProductTypes.Description end");
-                lSql.Append(",ISNULL((SELECT " + SdlUtils.SdlCache.GetSharedTableName("SdAccounts") + ".Name FROM " + SdlUtils.SdlCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE " + SdlUtils.SdlCache.GetSharedTableName("SdAccounts") + ".AccountID = SdReservations.Other_AccountID), '< Guest >')");
-                lSql.Append(",ISNULL((SELECT " + SdlUtils.SdlCache.GetSharedTableName("SdAccounts") + ".Name FROM " + SdlUtils.SdlCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE " + SdlUtils.SdlCache.GetSharedTableName("SdAccounts") + ".AccountID = SdReservations.Agent_AccountID),  '< Guest >')");
+                lSql.Append(",ISNULL((SELECT " + GarletorUtils.GarletorCache.GetSharedTableName("SdAccounts") + ".Name FROM " + GarletorUtils.GarletorCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE " + GarletorUtils.GarletorCache.GetSharedTableName("SdAccounts") + ".AccountID = SdReservations.Other_AccountID), '< Guest >')");
+                lSql.Append(",ISNULL((SELECT " + GarletorUtils.GarletorCache.GetSharedTableName("SdAccounts") + ".Name FROM " + GarletorUtils.GarletorCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE " + GarletorUtils.GarletorCache.GetSharedTableName("SdAccounts") + ".AccountID = SdReservations.Agent_AccountID),  '< Guest >')");
                 lSql.Append(",C1.FirstName + ' ' + C1.LastName");
                 lSql.Append(",SdReservations.GroupName");
                 lSql.Append(",case when (SdReservations.Group_ReservationID = SdReservations.ReservationID AND SdReservations.ChargeMaster = " + DatabaseHandler.SQLBoolean(true) + ") then (SELECT COUNT (*) FROM SdReservations R (NOLOCK) WHERE R.Group_ReservationID = SdReservations.ReservationID) else 1 end ");
                 lSql.Append(",SdReservations.DateCreated");
                 lSql.Append(",SdReservations.DateArrival");
                 lSql.Append(",SdReservations.DateDepart");
-                lSql.Append(",(CASE WHEN SdReservations.ChargeMaster = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.Group_ReservationID IS NOT NULL THEN (SELECT SUM(X.Adults + X.Child1 + X.Child2 + X.Child3) FROM " + SdlUtils.SdlCache.GetSharedTableName("SdReservations") + " X WHERE X.Group_ReservationID = SdReservations.Group_ReservationID ) ELSE   (SdReservations.Adults + SdReservations.Child1 + SdReservations.Child2 + SdReservations.Child3) END)");
+                lSql.Append(",(CASE WHEN SdReservations.ChargeMaster = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.Group_ReservationID IS NOT NULL THEN (SELECT SUM(X.Adults + X.Child1 + X.Child2 + X.Child3) FROM " + GarletorUtils.GarletorCache.GetSharedTableName("SdReservations") + " X WHERE X.Group_ReservationID = SdReservations.Group_ReservationID ) ELSE   (SdReservations.Adults + SdReservations.Child1 + SdReservations.Child2 + SdReservations.Child3) END)");
                 // For Accom charges
                 lSql.Append(",isnull((SELECT SUM(SdTransactions.Amount) FROM SdTransactions (NOLOCK) WHERE SdTransactions.ReservationID = SdReservations.ReservationID AND SdTransactions.PaymentTypeID IS NULL AND SdTransactions.ExpenseTypeID IS NULL AND SdTransactions.Cancel_TransactionID IS NULL AND (((SELECT SdlProducts.ProductTypeID FROM SdlProducts(NOLOCK) WHERE SdlProducts.ProductID = SdTransactions.ProductID) IN (SELECT SdlProductTypes.ProductTypeID FROM SdlProductTypes(NOLOCK) WHERE SdlProductTypes.ProductTypeType = 0)) OR SdTransactions.LevyID IS NOT NULL)),0)");
                 // For Conf charges
@@ -152,7 +151,7 @@ namespace TorteBex.Reservations
                 lSql.Append(",SdReservations.Remarks");
 
                 lSql.Append(" FROM SdReservations (NOLOCK)");
-                lSql.Append(" INNER JOIN " + SdlUtils.SdlCache.GetSharedTableName("SdContacts") + " C1 (NOLOCK) ON C1.ContactID = SdReservations.ContactID");
+                lSql.Append(" INNER JOIN " + GarletorUtils.GarletorCache.GetSharedTableName("SdContacts") + " C1 (NOLOCK) ON C1.ContactID = SdReservations.ContactID");
                 lSql.Append(" LEFT JOIN SdlProducts (NOLOCK) ON SdReservations.ProductID = SdlProducts.ProductID");
                 lSql.Append(" LEFT JOIN SdlProductTypes (NOLOCK) ON SdlProducts.ProductTypeID = SdlProductTypes.ProductTypeID");
                 lSql.Append(" WHERE SdReservations.DateArrival >= @StartDate AND SdReservations.DateDepart <= @EndDate AND SdReservations.IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.IsConfRoom = " + DatabaseHandler.SQLBoolean(false) + " AND C1.Lastname != 'Out of Service' ");

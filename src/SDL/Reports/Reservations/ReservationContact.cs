@@ -4,7 +4,7 @@ using System.Text; using SBase;
 using DatabaseHandlers;
 using System.Windows.Forms;
 using System.Data;
-using SdlUtils.Structs;
+using GarletorUtils.Structs;
 using TorteBex.ReportConverter;
 
 namespace TorteBex.Reservations
@@ -72,27 +72,27 @@ namespace TorteBex.Reservations
                 mExcelView.setColAlignment(mCol++, HorizontalAlignment.Left);
 
                 mExcelView.setColWidth(mCol, 15);
-                mExcelView.setCellValue(mRow, mCol, SdlUtils.SdlCache.ActiveVenue.ContactText1);
+                mExcelView.setCellValue(mRow, mCol, GarletorUtils.GarletorCache.ActiveVenue.ContactText1);
                 mExcelView.setColAlignment(mCol++, HorizontalAlignment.Left);
 
                 mExcelView.setColWidth(mCol, 15);
-                mExcelView.setCellValue(mRow, mCol, SdlUtils.SdlCache.ActiveVenue.ContactText2);
+                mExcelView.setCellValue(mRow, mCol, GarletorUtils.GarletorCache.ActiveVenue.ContactText2);
                 mExcelView.setColAlignment(mCol++, HorizontalAlignment.Left);
 
                 mExcelView.setColWidth(mCol, 15);
-                mExcelView.setCellValue(mRow, mCol, SdlUtils.SdlCache.ActiveVenue.ReservationText1);
+                mExcelView.setCellValue(mRow, mCol, GarletorUtils.GarletorCache.ActiveVenue.ReservationText1);
                 mExcelView.setColAlignment(mCol++, HorizontalAlignment.Left);
 
                 mExcelView.setColWidth(mCol, 15);
-                mExcelView.setCellValue(mRow, mCol, SdlUtils.SdlCache.ActiveVenue.ReservationText2);
+                mExcelView.setCellValue(mRow, mCol, GarletorUtils.GarletorCache.ActiveVenue.ReservationText2);
                 mExcelView.setColAlignment(mCol++, HorizontalAlignment.Left);
 
                 mExcelView.setColWidth(mCol, 15);
-                mExcelView.setCellValue(mRow, mCol, SdlUtils.SdlCache.ActiveVenue.ReservationText3);
+                mExcelView.setCellValue(mRow, mCol, GarletorUtils.GarletorCache.ActiveVenue.ReservationText3);
                 mExcelView.setColAlignment(mCol++, HorizontalAlignment.Left);
 
                 mExcelView.setColWidth(mCol, 15);
-                mExcelView.setCellValue(mRow, mCol, SdlUtils.SdlCache.ActiveVenue.ReservationText4);
+                mExcelView.setCellValue(mRow, mCol, GarletorUtils.GarletorCache.ActiveVenue.ReservationText4);
                 mExcelView.setColAlignment(mCol++, HorizontalAlignment.Left);
 
                 mRow++;
@@ -106,16 +106,16 @@ namespace TorteBex.Reservations
                 sql.Append(",C.TelNumberCell");
                 sql.Append(",C.EmailAddress");
                 sql.Append(",ISNULL(C.AddressPostalCity, C.AddressHomeCity)");
-                sql.Append(",(SELECT T.Name FROM " + SdlUtils.SdlCache.GetSharedTableName("SdlContactText1s") + " T (NOLOCK) WHERE T.ContactText1ID=C.ContactText1ID)");
-                sql.Append(",(SELECT M.Name FROM " + SdlUtils.SdlCache.GetSharedTableName("SdlMarketCategories") + " M (NOLOCK) WHERE M.MarketCategoryID=R.MarketCategoryID)");
+                sql.Append(",(SELECT T.Name FROM " + GarletorUtils.GarletorCache.GetSharedTableName("SdlContactText1s") + " T (NOLOCK) WHERE T.ContactText1ID=C.ContactText1ID)");
+                sql.Append(",(SELECT M.Name FROM " + GarletorUtils.GarletorCache.GetSharedTableName("SdlMarketCategories") + " M (NOLOCK) WHERE M.MarketCategoryID=R.MarketCategoryID)");
                 sql.Append(",R.UserField1");
                 sql.Append(",(SELECT T.Name FROM SdlReservationText3s T (NOLOCK) WHERE T.ReservationText3ID=R.ReservationText3ID)");
                 sql.Append(",R.UserField3");
                 sql.Append(",R.DateArrival");
                 sql.Append(",R.DateDepart");
-                sql.Append(",(SELECT T.Name FROM " + SdlUtils.SdlCache.GetSharedTableName("SdlContactText2s") + " T (NOLOCK) WHERE T.ContactText2ID=C.ContactText2ID)");
+                sql.Append(",(SELECT T.Name FROM " + GarletorUtils.GarletorCache.GetSharedTableName("SdlContactText2s") + " T (NOLOCK) WHERE T.ContactText2ID=C.ContactText2ID)");
                 sql.Append(" FROM SdReservations R (NOLOCK)");
-                sql.Append(" INNER JOIN " + SdlUtils.SdlCache.GetSharedTableName("SdContacts") + " C ON C.ContactID = R.ContactID");
+                sql.Append(" INNER JOIN " + GarletorUtils.GarletorCache.GetSharedTableName("SdContacts") + " C ON C.ContactID = R.ContactID");
 
                 sql.Append(" WHERE R.DateDepart > @StartDate AND R.DateArrival < @EndDate");
                 sql.Append(" AND R.IsActive = " + DatabaseHandler.SQLBoolean(true));
