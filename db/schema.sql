@@ -231,7 +231,8 @@ CREATE TABLE SdReservations (
     UserField1 NVARCHAR(255),
     UserField3 NVARCHAR(255),
     BalanceGuest MONEY,
-    BalanceCompany MONEY
+    BalanceCompany MONEY,
+    DepositPercentage DECIMAL(18,4)
 );
 
 CREATE TABLE SdlReferals (
@@ -289,7 +290,14 @@ CREATE TABLE SdTransactions (
     ChangeReason NVARCHAR(255),
     Conf_ReservationID INT,
     TransferedFrom_ReservationID INT,
-    Package_RateNameID INT
+    Package_RateNameID INT,
+    ChargedByUserID INT,
+    Change_UserID INT,
+    CashUpNumber INT,
+    Reversed_CashUpNumber INT,
+    DateCashedUp DATETIME,
+    ForexCurrencyID INT,
+    ForexAmount MONEY
 );
 
 CREATE TABLE SdInvoices (
@@ -337,7 +345,8 @@ CREATE TABLE GarletorExpenseTypes (
     ExpenseTypeID INT PRIMARY KEY,
     Name NVARCHAR(100),
     IsActive BIT,
-    ShowRefund BIT
+    ShowRefund BIT,
+    IsPayment BIT
 );
 
 CREATE VIEW SdlExpenseTypes AS SELECT * FROM GarletorExpenseTypes;
@@ -400,4 +409,15 @@ CREATE TABLE SdlContactText2s (
 CREATE TABLE SdlReservationText3s (
     ReservationText3ID INT PRIMARY KEY,
     Name NVARCHAR(100)
+);
+
+CREATE TABLE SxConsCashup (
+    ConsCashUpNumber INT,
+    CashUpNumber INT,
+    DateCashedUp DATETIME
+);
+
+CREATE TABLE GarletorCurrencies (
+    CurrencyID INT PRIMARY KEY,
+    Symbol NVARCHAR(10)
 );

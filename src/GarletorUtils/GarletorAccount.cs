@@ -39,5 +39,18 @@ namespace GarletorUtils
                 this.emailAddress = Utils.SQLObjectGetString(lRow[2]);
             }
         }
+
+        /// <summary>
+        /// The account's name; "" for no account.
+        /// </summary>
+        public static string GetName(int pAccountID)
+        {
+            List<DBParam> lParams = new List<DBParam> { new DBParam { Name = "@AccountID", DBType = DbType.Int32, Value = pAccountID } };
+            foreach (DataRow lRow in HelperClass.GetDataSetTable(HelperClass.GetDataSet2("SELECT Name FROM " + GarletorCache.GetSharedTableName("SdAccounts") + " WHERE AccountID = @AccountID", lParams)).Rows)
+            {
+                return Utils.SQLObjectGetString(lRow[0]);
+            }
+            return "";
+        }
     }
 }

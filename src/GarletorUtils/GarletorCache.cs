@@ -38,6 +38,7 @@ namespace GarletorUtils
         private static List<SdhProduct> mProducts;
         private static List<SdhProductType> mProductTypes;
         private static List<GarletorUser> mUsers;
+        private static List<SdhCurrency> mCurrencies;
 
         public static GarletorVenue ActiveVenue
         {
@@ -180,6 +181,39 @@ namespace GarletorUtils
         }
 
         /// <summary>
+        /// The foreign currencies the venue takes.
+        /// </summary>
+        public static List<SdhCurrency> Currencies
+        {
+            get
+            {
+                if (mCurrencies == null)
+                {
+                    mCurrencies = new List<SdhCurrency>();
+                    foreach (DataRow lRow in getRows("SELECT CurrencyID, Symbol FROM GarletorCurrencies ORDER BY CurrencyID"))
+                    {
+                        int lCurrencyID = Utils.SQLObjectGetId(lRow[0]);
+                        mCurrencies.Add(new SdhCurrency { CurrencyID = lCurrencyID, CurrencyNumber = lCurrencyID, Symbol = Utils.SQLObjectGetString(lRow[1]) });
+                    }
+                }
+                return mCurrencies;
+            }
+        }
+
+        /// <summary>
+        /// The expense types that are paid out of the till, as a list for SQL's IN: "(6,14)"; "(-1)" when there are none.
+        /// </summary>
+        public static string GetExpensePayments()
+        {
+            List<string> lIDs = new List<string>();
+            foreach (DataRow lRow in getRows("SELECT ExpenseTypeID FROM GarletorExpenseTypes WHERE IsPayment = 1 ORDER BY ExpenseTypeID"))
+            {
+                lIDs.Add(Utils.SQLObjectGetId(lRow[0]).ToString());
+            }
+            return "(" + (lIDs.Count > 0 ? string.Join(",", lIDs) : "-1") + ")";
+        }
+
+        /// <summary>
         /// Makes pVenueID the active venue and drops what was cached for the one before.
         /// </summary>
         public static void SetActiveVenue(int pVenueID)
@@ -191,6 +225,7 @@ namespace GarletorUtils
             mProducts = null;
             mProductTypes = null;
             mUsers = null;
+            mCurrencies = null;
             foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol, DefaultRateNameID, ContactText1, ContactText2, ReservationText1, ReservationText2, ReservationText3, ReservationText4 FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
             {
                 mActiveVenue = new GarletorVenue

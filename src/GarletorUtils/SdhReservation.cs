@@ -29,5 +29,13 @@ namespace GarletorUtils
                 this.BookedByContactID = Utils.SQLObjectGetId(lRow[2]);
             }
         }
+
+        /// <summary>
+        /// The guest contact of a reservation; -1 when there is none.
+        /// </summary>
+        public static int GetContactID(int pReservationID)
+        {
+            return new SdhReservation(pReservationID).ContactID;
+        }
     }
 }

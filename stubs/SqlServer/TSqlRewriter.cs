@@ -22,13 +22,16 @@ namespace SqlServer
     {
         private readonly List<IRewriteRule> mRules = new List<IRewriteRule>
         {
+            new ForXmlPathRule(),
             new TableHintRule(),
             new TopRule(),
             new StringConcatRule(),
             new DecimalDivisionRule(),
             new IsNullRule(),
             new DateAddRule(),
-            new DateDiffRule()
+            new DateDiffRule(),
+            new GetDateRule(),
+            new TempTableRule()
         };
 
         public List<Token> Rewrite(List<Token> pTokens, RewriteContext pContext)
@@ -452,6 +455,87 @@ namespace SqlServer
                 default:
                     throw new NotSupportedException("DATEDIFF(" + Tokenizer.ToSql(pArguments[0]) + ", …) is not supported by the SQL Server stand-in yet.");
             }
+        }
+    }
+
+    /// <summary>GETDATE() becomes the local date and time.</summary>
+    internal class GetDateRule : FunctionRule
+    {
+        protected override string FunctionName
+        {
+            get { return "GETDATE"; }
+        }
+
+        protected override List<Token> Replace(List<List<Token>> pArguments, RewriteContext pContext)
+        {
+            this.RequireArguments(pArguments, 0);
+            return Sql("datetime('now', 'localtime')");
+        }
+    }
+
+    /// <summary>#temp tables: CREATE TABLE #t becomes CREATE TEMP TABLE, and every #name is quoted for SQLite.</summary>
+    internal class TempTableRule : IRewriteRule
+    {
+        public List<Token> Apply(List<Token> pTokens, RewriteContext pContext)
+        {
+            for (int i = pTokens.Count - 1; i >= 0; i--)
+            {
+                if (pTokens[i].Kind != TokenKind.TempName) continue;
+                pTokens[i] = new Token(TokenKind.QuotedName, "\"" + pTokens[i].Text.Replace("\"", "\"\"") + "\"", pTokens[i].SpaceBefore);
+                if (i >= 2 && pTokens[i - 1].IsWord("TABLE") && pTokens[i - 2].IsWord("CREATE")) pTokens.Insert(i - 1, new Token(TokenKind.Word, "TEMP"));
+            }
+            return pTokens;
+        }
+    }
+
+    /// <summary>
+    /// The string-joining idiom SELECT expr [AS [text()]] FROM … FOR XML PATH('') becomes
+    /// SELECT group_concat(value, '') FROM (SELECT expr AS value FROM …), which keeps the inner ORDER BY.
+    /// </summary>
+    internal class ForXmlPathRule : IRewriteRule
+    {
+        private const string mValueName = "xml_path_value";
+
+        public List<Token> Apply(List<Token> pTokens, RewriteContext pContext)
+        {
+            for (int i = pTokens.Count - 4; i >= 0; i--)
+            {
+                if (!pTokens[i].IsWord("FOR") || !pTokens[i + 1].IsWord("XML") || !pTokens[i + 2].IsWord("PATH")) continue;
+                int close = pTokens[i + 3].Kind == TokenKind.OpenParen ? TSqlSyntax.MatchParen(pTokens, i + 3) : -1;
+                if (close != i + 5 || pTokens[i + 4].Kind != TokenKind.String || pTokens[i + 4].StringValue != "")
+                {
+                    throw new NotSupportedException("Only FOR XML PATH('') is supported by the SQL Server stand-in.");
+                }
+                int select = findSelect(pTokens, i);
+                int listStart = TSqlSyntax.SelectListStart(pTokens, select, i);
+                int listEnd = TSqlSyntax.SelectListEnd(pTokens, listStart, i);
+                if (TSqlSyntax.SplitTopLevel(pTokens, listStart, listEnd).Count != 1)
+                {
+                    throw new NotSupportedException("FOR XML PATH('') over more than one column is not supported by the SQL Server stand-in.");
+                }
+                var replacement = Tokenizer.Tokenize("SELECT group_concat(" + mValueName + ", '') FROM (");
+                replacement.AddRange(pTokens.GetRange(select, listStart - select));
+                replacement.AddRange(pTokens.GetRange(listStart, TSqlSyntax.ItemExpressionEnd(pTokens, listStart, listEnd) - listStart));
+                replacement.AddRange(TSqlSyntax.Words("AS", mValueName));
+                replacement.AddRange(pTokens.GetRange(listEnd, i - listEnd));
+                replacement.Add(new Token(TokenKind.CloseParen, ")"));
+                pTokens.RemoveRange(select, close - select + 1);
+                pTokens.InsertRange(select, replacement);
+            }
+            return pTokens;
+        }
+
+        /// <summary>The SELECT at the parenthesis level of the FOR at pFor.</summary>
+        private static int findSelect(List<Token> pTokens, int pFor)
+        {
+            int depth = 0;
+            for (int i = pFor - 1; i >= 0; i--)
+            {
+                if (pTokens[i].Kind == TokenKind.CloseParen) depth++;
+                else if (pTokens[i].Kind == TokenKind.OpenParen && --depth < 0) break;
+                else if (depth == 0 && pTokens[i].IsWord("SELECT")) return i;
+            }
+            throw new FormatException("FOR XML PATH without its SELECT.");
         }
     }
 }
