@@ -127,6 +127,9 @@ CREATE TABLE GarletorStorageAreas (
     Name NVARCHAR(100)
 );
 
+-- What is left of each delivery (or transfer, StockTransferID) into a storage area. BalanceAvail is in the product's
+-- base units (ml, mg or units); UnitPrice is per unit of the product (per litre or kg for a bulk product, per bottle
+-- of SalesQuantity ml for a measured one).
 CREATE TABLE GarletorGoodsOnHand (
     ProductID INT,
     StorageAreaID INT,
