@@ -85,7 +85,8 @@ CREATE TABLE GarletorProducts (
     SmallUnitsProductID INT NOT NULL DEFAULT -1,
     CostPrice MONEY NOT NULL DEFAULT 0,
     Responsible_UserID INT,
-    DispSequence INT
+    DispSequence INT,
+    ProfitMargin DECIMAL(18,4)
 );
 
 CREATE TABLE GarletorProductTypes (
@@ -95,7 +96,8 @@ CREATE TABLE GarletorProductTypes (
     IsActive BIT NOT NULL DEFAULT 1,
     StorageAreas INT,
     Is24Hours BIT,
-    Description NVARCHAR(255)
+    Description NVARCHAR(255),
+    GLCode NVARCHAR(50)
 );
 
 CREATE TABLE GarletorSubCategories (
@@ -300,7 +302,15 @@ CREATE TABLE SdTransactions (
     Reversed_CashUpNumber INT,
     DateCashedUp DATETIME,
     ForexCurrencyID INT,
-    ForexAmount MONEY
+    ForexAmount MONEY,
+    UnitPrice MONEY,
+    StorageAreaID INT,
+    TerminalID INT,
+    CategoryID INT,
+    PosRuleCategoryID INT,
+    POSRateRuleID INT,
+    POSRateRuleLinkID INT,
+    PromotionalValue MONEY
 );
 
 CREATE TABLE SdInvoices (
@@ -423,4 +433,57 @@ CREATE TABLE SxConsCashup (
 CREATE TABLE GarletorCurrencies (
     CurrencyID INT PRIMARY KEY,
     Symbol NVARCHAR(10)
+);
+
+CREATE TABLE GarletorGoodsReceivedHeader (
+    OrderNumber NVARCHAR(50) PRIMARY KEY,
+    DateTimeReceived DATETIME,
+    InvoiceNumber NVARCHAR(50),
+    SupplierID INT,
+    StorageAreaID INT,
+    ReceivingUserID INT,
+    DiscountAmount MONEY,
+    DiscountIncTax BIT,
+    DeliveryCost MONEY,
+    DeliveryCostInclTax BIT,
+    InvoiceAmount MONEY,
+    InvTaxTotal MONEY,
+    CurrencyNumber INT,
+    ForeignRate DECIMAL(18,4)
+);
+
+CREATE VIEW SdlGoodsReceivedHeader AS SELECT * FROM GarletorGoodsReceivedHeader;
+
+CREATE TABLE GarletorGoodsReceivedDetail (
+    OrderNumber NVARCHAR(50),
+    ProductID INT,
+    UnitPrice MONEY,
+    NumUnitsReceived DECIMAL(18,4),
+    NumUnitsReturned DECIMAL(18,4) NOT NULL DEFAULT 0,
+    TaxPerc DECIMAL(18,4)
+);
+
+CREATE VIEW SdlGoodsReceivedDetail AS SELECT * FROM GarletorGoodsReceivedDetail;
+
+CREATE TABLE GarletorPOSRevenueCentres (
+    POSRevenueID INT PRIMARY KEY,
+    Name NVARCHAR(100)
+);
+
+CREATE TABLE SdPOSTerminals (
+    TerminalNo INT PRIMARY KEY,
+    RevGroup INT
+);
+
+-- A revenue centre's income budget for one month (CalcBudgets).
+CREATE TABLE GarletorBudgets (
+    POSRevenueID INT,
+    YearVal INT,
+    MonthVal INT,
+    Amount MONEY
+);
+
+CREATE TABLE SxPOSRateRules (
+    LinkID INT,
+    ReplaceValue2 DECIMAL(18,4)
 );

@@ -214,7 +214,7 @@ namespace TorteBex
 
         public void setCellFormat(int pRow, int pCol, string pNumberFormat)
         {
-            styleCell(pRow, pCol, s => s.NumberFormat.Format = pNumberFormat);
+            styleCell(pRow, pCol, s => s.NumberFormat.Format = cleanNumberFormat(pNumberFormat));
         }
 
         public void setCellFormatText(int pRow, int pCol)
@@ -224,7 +224,7 @@ namespace TorteBex
 
         public void setRowFormat(int pRow, string pNumberFormat)
         {
-            styleRow(pRow, s => s.NumberFormat.Format = pNumberFormat);
+            styleRow(pRow, s => s.NumberFormat.Format = cleanNumberFormat(pNumberFormat));
         }
 
         public void setRowFormatText(int pRow)
@@ -234,7 +234,7 @@ namespace TorteBex
 
         public void setColFormat(int pCol, string pNumberFormat)
         {
-            styleCol(pCol, s => s.NumberFormat.Format = pNumberFormat);
+            styleCol(pCol, s => s.NumberFormat.Format = cleanNumberFormat(pNumberFormat));
         }
 
         public void setColFormatText(int pCol)
@@ -602,6 +602,14 @@ namespace TorteBex
         #endregion Charts
 
         #region Helpers
+
+        // A number format that starts with a bare currency symbol ("R 0.00") gets the symbol quoted: Excel takes letters in a
+        // format only quoted, and the reports write the venue's symbol bare.
+        private static string cleanNumberFormat(string pNumberFormat)
+        {
+            var lMatch = Regex.Match(pNumberFormat ?? "", @"^([^\s""\\\[0#?.,;:/@%]*[A-Za-z][^\s""\\\[0#?.,;:/@%]*\s*)(?=[0#?])");
+            return lMatch.Success ? "\"" + lMatch.Groups[1].Value + "\"" + pNumberFormat.Substring(lMatch.Length) : pNumberFormat;
+        }
 
         private string buildCurrencyFormat(string pCurrencySymbol, string pAmountFormat)
         {

@@ -377,6 +377,15 @@ namespace GarletorUtils
             return Utils.SQLObjectGetDecimal(lRows[0][0]) / pBalance;
         }
 
+        /// <summary>
+        /// The name of an account (company, agent or supplier); "" when there is none with that id.
+        /// </summary>
+        public static string GetAccountName(int pAccountID)
+        {
+            int lIndex = Accounts.FindIndex(a => a.mAccountID == pAccountID);
+            return lIndex >= 0 ? Accounts[lIndex].mName : "";
+        }
+
         public static string GetStorageAreaName(int pStorageAreaID)
         {
             return firstString("SELECT Name FROM GarletorStorageAreas WHERE AreaID = " + pStorageAreaID.ToString());

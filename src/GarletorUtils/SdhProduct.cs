@@ -63,5 +63,15 @@ namespace GarletorUtils
                 "SELECT TOP 1 UnitPrice FROM GarletorGoodsOnHand WHERE ProductID = @ProductID AND StockTransferID IS NULL ORDER BY DateTimeReceived DESC", lParams));
             return lTable.Rows.Count == 0 ? 0 : Utils.SQLObjectGetDecimal(lTable.Rows[0][0]);
         }
+
+        /// <summary>
+        /// The average unit price (excl.) the product was received at on goods-received notes; 0 if it never came in.
+        /// </summary>
+        public static decimal GetProductAveragePrice(int pProductID)
+        {
+            List<DBParam> lParams = new List<DBParam> { new DBParam { Name = "@ProductID", DBType = DbType.Int32, Value = pProductID } };
+            DataTable lTable = HelperClass.GetDataSetTable(HelperClass.GetDataSet2("SELECT AVG(UnitPrice) FROM GarletorGoodsReceivedDetail WHERE ProductID = @ProductID", lParams));
+            return Utils.SQLObjectGetDecimal(lTable.Rows[0][0]);
+        }
     }
 }

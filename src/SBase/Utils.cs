@@ -62,6 +62,14 @@ namespace SBase
             return "DATEADD(dd, DATEDIFF(dd, 0, " + pSQLExpression + "), 0)";
         }
 
+        /// <summary>
+        /// An id as it is written into SQL text, as the value compared with an id column.
+        /// </summary>
+        public static string SQLSetIdParm(int pID)
+        {
+            return SQLSetIdStr(pID);
+        }
+
         public static string ToHtmlColor(this Color pColor)
         {
             return ColorTranslator.ToHtml(pColor);

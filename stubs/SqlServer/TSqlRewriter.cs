@@ -31,7 +31,10 @@ namespace SqlServer
             new DateAddRule(),
             new DateDiffRule(),
             new GetDateRule(),
-            new TempTableRule()
+            new TempTableRule(),
+            new DatePartFunctionRule("YEAR", "%Y"),
+            new DatePartFunctionRule("MONTH", "%m"),
+            new DatePartFunctionRule("DAY", "%d")
         };
 
         public List<Token> Rewrite(List<Token> pTokens, RewriteContext pContext)
@@ -455,6 +458,30 @@ namespace SqlServer
                 default:
                     throw new NotSupportedException("DATEDIFF(" + Tokenizer.ToSql(pArguments[0]) + ", …) is not supported by the SQL Server stand-in yet.");
             }
+        }
+    }
+
+    /// <summary>YEAR(date), MONTH(date) and DAY(date) become that part of the date as an integer.</summary>
+    internal class DatePartFunctionRule : FunctionRule
+    {
+        private readonly string mFunctionName;
+        private readonly string mFormat;
+
+        public DatePartFunctionRule(string pFunctionName, string pFormat)
+        {
+            this.mFunctionName = pFunctionName;
+            this.mFormat = pFormat;
+        }
+
+        protected override string FunctionName
+        {
+            get { return this.mFunctionName; }
+        }
+
+        protected override List<Token> Replace(List<List<Token>> pArguments, RewriteContext pContext)
+        {
+            this.RequireArguments(pArguments, 1);
+            return Sql("CAST(strftime('" + this.mFormat + "', {0}) AS INTEGER)", DateParts.DateArgument(pArguments[0]));
         }
     }
 

@@ -6,7 +6,6 @@ using DatabaseHandlers;
 using GarletorUtils.Structs;
 using System.Windows.Forms;
 using GarletorUtils;
-using GarletorUtils.Classes;
 using SBase;
 
 namespace TorteBex.POS_And_Stock
@@ -138,7 +137,7 @@ namespace TorteBex.POS_And_Stock
 
                 excelView.setColFormat(3, excelView.getCurrencyFormat());
 
-                if (resultTable.Rows[pDx].ItemArray[5] != DBNull.Value)
+                if (resultTable.Rows[pDx].ItemArray[6] != DBNull.Value)
                 {
                     excelView.setCellValue(row, 3, Convert.ToDecimal(resultTable.Rows[pDx].ItemArray[6]));
 

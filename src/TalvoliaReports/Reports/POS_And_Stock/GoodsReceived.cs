@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using SdlUtils;
-using SdlUtils.Structs;
+using GarletorUtils;
+using GarletorUtils.Structs;
 using System.Data;
 using SBase;
 
@@ -27,7 +27,7 @@ namespace TorteBex.POS_And_Stock
             row = 1;
             col = 1;
 
-            string acctTable = SdlCache.GetSharedTableName("SdAccounts");
+            string acctTable = GarletorCache.GetSharedTableName("SdAccounts");
 
             String qry = "";
             List<DBParam> param = new List<DBParam>();
@@ -67,6 +67,7 @@ namespace TorteBex.POS_And_Stock
 
             foreach (DataRow dr in dt.Rows)
             {
+                col = 1;
                 if (Convert.ToInt32(dr[9]) > 0)
                 {
                     excelView.setRowFontBold(row);
@@ -150,14 +151,14 @@ namespace TorteBex.POS_And_Stock
                     col++;
 
                     int currNum = dr[13] == DBNull.Value ? -1 : Convert.ToInt32(dr[13]);
-                    string currSymbol = SdlCache.ActiveVenue.CurrencySymbol;
+                    string currSymbol = GarletorCache.ActiveVenue.CurrencySymbol;
 
                     if (currNum > 0)
                     {
                         if (currList == null)
-                            currList = SdlCache.Currencies;
+                            currList = GarletorCache.Currencies;
 
-                        if (!SdlCache.ListIsNullOrEmpty(currList))
+                        if (!GarletorCache.ListIsNullOrEmpty(currList))
                         {
                             for (int i = 0; i < currList.Count; i++)
                             {
@@ -192,9 +193,9 @@ namespace TorteBex.POS_And_Stock
                     excelView.setColFormat(6, excelView.getCurrencyFormat());
                     excelView.setCellValue(row, 6, Utils.SQLObjectGetDecimal(dr[4]));
                     excelView.setCellValue(row, 7, Utils.SQLGetObjectBoolean(dr[11]) ? "Inclusive" : "Exclusive");
-                    excelView.setCellValue(row, 8, SdlCache.GetAccountName(Utils.SQLObjectGetId(dr[5])));
-                    excelView.setCellValue(row, 9, SdlCache.GetStorageAreaName(Utils.SQLObjectGetId(dr[6])));
-                    excelView.setCellValue(row, 10, SdlCache.UserDisplayName(Utils.SQLObjectGetId(dr[7])));
+                    excelView.setCellValue(row, 8, GarletorCache.GetAccountName(Utils.SQLObjectGetId(dr[5])));
+                    excelView.setCellValue(row, 9, GarletorCache.GetStorageAreaName(Utils.SQLObjectGetId(dr[6])));
+                    excelView.setCellValue(row, 10, GarletorCache.UserDisplayName(Utils.SQLObjectGetId(dr[7])));
                     excelView.setColFormat(11,excelView.getCurrencyFormat());
                     excelView.setCellValue(row, 11, Utils.SQLObjectGetDecimal(dr[8]));
 
@@ -254,7 +255,7 @@ namespace TorteBex.POS_And_Stock
                     {
                         if (dr[1].ToString() == dr2[0].ToString())
                         {
-                            SdhProduct product = SdlCache.GetProduct(Utils.SQLObjectGetId(dr2[1]));
+                            SdhProduct product = GarletorCache.GetProduct(Utils.SQLObjectGetId(dr2[1]));
                             decimal total = Utils.SQLObjectGetDecimal(dr2[3]) * Convert.ToDecimal(dr2[2]);
 
                             excelView.setCellAlignment(row, 5, HorizontalAlignment.Right);
@@ -268,11 +269,11 @@ namespace TorteBex.POS_And_Stock
                             SdhProduct mainRelProduct = null;
                             decimal unitsOrdered = Convert.ToDecimal(dr2[2]);
 
-                            SdlCache.doStockProductFractionUnits(product, ref unitsOrdered, ref fraction, ref mainRelProduct);
+                            GarletorCache.doStockProductFractionUnits(product, ref unitsOrdered, ref fraction, ref mainRelProduct);
                             excelView.setCellValue(row, 2, unitsOrdered.ToString() + " x "
-                                + SdlCache.GetProductMeasurementString(product));
+                                + GarletorCache.GetProductMeasurementString(product));
                             excelView.setCellValue(row, 3, fraction > 0 ? fraction.ToString() 
-                                + (mainRelProduct != null ? " x " + SdlCache.GetProductMeasurementString(mainRelProduct) : "") : "");
+                                + (mainRelProduct != null ? " x " + GarletorCache.GetProductMeasurementString(mainRelProduct) : "") : "");
                             
 
                             decimal percentage = Utils.SQLObjectGetDecimal(dr2[4]);
@@ -286,7 +287,7 @@ namespace TorteBex.POS_And_Stock
                             excelView.setCellValue(row, 7, total);
                             decimal unitsReturned = Convert.ToDecimal(dr2[5]);
                             excelView.setCellValue(row, 8, unitsReturned.ToString() + " x "
-                                + SdlCache.GetProductMeasurementString(product));
+                                + GarletorCache.GetProductMeasurementString(product));
 
                             row++;
                         }

@@ -5,11 +5,9 @@ using System.Drawing;
 using System.Linq;
 using System.Data;
 
-using SharedClasses;
 using GarletorUtils;
 using GarletorUtils.Structs;
 using TorteBex.ReportConverter;
-using SBase = CALRANIXSharedClasses.Basic;
 
 namespace TorteBex.POS_And_Stock
 {
