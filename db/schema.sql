@@ -11,7 +11,8 @@ CREATE TABLE SdVenues (
     ReservationText1 NVARCHAR(50),
     ReservationText2 NVARCHAR(50),
     ReservationText3 NVARCHAR(50),
-    ReservationText4 NVARCHAR(50)
+    ReservationText4 NVARCHAR(50),
+    ExportPath NVARCHAR(255)
 );
 
 CREATE TABLE SdUsers (
@@ -310,7 +311,19 @@ CREATE TABLE SdTransactions (
     PosRuleCategoryID INT,
     POSRateRuleID INT,
     POSRateRuleLinkID INT,
-    PromotionalValue MONEY
+    PromotionalValue MONEY,
+    Tax2 MONEY,
+    Tax3 MONEY,
+    Tax4 MONEY,
+    Tax5 MONEY,
+    Tax1Perc DECIMAL(18,4),
+    Tax2Perc DECIMAL(18,4),
+    Tax3Perc DECIMAL(18,4),
+    Tax4Perc DECIMAL(18,4),
+    Tax5Perc DECIMAL(18,4),
+    DateChanged DATETIME,
+    MonthEndID INT,
+    Reversed_MonthEndID INT
 );
 
 CREATE TABLE SdInvoices (
@@ -345,7 +358,8 @@ CREATE TABLE SdlAccountTypes (
 CREATE TABLE GarletorPaymentTypes (
     PaymentTypeID INT PRIMARY KEY,
     Name NVARCHAR(50),
-    Description NVARCHAR(100)
+    Description NVARCHAR(100),
+    GLCode NVARCHAR(50)
 );
 
 CREATE VIEW SdlPaymentTypes AS SELECT * FROM GarletorPaymentTypes;
@@ -359,14 +373,16 @@ CREATE TABLE GarletorExpenseTypes (
     Name NVARCHAR(100),
     IsActive BIT,
     ShowRefund BIT,
-    IsPayment BIT
+    IsPayment BIT,
+    GLCode NVARCHAR(50)
 );
 
 CREATE VIEW SdlExpenseTypes AS SELECT * FROM GarletorExpenseTypes;
 
 CREATE TABLE GarletorLevies (
     LevyID INT PRIMARY KEY,
-    Name NVARCHAR(100)
+    Name NVARCHAR(100),
+    GLCode NVARCHAR(50)
 );
 
 CREATE VIEW SdlLevies AS SELECT * FROM GarletorLevies;
@@ -486,4 +502,17 @@ CREATE TABLE GarletorBudgets (
 CREATE TABLE SxPOSRateRules (
     LinkID INT,
     ReplaceValue2 DECIMAL(18,4)
+);
+
+-- A month end: MonthEndDate is the last second of the month (yyyy-MM-dd 23:59:59).
+CREATE TABLE GarletorMonthEnds (
+    MonthEndID INT PRIMARY KEY,
+    MonthEndDate DATETIME,
+    OpenBalance MONEY
+);
+
+-- A day end (sales reconciliation).
+CREATE TABLE SdSalesRecon (
+    SalesReconID INT PRIMARY KEY,
+    SalesReconDate DATETIME
 );

@@ -56,4 +56,29 @@ namespace GarletorUtils.Enums
         Unavailable = 5,
         Forgotten = 6
     }
+
+    /// <summary>
+    /// Fixed expense types of the PMS, as SdTransactions.ExpenseTypeID: commission owed to the booking company (2),
+    /// commission paid out (6) and commission written off (14).
+    /// </summary>
+    public enum ExpenseTypes
+    {
+        kCommissionReceivable = 2,
+        Commission = 6,
+        kCommissionReceivablePaid = 6,
+        CommissionWriteOff = 14,
+        kCommissionReceivableWriteOff = 14
+    }
+
+    /// <summary>
+    /// The columns of the month-end cash-flow analysis.
+    /// </summary>
+    public enum cashFlowTypes
+    {
+        DepositRecieved,
+        PaymentRecieved,
+        CommissionPaid,
+        CommissionWriteOff,
+        Refunds
+    }
 }

@@ -39,6 +39,7 @@ namespace GarletorUtils
         private static List<SdhProductType> mProductTypes;
         private static List<GarletorUser> mUsers;
         private static List<SdhCurrency> mCurrencies;
+        private static List<GarletorExpenseType> mExpenseTypes;
 
         public static GarletorVenue ActiveVenue
         {
@@ -74,6 +75,22 @@ namespace GarletorUtils
                     }
                 }
                 return mRateNames;
+            }
+        }
+
+        public static List<GarletorExpenseType> ExpenseTypes
+        {
+            get
+            {
+                if (mExpenseTypes == null)
+                {
+                    mExpenseTypes = new List<GarletorExpenseType>();
+                    foreach (DataRow lRow in getRows("SELECT ExpenseTypeID, Name, IsActive, ShowRefund FROM GarletorExpenseTypes ORDER BY ExpenseTypeID"))
+                    {
+                        mExpenseTypes.Add(new GarletorExpenseType { ExpenseTypeID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), IsActive = Utils.SQLGetObjectBoolean(lRow[2]), ShowAsRefund = Utils.SQLGetObjectBoolean(lRow[3]) });
+                    }
+                }
+                return mExpenseTypes;
             }
         }
 
@@ -226,7 +243,8 @@ namespace GarletorUtils
             mProductTypes = null;
             mUsers = null;
             mCurrencies = null;
-            foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol, DefaultRateNameID, ContactText1, ContactText2, ReservationText1, ReservationText2, ReservationText3, ReservationText4 FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
+            mExpenseTypes = null;
+            foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol, DefaultRateNameID, ContactText1, ContactText2, ReservationText1, ReservationText2, ReservationText3, ReservationText4, ExportPath FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
             {
                 mActiveVenue = new GarletorVenue
                 {
@@ -239,7 +257,8 @@ namespace GarletorUtils
                     ReservationText1 = Utils.SQLObjectGetString(lRow[6]),
                     ReservationText2 = Utils.SQLObjectGetString(lRow[7]),
                     ReservationText3 = Utils.SQLObjectGetString(lRow[8]),
-                    ReservationText4 = Utils.SQLObjectGetString(lRow[9])
+                    ReservationText4 = Utils.SQLObjectGetString(lRow[9]),
+                    ExportPath = Utils.SQLObjectGetString(lRow[10])
                 };
             }
         }

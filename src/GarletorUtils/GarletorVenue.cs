@@ -89,5 +89,7 @@ namespace GarletorUtils
         public string ReservationText2;
         public string ReservationText3;
         public string ReservationText4;
+        /// <summary>The folder that the Pastel export writes its files into.</summary>
+        public string ExportPath;
     }
 }

@@ -155,4 +155,46 @@ namespace GarletorUtils.Structs
         public decimal BalanceCompany;
         public decimal TotOutstanding;
     }
+
+    /// <summary>
+    /// One row of the month-end cash-flow analysis: a reservation or account with what it received and paid out.
+    /// </summary>
+    public struct cashFlowReportRow
+    {
+        public int reservationID;
+        public int accountID;
+        public DateTime arrive;
+        public DateTime depart;
+        public string guest;
+        public string account;
+        public string description;
+        public decimal DepRec;
+        public decimal PayRec;
+        public decimal CommPaid;
+        public decimal CommWriteOff;
+        public List<expenseType> Refunds;
+    }
+
+    /// <summary>
+    /// An amount of one expense type.
+    /// </summary>
+    public struct expenseType
+    {
+        public int expTypeID;
+        public decimal amount;
+    }
+
+    /// <summary>
+    /// A payment or expense on a debtor account with the part of it that no invoice takes up yet.
+    /// </summary>
+    public struct DebtorsUnallocatedStruct
+    {
+        public string CompanyName;
+        public DateTime BankDate;
+        public DateTime DateEffective;
+        public DateTime DateCreated;
+        public string Comments;
+        public decimal UnallocatedAmount;
+        public decimal TotalAmountReceived;
+    }
 }

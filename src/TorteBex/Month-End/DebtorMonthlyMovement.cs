@@ -88,7 +88,7 @@ namespace TorteBex.Month_End
 
             getDebtorsMovement(pMonthEndID, lMonthEndDate, lOpenBal);
 
-            return TorteBex.ReportConverter.Converter.ConvertFromExcel(mExcelView, "Month End Balance", sumInfo);
+            return TorteBex.ReportConverter.Converter.ConvertFromExcel(mExcelView, "Month End Balance", sumInfo, lMonthEndDate, lMonthEndDate);
         }
 
         private DateTime getMonthEndDate(int pMonthEndID)

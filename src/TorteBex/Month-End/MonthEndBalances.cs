@@ -9,7 +9,6 @@ namespace TorteBex.Month_End
     using GarletorUtils;
     using GarletorUtils.Structs;
 
-    using DataSet = DatabaseHandlers.DBParameters.DataSet;
     using Utils = SBase.Utils;
 
     public class MonthEndBalances
@@ -201,7 +200,7 @@ namespace TorteBex.Month_End
                 foreach (DataRow aRow in HelperClass.GetDataSetTable(HelperClass.GetDataSet1(
                     " SELECT " +
                         "(SELECT TOP 1 SUM(tc.Amount) FROM SdTransactions tc (NOLOCK) " + GarletorPastelExport.GetChargesSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "tc") + " AND tc.AccountID IS NULL AND tc.ReservationID IS NULL)," +
-                        "(SELECT TOP 1 SUM(l.Amount) FROM SdTransactions l (NOLOCK) " + GarletorPastelExport.GetLeviesSQL(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "l") + " AND l.AccountID IS NULL AND l.ReservationID IS NULL)," +
+                        "(SELECT TOP 1 SUM(l.Amount) FROM SdTransactions l (NOLOCK) " + GarletorPastelExport.GetLeviesSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "l") + " AND l.AccountID IS NULL AND l.ReservationID IS NULL)," +
                         "(SELECT TOP 1 SUM(e.Amount) FROM SdTransactions e (NOLOCK) " + GarletorPastelExport.GetExpensesSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "e") + " AND e.AccountID IS NULL AND e.ReservationID IS NULL)," +
                         "(SELECT TOP 1 SUM(p.Amount) FROM SdTransactions p (NOLOCK) " + GarletorPastelExport.GetPaymentsSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "p") + " AND p.AccountID IS NULL AND p.ReservationID IS NULL)," +
                         "(SELECT TOP 1 (SUM(r.Amount) * -1) FROM SdTransactions r (NOLOCK) " + GarletorPastelExport.GetReversalsSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions.", "r.") + " AND r.AccountID IS NULL AND r.ReservationID IS NULL)," +
@@ -242,7 +241,7 @@ namespace TorteBex.Month_End
                         "(SELECT TOP 1 DateArrival FROM SdReservations r (NOLOCK) WHERE r.ReservationID=t.ReservationID)," +
                         "(SELECT TOP 1 DateDepart FROM SdReservations r (NOLOCK) WHERE r.ReservationID=t.ReservationID)," +
                         "(SELECT TOP 1 SUM(tc.Amount) FROM SdTransactions tc (NOLOCK) " + GarletorPastelExport.GetChargesSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "tc") + " AND tc.AccountID IS NULL AND tc.ReservationID=t.ReservationID)," +
-                        "(SELECT TOP 1 SUM(l.Amount) FROM SdTransactions l (NOLOCK) " + GarletorPastelExport.GetLeviesSQL(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "l") + " AND l.AccountID IS NULL AND l.ReservationID=t.ReservationID)," +
+                        "(SELECT TOP 1 SUM(l.Amount) FROM SdTransactions l (NOLOCK) " + GarletorPastelExport.GetLeviesSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "l") + " AND l.AccountID IS NULL AND l.ReservationID=t.ReservationID)," +
                         "(SELECT TOP 1 SUM(e.Amount) FROM SdTransactions e (NOLOCK) " + GarletorPastelExport.GetExpensesSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "e") + " AND e.AccountID IS NULL AND e.ReservationID=t.ReservationID)," +
                         "(SELECT TOP 1 SUM(p.Amount) FROM SdTransactions p (NOLOCK) " + GarletorPastelExport.GetPaymentsSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "p") + " AND p.AccountID IS NULL AND p.ReservationID=t.ReservationID)," +
                         "(SELECT TOP 1 (SUM(r.Amount) * -1) FROM SdTransactions r (NOLOCK) " + GarletorPastelExport.GetReversalsSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions.", "r.") + " AND r.AccountID IS NULL AND r.ReservationID=t.ReservationID)," +
@@ -289,7 +288,7 @@ namespace TorteBex.Month_End
                         "t.AccountID," +
                         "(SELECT TOP 1 a.Name FROM " + GarletorCache.GetSharedTableName("SdAccounts") + " a (NOLOCK) WHERE a.AccountID=t.AccountID)," +
                         "(SELECT TOP 1 SUM(tc.Amount) FROM SdTransactions tc (NOLOCK) " + GarletorPastelExport.GetChargesSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "tc") + " AND tc.AccountID=t.AccountID)," +
-                        "(SELECT TOP 1 SUM(l.Amount) FROM SdTransactions l (NOLOCK) " + GarletorPastelExport.GetLeviesSQL(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "l") + " AND l.AccountID=t.AccountID)," +
+                        "(SELECT TOP 1 SUM(l.Amount) FROM SdTransactions l (NOLOCK) " + GarletorPastelExport.GetLeviesSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "l") + " AND l.AccountID=t.AccountID)," +
                         "(SELECT TOP 1 SUM(e.Amount) FROM SdTransactions e (NOLOCK) " + GarletorPastelExport.GetExpensesSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "e") + " AND e.AccountID=t.AccountID)," +
                         "(SELECT TOP 1 SUM(p.Amount) FROM SdTransactions p (NOLOCK) " + GarletorPastelExport.GetPaymentsSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions", "p") + " AND p.AccountID=t.AccountID)," +
                         "(SELECT TOP 1 (SUM(r.Amount) * -1) FROM SdTransactions r (NOLOCK) " + GarletorPastelExport.GetReversalsSQLWhere(pMonthEndID, pMonthEndToID).Replace("SdTransactions.", "r.") + " AND r.AccountID=t.AccountID)," +

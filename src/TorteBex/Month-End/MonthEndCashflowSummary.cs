@@ -8,7 +8,6 @@ namespace TorteBex.Month_End
     using GarletorUtils;
     using GarletorUtils.Structs;
 
-    using DataSet = DatabaseHandlers.DBParameters.DataSet;
     using Utils = SBase.Utils;
 
     public class MonthEndCashflowSummary
