@@ -87,7 +87,8 @@ CREATE TABLE GarletorProducts (
     CostPrice MONEY NOT NULL DEFAULT 0,
     Responsible_UserID INT,
     DispSequence INT,
-    ProfitMargin DECIMAL(18,4)
+    ProfitMargin DECIMAL(18,4),
+    GLCode NVARCHAR(20)
 );
 
 CREATE TABLE GarletorProductTypes (
@@ -465,7 +466,8 @@ CREATE TABLE GarletorGoodsReceivedHeader (
     InvoiceAmount MONEY,
     InvTaxTotal MONEY,
     CurrencyNumber INT,
-    ForeignRate DECIMAL(18,4)
+    ForeignRate DECIMAL(18,4),
+    Pastel_ExportID INT
 );
 
 CREATE VIEW SdlGoodsReceivedHeader AS SELECT * FROM GarletorGoodsReceivedHeader;

@@ -137,7 +137,15 @@ namespace TorteBex
                 case TypeCode.Single:
                 case TypeCode.Double:
                 case TypeCode.Decimal:
-                    lCell.SetValue(Convert.ToDouble(pValue, CultureInfo.InvariantCulture));
+                    // As in Excel, a number entered into a text-formatted cell is kept as its text.
+                    if (isTextFormat(lCell))
+                    {
+                        lCell.SetValue(Convert.ToString(pValue, CultureInfo.InvariantCulture));
+                    }
+                    else
+                    {
+                        lCell.SetValue(Convert.ToDouble(pValue, CultureInfo.InvariantCulture));
+                    }
                     break;
                 case TypeCode.DateTime:
                     lCell.SetValue((DateTime)pValue);
@@ -622,7 +630,7 @@ namespace TorteBex
         private static void setCellText(global::ClosedXML.Excel.IXLCell pCell, string pText)
         {
             double lNumber;
-            var lIsText = pCell.Style.NumberFormat.Format == "@" || pCell.Style.NumberFormat.NumberFormatId == 49 || Regex.IsMatch(pText, @"^\s*0\d");
+            var lIsText = isTextFormat(pCell) || Regex.IsMatch(pText, @"^\s*0\d");
             if (!lIsText && double.TryParse(pText, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out lNumber)
                 && !double.IsNaN(lNumber) && !double.IsInfinity(lNumber))
             {
@@ -632,6 +640,11 @@ namespace TorteBex
             {
                 pCell.SetValue(pText);
             }
+        }
+
+        private static bool isTextFormat(global::ClosedXML.Excel.IXLCell pCell)
+        {
+            return pCell.Style.NumberFormat.Format == "@" || pCell.Style.NumberFormat.NumberFormatId == 49;
         }
 
         private void setFormula(int pRow, int pCol, string pFormula)

@@ -272,6 +272,14 @@ namespace GarletorUtils
         }
 
         /// <summary>
+        /// True when the expense type is one that pays money back (shown as a refund).
+        /// </summary>
+        public static bool IsRefund(int pExpenseTypeID)
+        {
+            return ExpenseTypes.Exists(e => e.ExpenseTypeID == pExpenseTypeID && e.ShowAsRefund);
+        }
+
+        /// <summary>
         /// SQL predicate that holds for the deposits among the transactions of pTableName (a table name or alias):
         /// payments taken before the day they take effect on.
         /// </summary>

@@ -27,6 +27,77 @@ namespace TorteBex.Tests
             "[{\"Debtor\":\"Acme Tours\",\"GLCode\":\"8400\",\"TotalCredit\":\"-500.00\",\"SubRowDropDownName\":\"Cash\"}," +
             "{\"Debtor\":\"Elsewhere\",\"GLCode\":\"9999\",\"TotalCredit\":\"-1.00\",\"SubRowDropDownName\":\"Not printed\"}]]}";
 
+        private const string cClosedTransactions =
+            "INSERT INTO SdAccounts (AccountID, Name, AccountTypeID, IsActive) VALUES (2, 'Acme Tours', 2, 1), (4, 'Fresh Foods', 3, 1);" +
+            "INSERT INTO SdContacts (ContactID, Firstname, Lastname) VALUES (5, 'Jane', 'Smith'), (6, 'Tom', 'Reed');" +
+            "INSERT INTO SdReservations (ReservationID, VenueID, ContactID) VALUES (10, 1, 5), (11, 1, 6);" +
+            "INSERT INTO GarletorProducts (ProductID, Name, GLCode) VALUES (100, 'Accommodation', '1000'), (101, 'Breakfast', '1100');" +
+            "INSERT INTO GarletorPaymentTypes (PaymentTypeID, Name, Description, GLCode) VALUES (1, 'Cash', 'Cash', '8400'), (2, 'EFT', 'Bank transfer', '8410');" +
+            "INSERT INTO GarletorExpenseTypes (ExpenseTypeID, Name, IsActive, ShowRefund, GLCode) VALUES (3, 'Refund', 1, 1, '7000'), (6, 'Commission', 1, 0, '7100'), (17, 'Gratuity', 1, 0, '7200'), (26, 'Credit Note', 1, 0, '1900');" +
+            "INSERT INTO SdInvoices (InvoiceID, ReservationID, AccountID, IssueDate, Comments, IsCancelled) VALUES " +
+            "(501, 10, 2, '2026-04-20 10:00:00', 'Smith stay', 0), (502, 11, NULL, '2026-04-25 10:00:00', 'Reed stay', 0), (503, 11, NULL, '2026-04-25 11:00:00', 'Cancelled', 1), (504, 10, 2, '2026-03-15 10:00:00', 'March', 0);" +
+            "INSERT INTO SdTransactions (TransactionID, ReservationID, AccountID, ProductID, PaymentTypeID, ExpenseTypeID, CreditNote_InvoiceID, Amount, Tax1, Quantity, Comments, DateCreated, DateEffective, BankDate, Pastel_ExportID) VALUES " +
+            "(1, 10, 2, 100, NULL, NULL, NULL, 1150, 150, 2, 'Room 12', '2026-04-18 10:00:00', '2026-04-18 00:00:00', NULL, 2)," +
+            "(2, 10, 2, 101, NULL, NULL, NULL, 115, 15, 1, 'Breakfast', '2026-04-19 08:00:00', '2026-04-19 00:00:00', NULL, 2)," +
+            "(3, 11, NULL, 100, NULL, NULL, NULL, 575, 75, 1, 'Room 14', '2026-04-24 10:00:00', '2026-04-24 00:00:00', NULL, 2)," +
+            "(4, 11, NULL, 101, NULL, NULL, NULL, 100, 13, 1, 'On a cancelled invoice', '2026-04-24 10:00:00', '2026-04-24 00:00:00', NULL, 2)," +
+            "(5, 10, 2, 100, NULL, NULL, NULL, 1000, 130, 1, 'March stay', '2026-03-14 10:00:00', '2026-03-14 00:00:00', NULL, 1)," +
+            "(6, 10, 2, NULL, 2, NULL, NULL, -1265, 0, 1, 'EFT Acme', '2026-04-21 09:00:00', '2026-04-21 00:00:00', '2026-04-22 00:00:00', 2)," +
+            "(7, 11, NULL, NULL, 1, NULL, NULL, -300, 0, 1, 'Deposit Reed', '2026-04-10 09:00:00', '2026-05-15 00:00:00', '2026-04-10 00:00:00', 2)," +
+            "(8, 11, NULL, NULL, NULL, 3, NULL, 50, 0, 1, 'Refund Reed', '2026-04-26 09:00:00', '2026-04-26 00:00:00', NULL, 2)," +
+            "(9, 10, 2, NULL, NULL, 6, NULL, 100, 0, 1, 'Commission Acme', '2026-04-27 09:00:00', '2026-04-27 00:00:00', NULL, 2)," +
+            "(10, 11, NULL, NULL, NULL, 17, NULL, 20, 0, 1, 'Tip', '2026-04-24 20:00:00', '2026-04-24 00:00:00', NULL, 2)," +
+            "(11, 10, 2, 101, NULL, 26, 601, -115, -15, 1, 'Breakfast credited', '2026-04-28 09:00:00', '2026-04-28 00:00:00', NULL, 2)," +
+            "(12, 11, NULL, NULL, NULL, 6, NULL, 30, 0, 1, 'Commission from March', '2026-03-20 09:00:00', '2026-03-20 00:00:00', NULL, 1);" +
+            "INSERT INTO SxInvoiceTransaction (InvoiceID, TransactionID, Amount, IsCancelled) VALUES (501, 1, 1150, 0), (501, 2, 115, 0), (502, 3, 575, 0), (503, 4, 100, 0), (504, 5, 1000, 0), (501, 6, -1265, 0), (502, 12, 30, 0);" +
+            "INSERT INTO GarletorGoodsReceivedHeader (OrderNumber, DateTimeReceived, SupplierID, Pastel_ExportID) VALUES ('PO-1', '2026-04-12 10:00:00', 4, 2), ('PO-0', '2026-03-12 10:00:00', 4, 1);" +
+            "INSERT INTO GarletorGoodsReceivedDetail (OrderNumber, ProductID, UnitPrice, NumUnitsReceived, NumUnitsReturned, TaxPerc) VALUES ('PO-1', 101, 10, 5, 0, 15), ('PO-1', 100, 20, 2, 1, 0), ('PO-0', 101, 10, 1, 0, 15);";
+
+        private static string[] rows(Report pReport)
+        {
+            return pReport.Sections.Single().Rows.Select(r => string.Join("|", Cells(r)).TrimEnd('|')).Where(r => r != "").ToArray();
+        }
+
+        [Fact]
+        public void SelectedCompanyForAllAccountsListsWhatTheCloseExportedAsPosted()
+        {
+            Report lReport = new TestDatabase(cCloses + cClosedTransactions).Run("SelectedCompany", "SelectedCompanyReport", "2", "false", "2026-04-30", "1000", "0");
+
+            string[] lRows = rows(lReport);
+            Assert.Equal("Display Detailed Transactions", lReport.SubHeaders[1]);
+            Assert.Equal(new[]
+            {
+                "20/04/2026|501|10|\"Acme Tours\"|\"1000\"|\"Accommodation\"|\"Smith stay\"|2|150.00|R 1,000.00|R 1,150.00",
+                "20/04/2026|501|10|\"Acme Tours\"|\"1100\"|\"Breakfast\"|\"Smith stay\"|1|15.00|R 100.00|R 115.00",
+                "25/04/2026|502|11|\"Tom Reed\"|\"1000\"|\"Accommodation\"|\"Reed stay\"|1|75.00|R 500.00|R 575.00",
+                "|||||||||Total|R 1,840.00"
+            }, lRows.Skip(2).Take(4));
+            Assert.Contains("10/04/2026|15/05/2026|10/04/2026|||11|\"Tom Reed\"|\"8400\"|\"Cash\"|\"Deposit Reed\"|R 1.00|||-300", lRows);
+            Assert.Contains("21/04/2026|21/04/2026|22/04/2026|20/04/2026|501|10|\"Acme Tours\"|\"8410\"|\"Bank transfer\"|\"EFT Acme\"|R 1.00|||-1265", lRows);
+            Assert.Contains("26/04/2026|26/04/2026||11|\"Tom Reed\"|\"7000\"|\"Refund\"|\"Refund Reed\"|1.00|||50", lRows);
+            Assert.Contains("20/03/2026|502|11|\"Tom Reed\"|\"7100\"|\"Commission\"|30", lRows);
+            Assert.Contains("28/04/2026||601|10|\"Acme Tours\"|\"1100\"|\"Breakfast\"|\"\"|1.00|R -15.00|R -100.00|-115", lRows);
+            Assert.Contains("12/04/2026|\"PO-1\"||\"Fresh Foods\"|||||7.50|R 70.00|R 77.50", lRows);
+            Assert.Equal(new[] { "|||||||||Grand Total|R 360.00", "|||||||||Closing Balance|R 1,360.00", "|||||||||Suppliers Total|R 77.50" }, lRows.Skip(lRows.Length - 3));
+        }
+
+        [Fact]
+        public void SelectedCompanyForOneAccountTakesItsTransactionsOfAllClosesInDetail()
+        {
+            Report lReport = new TestDatabase(cCloses + cClosedTransactions).Run("SelectedCompany", "SelectedCompanyReport", "2", "false", "2026-04-30", "1000", "2");
+
+            string[] lRows = rows(lReport);
+            Assert.Equal(new[]
+            {
+                "18/04/2026|18/04/2026|501|10|\"Acme Tours\"|\"1000\"|\"Accommodation\"|\"Room 12\"|2|150.00|R 1,000.00|R 1,150.00",
+                "19/04/2026|19/04/2026|501|10|\"Acme Tours\"|\"1100\"|\"Breakfast\"|\"Breakfast\"|1|15.00|R 100.00|R 115.00",
+                "14/03/2026|14/03/2026|504|10|\"Acme Tours\"|\"1000\"|\"Accommodation\"|\"March stay\"|1|130.00|R 870.00|R 1,000.00",
+                "||||||||||Total|R 2,265.00"
+            }, lRows.Skip(2).Take(4));
+            Assert.DoesNotContain(lRows, r => r.Contains("Tom Reed") || r.Contains("PO-1"));
+            Assert.Equal(new[] { "|||||||||Grand Total|R 985.00", "|||||||||Closing Balance|R 1,985.00", "|||||||||Suppliers Total|R 0.00" }, lRows.Skip(lRows.Length - 3));
+        }
+
         [Fact]
         public void ExportDetailPrintsEachRowWithTheDetailRowsItsTagNames()
         {
