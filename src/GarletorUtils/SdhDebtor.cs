@@ -13,6 +13,8 @@ namespace GarletorUtils
     /// </summary>
     public static class SdhDebtor
     {
+        private const string cReservationColumns = "SdReservations.DateArrival, SdReservations.DateDepart, SdReservations.VoucherNo, PayResp.Name, Guest.Firstname + ' ' + Guest.Lastname";
+
         /// <summary>
         /// The debtors of the active venue with their balance as at pAsAt: the guests when pGuests, the accounts when pAccounts;
         /// a debtor with a nil balance only when pZeroBalances; by name when pSortByName.
@@ -67,12 +69,12 @@ namespace GarletorUtils
                 "(SELECT SUM(SxInvoiceTransaction.Amount)" + lInvoiceSums + "(SdTransactions.ProductID IS NOT NULL OR SdTransactions.LevyID IS NOT NULL)), " +
                 "(SELECT SUM(SxInvoiceTransaction.Amount)" + lInvoiceSums + "SdTransactions.PaymentTypeID IS NOT NULL), " +
                 "(SELECT SUM(SxInvoiceTransaction.Amount)" + lInvoiceSums + "SdTransactions.ExpenseTypeID IS NOT NULL), " +
-                cReservationColumns + " FROM SdInvoices" + string.Format(cReservationJoins, "SdInvoices") +
+                cReservationColumns + " FROM SdInvoices" + reservationJoins("SdInvoices") +
                 " WHERE SdInvoices.IsCancelled = 0 AND SdInvoices.DateCreated <= @AsAt AND " + debtorFilter("SdInvoices", pAccountID);
 
             string lUnallocatedSQL = "SELECT SdTransactions.DateCreated, SdTransactions.ReservationID, " +
                 "ISNULL(GarletorPaymentTypes.Name, GarletorExpenseTypes.Name), SdTransactions.PaymentTypeID, SdTransactions.Amount, " +
-                cReservationColumns + " FROM SdTransactions" + string.Format(cReservationJoins, "SdTransactions") +
+                cReservationColumns + " FROM SdTransactions" + reservationJoins("SdTransactions") +
                 " LEFT OUTER JOIN GarletorPaymentTypes ON GarletorPaymentTypes.PaymentTypeID = SdTransactions.PaymentTypeID" +
                 " LEFT OUTER JOIN GarletorExpenseTypes ON GarletorExpenseTypes.ExpenseTypeID = SdTransactions.ExpenseTypeID" +
                 " WHERE (SdTransactions.PaymentTypeID IS NOT NULL OR SdTransactions.ExpenseTypeID IS NOT NULL) AND SdTransactions.Cancel_TransactionID IS NULL" +
@@ -116,12 +118,6 @@ namespace GarletorUtils
             return lInvoices;
         }
 
-        private const string cReservationColumns = "SdReservations.DateArrival, SdReservations.DateDepart, SdReservations.VoucherNo, PayResp.Name, Guest.Firstname + ' ' + Guest.Lastname";
-
-        private const string cReservationJoins = " LEFT OUTER JOIN SdReservations ON SdReservations.ReservationID = {0}.ReservationID" +
-            " LEFT OUTER JOIN SdAccounts AS PayResp ON PayResp.AccountID = SdReservations.Agent_AccountID" +
-            " LEFT OUTER JOIN SdContacts AS Guest ON Guest.ContactID = SdReservations.ContactID";
-
         /// <summary>
         /// The reservation's part of an item, from the columns of cReservationColumns starting at pFirst.
         /// </summary>
@@ -135,6 +131,16 @@ namespace GarletorUtils
                 mPayResp = Utils.SQLObjectGetString(pRow[pFirst + 3]),
                 mGuestName = Utils.SQLObjectGetString(pRow[pFirst + 4]).Trim()
             };
+        }
+
+        /// <summary>
+        /// The joins that give cReservationColumns for the reservation of pTableName's rows.
+        /// </summary>
+        private static string reservationJoins(string pTableName)
+        {
+            return " LEFT OUTER JOIN SdReservations ON SdReservations.ReservationID = " + pTableName + ".ReservationID" +
+                " LEFT OUTER JOIN " + GarletorCache.GetSharedTableName("SdAccounts") + " AS PayResp ON PayResp.AccountID = SdReservations.Agent_AccountID" +
+                " LEFT OUTER JOIN " + GarletorCache.GetSharedTableName("SdContacts") + " AS Guest ON Guest.ContactID = SdReservations.ContactID";
         }
 
         private static string debtorFilter(string pTableName, int pAccountID)
