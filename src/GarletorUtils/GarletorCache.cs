@@ -409,8 +409,7 @@ namespace GarletorUtils
         /// </summary>
         public static string GetAccountName(int pAccountID)
         {
-            int lIndex = Accounts.FindIndex(a => a.mAccountID == pAccountID);
-            return lIndex >= 0 ? Accounts[lIndex].mName : "";
+            return firstString("SELECT Name FROM " + GetSharedTableName("SdAccounts") + " WHERE AccountID = " + pAccountID.ToString());
         }
 
         public static string GetStorageAreaName(int pStorageAreaID)
