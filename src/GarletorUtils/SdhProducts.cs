@@ -24,6 +24,23 @@ namespace GarletorUtils
             return GarletorCache.GetProductTypeNameFromProductTypeID(pProductTypeID);
         }
 
+        public static string GetProductName(int pProductID)
+        {
+            SdhProduct lProduct = GarletorCache.GetProduct(pProductID);
+            return lProduct == null ? "" : lProduct.Name;
+        }
+
+        public static string GetProductDescription(int pProductID)
+        {
+            SdhProduct lProduct = GarletorCache.GetProduct(pProductID);
+            return lProduct == null ? "" : lProduct.Description;
+        }
+
+        public static SdhProduct GetProduct(int pProductID)
+        {
+            return GarletorCache.GetProduct(pProductID);
+        }
+
         private static decimal getBalance(string pWhere)
         {
             DataTable lTable = HelperClass.GetDataSetTable(HelperClass.GetDataSet1("SELECT SUM(BalanceAvail) FROM GarletorGoodsOnHand WHERE " + pWhere));

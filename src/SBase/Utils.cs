@@ -41,6 +41,11 @@ namespace SBase
             return isNull(pValue) ? SqlDateTime.MinValue.Value : Convert.ToDateTime(pValue);
         }
 
+        public static double SQLGetDouble(object pValue)
+        {
+            return isNull(pValue) ? 0 : Convert.ToDouble(pValue);
+        }
+
         public static bool SQLGetObjectBoolean(this object pValue)
         {
             return !isNull(pValue) && Convert.ToBoolean(pValue);

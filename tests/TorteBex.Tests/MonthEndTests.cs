@@ -46,6 +46,65 @@ namespace TorteBex.Tests
             "INSERT INTO SdInvoices (InvoiceID, IssueDate, DateCreated, UserID, ReservationID, AccountID, IsCancelled) VALUES (900, '2026-03-31 00:00:00', '2026-03-31 00:00:00', 7, NULL, 1, 0), (901, '2026-03-31 00:00:00', '2026-03-31 00:00:00', 7, NULL, 2, 0), (902, '2026-03-31 00:00:00', '2026-03-31 00:00:00', 7, NULL, 1, 1);" +
             "INSERT INTO SxInvoiceTransaction (InvoiceID, TransactionID, Amount, IsCancelled) VALUES (900, 5, -300, 0), (901, 15, -250, 0), (902, 5, -200, 0);";
 
+        // Invoice 950 was issued in March and created in April, 953 the other way round; 952 is cancelled.
+        private const string cTaxInvoices =
+            "INSERT INTO SdUsers (UserID, Firstname, Lastname) VALUES (7, 'Sam', 'Cook'), (8, 'Lee', 'Ward');" +
+            "UPDATE SdTransactions SET Tax1 = 260.87, Tax1Perc = 15 WHERE TransactionID = 1; UPDATE SdTransactions SET Tax1 = 19.57, Tax1Perc = 15 WHERE TransactionID = 7;" +
+            "UPDATE SdTransactions SET Tax1 = 117.39, Tax1Perc = 15 WHERE TransactionID = 9; UPDATE SdTransactions SET Tax1 = 6.52, Tax1Perc = 15 WHERE TransactionID = 13;" +
+            "UPDATE SdTransactions SET Tax1 = 39.13, Tax1Perc = 15 WHERE TransactionID = 11;" +
+            "INSERT INTO SdInvoices (InvoiceID, IssueDate, DateCreated, UserID, ReservationID, AccountID, IsCancelled) VALUES (950, '2026-03-14 00:00:00', '2026-04-02 09:00:00', 7, 10, NULL, 0)," +
+            "(951, '2026-03-10 00:00:00', '2026-03-10 08:05:00', 8, NULL, NULL, 0), (952, '2026-03-12 00:00:00', '2026-03-12 12:00:00', 7, 10, 1, 1), (953, '2026-04-01 00:00:00', '2026-03-31 17:00:00', 7, 10, 1, 0);" +
+            "INSERT INTO SxInvoiceTransaction (InvoiceID, TransactionID, Amount, IsCancelled) VALUES (950, 1, 2000, 0), (950, 2, 20, 0), (950, 3, -1500, 0), (951, 7, 150, 0), (952, 9, 900, 0), (953, 9, 900, 0), (953, 13, 50, 0);";
+
+        [Fact]
+        public void DebtorMonthlyMovementGivesEachFolioAndAccountItsMovementAndCarriesTheBalanceForward()
+        {
+            Report lReport = new TestDatabase(cMonthEnds, cTaxInvoices).Run("DebtorMonthlyMovement", "GetMonthEndMovementReport", "2");
+
+            Report.Section lSection = lReport.Sections.Single();
+            Assert.Equal(new[] { "Open Balance", "1500" }, lSection.Columns.Take(2).Select(c => c.Text));
+            Assert.Equal(new[] { "", "Casual Sales", "", "R 150.00", "R -150.00", "R 19.57", "R 0.00" }, Cells(lSection.Rows[1]).Where((c, i) => i <= 2 || i == 8 || i >= 11 && i != 12));
+            Assert.Equal(new[] { "10", "Smith", "", "Smith party", "10/03/2026", "14/03/2026", "Room 12", "Sea view", "R 2,000.00", "R 20.00", "R 100.00", "R -1,300.00", "R -100.00", "R 300.00", "R 920.00" }, Cells(lSection.Rows[4]));
+            Assert.Equal(new[] { "10", "Acme Tours", "R 900.00", "R 50.00", "R 950.00" }, Cells(lSection.Rows[5]).Where((c, i) => i == 0 || i == 2 || i == 8 || i == 10 || i == 14));
+            Assert.Equal(new[] { "Totals for the month", "R 3,050.00", "R -3,000.00", "R -100.00", "R 350.00" }, Cells(lSection.Rows[8]).Where((c, i) => i == 0 || i == 8 || i == 11 || i == 12 || i == 14));
+            Assert.Equal(new[] { "Grand total for the month", "R 150.00" }, new[] { lSection.Rows[9].Cells[0].Text, lSection.Rows[9].Cells[14].Text });
+            Assert.Equal(new[] { "Debtors total carried forward", "R 1,650.00" }, new[] { lSection.Rows[10].Cells[0].Text, lSection.Rows[10].Cells[14].Text });
+        }
+
+        [Fact]
+        public void InvoicesForTaxReturnByIssueDateListsTheTaxedLinesOfLiveInvoices()
+        {
+            Report lReport = new TestDatabase(cMonthEnds, cTaxInvoices).Run("InvoicesForTaxReturn", "GenerateInvoicesForTaxReturnReport", "2026-03-01", "2026-03-31", "true", "false");
+
+            Report.Section lSection = lReport.Sections.Single();
+            Assert.Equal(new[] { "950", "Sam", "10", "3", "Smith - Jane", "Guest", "R 2,000.00", "R 0.00", "R 0.00", "15", "R 260.87" }, Cells(lSection.Rows[0]).Where((c, i) => i == 0 || i == 3 || i == 4 || i >= 7));
+            Assert.Equal(new[] { "951", "Lee", "", "", "POS", "Guest", "R 150.00", "R 0.00", "R 0.00", "15", "R 19.57" }, Cells(lSection.Rows[1]).Where((c, i) => i == 0 || i == 3 || i == 4 || i >= 7));
+            Assert.Equal(new[] { "Total", "R 2,150.00", "R 0.00", "R 0.00", "", "R 280.44" }, Cells(lSection.Rows[2]).Where((c, i) => i == 0 || i >= 10));
+            Assert.Equal(3, lSection.Rows.Count);
+        }
+
+        [Fact]
+        public void InvoicesForTaxReturnByDateCreatedTakesTheInvoicesCreatedInThePeriod()
+        {
+            Report lReport = new TestDatabase(cMonthEnds, cTaxInvoices).Run("InvoicesForTaxReturn", "GenerateInvoicesForTaxReturnReport", "2026-03-01", "2026-03-31", "false", "true");
+
+            Report.Section lSection = lReport.Sections.Single();
+            Assert.Equal(new[] { "951", "953", "953", "Total" }, lSection.Rows.Select(r => r.Cells[0].Text));
+            Assert.Equal(new[] { "Acme Tours", "R 0.00", "R 50.00", "R 6.52" }, Cells(lSection.Rows[1]).Where((c, i) => i == 9 || i == 10 || i == 11 || i == 14));
+            Assert.Equal(new[] { "R 1,050.00", "R 50.00", "R 143.48" }, Cells(lSection.Rows[3]).Where((c, i) => i == 10 || i == 11 || i == 14));
+        }
+
+        [Fact]
+        public void InvoicesForTaxReturnOfACustomVenueNamesTheRoomAndKeepsTheTotalsUnderTheirColumns()
+        {
+            Report lReport = new TestDatabase(cMonthEnds, cTaxInvoices, "UPDATE SdVenues SET VenueID = 5").Run("InvoicesForTaxReturn", "GenerateInvoicesForTaxReturnReport", "2026-03-01", "2026-03-31", "true", "false");
+
+            Report.Section lSection = lReport.Sections.Single();
+            Assert.Equal(new[] { "Room Name", "Room Description", "Charges" }, lSection.Columns.Skip(10).Take(3).Select(c => c.Text));
+            Assert.Equal(new[] { "Room 12", "Sea view", "R 2,000.00" }, Cells(lSection.Rows[0]).Skip(10).Take(3));
+            Assert.Equal(new[] { "Total", "", "", "R 2,150.00", "R 0.00", "R 0.00", "", "R 280.44" }, Cells(lSection.Rows[2]).Where((c, i) => i == 0 || i >= 10));
+        }
+
         [Fact]
         public void CashflowSummaryTotalsPaymentsFutureDepositsAndRefundsOfTheMonthEnd()
         {
@@ -111,8 +170,7 @@ namespace TorteBex.Tests
         [Fact]
         public void ExportToPastelWritesTheMonthEndsTransactionsPerKindAndZipsTheFolder()
         {
-            string lFolder = Path.Combine(Path.GetTempPath(), "tortebex-pastel-" + Guid.NewGuid().ToString("N"), "export");
-            Directory.CreateDirectory(lFolder);
+            string lFolder = newFolder();
             TestDatabase lDatabase = new TestDatabase(cMonthEnds, "UPDATE SdVenues SET ExportPath = '" + lFolder + "'");
 
             byte[] lZip = (byte[])ReportRunner.Program.Run(new[] { lDatabase.mFile, "ExportToPastel", "2", "false", "false", "0", "false", "DownloadZipFile" });
@@ -128,8 +186,7 @@ namespace TorteBex.Tests
         [Fact]
         public void ExportToPastelSummarisedByAccountMakesOneLinePerGLCodeAndReference()
         {
-            string lFolder = Path.Combine(Path.GetTempPath(), "tortebex-pastel-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(lFolder);
+            string lFolder = newFolder();
             TestDatabase lDatabase = new TestDatabase(cMonthEnds, "UPDATE SdVenues SET ExportPath = '" + lFolder + "'");
 
             ReportRunner.Program.Run(new[] { lDatabase.mFile, "ExportToPastel", "2", "true", "true", "0", "false", "DownloadZipFile" });
@@ -141,14 +198,18 @@ namespace TorteBex.Tests
         [Fact]
         public void ExportToPastelForADayEndTakesTheTransactionsEffectiveOnItsDay()
         {
-            string lFolder = Path.Combine(Path.GetTempPath(), "tortebex-pastel-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(lFolder);
+            string lFolder = newFolder();
             TestDatabase lDatabase = new TestDatabase(cMonthEnds, "UPDATE SdVenues SET ExportPath = '" + lFolder + "'");
 
             ReportRunner.Program.Run(new[] { lDatabase.mFile, "ExportToPastel", "70", "false", "false", "0", "true", "DownloadZipFile" });
 
             Assert.Equal(new[] { "DE70_20260310_Levies.csv", "DE70_20260310_Payments.csv", "DE70_20260310_Sales.csv" }, Directory.GetFiles(lFolder).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal(new[] { "\"8400\",10/03/2026,\"Casual Sales\",\"Cash\",-150.00", "\"8400\",10/03/2026,\"10\",\"Cash\",-400.00" }, File.ReadAllLines(Path.Combine(lFolder, "DE70_20260310_Payments.csv")));
+        }
+
+        private static string newFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tortebex-pastel-" + Guid.NewGuid().ToString("N"), "export")).FullName;
         }
 
         private static string[] readLines(ZipArchive pArchive, string pName)

@@ -327,10 +327,10 @@ namespace TorteBex.Month_End
                     mExcelView.setRowFontBold(mRow);
 
                     mExcelView.setCellValue(mRow, 1, "Total");
-                    mExcelView.setCellValue(mRow, 11, lTotalCharges.ToString());
-                    mExcelView.setCellValue(mRow, 12, lTotalExpenses.ToString());
-                    mExcelView.setCellValue(mRow, 13, lTotalPayments.ToString());
-                    mExcelView.setCellValue(mRow, 15, lTotalTax.ToString());
+                    mExcelView.setCellValue(mRow, mCol - 5, lTotalCharges.ToString());
+                    mExcelView.setCellValue(mRow, mCol - 4, lTotalExpenses.ToString());
+                    mExcelView.setCellValue(mRow, mCol - 3, lTotalPayments.ToString());
+                    mExcelView.setCellValue(mRow, mCol - 1, lTotalTax.ToString());
                     mRow++;
                 }
                 else
