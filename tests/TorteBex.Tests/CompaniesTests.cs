@@ -184,6 +184,14 @@ namespace TorteBex.Tests
         }
 
         [Fact]
+        public void CancelledCompanyInvoicesWithAnUnknownDateFilterFailInTheDatabase()
+        {
+            TestDatabase lDatabase = new TestDatabase(cInvoices);
+
+            Assert.ThrowsAny<System.Exception>(() => lDatabase.Run("CancelledCompanyInvoices", "GetCancelledCompanyInvoicesReport", "2026-03-01", "2026-03-31", "4"));
+        }
+
+        [Fact]
         public void PaymentsReceivedFromCompaniesGiveABlockAndTotalPerPaymentType()
         {
             Report lReport = new TestDatabase(cPayments).Run("PaymentsReceivedFromCompanies", "GetCompaniesPaymentsReceivedReport", "2026-03-01", "2026-03-31");

@@ -5,7 +5,6 @@ using System.Data.SqlTypes;
 using System.Windows.Forms;
 using DatabaseHandlers;
 using SBase;
-using SBase.Classes;
 using TorteBex.ReportConverter;
 using GarletorUtils;
 using GarletorUtils.Structs;
@@ -57,7 +56,7 @@ namespace TorteBex.Companies
         private void printCommDetails()
         {
             string whereStr = "";
-            whereStr += " AND SdTransactions.ExpenseTypeID = " + ((int) ExpenseType.ExpenseTypes.kCommissionReceivable).ToString();
+            whereStr += " AND SdTransactions.ExpenseTypeID = " + ((int) GarletorUtils.Enums.ExpenseTypes.kCommissionReceivable).ToString();
 
             if (!mByEffective)
             {
@@ -200,7 +199,7 @@ namespace TorteBex.Companies
                     mTotalUnInvAmount += decAmount;
                     mExcelView.setCellValue(mRow, mCol++, decAmount);
                     mExcelView.setCellValue(mRow, mCol++, string.IsNullOrEmpty(dr[11].SQLObjectGetString()) ? "n/a" : dr[11].SQLObjectGetString().Trim());
-                    if (dr[12].SQLObjectGetId() == (int) ExpenseType.ExpenseTypes.kCommissionReceivableWriteOff)
+                    if (dr[12].SQLObjectGetId() == (int) GarletorUtils.Enums.ExpenseTypes.kCommissionReceivableWriteOff)
                     {
                         decAmount = dr[10].SQLObjectGetDecimal();
                         mTotalWrittenOff += decAmount;
@@ -208,7 +207,7 @@ namespace TorteBex.Companies
                     }
                     else
                         mExcelView.setCellValue(mRow, mCol++, 0);
-                    if (dr[12].SQLObjectGetId() == (int)ExpenseType.ExpenseTypes.kCommissionReceivablePaid)
+                    if (dr[12].SQLObjectGetId() == (int)GarletorUtils.Enums.ExpenseTypes.kCommissionReceivablePaid)
                     {
                         decAmount = dr[10].SQLObjectGetDecimal();
                         mTotalPaid += decAmount;
