@@ -45,7 +45,8 @@ CREATE TABLE SdContacts (
     ContactText1ID INT,
     ContactText2ID INT,
     AddressPostalCity NVARCHAR(100),
-    AddressHomeCity NVARCHAR(100)
+    AddressHomeCity NVARCHAR(100),
+    CountryID INT
 );
 
 CREATE TABLE SdlRateNames (
@@ -88,7 +89,8 @@ CREATE TABLE GarletorProducts (
     Responsible_UserID INT,
     DispSequence INT,
     ProfitMargin DECIMAL(18,4),
-    GLCode NVARCHAR(20)
+    GLCode NVARCHAR(20),
+    CostPerc DECIMAL(18,4)
 );
 
 CREATE TABLE GarletorProductTypes (
@@ -239,7 +241,10 @@ CREATE TABLE SdReservations (
     UserField3 NVARCHAR(255),
     BalanceGuest MONEY,
     BalanceCompany MONEY,
-    DepositPercentage DECIMAL(18,4)
+    DepositPercentage DECIMAL(18,4),
+    EndTime DATETIME,
+    RateNameID INT,
+    UserID INT
 );
 
 CREATE TABLE SdlReferals (
@@ -324,7 +329,11 @@ CREATE TABLE SdTransactions (
     Tax5Perc DECIMAL(18,4),
     DateChanged DATETIME,
     MonthEndID INT,
-    Reversed_MonthEndID INT
+    Reversed_MonthEndID INT,
+    TipPaid BIT,
+    TipPaidDate DATETIME,
+    IsCashSale BIT NOT NULL DEFAULT 0,
+    IsTransferred BIT NOT NULL DEFAULT 0
 );
 
 CREATE TABLE SdInvoices (
@@ -517,4 +526,9 @@ CREATE TABLE GarletorMonthEnds (
 CREATE TABLE SdSalesRecon (
     SalesReconID INT PRIMARY KEY,
     SalesReconDate DATETIME
+);
+
+CREATE TABLE SlCountries (
+    CountryID INT PRIMARY KEY,
+    Name NVARCHAR(100)
 );

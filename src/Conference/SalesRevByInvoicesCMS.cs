@@ -1,8 +1,8 @@
-using ClosedXML_Report;
 using DatabaseHandlers;
 using SBase;
-using SdlUtils;
-using SdlUtils.Structs;
+using GarletorUtils;
+using GarletorUtils.Structs;
+using GarletorUtils.Enums;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -24,7 +24,7 @@ namespace TorteBex.Conference
         private DateTime mStartDate;
         private DateTime mEndDate;
         private Boolean mIncludeCostOfSale;
-        private SdlContact mContact;
+        private GarletorContact mContact;
 
         private struct ConfStruct
         {
@@ -136,9 +136,9 @@ namespace TorteBex.Conference
             printConfDetailsHeader(isConf, ardNonAccProdIDsArray);
             //GET LISTING OF ENABLED CONF PRODUCTS
 
-            foreach (SdhProduct curProduct in SdlCache.Products)
+            foreach (SdhProduct curProduct in GarletorCache.Products)
             {
-                if (curProduct.IsActive && (SdlCache.IsConference(curProduct.ProductID)))
+                if (curProduct.IsActive && (GarletorCache.IsConference(curProduct.ProductID)))
                 {
                     cntVenues++;
                 }
@@ -151,8 +151,8 @@ namespace TorteBex.Conference
                 {
                     sql = "SELECT SdReservations.ReservationID, SdReservations.DateArrival, SdReservations.DateDepart, SdReservations.GroupName," +
                         "SdReservations.Adults + SdReservations.Child1 + SdReservations.Child2 + SdReservations.Child3, " +
-                        "(SELECT " + SdlCache.GetSharedTableName("SdAccounts") + ".Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE " +
-                        SdlCache.GetSharedTableName("SdAccounts") + ".AccountID=SdReservations.Other_AccountID) AS BookedBy, " +
+                        "(SELECT " + GarletorCache.GetSharedTableName("SdAccounts") + ".Name FROM " + GarletorCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE " +
+                        GarletorCache.GetSharedTableName("SdAccounts") + ".AccountID=SdReservations.Other_AccountID) AS BookedBy, " +
                         "(SELECT SdlRateNames.Name FROM SdlRateNames (NOLOCK) WHERE SdlRateNames.RateNameID= SdReservations.RateNameID ) AS RateName, " +
                         "(SELECT SdlReservationStatuses.Description FROM SdlReservationStatuses (NOLOCK) WHERE SdlReservationStatuses.ReservationStatusID = SdReservations.ReservationStatusID ) AS ReservationStatus, " +
                         "(SELECT SdUsers.Firstname FROM SdUsers (NOLOCK) WHERE SdUsers.UserID=SdReservations.Responsible_UserID) AS UserName, " +
@@ -160,9 +160,9 @@ namespace TorteBex.Conference
                         "SdReservations.Account_ContactID " +
                         " FROM SdReservations (NOLOCK) " +
                         " WHERE (SdReservations.DateArrival >= @StartDate AND SdReservations.DateArrival <= @EndDate ) " +
-                        " AND SdReservations.IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.VenueID = " + SdlCache.ActiveVenue.VenueID.ToString() +
+                        " AND SdReservations.IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.VenueID = " + GarletorCache.ActiveVenue.VenueID.ToString() +
                         " AND SdReservations.IsConference = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.Conf_ReservationID IS NOT NULL " +
-                        " AND SdReservations.ReservationStatusID <> " + ((int)SdReservationStatus.enmReservationStatus.Unavailable).ToString() +
+                        " AND SdReservations.ReservationStatusID <> " + ((int)ReservationStatusEnum.Unavailable).ToString() +
                         " AND SdReservations.Conf_ReservationID IN (SELECT SdInvoices.ReservationID FROM SdInvoices WHERE SdInvoices.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ") " +
                         " ORDER BY SdReservations.DateArrival";
                 }
@@ -170,8 +170,8 @@ namespace TorteBex.Conference
                 {
                     sql = "SELECT SdReservations.ReservationID, SdReservations.DateArrival, SdReservations.DateDepart, SdReservations.GroupName," +
                         "SdReservations.Adults + SdReservations.Child1 + SdReservations.Child2 + SdReservations.Child3, " +
-                        "(SELECT " + SdlCache.GetSharedTableName("SdAccounts") + ".Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE " +
-                        SdlCache.GetSharedTableName("SdAccounts") + ".AccountID=SdReservations.Other_AccountID) AS BookedBy, " +
+                        "(SELECT " + GarletorCache.GetSharedTableName("SdAccounts") + ".Name FROM " + GarletorCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE " +
+                        GarletorCache.GetSharedTableName("SdAccounts") + ".AccountID=SdReservations.Other_AccountID) AS BookedBy, " +
                         "(SELECT SdlRateNames.Name FROM SdlRateNames (NOLOCK) WHERE SdlRateNames.RateNameID = SdReservations. RateNameID ) AS RateName, " +
                         "(SELECT SdlReservationStatuses.Description FROM SdlReservationStatuses (NOLOCK) WHERE SdlReservationStatuses.ReservationStatusID = SdReservations.ReservationStatusID ) AS ReservationStatus, " +
                         "(SELECT SdUsers.Firstname FROM SdUsers (NOLOCK) WHERE SdUsers.UserID=SdReservations.Responsible_UserID) AS UserName, " +
@@ -179,9 +179,9 @@ namespace TorteBex.Conference
                         "SdReservations.Account_ContactID " +
                         " FROM SdReservations (NOLOCK) " +
                         " WHERE (SdReservations.DateArrival >= @StartDate AND SdReservations.DateArrival <= @EndDate ) " +
-                        " AND SdReservations.IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.VenueID = " + SdlCache.ActiveVenue.VenueID.ToString() +
+                        " AND SdReservations.IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.VenueID = " + GarletorCache.ActiveVenue.VenueID.ToString() +
                         " AND SdReservations.IsConference = " + DatabaseHandler.SQLBoolean(false) + " AND SdReservations.Conf_ReservationID IS NULL " +
-                        " AND SdReservations.ReservationStatusID <> " + ((int)SdReservationStatus.enmReservationStatus.Unavailable).ToString() +
+                        " AND SdReservations.ReservationStatusID <> " + ((int)ReservationStatusEnum.Unavailable).ToString() +
                         " AND SdReservations.ReservationID IN (SELECT SdInvoices.ReservationID FROM SdInvoices (NOLOCK) WHERE SdInvoices.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ") " +
                         " ORDER BY SdReservations.DateArrival";
                 }
@@ -219,8 +219,8 @@ namespace TorteBex.Conference
                     int iContID = Utils.SQLObjectGetId(dr[10]) == -1 ? 0 : Convert.ToInt32(dr[10]);
                     if (iContID > 0)
                     {
-                        mContact = new SdlContact(Convert.ToInt32(dr[10]));
-                        nextConf.BBContact = SdlCache.DisplayName(mContact);
+                        mContact = new GarletorContact(Convert.ToInt32(dr[10]));
+                        nextConf.BBContact = GarletorCache.DisplayName(mContact);
                         nextConf.BBWorkTel = mContact.TelNumberWork;
                         nextConf.BBEmail = mContact.EmailAddress;
                     }
@@ -269,11 +269,11 @@ namespace TorteBex.Conference
                     startTotCol = mCol;
                     if (ardAccConfProdDetails != null)
                     {
-                        foreach (SdhProduct curProduct in SdlCache.Products)
+                        foreach (SdhProduct curProduct in GarletorCache.Products)
                         {
                             if (isConf)
                             {
-                                if (curProduct.IsActive && (SdlCache.IsConference(curProduct.ProductID)))
+                                if (curProduct.IsActive && (GarletorCache.IsConference(curProduct.ProductID)))
                                 {
                                     countFunctionProducts = 0;
                                     for (int i = 0; i < ardAccConfProdDetails.Count; i++)
@@ -289,7 +289,7 @@ namespace TorteBex.Conference
                             }
                             else
                             {
-                                if (curProduct.IsActive && (SdlCache.IsAccommodation(curProduct.ProductID)))
+                                if (curProduct.IsActive && (GarletorCache.IsAccommodation(curProduct.ProductID)))
                                 {
                                     countFunctionProducts = 0;
                                     for (int i = 0; i < ardAccConfProdDetails.Count; i++)
@@ -445,11 +445,11 @@ namespace TorteBex.Conference
                     "IN ( SELECT SdReservations.ReservationID " +
                     "FROM SdReservations (NOLOCK)  WHERE (SdReservations.DateArrival >= @StartDate AND SdReservations.DateArrival <= @EndDate )  " +
                     "AND SdReservations.IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.Conf_ReservationID IS NOT NULL  " +
-                    "AND SdReservations.ReservationStatusID <> " + ((int)SdReservationStatus.enmReservationStatus.Unavailable).ToString() + " ) " +
+                    "AND SdReservations.ReservationStatusID <> " + ((int)ReservationStatusEnum.Unavailable).ToString() + " ) " +
                     "AND SdTransactions.Cancel_TransactionID IS NULL " +
-                    "AND SdTransactions.VenueID=" + SdlCache.ActiveVenue.VenueID.ToString() +
+                    "AND SdTransactions.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString() +
                     " AND SdTransactions.Amount > 0 " +
-                    "AND SdTransactions.ProductID NOT IN (SELECT ProductID FROM SdlProducts (NOLOCK) INNER JOIN SdlProductTypes (NOLOCK) ON SdlProducts.ProductTypeID = SdlProductTypes.ProductTypeID WHERE  (SdlProductTypes.ProductTypeType = " + ((int)SdlProductType.enmProductTypeType.Accommodation).ToString() + ") OR (SdlProductTypes.ProductTypeType = " + ((int)SdlProductType.enmProductTypeType.ConferenceVenue).ToString() + "))";
+                    "AND SdTransactions.ProductID NOT IN (SELECT ProductID FROM SdlProducts (NOLOCK) INNER JOIN SdlProductTypes (NOLOCK) ON SdlProducts.ProductTypeID = SdlProductTypes.ProductTypeID WHERE  (SdlProductTypes.ProductTypeType = " + ((int)ProductTypeTypes.Accommodation).ToString() + ") OR (SdlProductTypes.ProductTypeType = " + ((int)ProductTypeTypes.ConferenceVenue).ToString() + "))";
             }
             else
             {
@@ -460,11 +460,11 @@ namespace TorteBex.Conference
                     "IN ( SELECT SdReservations.ReservationID " +
                     "FROM SdReservations (NOLOCK)  WHERE (SdReservations.DateArrival >= @StartDate AND SdReservations.DateArrival <= @EndDate )  " +
                     "AND SdReservations.IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.Conf_ReservationID IS NULL  " +
-                    "AND SdReservations.ReservationStatusID <> " + ((int)SdReservationStatus.enmReservationStatus.Unavailable).ToString() + " ) " +
+                    "AND SdReservations.ReservationStatusID <> " + ((int)ReservationStatusEnum.Unavailable).ToString() + " ) " +
                     "AND SdTransactions.Cancel_TransactionID IS NULL " +
-                    "AND SdTransactions.VenueID=" + SdlCache.ActiveVenue.VenueID.ToString() +
+                    "AND SdTransactions.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString() +
                     " AND SdTransactions.Amount > 0 " +
-                    "AND SdTransactions.ProductID NOT IN (SELECT ProductID FROM SdlProducts (NOLOCK) INNER JOIN SdlProductTypes (NOLOCK) ON SdlProducts.ProductTypeID = SdlProductTypes.ProductTypeID WHERE  (SdlProductTypes.ProductTypeType = " + ((int)SdlProductType.enmProductTypeType.Accommodation).ToString() + ") OR (SdlProductTypes.ProductTypeType = " + ((int)SdlProductType.enmProductTypeType.ConferenceVenue).ToString() + "))";
+                    "AND SdTransactions.ProductID NOT IN (SELECT ProductID FROM SdlProducts (NOLOCK) INNER JOIN SdlProductTypes (NOLOCK) ON SdlProducts.ProductTypeID = SdlProductTypes.ProductTypeID WHERE  (SdlProductTypes.ProductTypeType = " + ((int)ProductTypeTypes.Accommodation).ToString() + ") OR (SdlProductTypes.ProductTypeType = " + ((int)ProductTypeTypes.ConferenceVenue).ToString() + "))";
             }
 
             try
@@ -511,10 +511,10 @@ namespace TorteBex.Conference
                         " FROM SdReservations (NOLOCK) " +
                         " INNER JOIN SdlProducts (NOLOCK) ON SdlProducts.ProductID =  SdReservations.ProductID " +
                         " WHERE (SdReservations.DateArrival >= @StartDate AND SdReservations.DateArrival <= @EndDate ) " +
-                        " AND SdReservations.IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.VenueID= " + SdlCache.ActiveVenue.VenueID.ToString() +
+                        " AND SdReservations.IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.VenueID= " + GarletorCache.ActiveVenue.VenueID.ToString() +
                         " AND SdReservations.IsConference = " + DatabaseHandler.SQLBoolean(false) + " AND SdReservations.Conf_ReservationID IS NOT NULL " +
                         " AND SdReservations.ProductID IS NOT NULL " +
-                        " AND SdReservations.ReservationStatusID <> " + ((int)SdReservationStatus.enmReservationStatus.Unavailable).ToString() +
+                        " AND SdReservations.ReservationStatusID <> " + ((int)ReservationStatusEnum.Unavailable).ToString() +
                         " ORDER BY SdReservations.DateArrival";
                 }
                 else
@@ -523,10 +523,10 @@ namespace TorteBex.Conference
                         " FROM SdReservations (NOLOCK) " +
                         " INNER JOIN SdlProducts (NOLOCK) ON SdlProducts.ProductID =  SdReservations.ProductID " +
                         " WHERE (SdReservations.DateArrival >= @StartDate AND SdReservations.DateArrival <= @EndDate ) " +
-                        " AND SdReservations.IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.VenueID = " + SdlCache.ActiveVenue.VenueID.ToString() +
+                        " AND SdReservations.IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.VenueID = " + GarletorCache.ActiveVenue.VenueID.ToString() +
                         " AND SdReservations.IsConference = " + DatabaseHandler.SQLBoolean(false) + " AND SdReservations.Conf_ReservationID IS NULL " +
                         " AND SdReservations.ProductID IS NOT NULL " +
-                        " AND SdReservations.ReservationStatusID <> " + ((int)SdReservationStatus.enmReservationStatus.Unavailable).ToString() +
+                        " AND SdReservations.ReservationStatusID <> " + ((int)ReservationStatusEnum.Unavailable).ToString() +
                         " ORDER BY SdReservations.DateArrival";
                 }
 
@@ -651,13 +651,13 @@ namespace TorteBex.Conference
                 mExcelView.setCellValue(mRow, mCol++, "Employee");
             }
 
-            foreach (SdhProduct curProduct in SdlCache.Products)
+            foreach (SdhProduct curProduct in GarletorCache.Products)
             {
                 if (curProduct.IsActive)
                 {
                     if (isConf)
                     {
-                        if (SdlCache.IsConference(curProduct.ProductID))
+                        if (GarletorCache.IsConference(curProduct.ProductID))
                         {
                             mExcelView.setColFontSize(mCol, 8);
                             mExcelView.setColFormat(mCol, "0");
@@ -668,7 +668,7 @@ namespace TorteBex.Conference
                     }
                     else
                     {
-                        if (SdlCache.IsAccommodation(curProduct.ProductID))
+                        if (GarletorCache.IsAccommodation(curProduct.ProductID))
                         {
                             mExcelView.setColFontSize(mCol, 8);
                             mExcelView.setColFormat(mCol, "0");
@@ -731,7 +731,7 @@ namespace TorteBex.Conference
 
             foreach (int pNonAccProductID in pNonAccProductIDsArray)
             {
-                foreach (SdhProduct curProduct in SdlCache.Products)
+                foreach (SdhProduct curProduct in GarletorCache.Products)
                 {
                     if (curProduct.ProductID == pNonAccProductID)
                     {
@@ -799,8 +799,8 @@ namespace TorteBex.Conference
                         " LEFT OUTER JOIN SdlProducts (NOLOCK) ON SdlProducts.ProductID = SdReservations.ProductID " +
                         " LEFT OUTER JOIN SdlProductTypes (NOLOCK) ON SdlProducts.ProductTypeID = SdlProductTypes.ProductTypeID " +
                         "WHERE  SdReservations.Conf_ReservationID = " + pConfResID.ToString() + " AND SdReservations.IsActive=" + DatabaseHandler.SQLBoolean(true) +
-                        " AND SdlProductTypes.ProductTypeType = " + ((int)SdlProductType.enmProductTypeType.Accommodation).ToString() +
-                        " AND SdReservations.VenueID=" + SdlCache.ActiveVenue.VenueID.ToString();
+                        " AND SdlProductTypes.ProductTypeType = " + ((int)ProductTypeTypes.Accommodation).ToString() +
+                        " AND SdReservations.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString();
             try
             {
                 DataTable dt = HelperClass.GetDataSetTable(HelperClass.GetDataSet1(sql));
@@ -824,13 +824,13 @@ namespace TorteBex.Conference
             //GET ACCOMMODATION SUB TOTAL FOR THIS CONFERENCE
             sql = "SELECT SUM(Amount) FROM SdTransactions (NOLOCK) " +
                     " INNER JOIN SdReservations (NOLOCK) ON SdTransactions.ReservationID = SdReservations.ReservationID " +
-                    " AND SdReservations.ReservationStatusID <> " + ((int)SdReservationStatus.enmReservationStatus.Unavailable).ToString() +
+                    " AND SdReservations.ReservationStatusID <> " + ((int)ReservationStatusEnum.Unavailable).ToString() +
                     " INNER JOIN SdlProducts (NOLOCK) ON SdTransactions.ProductID=SdlProducts.ProductID " +
                     " INNER JOIN SdlProductTypes (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID AND SdlProductTypes.ProductTypeType = " +
-                    (pConfVenue ? (int)SdlProductType.enmProductTypeType.ConferenceVenue : (int)SdlProductType.enmProductTypeType.Accommodation).ToString() +
+                    (pConfVenue ? (int)ProductTypeTypes.ConferenceVenue : (int)ProductTypeTypes.Accommodation).ToString() +
                     " AND SdTransactions.ReservationID IS NOT NULL AND SdTransactions.ProductID IS NOT NULL AND SdTransactions.ProductID>1 " +
                     " AND SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.IsTransferred=" + DatabaseHandler.SQLBoolean(false) +
-                    " AND SdTransactions.VenueID=" + SdlCache.ActiveVenue.VenueID.ToString();
+                    " AND SdTransactions.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString();
             if (isConf)
             {
                 sql += " AND SdReservations.Conf_ReservationID = " + pConfResID.ToString();
@@ -865,7 +865,7 @@ namespace TorteBex.Conference
             sql = " SELECT SUM(Amount) FROM SdTransactions (NOLOCK) " +
                 " INNER JOIN SdReservations (NOLOCK) ON SdTransactions.ReservationID =SdReservations.ReservationID " +
                 " AND SdTransactions.ReservationID IS NOT NULL AND SdTransactions.LevyID IS NOT NULL AND SdTransactions.Cancel_TransactionID IS NULL " +
-                " AND SdTransactions.IsTransferred=" + DatabaseHandler.SQLBoolean(false) + " AND SdTransactions.VenueID=" + SdlCache.ActiveVenue.VenueID.ToString();
+                " AND SdTransactions.IsTransferred=" + DatabaseHandler.SQLBoolean(false) + " AND SdTransactions.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString();
             if (isConf)
             {
                 sql += " AND SdReservations.Conf_ReservationID = " + pConfResID.ToString();
@@ -909,7 +909,7 @@ namespace TorteBex.Conference
                         "INNER JOIN SdInvoices (NOLOCK) ON SdInvoices.InvoiceID = SxInvoiceTransaction.InvoiceID " +
                         "WHERE SdTransactions.ProductID = " + pProductID.ToString() + " " +
                         "AND SdInvoices.IsCancelled =  " + DatabaseHandler.SQLBoolean(false) + " AND SdInvoices.ReservationID = " + pConf_ResID.ToString() +
-                        " AND SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.VenueID=" + SdlCache.ActiveVenue.VenueID.ToString()));
+                        " AND SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString()));
                     if (dt.Rows[0].ItemArray[0] != null)
                     {
                         try

@@ -31,6 +31,7 @@ namespace GarletorUtils.Enums
     public enum ProductTypeTypes
     {
         Accommodation = 0,
+        ACCOMMODATION = 0,
         RoomBased = 0,
         Residential = 0,
         Extra = 1,
@@ -80,5 +81,15 @@ namespace GarletorUtils.Enums
         CommissionPaid,
         CommissionWriteOff,
         Refunds
+    }
+
+    /// <summary>
+    /// What a block of the casual-sales report lists: products, payment types or expense types.
+    /// </summary>
+    public enum TypeSelectionConsts
+    {
+        LtProduct,
+        LtPaymentType,
+        LtExpenseType
     }
 }

@@ -38,6 +38,9 @@ namespace GarletorUtils
         private static List<SdhProduct> mProducts;
         private static List<SdhProductType> mProductTypes;
         private static List<GarletorUser> mUsers;
+        private static List<GarletorExpenseType> mExpenseTypes;
+        private static List<SdlReservationType> mResTypes;
+        private static List<SdlReferal> mReferals;
         private static List<SdhCurrency> mCurrencies;
         private static List<GarletorExpenseType> mExpenseTypes;
 
@@ -123,9 +126,9 @@ namespace GarletorUtils
                 if (mProducts == null)
                 {
                     mProducts = new List<SdhProduct>();
-                    foreach (DataRow lRow in getRows("SELECT ProductID, Name, Description, IsActive, ProductTypeID FROM GarletorProducts ORDER BY DispSequence, ProductID"))
+                    foreach (DataRow lRow in getRows("SELECT ProductID, Name, Description, IsActive, ProductTypeID, CostPerc FROM GarletorProducts ORDER BY DispSequence, ProductID"))
                     {
-                        mProducts.Add(new SdhProduct { ProductID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), Description = Utils.SQLObjectGetString(lRow[2]), IsActive = Utils.SQLGetObjectBoolean(lRow[3]), ProductTypeID = Utils.SQLObjectGetId(lRow[4]) });
+                        mProducts.Add(new SdhProduct { ProductID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), Description = Utils.SQLObjectGetString(lRow[2]), IsActive = Utils.SQLGetObjectBoolean(lRow[3]), ProductTypeID = Utils.SQLObjectGetId(lRow[4]), CostPerc = Utils.SQLObjectGetDecimal(lRow[5]) });
                     }
                 }
                 return mProducts;
@@ -175,6 +178,99 @@ namespace GarletorUtils
         /// <summary>
         /// Whether a product is a room: its product type is of the accommodation kind.
         /// </summary>
+        public static List<GarletorExpenseType> ExpenseTypes
+        {
+            get
+            {
+                if (mExpenseTypes == null)
+                {
+                    mExpenseTypes = new List<GarletorExpenseType>();
+                    foreach (DataRow lRow in getRows("SELECT ExpenseTypeID, Name, IsActive, ShowRefund FROM GarletorExpenseTypes ORDER BY ExpenseTypeID"))
+                    {
+                        mExpenseTypes.Add(new GarletorExpenseType { ExpenseTypeID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), IsActive = (bool)lRow[2], ShowAsRefund = (bool)lRow[3] });
+                    }
+                }
+                return mExpenseTypes;
+            }
+        }
+
+        /// <summary>
+        /// The reservation types (complimentary, full board …), by code.
+        /// </summary>
+        public static List<SdlReservationType> ResTypes
+        {
+            get
+            {
+                if (mResTypes == null)
+                {
+                    mResTypes = new List<SdlReservationType>();
+                    foreach (DataRow lRow in getRows("SELECT ReservationTypeID, Code FROM SdlReservationTypes ORDER BY Code"))
+                    {
+                        mResTypes.Add(new SdlReservationType { ReservationTypeID = Utils.SQLObjectGetId(lRow[0]), Code = Utils.SQLObjectGetString(lRow[1]) });
+                    }
+                }
+                return mResTypes;
+            }
+        }
+
+        /// <summary>
+        /// The sources of business (referrals) that a reservation can name, by name.
+        /// </summary>
+        public static List<SdlReferal> Referals
+        {
+            get
+            {
+                if (mReferals == null)
+                {
+                    mReferals = new List<SdlReferal>();
+                    foreach (DataRow lRow in getRows("SELECT ReferalID, Name FROM SdlReferals ORDER BY Name"))
+                    {
+                        mReferals.Add(new SdlReferal { ReferalID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]) });
+                    }
+                }
+                return mReferals;
+            }
+        }
+
+        /// <summary>
+        /// Whether a product is a conference venue: its product type is of the conference kind.
+        /// </summary>
+        public static bool IsConference(int pProductID)
+        {
+            SdhProduct lProduct = Products.Find(p => p.ProductID == pProductID);
+            return lProduct != null && ProductTypes.Exists(t => t.ProductTypeID == lProduct.ProductTypeID && t.ProductTypeType == ProductTypeTypes.Conference);
+        }
+
+        public static string GetExpenseTypeName(int pExpenseTypeID)
+        {
+            return firstString("SELECT Name FROM GarletorExpenseTypes WHERE ExpenseTypeID = " + pExpenseTypeID.ToString());
+        }
+
+        public static string GetPaymentTypeName(int pPaymentTypeID)
+        {
+            return firstString("SELECT Name FROM GarletorPaymentTypes WHERE PaymentTypeID = " + pPaymentTypeID.ToString());
+        }
+
+        public static string GetPaymentTypeDescription(int pPaymentTypeID)
+        {
+            return firstString("SELECT Description FROM GarletorPaymentTypes WHERE PaymentTypeID = " + pPaymentTypeID.ToString());
+        }
+
+        public static string GetLevyName(int pLevyID)
+        {
+            return firstString("SELECT Name FROM GarletorLevies WHERE LevyID = " + pLevyID.ToString());
+        }
+
+        /// <summary>
+        /// The country with the id written as text; a country with no name when there is none.
+        /// </summary>
+        public static Country CountryGet(string pCountryID)
+        {
+            int lCountryID;
+            int.TryParse(pCountryID, out lCountryID);
+            return new Country { CountryID = lCountryID, Name = firstString("SELECT Name FROM " + GetSharedTableName("SlCountries") + " WHERE CountryID = " + lCountryID.ToString()) };
+        }
+
         public static bool IsAccommodation(int pProductID)
         {
             SdhProduct lProduct = Products.Find(p => p.ProductID == pProductID);
@@ -242,6 +338,9 @@ namespace GarletorUtils
             mProducts = null;
             mProductTypes = null;
             mUsers = null;
+            mExpenseTypes = null;
+            mResTypes = null;
+            mReferals = null;
             mCurrencies = null;
             mExpenseTypes = null;
             foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol, DefaultRateNameID, ContactText1, ContactText2, ReservationText1, ReservationText2, ReservationText3, ReservationText4, ExportPath FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))

@@ -17,6 +17,7 @@ namespace GarletorUtils
         public string TelNumberWork;
         public string FaxNumberWork;
         public string EmailAddress;
+        public int CountryID;
 
         /// <summary>
         /// Reads the contact; throws when there is no such contact.
@@ -24,7 +25,7 @@ namespace GarletorUtils
         public GarletorContact(int pContactID)
         {
             List<DBParam> lParams = new List<DBParam> { new DBParam { Name = "@ContactID", DBType = DbType.Int32, Value = pContactID } };
-            DataTable lRows = HelperClass.GetDataSetTable(HelperClass.GetDataSet2("SELECT Firstname, Lastname, TelNumberWork, FaxNumberWork, EmailAddress FROM " + GarletorCache.GetSharedTableName("SdContacts") + " WHERE ContactID = @ContactID", lParams));
+            DataTable lRows = HelperClass.GetDataSetTable(HelperClass.GetDataSet2("SELECT Firstname, Lastname, TelNumberWork, FaxNumberWork, EmailAddress, CountryID FROM " + GarletorCache.GetSharedTableName("SdContacts") + " WHERE ContactID = @ContactID", lParams));
             if (lRows.Rows.Count == 0)
             {
                 throw new ArgumentException("There is no contact " + pContactID.ToString() + ".");
@@ -34,6 +35,7 @@ namespace GarletorUtils
             this.TelNumberWork = Utils.SQLObjectGetString(lRows.Rows[0][2]);
             this.FaxNumberWork = Utils.SQLObjectGetString(lRows.Rows[0][3]);
             this.EmailAddress = Utils.SQLObjectGetString(lRows.Rows[0][4]);
+            this.CountryID = Utils.SQLObjectGetId(lRows.Rows[0][5]);
         }
 
         /// <summary>

@@ -26,6 +26,7 @@ namespace GarletorUtils
         public decimal SalesQuantity;
         public int SmallUnitsProductID;
         public decimal CostPrice;
+        public decimal CostPerc;
         public int? CategoryID2;
         public int? CategoryID3;
         public int? CategoryID4;

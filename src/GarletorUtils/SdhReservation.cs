@@ -37,5 +37,18 @@ namespace GarletorUtils
         {
             return new SdhReservation(pReservationID).ContactID;
         }
+
+        /// <summary>
+        /// The name of a conference: the group name of its master reservation.
+        /// </summary>
+        public static string GetConferenceName(int pConfReservationID)
+        {
+            List<DBParam> lParams = new List<DBParam> { new DBParam { Name = "@ReservationID", DBType = DbType.Int32, Value = pConfReservationID } };
+            foreach (DataRow lRow in HelperClass.GetDataSetTable(HelperClass.GetDataSet2("SELECT GroupName FROM SdReservations WHERE ReservationID = @ReservationID", lParams)).Rows)
+            {
+                return Utils.SQLObjectGetString(lRow[0]).Trim();
+            }
+            return "";
+        }
     }
 }

@@ -197,4 +197,18 @@ namespace GarletorUtils.Structs
         public decimal UnallocatedAmount;
         public decimal TotalAmountReceived;
     }
+
+    /// <summary>
+    /// A gratuity (tip) posted for a staff member, and whether it has been paid out to them.
+    /// </summary>
+    public struct TipInfo
+    {
+        public bool TipPaid;
+        public string StaffMember;
+        public decimal Amount;
+        public int ReservationID;
+        public int TransactionID;
+        public DateTime DateEffective;
+        public string POSTerminal;
+    }
 }

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using Base;
 using System.Windows.Forms;
-using SdlUtils;
-using SdlUtils.Structs;
+using GarletorUtils;
+using GarletorUtils.Structs;
+using GarletorUtils.Enums;
 
 namespace TorteBex.Transactions
 {
@@ -210,7 +210,7 @@ namespace TorteBex.Transactions
                         mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat());
                         mExcelView.setColWidth(mCol, 10);
                         mExcelView.setColAlignment(mCol, HorizontalAlignment.Right);
-                        mExcelView.setCellValue(mRow, mCol++, SdlCache.GetLevyName(mLevyIDs[i]));
+                        mExcelView.setCellValue(mRow, mCol++, GarletorCache.GetLevyName(mLevyIDs[i]));
                     }
                     mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat());
                     mExcelView.setColWidth(mCol, 10);
@@ -225,7 +225,7 @@ namespace TorteBex.Transactions
                         mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat());
                         mExcelView.setColWidth(mCol, 10);
                         mExcelView.setColAlignment(mCol, HorizontalAlignment.Right);
-                        mExcelView.setCellValue(mRow, mCol++, SdlCache.GetPaymentTypeName(mPaymentTypeIDs[i]));
+                        mExcelView.setCellValue(mRow, mCol++, GarletorCache.GetPaymentTypeName(mPaymentTypeIDs[i]));
                     }
                     mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat());
                     mExcelView.setColWidth(mCol, 10);
@@ -240,7 +240,7 @@ namespace TorteBex.Transactions
                         mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat());
                         mExcelView.setColWidth(mCol, 10);
                         mExcelView.setColAlignment(mCol, HorizontalAlignment.Right);
-                        mExcelView.setCellValue(mRow, mCol++, SdlCache.GetExpenseTypeName(mExpenseTypeIDs[i]));
+                        mExcelView.setCellValue(mRow, mCol++, GarletorCache.GetExpenseTypeName(mExpenseTypeIDs[i]));
                     }
                     mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat());
                     mExcelView.setColWidth(mCol, 10);
@@ -308,9 +308,9 @@ namespace TorteBex.Transactions
                             mDataRow[mCol] = SdhProducts.GetProductDescription(SBase.Utils.SQLObjectGetId(fu[1]));
                             mCol++;
                             //Guest
-                            mDataRow[mCol] = SdlContact.GetNameSurname(SBase.Utils.SQLObjectGetId(fu[2]));
+                            mDataRow[mCol] = GarletorContact.GetNameSurname(SBase.Utils.SQLObjectGetId(fu[2]));
                             mCol++;
-                            mDataRow[mCol] = SdlCache.CountryGet(LoadContact(SBase.Utils.SQLObjectGetId(fu[2])).CountryID.ToString()).Name;
+                            mDataRow[mCol] = GarletorCache.CountryGet(LoadContact(SBase.Utils.SQLObjectGetId(fu[2])).CountryID.ToString()).Name;
                             mCol++;
                             if (SBase.Utils.SQLObjectGetId(fu[3]) <= -1)
                             {
@@ -320,7 +320,7 @@ namespace TorteBex.Transactions
                             else
                             {
                                 //Account
-                                mDataRow[mCol] = SdlAccount.GetName(SBase.Utils.SQLObjectGetId(fu[3]));
+                                mDataRow[mCol] = GarletorAccount.GetName(SBase.Utils.SQLObjectGetId(fu[3]));
                                 mCol++;
                             }
                             //Rate
@@ -333,7 +333,7 @@ namespace TorteBex.Transactions
                             else
                             {
                                 //Rate
-                                foreach (SdhRateName rn in SdlCache.RateNames)
+                                foreach (SdhRateName rn in GarletorCache.RateNames)
                                 {
                                     if (rn.RateNameID == SBase.Utils.SQLObjectGetId(fu[4]))
                                     {                                        
@@ -352,7 +352,7 @@ namespace TorteBex.Transactions
                             else
                             {
                                 //Booking Type
-                                foreach (SdlReservationType rT in SdlCache.ResTypes)
+                                foreach (SdlReservationType rT in GarletorCache.ResTypes)
                                 {
                                     if (rT.ReservationTypeID == SBase.Utils.SQLObjectGetId(fu[5]))
                                     {
@@ -370,7 +370,7 @@ namespace TorteBex.Transactions
                             }
                             else
                             {
-                                foreach (SdlReferal sR in SdlCache.Referals)
+                                foreach (SdlReferal sR in GarletorCache.Referals)
                                 {
                                     if (sR.ReferalID == SBase.Utils.SQLObjectGetId(fu[6]))
                                     {
@@ -400,7 +400,7 @@ namespace TorteBex.Transactions
                             mCol++;
 
                             // do accommodation
-                            Accommodation = getAmount(reservations[index], "ProductID IN (SELECT ProductID FROM SdlProducts WITH (NOLOCK) INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID = SdlProductTypes.ProductTypeID WHERE SdlProductTypes.ProductTypeType = " + ((int)SdlProductTypes.PRODUCT_TYPE.ACCOMMODATION).ToString() + " )");
+                            Accommodation = getAmount(reservations[index], "ProductID IN (SELECT ProductID FROM SdlProducts WITH (NOLOCK) INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID = SdlProductTypes.ProductTypeID WHERE SdlProductTypes.ProductTypeType = " + ((int)ProductTypeTypes.ACCOMMODATION).ToString() + " )");
                             mDataRow[mCol] = Accommodation;
                             mCol++;
                             
@@ -518,7 +518,7 @@ namespace TorteBex.Transactions
             {
                 sWhere += " (DateDepart >= @DateArrival AND DateDepart <= @DateDepart) ";
             }
-            sWhere += " AND IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(pIsActive) + " AND VenueID=" + SdlCache.ActiveVenue.VenueID.ToString();
+            sWhere += " AND IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(pIsActive) + " AND VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString();
 
             sSql = "SELECT COUNT(*) From SdReservations" + sWhere;
 
@@ -534,7 +534,7 @@ namespace TorteBex.Transactions
                 param = new DBParam();
                 param.Name = "@DateDepart";
                 param.DBType = DbType.DateTime;
-                param.Value = pEndDate.Date;
+                param.Value = pEndDate;
                 lst_prams.Add(param);
                 foreach (DataRow Tot in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sSql, lst_prams)).Rows)
                 {
@@ -565,7 +565,7 @@ namespace TorteBex.Transactions
                     param = new DBParam();
                     param.Name = "@DateDepart";
                     param.DBType = DbType.DateTime;
-                    param.Value = pEndDate.Date;
+                    param.Value = pEndDate;
                     lst_prams.Add(param);
                     foreach (DataRow rS in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sSql, lst_prams)).Rows)
                     {
@@ -599,7 +599,7 @@ namespace TorteBex.Transactions
                 "FROM SdTransactions WITH (NOLOCK) " +
                 "WHERE (ReservationID IN (" + whereClause + ") AND TransferedFrom_ReservationID IS NULL OR TransferedFrom_ReservationID IN (" + whereClause + ") " +
                 "AND TransferedFrom_ReservationID IS NOT NULL) " +
-                "AND Cancel_TransactionID IS NULL AND VenueID=" + SdlCache.ActiveVenue.VenueID.ToString() +
+                "AND Cancel_TransactionID IS NULL AND VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString() +
                 " AND " + pFieldName + " > 0 AND " + pFieldName + " IS NOT NULL"; 
 
             try
@@ -625,7 +625,7 @@ namespace TorteBex.Transactions
                     "FROM SdTransactions WITH (NOLOCK) " +
                     "WHERE (ReservationID IN (" + whereClause + ") AND TransferedFrom_ReservationID IS NULL OR TransferedFrom_ReservationID IN (" + whereClause + ") " +
                     "AND TransferedFrom_ReservationID IS NOT NULL) " +
-                    "AND Cancel_TransactionID IS NULL AND VenueID=" + SdlCache.ActiveVenue.VenueID.ToString() +
+                    "AND Cancel_TransactionID IS NULL AND VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString() +
                     " AND " + pFieldName + " > 0 AND " + pFieldName + " IS NOT NULL";
                 try
                 {
@@ -634,7 +634,7 @@ namespace TorteBex.Transactions
                     {
                         if (pFieldName == "ProductID")
                         {
-                            if (!SdlCache.IsAccommodation(SBase.Utils.SQLObjectGetId(fu[0])))
+                            if (!GarletorCache.IsAccommodation(SBase.Utils.SQLObjectGetId(fu[0])))
                             {
                                 tempReturn[count] = SBase.Utils.SQLObjectGetId(fu[0]);
                                 count++;
@@ -658,11 +658,11 @@ namespace TorteBex.Transactions
             }
             return tempReturn;
         }
-        public SdlUtils.SdlContact LoadContact(int pContactID)
+        public GarletorUtils.GarletorContact LoadContact(int pContactID)
         {
             try
             {
-                return new SdlUtils.SdlContact(pContactID);
+                return new GarletorUtils.GarletorContact(pContactID);
             }
             catch (ApplicationException e)
             {
@@ -681,7 +681,7 @@ namespace TorteBex.Transactions
                 foreach (DataRow Sm in HelperClass.GetDataSetTable(HelperClass.GetDataSet1("SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK) " + "WHERE " + pWhere + " " +
                                                                     "AND (ReservationID IN (" + pResID + ") AND TransferedFrom_ReservationID IS NULL " +
                                                                     "OR TransferedFrom_ReservationID IN (" + pResID + ") AND TransferedFrom_ReservationID IS NOT NULL) " +
-                                                                    "AND Cancel_TransactionID IS NULL AND VenueID=" + SdlCache.ActiveVenue.VenueID.ToString(), "")).Rows)
+                                                                    "AND Cancel_TransactionID IS NULL AND VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString(), "")).Rows)
                 {
                     if (Sm[0] != System.DBNull.Value)
                     {

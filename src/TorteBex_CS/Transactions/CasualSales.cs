@@ -5,7 +5,10 @@ using System.Windows.Forms;
 using DatabaseHandlers;
 using SBase;
 using TorteBex.ReportConverter;
-using SdlUtils;
+using GarletorUtils;
+using Enums = GarletorUtils.Enums;
+using SdlExpenseType = GarletorUtils.GarletorExpenseType;
+using SdlPaymentType = GarletorUtils.GarletorPaymentType;
 
 namespace TorteBex.Transactions
 {
@@ -64,7 +67,7 @@ namespace TorteBex.Transactions
             printCasualSalesHeader();
 
             // Where there are products available then use them to get transactions
-            if (SdlCache.Products != null)
+            if (GarletorCache.Products != null)
             {
                 selectStr = " T.ProductID, ";
                 whereStr = " AND T.IsCashSale = " + DatabaseHandler.SQLBoolean(true) + " AND T.ReservationID IS NULL " +
@@ -77,11 +80,11 @@ namespace TorteBex.Transactions
             }
 
             // Where there are payment types available then use them to get transactions
-            if (SdlCache.PaymentTypes != null)
+            if (GarletorCache.PaymentTypes != null)
             {
                 selectStr = " T.PaymentTypeID, ";
 
-                foreach (SdlPaymentType ptym in SdlCache.PaymentTypes)
+                foreach (SdlPaymentType ptym in GarletorCache.PaymentTypes)
                 {
                     whereStr = " AND T.PaymentTypeID = " + ptym.PaymentTypeID + " AND T.IsCashSale = " + DatabaseHandler.SQLBoolean(true) +
                                " AND T.ReservationID IS NULL " +
@@ -92,11 +95,11 @@ namespace TorteBex.Transactions
             }
 
             //where there are expense types available then use them to get transactions
-            if (SdlCache.ExpenseTypes != null)
+            if (GarletorCache.ExpenseTypes != null)
             {
                 selectStr = " T.ExpenseTypeID, ";
 
-                foreach (SdlExpenseType exptym in SdlCache.ExpenseTypes)
+                foreach (SdlExpenseType exptym in GarletorCache.ExpenseTypes)
                 {
                     if (exptym.ExpenseTypeID != 27 && exptym.ExpenseTypeID != 28 && exptym.ExpenseTypeID != 29)
                     {
@@ -195,18 +198,18 @@ namespace TorteBex.Transactions
                                 " WHERE     T.DateEffective >= @StartDate " +
                                 " AND T.DateEffective <= @EndDate " +
                                 " AND T.Cancel_TransactionID IS NULL " +
-                                " AND T.VenueID=" + SdlCache.ActiveVenue.VenueID + " " + pWhereStr;
+                                " AND T.VenueID=" + GarletorCache.ActiveVenue.VenueID + " " + pWhereStr;
 
-                List<Structs.DBParam> parameters = new List<Structs.DBParam>
+                List<GarletorUtils.Structs.DBParam> parameters = new List<GarletorUtils.Structs.DBParam>
                 {
-                    new Structs.DBParam()
+                    new GarletorUtils.Structs.DBParam()
                     {
                         Name = "@StartDate",
                         DBType = DbType.DateTime,
                         Value = pStartDate
                     },
 
-                     new Structs.DBParam()
+                     new GarletorUtils.Structs.DBParam()
                     {
                         Name = "@EndDate",
                         DBType = DbType.DateTime,
@@ -234,12 +237,12 @@ namespace TorteBex.Transactions
                     }
                     else if (pTypeSelection == Enums.TypeSelectionConsts.LtPaymentType)
                     {
-                        mExcelView.setCellValue(mRow, mCol, SdlCache.GetPaymentTypeDescription(Utils.SQLObjectGetId(r[2])));
+                        mExcelView.setCellValue(mRow, mCol, GarletorCache.GetPaymentTypeDescription(Utils.SQLObjectGetId(r[2])));
                         mCol++;
                     }
                     else if (pTypeSelection == Enums.TypeSelectionConsts.LtExpenseType)
                     {
-                        mExcelView.setCellValue(mRow, mCol, SdlCache.GetExpenseTypeDescription(Utils.SQLObjectGetId(r[2])));
+                        mExcelView.setCellValue(mRow, mCol, GarletorCache.GetExpenseTypeName(Utils.SQLObjectGetId(r[2])));
                         mCol++;
                     }
                     mExcelView.setCellValue(mRow, mCol, Utils.SQLObjectGetString(r[3]).Trim());
@@ -247,7 +250,7 @@ namespace TorteBex.Transactions
                     mTotalAmount += Utils.SQLObjectGetDecimal(r[4]);
                     mExcelView.setCellValue(mRow, mCol, Utils.SQLObjectGetDecimal(r[4]));
                     mCol++;
-                    mExcelView.setCellValue(mRow, mCol, SdlCache.GetUserFirstLastName(Utils.SQLObjectGetId(r[5])));
+                    mExcelView.setCellValue(mRow, mCol, GarletorCache.GetUserFirstLastName(Utils.SQLObjectGetId(r[5])));
                     mCol++;
                     mExcelView.setCellValue(mRow, mCol, Utils.SQLObjectGetString(r[6]).Trim());
 

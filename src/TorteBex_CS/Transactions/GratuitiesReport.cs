@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using DatabaseHandlers;
 using TorteBex.ReportConverter;
-using SdlUtils;
+using GarletorUtils;
 
 namespace TorteBex.Transactions
 {
@@ -44,7 +44,7 @@ namespace TorteBex.Transactions
             };
 
             //get all gratuity transactions....
-            List<Structs.TipInfo> tipTransactions = SdhTransaction.GetTipTransactions(pPaidGratuities, pPaidGratuities, pStartDate, pEndDate);
+            List<GarletorUtils.Structs.TipInfo> tipTransactions = SdhTransaction.GetTipTransactions(pPaidGratuities, pPaidGratuities, pStartDate, pEndDate);
             if (tipTransactions.Count > 0)
             {
                 //settings strings...

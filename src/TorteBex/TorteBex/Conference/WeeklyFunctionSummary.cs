@@ -5,13 +5,11 @@ using System.Data;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using CurrencyCodes;
 using DatabaseHandlers;
-using HelperClass = TorteBex.SdlUtilsHelper.HelperClass;
 using SBase;
 using TorteBex.ReportConverter;
-using SdlUtils;
-using SdlUtils.Structs;
+using GarletorUtils;
+using GarletorUtils.Structs;
 using Utils = SBase.Utils;
 
 namespace TorteBex.Conference
@@ -98,19 +96,19 @@ namespace TorteBex.Conference
                if (Utils.SQLObjectGetId(dr[7]) != 5)
                {
                    lPax = Convert.ToInt16(dr[2]).ToString();
-                   if (Utils.SQLObjectGetString(dr[2]) != null)
+                   if (!string.IsNullOrEmpty(Utils.SQLObjectGetString(dr[2])))
                    {
                        lPax = lPax + " - " + SdlConferenceType.GetName(lConfID);
                    }
                    venTemp.pax = lPax;
                }
-               if (Utils.SQLObjectGetString(dr[3]) == null)
+               if (string.IsNullOrEmpty(Utils.SQLObjectGetString(dr[3])))
                {
                    venTemp.user = "Unknown";
                }
                else
                {
-                   venTemp.user = SdlCache.GetUserFirstLastName(Utils.SQLObjectGetId(dr[3]));
+                   venTemp.user = GarletorCache.GetUserFirstLastName(Utils.SQLObjectGetId(dr[3]));
                }
 
                lNoOfDays = (Utils.SQLObjectGetDateTime(dr[5]).Date - (Utils.SQLObjectGetDateTime(dr[4])).Date).Days;
@@ -127,7 +125,7 @@ namespace TorteBex.Conference
            if (fList.Count>0)
            {
                mExcelView.setPageOrientation(true);
-               List<SdhProduct> confProducts = (from P in SdlCache.Products where P.IsActive && SdlCache.IsConference(P.ProductID) select P).ToList();
+               List<SdhProduct> confProducts = (from P in GarletorCache.Products where P.IsActive && GarletorCache.IsConference(P.ProductID) select P).ToList();
 
                 DateTime currentDate = Convert.ToDateTime(mStartDate);
 

@@ -2,7 +2,9 @@ using ClosedXML;
 using DatabaseHandlers;
 using SBase;
 using TorteBex.ReportConverter;
-using SdlUtils;
+using GarletorUtils;
+using Enums = GarletorUtils.Enums;
+using SdlProductTypeType = GarletorUtils.Enums.ProductTypeTypes;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -123,7 +125,7 @@ namespace TorteBex.Conference
                 }
                 if (expenseArray != null)
                 {
-                    foreach (int expenseTypeId in expenseArray) mExcelView.setCellValue(mRow, mCol++, SdlCache.GetExpenseTypeName(expenseTypeId));
+                    foreach (int expenseTypeId in expenseArray) mExcelView.setCellValue(mRow, mCol++, GarletorCache.GetExpenseTypeName(expenseTypeId));
                     mExcelView.setCellValue(mRow, mCol, "Total Expenses");
                     mExcelView.setColFontBold(mCol++);
                 }
@@ -157,8 +159,8 @@ namespace TorteBex.Conference
                         sql = "SELECT SdReservations.DateDepart," +
                         "SdReservations.ReservationID, " +
                         "(SELECT SdlProducts.Name FROM SdlProducts (NOLOCK) WHERE SdlProducts.ProductID = SdReservations.ProductID) AS ProductName, " +
-                        "(SELECT (" + SdlCache.GetSharedTableName("SdContacts") + ".Firstname + ' ' + " + SdlCache.GetSharedTableName("SdContacts") + ".Lastname) FROM " + SdlCache.GetSharedTableName("SdContacts") + " (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SdContacts") + ".Contactid=SdReservations.ContactID) AS Guest , " +
-                        "(SELECT " + SdlCache.GetSharedTableName("SdAccounts") + ".Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountID=SdReservations.Other_AccountID) AS BookedBy, " +
+                        "(SELECT (" + GarletorCache.GetSharedTableName("SdContacts") + ".Firstname + ' ' + " + GarletorCache.GetSharedTableName("SdContacts") + ".Lastname) FROM " + GarletorCache.GetSharedTableName("SdContacts") + " (NOLOCK) WHERE " + GarletorCache.GetSharedTableName("SdContacts") + ".Contactid=SdReservations.ContactID) AS Guest , " +
+                        "(SELECT " + GarletorCache.GetSharedTableName("SdAccounts") + ".Name FROM " + GarletorCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountID=SdReservations.Other_AccountID) AS BookedBy, " +
                         "(SELECT SdlRateNames.Name FROM SdlRateNames (NOLOCK) WHERE SdlRateNames.RateNameID = SdReservations.RateNameID ) AS RateName, " +
                         "(SELECT SdlReservationTypes.Code FROM SdlReservationTypes (NOLOCK) WHERE SdlReservationTypes.ReservationTypeID = SdReservations.ReservationTypeID ) AS ReservationType, " +
                         "(SELECT SdlReferals.Name FROM SdlReferals (NOLOCK) WHERE SdlReferals.ReferalID = SdReservations.ReferalID ) AS Referal, " +
@@ -178,7 +180,7 @@ namespace TorteBex.Conference
                         " AND SdReservations.IsActive=" + DatabaseHandler.SQLBoolean(true) +
                         " AND SdlProductTypes.Is24Hours = " + DatabaseHandler.SQLBoolean(true) +
                         " AND SdlProductTypes.ProductTypeType = " + (ushort)SdlProductTypeType.Residential +
-                        " AND SdReservations.VenueID=" + SdlCache.ActiveVenue.VenueID +
+                        " AND SdReservations.VenueID=" + GarletorCache.ActiveVenue.VenueID +
                         " ) AS Rooms , " +
                         "(SELECT SUM(SdTransactions.Amount) " +
                         "FROM SdTransactions (NOLOCK) " +
@@ -189,7 +191,7 @@ namespace TorteBex.Conference
                         "LEFT OUTER JOIN SdlProductTypes (NOLOCK) " +
                         "ON SdlProducts.ProductTypeID = SdlProductTypes.ProductTypeID " +
                         "WHERE SdlProductTypes.ProductTypeType=" + (ushort)SdlProductTypeType.Residential +
-                        " AND SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.VenueID = " + SdlCache.ActiveVenue.VenueID +
+                        " AND SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.VenueID = " + GarletorCache.ActiveVenue.VenueID +
                         " AND SdTransactions.ProductID IS NOT NULL " +
                          " AND ( (SdReservations.Group_ReservationID = " + foliosArray[i] + ") " +
                        "OR ((SdTransactions.ReservationID = " + foliosArray[i] + ") " +
@@ -199,38 +201,38 @@ namespace TorteBex.Conference
                         "FROM SdTransactions (NOLOCK) " +
                         "LEFT OUTER JOIN SdReservations (NOLOCK) " +
                         "ON SdReservations.ReservationID = SdTransactions.ReservationID " +
-                        " WHERE SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.VenueID = " + SdlCache.ActiveVenue.VenueID +
+                        " WHERE SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.VenueID = " + GarletorCache.ActiveVenue.VenueID +
                          " AND SdTransactions.LevyID IS NOT NULL " +
                             " AND ( (SdReservations.Group_ReservationID = " + foliosArray[i] + ") " +
                         "OR ((SdTransactions.ReservationID = " + foliosArray[i] + ") " +
                         "AND SdReservations.Group_ReservationID IS NULL)) " +
                         ") AS LevyAmount, " +
                         "(SELECT CASE " +
-                        "WHEN SdReservations.Account_ContactID IS NOT NULL THEN (SELECT ISNULL(FirstName,'') + ' ' + ISNULL(LastName,'') FROM " + SdlCache.GetSharedTableName("SdContacts") + " (NOLOCK) WHERE ContactID = SdReservations.Account_ContactID) " +
+                        "WHEN SdReservations.Account_ContactID IS NOT NULL THEN (SELECT ISNULL(FirstName,'') + ' ' + ISNULL(LastName,'') FROM " + GarletorCache.GetSharedTableName("SdContacts") + " (NOLOCK) WHERE ContactID = SdReservations.Account_ContactID) " +
                         "WHEN SdReservations.Account_ContactID IS NOT NULL THEN '' " +
                         "END), " +
                         "(SELECT CASE " +
-                        "WHEN SdReservations.Account_ContactID IS NOT NULL THEN (SELECT TelNumberWork FROM " + SdlCache.GetSharedTableName("SdContacts") + " (NOLOCK) WHERE ContactID = SdReservations.Account_ContactID) " +
-                        "WHEN (SdReservations.Account_ContactID IS NULL AND SdReservations.Other_AccountID IS NOT NULL) THEN (SELECT TelNumberWork FROM " + SdlCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE AccountID = SdReservations.Other_AccountID) " +
+                        "WHEN SdReservations.Account_ContactID IS NOT NULL THEN (SELECT TelNumberWork FROM " + GarletorCache.GetSharedTableName("SdContacts") + " (NOLOCK) WHERE ContactID = SdReservations.Account_ContactID) " +
+                        "WHEN (SdReservations.Account_ContactID IS NULL AND SdReservations.Other_AccountID IS NOT NULL) THEN (SELECT TelNumberWork FROM " + GarletorCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE AccountID = SdReservations.Other_AccountID) " +
                         "WHEN (SdReservations.Account_ContactID IS NULL AND SdReservations.Other_AccountID IS NULL) THEN ''  " +
                         "END), " +
                         "(SELECT CASE " +
-                        "WHEN SdReservations.Account_ContactID IS NOT NULL THEN (SELECT EmailAddress FROM " + SdlCache.GetSharedTableName("SdContacts") + " (NOLOCK) WHERE ContactID = SdReservations.Account_ContactID) " +
-                        "WHEN (SdReservations.Account_ContactID IS NULL AND SdReservations.Other_AccountID IS NOT NULL) THEN (SELECT Email FROM " + SdlCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE AccountID = SdReservations.Other_AccountID) " +
+                        "WHEN SdReservations.Account_ContactID IS NOT NULL THEN (SELECT EmailAddress FROM " + GarletorCache.GetSharedTableName("SdContacts") + " (NOLOCK) WHERE ContactID = SdReservations.Account_ContactID) " +
+                        "WHEN (SdReservations.Account_ContactID IS NULL AND SdReservations.Other_AccountID IS NOT NULL) THEN (SELECT Email FROM " + GarletorCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE AccountID = SdReservations.Other_AccountID) " +
                         "WHEN (SdReservations.Account_ContactID IS NULL AND SdReservations.Other_AccountID IS NULL) THEN '' " +
                         "END) FROM SdReservations (NOLOCK) WHERE SdReservations.ReservationID = " + foliosArray[i];
 
 
 
-                        List<SdlUtils.Structs.DBParam> parameters = new List<SdlUtils.Structs.DBParam>();
-                        SdlUtils.Structs.DBParam param;
-                        param = new SdlUtils.Structs.DBParam();
+                        List<GarletorUtils.Structs.DBParam> parameters = new List<GarletorUtils.Structs.DBParam>();
+                        GarletorUtils.Structs.DBParam param;
+                        param = new GarletorUtils.Structs.DBParam();
                         param.Name = "@DateArrival";
                         param.DBType = DbType.DateTime;
                         param.Value = mStartDate;
                         parameters.Add(param);
 
-                        param = new SdlUtils.Structs.DBParam();
+                        param = new GarletorUtils.Structs.DBParam();
                         param.Name = "@DateDepart";
                         param.DBType = DbType.DateTime;
                         param.Value = mEndDate;
@@ -349,20 +351,20 @@ namespace TorteBex.Conference
                         " AND SdlProductTypes.ProductTypeType = " + (ushort)SdlProductTypeType.Residential +
                         " AND Conf_ReservationID IS NOT NULL)" +
                         (mIncludeConference ? " OR SdlProductTypes.ProductTypeType = " + (ushort)SdlProductTypeType.Conference : "") +
-                         ") AND SdReservations.ReservationStatusID <> " + (ushort)Enums.ReservationStatus.Canceled +
-                        " AND SdReservations.VenueID=" + SdlCache.ActiveVenue.VenueID +
+                         ") AND SdReservations.ReservationStatusID <> " + (ushort)Enums.ReservationStatusEnum.Canceled +
+                        " AND SdReservations.VenueID=" + GarletorCache.ActiveVenue.VenueID +
                         " ORDER BY SdReservations.DateArrival";
 
-            List<SdlUtils.Structs.DBParam> parameters = new List<SdlUtils.Structs.DBParam>();
-            SdlUtils.Structs.DBParam param;
+            List<GarletorUtils.Structs.DBParam> parameters = new List<GarletorUtils.Structs.DBParam>();
+            GarletorUtils.Structs.DBParam param;
 
-            param = new SdlUtils.Structs.DBParam();
+            param = new GarletorUtils.Structs.DBParam();
             param.Name = "@DateArrivalStart";
             param.DBType = DbType.DateTime;
             param.Value = pStartDate.Date;
             parameters.Add(param);
 
-            param = new SdlUtils.Structs.DBParam();
+            param = new GarletorUtils.Structs.DBParam();
             param.Name = "@DateArrivalEnd";
             param.DBType = DbType.DateTime;
             param.Value = pEndDate;
@@ -402,7 +404,7 @@ namespace TorteBex.Conference
             if (!String.IsNullOrEmpty(foliosCommaList))
             {
                 foliosCommaList = foliosCommaList.Remove(foliosCommaList.Length - 1, 1);
-                sql = "SELECT DISTINCT " + fieldName + " FROM " + tableName + " (NOLOCK) WHERE ReservationID IN (" + foliosCommaList + " ) AND Cancel_TransactionID IS NULL AND VenueID=" + SdlCache.ActiveVenue.VenueID + " AND "
+                sql = "SELECT DISTINCT " + fieldName + " FROM " + tableName + " (NOLOCK) WHERE ReservationID IN (" + foliosCommaList + " ) AND Cancel_TransactionID IS NULL AND VenueID=" + GarletorCache.ActiveVenue.VenueID + " AND "
                       + fieldName + " > 0 " +
                       " AND " + fieldName + " IS NOT NULL";
                 try
@@ -416,7 +418,7 @@ namespace TorteBex.Conference
                             //Check to see that no accommodation is written, this is to support the 24h tax breakdown and that all accom goes in one column
                             if (fieldName == "ProductID")
                             {
-                                if (!SdlCache.IsAccommodation(Utils.SQLObjectGetId(dataRow[0])))
+                                if (!GarletorCache.IsAccommodation(Utils.SQLObjectGetId(dataRow[0])))
                                     productIdList.Add(Utils.SQLObjectGetId(dataRow[0]));
                             }
                             else
@@ -452,7 +454,7 @@ namespace TorteBex.Conference
             DataTable dataTable;
 
             sql = "SELECT SUM(Amount) FROM SdTransactions (NOLOCK) WHERE " +
-                  pWhere + " AND ReservationID IN (" + pResID + " ) AND Cancel_TransactionID IS NULL AND VenueID=" + SdlCache.ActiveVenue.VenueID;
+                  pWhere + " AND ReservationID IN (" + pResID + " ) AND Cancel_TransactionID IS NULL AND VenueID=" + GarletorCache.ActiveVenue.VenueID;
             try
             {
                 dataTable = HelperClass.GetDataSetTable(HelperClass.GetDataSet1(sql, ""));
