@@ -15,10 +15,16 @@ namespace GarletorUtils
     /// with the GL code, date, reference, description and amount. The Get…SQLWhere clauses select the transactions of
     /// each kind from SdTransactions; each starts with WHERE and names the table's columns as SdTransactions.Column.
     /// A month end holds the transactions with its MonthEndID and reverses those with its Reversed_MonthEndID; a day end
-    /// holds the transactions effective on its day and reverses those cancelled on it.
+    /// holds the transactions effective on its day and reverses those cancelled on it. A sale takes the GL code of its
+    /// product's type; a levy, expense or payment the GL code of its levy, expense type or payment type.
     /// </summary>
     public class GarletorPastelExport
     {
+        private const string cChargesSQL = "SdTransactions.ProductID IS NOT NULL";
+        private const string cLeviesSQL = "SdTransactions.LevyID IS NOT NULL";
+        private const string cExpensesSQL = "SdTransactions.ExpenseTypeID IS NOT NULL";
+        private const string cPaymentsSQL = "SdTransactions.PaymentTypeID IS NOT NULL";
+
         private readonly int mExportID;
         private readonly DateTime mDate;
         private readonly bool mIsDayEnd;
@@ -147,11 +153,6 @@ namespace GarletorUtils
             }
             return true;
         }
-
-        private const string cChargesSQL = "SdTransactions.ProductID IS NOT NULL";
-        private const string cLeviesSQL = "SdTransactions.LevyID IS NOT NULL";
-        private const string cExpensesSQL = "SdTransactions.ExpenseTypeID IS NOT NULL";
-        private const string cPaymentsSQL = "SdTransactions.PaymentTypeID IS NOT NULL";
 
         private static string monthEndRange(string pColumn, int pFromMonthEndID, int pToMonthEndID)
         {

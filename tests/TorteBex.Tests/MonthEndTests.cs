@@ -196,15 +196,17 @@ namespace TorteBex.Tests
         }
 
         [Fact]
-        public void ExportToPastelForADayEndTakesTheTransactionsEffectiveOnItsDay()
+        public void ExportToPastelForADayEndTakesTheTransactionsEffectiveOnItsDayAndReversesThoseCancelledOnIt()
         {
             string lFolder = newFolder();
-            TestDatabase lDatabase = new TestDatabase(cMonthEnds, "UPDATE SdVenues SET ExportPath = '" + lFolder + "'");
+            TestDatabase lDatabase = new TestDatabase(cMonthEnds, "UPDATE SdVenues SET ExportPath = '" + lFolder + "'",
+                "INSERT INTO SdTransactions (TransactionID, ReservationID, ProductID, Amount, DateCreated, DateEffective, DateChanged, Cancel_TransactionID, MonthEndID) VALUES (30, 10, 200, 80, '2026-03-09 08:00:00', '2026-03-09 00:00:00', '2026-03-10 16:00:00', 31, 2)");
 
             ReportRunner.Program.Run(new[] { lDatabase.mFile, "ExportToPastel", "70", "false", "false", "0", "true", "DownloadZipFile" });
 
-            Assert.Equal(new[] { "DE70_20260310_Levies.csv", "DE70_20260310_Payments.csv", "DE70_20260310_Sales.csv" }, Directory.GetFiles(lFolder).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { "DE70_20260310_Levies.csv", "DE70_20260310_Payments.csv", "DE70_20260310_Reversals.csv", "DE70_20260310_Sales.csv" }, Directory.GetFiles(lFolder).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal(new[] { "\"8400\",10/03/2026,\"Casual Sales\",\"Cash\",-150.00", "\"8400\",10/03/2026,\"10\",\"Cash\",-400.00" }, File.ReadAllLines(Path.Combine(lFolder, "DE70_20260310_Payments.csv")));
+            Assert.Equal(new[] { "\"1010\",09/03/2026,\"10\",\"Breakfast\",-80.00" }, File.ReadAllLines(Path.Combine(lFolder, "DE70_20260310_Reversals.csv")));
         }
 
         private static string newFolder()
