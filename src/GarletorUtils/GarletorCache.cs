@@ -42,7 +42,6 @@ namespace GarletorUtils
         private static List<SdlReservationType> mResTypes;
         private static List<SdlReferal> mReferals;
         private static List<SdhCurrency> mCurrencies;
-        private static List<GarletorExpenseType> mExpenseTypes;
 
         public static GarletorVenue ActiveVenue
         {
@@ -178,22 +177,6 @@ namespace GarletorUtils
         /// <summary>
         /// Whether a product is a room: its product type is of the accommodation kind.
         /// </summary>
-        public static List<GarletorExpenseType> ExpenseTypes
-        {
-            get
-            {
-                if (mExpenseTypes == null)
-                {
-                    mExpenseTypes = new List<GarletorExpenseType>();
-                    foreach (DataRow lRow in getRows("SELECT ExpenseTypeID, Name, IsActive, ShowRefund FROM GarletorExpenseTypes ORDER BY ExpenseTypeID"))
-                    {
-                        mExpenseTypes.Add(new GarletorExpenseType { ExpenseTypeID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), IsActive = (bool)lRow[2], ShowAsRefund = (bool)lRow[3] });
-                    }
-                }
-                return mExpenseTypes;
-            }
-        }
-
         /// <summary>
         /// The reservation types (complimentary, full board …), by code.
         /// </summary>
@@ -342,7 +325,6 @@ namespace GarletorUtils
             mResTypes = null;
             mReferals = null;
             mCurrencies = null;
-            mExpenseTypes = null;
             foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol, DefaultRateNameID, ContactText1, ContactText2, ReservationText1, ReservationText2, ReservationText3, ReservationText4, ExportPath FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
             {
                 mActiveVenue = new GarletorVenue
