@@ -38,7 +38,6 @@ namespace GarletorUtils
         private static List<SdhProduct> mProducts;
         private static List<SdhProductType> mProductTypes;
         private static List<GarletorUser> mUsers;
-        private static List<GarletorExpenseType> mExpenseTypes;
         private static List<SdlReservationType> mResTypes;
         private static List<SdlReferal> mReferals;
         private static List<SdhCurrency> mCurrencies;
@@ -321,7 +320,6 @@ namespace GarletorUtils
             mProducts = null;
             mProductTypes = null;
             mUsers = null;
-            mExpenseTypes = null;
             mResTypes = null;
             mReferals = null;
             mCurrencies = null;
