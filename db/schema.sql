@@ -12,7 +12,8 @@ CREATE TABLE SdVenues (
     ReservationText2 NVARCHAR(50),
     ReservationText3 NVARCHAR(50),
     ReservationText4 NVARCHAR(50),
-    ExportPath NVARCHAR(255)
+    ExportPath NVARCHAR(255),
+    PastelDepositCode NVARCHAR(20)
 );
 
 CREATE TABLE SdUsers (

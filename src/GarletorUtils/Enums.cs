@@ -92,4 +92,13 @@ namespace GarletorUtils.Enums
         LtPaymentType,
         LtExpenseType
     }
+
+    /// <summary>
+    /// Which accounting summary an export shows: the transactions of one month end, or the best guess of what is open.
+    /// </summary>
+    public enum ReportAccountingType
+    {
+        MonthEnd,
+        BestGuess
+    }
 }

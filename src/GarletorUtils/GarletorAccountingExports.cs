@@ -191,15 +191,18 @@ namespace GarletorUtils
             }
         }
 
-        private const string cGLJoinSQL =
+        /// <summary>
+        /// Joins, to the transactions as t, what they post to: product p, levy l, expense type e or payment type y.
+        /// </summary>
+        internal const string cGLJoinSQL =
             "LEFT JOIN GarletorProducts p (NOLOCK) ON p.ProductID = t.ProductID " +
             "LEFT JOIN GarletorLevies l (NOLOCK) ON l.LevyID = t.LevyID " +
             "LEFT JOIN GarletorExpenseTypes e (NOLOCK) ON e.ExpenseTypeID = t.ExpenseTypeID " +
             "LEFT JOIN GarletorPaymentTypes y (NOLOCK) ON y.PaymentTypeID = t.PaymentTypeID";
 
-        private const string cGLCodeSQL = "COALESCE(p.GLCode, l.GLCode, e.GLCode, y.GLCode)";
+        internal const string cGLCodeSQL = "COALESCE(p.GLCode, l.GLCode, e.GLCode, y.GLCode)";
 
-        private const string cGLDescriptionSQL = "COALESCE(p.Name, l.Name, e.Name, y.Description)";
+        internal const string cGLDescriptionSQL = "COALESCE(p.Name, l.Name, e.Name, y.Description)";
 
         /// <summary>
         /// The debtor of a document: its account, else the guest of its reservation, else "".

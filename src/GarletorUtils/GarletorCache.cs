@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using Newtonsoft.Json;
 using GarletorUtils.Enums;
 using GarletorUtils.Structs;
 using SBase;
@@ -323,7 +324,8 @@ namespace GarletorUtils
             mResTypes = null;
             mReferals = null;
             mCurrencies = null;
-            foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol, DefaultRateNameID, ContactText1, ContactText2, ReservationText1, ReservationText2, ReservationText3, ReservationText4, ExportPath FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
+            mExpenseTypes = null;
+            foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol, DefaultRateNameID, ContactText1, ContactText2, ReservationText1, ReservationText2, ReservationText3, ReservationText4, ExportPath, PastelDepositCode FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
             {
                 mActiveVenue = new GarletorVenue
                 {
@@ -337,7 +339,8 @@ namespace GarletorUtils
                     ReservationText2 = Utils.SQLObjectGetString(lRow[7]),
                     ReservationText3 = Utils.SQLObjectGetString(lRow[8]),
                     ReservationText4 = Utils.SQLObjectGetString(lRow[9]),
-                    ExportPath = Utils.SQLObjectGetString(lRow[10])
+                    ExportPath = Utils.SQLObjectGetString(lRow[10]),
+                    PastelDepositCode = Utils.SQLObjectGetString(lRow[11])
                 };
             }
         }
@@ -348,6 +351,23 @@ namespace GarletorUtils
         public static string GetSharedTableName(string pTableName)
         {
             return pTableName;
+        }
+
+        /// <summary>
+        /// A copy of pObject that shares nothing with it.
+        /// </summary>
+        public static T DeepCopy<T>(T pObject)
+        {
+            return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(pObject));
+        }
+
+        /// <summary>
+        /// True when the product is bought as a general expense: received goods that do not go into stock.
+        /// </summary>
+        public static bool IsGeneralExpense(int pProductID)
+        {
+            SdhProduct lProduct = GetProduct(pProductID);
+            return lProduct != null && !lProduct.IsStockItem;
         }
 
         /// <summary>

@@ -91,5 +91,7 @@ namespace GarletorUtils
         public string ReservationText4;
         /// <summary>The folder that the Pastel export writes its files into.</summary>
         public string ExportPath;
+        /// <summary>The GL code that deposits are posted to in the accounting export.</summary>
+        public string PastelDepositCode;
     }
 }

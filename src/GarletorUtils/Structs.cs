@@ -211,4 +211,70 @@ namespace GarletorUtils.Structs
         public DateTime DateEffective;
         public string POSTerminal;
     }
+
+    /// <summary>
+    /// What an accounting export holds: its close date and debtor, its transactions and its goods received notes.
+    /// </summary>
+    public class AccountingExportStruct
+    {
+        public AccountingBalances Balances;
+        public List<AccountingTransStruct> Transactions = new List<AccountingTransStruct>();
+        public List<GRVInvoice> GRVInvoices = new List<GRVInvoice>();
+    }
+
+    public struct AccountingBalances
+    {
+        public DateTime CloseDate;
+        public string Debtor;
+    }
+
+    /// <summary>
+    /// One transaction of an accounting export, with the GL code and description it posts to. ReconID is the export
+    /// (month end) that holds it; IsReversal marks a cancelled transaction that the export reverses, with its amounts negated.
+    /// </summary>
+    public struct AccountingTransStruct
+    {
+        public int ReconID;
+        public bool IsReversal;
+        public string GLCode;
+        public string Description;
+        public int TransactionID;
+        public int ReservationID;
+        public int AccountID;
+        public int InvoiceID;
+        public int PaymentTypeID;
+        public int ExpenseTypeID;
+        public int LevyID;
+        public DateTime EffectiveDate;
+        public DateTime BankDate;
+        public DateTime CreatedDate;
+        public decimal Amount;
+        public decimal TaxAmount;
+        public double TaxPercentage;
+        public bool AdjustNegativeAmount;
+        public bool ExcludeFromOthers;
+        public bool IsReFund;
+    }
+
+    /// <summary>
+    /// A goods received note as a supplier invoice: amounts including tax, and its lines.
+    /// </summary>
+    public class GRVInvoice
+    {
+        public string SupplierName;
+        public decimal DeliveryFee;
+        public decimal Discount;
+        public decimal Amount;
+        public List<GRVDetail> Details = new List<GRVDetail>();
+    }
+
+    public class GRVDetail
+    {
+        public int ProductID;
+        public decimal UnitPrice;
+        public decimal UnitsReceived;
+        public decimal UnitsReturned;
+        public decimal Discount;
+        public double TaxPercentage;
+    }
 }

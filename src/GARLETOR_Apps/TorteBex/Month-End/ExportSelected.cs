@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using ClosedXML.Excel;
 using GarletorUtils;
-using GarletorUtils.DayEndAnalysisClass;
+using static GarletorUtils.DayEndAnalysisClass;
 using GarletorUtils.Structs;
-using System.Windows;
 using GarletorUtils.Enums;
 
 namespace TorteBex.Month_End
