@@ -39,6 +39,7 @@ namespace GarletorUtils
         private static List<SdhProduct> mProducts;
         private static List<SdhProductType> mProductTypes;
         private static List<GarletorUser> mUsers;
+        private static List<GarletorExpenseType> mExpenseTypes;
         private static List<SdlReservationType> mResTypes;
         private static List<SdlReferal> mReferals;
         private static List<SdhCurrency> mCurrencies;
