@@ -322,6 +322,7 @@ namespace GarletorUtils
             mProducts = null;
             mProductTypes = null;
             mUsers = null;
+            mExpenseTypes = null;
             mResTypes = null;
             mReferals = null;
             mCurrencies = null;
