@@ -13,7 +13,10 @@ CREATE TABLE SdVenues (
     ReservationText3 NVARCHAR(50),
     ReservationText4 NVARCHAR(50),
     ExportPath NVARCHAR(255),
-    PastelDepositCode NVARCHAR(20)
+    PastelDepositCode NVARCHAR(20),
+    Child1Text NVARCHAR(50),
+    Child2Text NVARCHAR(50),
+    Child3Text NVARCHAR(50)
 );
 
 CREATE TABLE SdUsers (
@@ -47,7 +50,10 @@ CREATE TABLE SdContacts (
     ContactText2ID INT,
     AddressPostalCity NVARCHAR(100),
     AddressHomeCity NVARCHAR(100),
-    CountryID INT
+    Birthdate DATETIME,
+    AnniversaryDate DATETIME,
+    CountryID INT,
+    MarketCategoryID INT
 );
 
 CREATE TABLE SdlRateNames (
@@ -77,6 +83,8 @@ CREATE TABLE GarletorProducts (
     SubCategoryID4 INT NOT NULL DEFAULT 0,
     SubCategoryID5 INT NOT NULL DEFAULT 0,
     IsActive BIT NOT NULL DEFAULT 1,
+    IsHidden BIT NOT NULL DEFAULT 0,
+    VenueID INT,
     IsBulkProduct BIT NOT NULL DEFAULT 0,
     IsSmallProduct BIT NOT NULL DEFAULT 0,
     IsRecipe BIT NOT NULL DEFAULT 0,
@@ -102,7 +110,8 @@ CREATE TABLE GarletorProductTypes (
     StorageAreas INT,
     Is24Hours BIT,
     Description NVARCHAR(255),
-    GLCode NVARCHAR(50)
+    GLCode NVARCHAR(50),
+    MaxPax INT
 );
 
 CREATE TABLE GarletorSubCategories (
@@ -245,7 +254,8 @@ CREATE TABLE SdReservations (
     DepositPercentage DECIMAL(18,4),
     EndTime DATETIME,
     RateNameID INT,
-    UserID INT
+    UserID INT,
+    TempStorage BIT NOT NULL DEFAULT 0
 );
 
 CREATE TABLE SdlReferals (

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 
 using GarletorUtils;
 using GarletorUtils.Structs;
-using CurrencyCodes;
 using SBase;
 
 namespace TorteBex.Contact_And_Accounts

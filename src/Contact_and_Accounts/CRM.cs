@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GarletorUtils;
-using CurrencyCodes;
 using System.Windows.Forms;
 using System.Data;
 using GarletorUtils.Structs;
-using GarletorUtils.Forms;
-using SHDClasses;
 using SBase;
 using DatabaseHandlers;
 

@@ -101,4 +101,22 @@ namespace GarletorUtils.Enums
         MonthEnd,
         BestGuess
     }
+
+    /// <summary>
+    /// The reservation type the PMS itself defines (SdReservations.ReservationTypeID): the complimentary stay.
+    /// </summary>
+    public enum ReservationTypes
+    {
+        Complimentary = 2
+    }
+
+    /// <summary>
+    /// What the reservation analysis groups reservations by: the booking account, the business source or the guest's nationality.
+    /// </summary>
+    public enum SuReservationAnalysisReportType
+    {
+        BookedBy,
+        BusinessSource,
+        Nationality
+    }
 }

@@ -126,9 +126,9 @@ namespace GarletorUtils
                 if (mProducts == null)
                 {
                     mProducts = new List<SdhProduct>();
-                    foreach (DataRow lRow in getRows("SELECT ProductID, Name, Description, IsActive, ProductTypeID, CostPerc FROM GarletorProducts ORDER BY DispSequence, ProductID"))
+                    foreach (DataRow lRow in getRows("SELECT ProductID, Name, Description, IsActive, ProductTypeID, CostPerc, IsHidden, VenueID FROM GarletorProducts ORDER BY DispSequence, ProductID"))
                     {
-                        mProducts.Add(new SdhProduct { ProductID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), Description = Utils.SQLObjectGetString(lRow[2]), IsActive = Utils.SQLGetObjectBoolean(lRow[3]), ProductTypeID = Utils.SQLObjectGetId(lRow[4]), CostPerc = Utils.SQLObjectGetDecimal(lRow[5]) });
+                        mProducts.Add(new SdhProduct { ProductID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), Description = Utils.SQLObjectGetString(lRow[2]), IsActive = Utils.SQLGetObjectBoolean(lRow[3]), ProductTypeID = Utils.SQLObjectGetId(lRow[4]), CostPerc = Utils.SQLObjectGetDecimal(lRow[5]), IsHidden = Utils.SQLGetObjectBoolean(lRow[6]), VenueID = Utils.SQLObjectGetId(lRow[7]) });
                     }
                 }
                 return mProducts;
@@ -142,9 +142,10 @@ namespace GarletorUtils
                 if (mProductTypes == null)
                 {
                     mProductTypes = new List<SdhProductType>();
-                    foreach (DataRow lRow in getRows("SELECT ProductTypeID, Name, IsActive, Is24Hours, ProductTypeType FROM GarletorProductTypes ORDER BY Name"))
+                    foreach (DataRow lRow in getRows("SELECT ProductTypeID, Name, IsActive, Is24Hours, ProductTypeType, MaxPax FROM GarletorProductTypes ORDER BY Name"))
                     {
-                        mProductTypes.Add(new SdhProductType { ProductTypeID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), IsActive = Utils.SQLGetObjectBoolean(lRow[2]), Is24Hours = Utils.SQLGetObjectBoolean(lRow[3]), ProductTypeType = (ProductTypeTypes)Utils.SQLObjectGetId(lRow[4]) });
+                        ProductTypeTypes lProductTypeType = (ProductTypeTypes)Utils.SQLObjectGetId(lRow[4]);
+                        mProductTypes.Add(new SdhProductType { ProductTypeID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), IsActive = Utils.SQLGetObjectBoolean(lRow[2]), Is24Hours = Utils.SQLGetObjectBoolean(lRow[3]), ProductTypeType = lProductTypeType, IsAccommodation = lProductTypeType == ProductTypeTypes.Accommodation, MaxPax = Math.Max(Utils.SQLObjectGetId(lRow[5]), 0) });
                     }
                 }
                 return mProductTypes;
@@ -262,6 +263,33 @@ namespace GarletorUtils
         }
 
         /// <summary>
+        /// Whether a product is a conference venue: its product type is of the conference kind.
+        /// </summary>
+        public static bool IsConference(int pProductID)
+        {
+            SdhProduct lProduct = Products.Find(p => p.ProductID == pProductID);
+            return lProduct != null && ProductTypes.Exists(t => t.ProductTypeID == lProduct.ProductTypeID && t.ProductTypeType == ProductTypeTypes.Conference);
+        }
+
+        /// <summary>
+        /// Whether a product type holds rooms (is of the accommodation kind).
+        /// </summary>
+        public static bool IsTypeAccommodation(int pProductTypeID)
+        {
+            SdhProductType lProductType = ProductTypes.Find(t => t.ProductTypeID == pProductTypeID);
+            return lProductType != null && lProductType.IsAccommodation;
+        }
+
+        /// <summary>
+        /// The most guests one product (room) of the product type sleeps; 0 for an unknown type.
+        /// </summary>
+        public static int GetMaxPax(int pProductTypeID)
+        {
+            SdhProductType lProductType = ProductTypes.Find(t => t.ProductTypeID == pProductTypeID);
+            return lProductType == null ? 0 : lProductType.MaxPax;
+        }
+
+        /// <summary>
         /// True when an amount rounds to zero cents.
         /// </summary>
         public static bool IsZero(decimal pAmount)
@@ -327,7 +355,7 @@ namespace GarletorUtils
             mReferals = null;
             mCurrencies = null;
             mExpenseTypes = null;
-            foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol, DefaultRateNameID, ContactText1, ContactText2, ReservationText1, ReservationText2, ReservationText3, ReservationText4, ExportPath, PastelDepositCode FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
+            foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol, DefaultRateNameID, ContactText1, ContactText2, ReservationText1, ReservationText2, ReservationText3, ReservationText4, ExportPath, PastelDepositCode, Child1Text, Child2Text, Child3Text FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
             {
                 mActiveVenue = new GarletorVenue
                 {
@@ -342,7 +370,10 @@ namespace GarletorUtils
                     ReservationText3 = Utils.SQLObjectGetString(lRow[8]),
                     ReservationText4 = Utils.SQLObjectGetString(lRow[9]),
                     ExportPath = Utils.SQLObjectGetString(lRow[10]),
-                    PastelDepositCode = Utils.SQLObjectGetString(lRow[11])
+                    PastelDepositCode = Utils.SQLObjectGetString(lRow[11]),
+                    Child1Text = Utils.SQLObjectGetString(lRow[12]),
+                    Child2Text = Utils.SQLObjectGetString(lRow[13]),
+                    Child3Text = Utils.SQLObjectGetString(lRow[14])
                 };
             }
         }

@@ -93,5 +93,8 @@ namespace GarletorUtils
         public string ExportPath;
         /// <summary>The GL code that deposits are posted to in the accounting export.</summary>
         public string PastelDepositCode;
+        public string Child1Text;
+        public string Child2Text;
+        public string Child3Text;
     }
 }

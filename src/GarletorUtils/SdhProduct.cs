@@ -16,6 +16,8 @@ namespace GarletorUtils
         public string Name;
         public string Description;
         public bool IsActive;
+        public bool IsHidden;
+        public int VenueID;
         public int ProductTypeID;
         public bool IsBulkProduct;
         public bool IsSmallProduct;

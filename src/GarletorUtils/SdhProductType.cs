@@ -11,6 +11,8 @@ namespace GarletorUtils
         public string Name;
         public bool IsActive;
         public bool Is24Hours;
+        public bool IsAccommodation;
+        public int MaxPax;
         public ProductTypeTypes ProductTypeType;
     }
 }

@@ -74,6 +74,7 @@ namespace SqlServer
         public void Open()
         {
             if (this.State == ConnectionState.Open) return;
+            SqlServerFunctions.Register();
             var builder = new SqliteConnectionStringBuilder { DataSource = this.mDatabaseFile };
             this.mConnection = new SqliteConnection(builder.ConnectionString);
             this.mConnection.Open();

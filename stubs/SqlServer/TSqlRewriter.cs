@@ -30,6 +30,9 @@ namespace SqlServer
             new IsNullRule(),
             new DateAddRule(),
             new DateDiffRule(),
+            new DatePartRule(),
+            new ConvertRule(),
+            new CastRule(),
             new GetDateRule(),
             new TempTableRule(),
             new DatePartFunctionRule("YEAR", "%Y"),
@@ -482,6 +485,100 @@ namespace SqlServer
         {
             this.RequireArguments(pArguments, 1);
             return Sql("CAST(strftime('" + this.mFormat + "', {0}) AS INTEGER)", DateParts.DateArgument(pArguments[0]));
+        }
+    }
+
+    /// <summary>
+    /// DATEPART(part, date) becomes that part as an integer: year, quarter, month, dayofyear, day, hour, minute, second,
+    /// and weekday counted from Sunday = 1 (SQL Server's default DATEFIRST 7).
+    /// </summary>
+    internal class DatePartRule : FunctionRule
+    {
+        protected override string FunctionName
+        {
+            get { return "DATEPART"; }
+        }
+
+        protected override List<Token> Replace(List<List<Token>> pArguments, RewriteContext pContext)
+        {
+            this.RequireArguments(pArguments, 2);
+            var date = DateParts.DateArgument(pArguments[1]);
+            switch (DateParts.Canonical(pArguments[0]))
+            {
+                case "year":
+                    return Sql("CAST(strftime('%Y', {0}) AS INTEGER)", date);
+                case "quarter":
+                    return Sql("((CAST(strftime('%m', {0}) AS INTEGER) + 2) / 3)", date);
+                case "month":
+                    return Sql("CAST(strftime('%m', {0}) AS INTEGER)", date);
+                case "dayofyear":
+                    return Sql("CAST(strftime('%j', {0}) AS INTEGER)", date);
+                case "day":
+                    return Sql("CAST(strftime('%d', {0}) AS INTEGER)", date);
+                case "weekday":
+                    return Sql("(CAST(strftime('%w', {0}) AS INTEGER) + 1)", date);
+                case "hour":
+                    return Sql("CAST(strftime('%H', {0}) AS INTEGER)", date);
+                case "minute":
+                    return Sql("CAST(strftime('%M', {0}) AS INTEGER)", date);
+                case "second":
+                    return Sql("CAST(strftime('%S', {0}) AS INTEGER)", date);
+                default:
+                    throw new NotSupportedException("DATEPART(" + Tokenizer.ToSql(pArguments[0]) + ", …) is not supported by the SQL Server stand-in yet.");
+            }
+        }
+    }
+
+    /// <summary>The conversions CONVERT and CAST share: to a date and time through sqlserver_datetime, to text, or as SQLite's CAST.</summary>
+    internal static class Conversions
+    {
+        public static List<Token> To(List<Token> pType, List<Token> pValue)
+        {
+            switch (SqlTypes.FromName(Tokenizer.ToSql(pType)))
+            {
+                case SqlType.DateTime:
+                    return Tokenizer.Tokenize(SqlServerFunctions.DateTimeName + "(" + Tokenizer.ToSql(pValue) + ")");
+                case SqlType.Text:
+                    return Tokenizer.Tokenize("CAST(" + Tokenizer.ToSql(pValue) + " AS TEXT)");
+                default:
+                    return Tokenizer.Tokenize("CAST(" + Tokenizer.ToSql(pValue) + " AS " + Tokenizer.ToSql(pType) + ")");
+            }
+        }
+    }
+
+    /// <summary>CONVERT(type, value) becomes the conversion to that type; a style argument is not supported.</summary>
+    internal class ConvertRule : FunctionRule
+    {
+        protected override string FunctionName
+        {
+            get { return "CONVERT"; }
+        }
+
+        protected override List<Token> Replace(List<List<Token>> pArguments, RewriteContext pContext)
+        {
+            if (pArguments.Count == 3) throw new NotSupportedException("CONVERT with a style is not supported by the SQL Server stand-in yet.");
+            this.RequireArguments(pArguments, 2);
+            return Conversions.To(pArguments[0], pArguments[1]);
+        }
+    }
+
+    /// <summary>CAST(value AS DATETIME) (and the other date types) becomes sqlserver_datetime(value); other CASTs stay as SQLite's.</summary>
+    internal class CastRule : FunctionRule
+    {
+        protected override string FunctionName
+        {
+            get { return "CAST"; }
+        }
+
+        protected override List<Token> Replace(List<List<Token>> pArguments, RewriteContext pContext)
+        {
+            this.RequireArguments(pArguments, 1);
+            var argument = pArguments[0];
+            int asIndex = TSqlSyntax.FindTopLevelWord(argument, 0, argument.Count, "AS");
+            if (asIndex < 0) throw new FormatException("CAST without AS.");
+            var type = argument.GetRange(asIndex + 1, argument.Count - asIndex - 1);
+            var value = argument.GetRange(0, asIndex);
+            return SqlTypes.FromName(Tokenizer.ToSql(type)) == SqlType.DateTime ? Conversions.To(type, value) : Sql("CAST({0} AS {1})", value, type);
         }
     }
 

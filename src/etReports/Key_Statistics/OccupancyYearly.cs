@@ -1,6 +1,5 @@
 using ClosedXML;
 using DatabaseHandlers;
-using HSV.Utilities.Spreadsheet;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -12,20 +11,10 @@ using SBase;
 
 using GarletorUtils;
 using GarletorUtils.Enums;
-using GarletorUtils.Integration;
 using GarletorUtils.Structs;
-using GarletorUtils.Structs.CacheTable;
-using GarletorUtils.Structs.Integration;
+using ReservationStatus = GarletorUtils.Enums.ReservationStatusEnum;
 
 
-using TorteBex.Administration;
-using TorteBex.Administration.Booking_Management;
-using TorteBex.Administration.Permissions;
-using TorteBex.Administration.Product_Definitions;
-using TorteBex.Administration.Userspace;
-using TorteBex.Analysis;
-using TorteBex.Export;
-using TorteBex.Finance;
 using TorteBex.Key_Statistics;
 using TorteBex.ReportConverter;
 

@@ -71,14 +71,14 @@ namespace TorteBex.Marketing
                 lCat.Add(rateinfo);
                 try
                 {
-                    Structs.DBParam pRow;
-                    List<Structs.DBParam> lParams = new List<Structs.DBParam>();
-                    pRow = new Structs.DBParam();
+                    GarletorUtils.Structs.DBParam pRow;
+                    List<GarletorUtils.Structs.DBParam> lParams = new List<GarletorUtils.Structs.DBParam>();
+                    pRow = new GarletorUtils.Structs.DBParam();
                     pRow.Name = "@Date";
                     pRow.DBType = DbType.DateTime;
                     pRow.Value = pStartDate;
                     lParams.Add(pRow);
-                    pRow = new Structs.DBParam();
+                    pRow = new GarletorUtils.Structs.DBParam();
                     pRow.Name = "@AccID";
                     pRow.DBType = DbType.Int32;
                     pRow.Value = pAccountID;

@@ -1,0 +1,72 @@
+using System.Linq;
+using Xunit;
+using static TorteBex.Tests.TestDatabase;
+
+namespace TorteBex.Tests
+{
+    public class StatisticsTests
+    {
+        private const string cStays =
+            "INSERT INTO SdAccounts (AccountID, Name, AccountTypeID, IsActive) VALUES (1, 'Acme Tours', 2, 1);" +
+            "INSERT INTO GarletorProductTypes (ProductTypeID, Name, ProductTypeType, IsActive, MaxPax) VALUES (1, 'Standard Room', 0, 1, 2), (2, 'Luxury Suite', 0, 1, 4), (3, 'Boardroom', 2, 1, 20);" +
+            "INSERT INTO GarletorProducts (ProductID, Name, ProductTypeID, IsActive, VenueID, DispSequence) VALUES (101, 'Room 1', 1, 1, 1, 1), (102, 'Room 2', 1, 1, 1, 2), (103, 'Suite 1', 2, 1, 1, 3), (201, 'Boardroom A', 3, 1, 1, 4);" +
+            "INSERT INTO SdlRateNames (RateNameID, Name, IsActive) VALUES (1, 'Rack Rate', 1), (2, 'Corporate', 1), (3, 'Old Special', 0);" +
+            "INSERT INTO SdlReservationTypes (ReservationTypeID, Code, Description, IsComplimentary, IsActive) VALUES (1, 'STD', 'Standard', 0, 1), (2, 'COMP', 'Complimentary', 1, 1);" +
+            "INSERT INTO SdReservations (ReservationID, VenueID, ProductID, RateNameID, Other_AccountID, DateArrival, DateDepart, IsActive, NoShow, Adults, Child1, Child2, Child3, ReservationStatusID, ReservationTypeID, IsConference, IsConfRoom) VALUES " +
+            "(10, 1, 101, 1, 1, '2026-03-02 00:00:00', '2026-03-05 00:00:00', 1, 0, 2, 0, 0, 0, 1, 1, 0, 0)," +
+            "(11, 1, 102, 2, NULL, '2026-03-10 00:00:00', '2026-03-12 00:00:00', 1, 0, 1, 0, 0, 0, 1, 1, 0, 0)," +
+            "(12, 1, 101, 2, NULL, '2026-03-15 00:00:00', '2026-03-16 00:00:00', 1, 0, 2, 1, 0, 0, 1, 1, 0, 0)," +
+            "(13, 1, 102, 1, NULL, '2026-03-15 00:00:00', '2026-03-18 00:00:00', 0, 0, 2, 0, 0, 0, 5, 1, 0, 0)," +
+            "(14, 1, 101, 3, NULL, '2026-04-01 00:00:00', '2026-04-03 00:00:00', 1, 0, 2, 0, 0, 0, 1, 1, 0, 0)," +
+            "(15, 1, 201, 1, NULL, '2026-03-20 00:00:00', '2026-03-22 00:00:00', 1, 0, 10, 0, 0, 0, 1, 1, 1, 0)," +
+            "(16, 1, 103, 1, 1, '2026-03-30 00:00:00', '2026-04-02 00:00:00', 1, 0, 2, 0, 0, 0, 1, 1, 0, 0)," +
+            "(17, 1, 102, 1, NULL, '2026-03-20 00:00:00', '2026-03-22 00:00:00', 1, 0, 2, 0, 0, 0, 1, 2, 0, 0)," +
+            "(18, 1, 103, 1, NULL, '2026-03-25 00:00:00', '2026-03-27 00:00:00', 1, 0, 3, 1, 0, 0, 0, 1, 0, 0);";
+
+        [Fact]
+        public void OccupancyRateGivesEachRateItsShareOfTheRoomNightsPerMonth()
+        {
+            Report lReport = new TestDatabase(cStays).Run("OccupancyRate", "OccupancyRateReport", "2026-03-01", "0");
+
+            Report.Section lSection = lReport.Sections.Single();
+            Assert.Equal(new[] { "", "Mar 2026", "Apr 2026", "May 2026" }, lSection.Columns.Take(4).Select(c => c.Text));
+            Assert.Equal(new[] { "Corporate", "25.0%", "0.0%" }, Cells(lSection.Rows[0]).Take(3));
+            Assert.Equal(new[] { "Rack Rate", "75.0%", "33.3%" }, Cells(lSection.Rows[1]).Take(3));
+            Assert.Equal(new[] { "Inactive", "0.0%", "66.7%" }, Cells(lSection.Rows[2]).Take(3));
+            Assert.Equal("9.0%", Cells(lSection.Rows[1]).Last());
+        }
+
+        [Fact]
+        public void OccupancyRateForOneAccountCountsOnlyItsReservations()
+        {
+            Report lReport = new TestDatabase(cStays).Run("OccupancyRate", "OccupancyRateReport", "2026-03-01", "1");
+
+            Assert.Equal("Occupancy by Rate for Acme Tours", lReport.Header);
+            Assert.Equal(new[] { "Rack Rate", "100.0%", "100.0%", "0.0%" }, Cells(lReport.Sections.Single().Rows[1]).Take(4));
+        }
+
+        [Fact]
+        public void OccupancyYearlyCountsRoomAndBedNightsPerDayLessComplimentaryStays()
+        {
+            Report lReport = new TestDatabase(cStays).Run("OccupancyYearly", "OccupancyYearlyReport", "2026-03-01", "-1", "false", "false", "[{\"TypeID\":1},{\"TypeID\":2}]");
+
+            var lRows = lReport.Sections.Single().Rows.Select(Cells).ToList();
+            Assert.Equal(new[] { "2", "1", "2" }, lRows.Single(r => r[0] == "2").Take(3));
+            Assert.Equal(new[] { "20", "0", "0" }, lRows.Single(r => r[0] == "20").Take(3));
+            Assert.Equal(new[] { "25", "1", "4" }, lRows.Single(r => r[0] == "25").Take(3));
+            Assert.Equal(new[] { "Totals", "10", "23", "3", "6" }, lRows.Single(r => r[0] == "Totals").Take(5));
+            Assert.Equal(new[] { "Total RN/BN", "91", "244" }, lRows.Single(r => r[0] == "Total RN/BN").Take(3));
+            Assert.Equal(new[] { "Occupancy %", "11.0", "9.4" }, lRows.Single(r => r[0] == "Occupancy %").Take(3));
+        }
+
+        [Fact]
+        public void OccupancyYearlyWithoutProvisionalBookingsLeavesThemOut()
+        {
+            Report lReport = new TestDatabase(cStays).Run("OccupancyYearly", "OccupancyYearlyReport", "2026-03-01", "-1", "false", "true", "[{\"TypeID\":1},{\"TypeID\":2}]");
+
+            var lRows = lReport.Sections.Single().Rows.Select(Cells).ToList();
+            Assert.Equal(new[] { "25", "0", "0" }, lRows.Single(r => r[0] == "25").Take(3));
+            Assert.Equal(new[] { "Totals", "8", "15" }, lRows.Single(r => r[0] == "Totals").Take(3));
+        }
+    }
+}
