@@ -263,15 +263,6 @@ namespace GarletorUtils
         }
 
         /// <summary>
-        /// Whether a product is a conference venue: its product type is of the conference kind.
-        /// </summary>
-        public static bool IsConference(int pProductID)
-        {
-            SdhProduct lProduct = Products.Find(p => p.ProductID == pProductID);
-            return lProduct != null && ProductTypes.Exists(t => t.ProductTypeID == lProduct.ProductTypeID && t.ProductTypeType == ProductTypeTypes.Conference);
-        }
-
-        /// <summary>
         /// Whether a product type holds rooms (is of the accommodation kind).
         /// </summary>
         public static bool IsTypeAccommodation(int pProductTypeID)
