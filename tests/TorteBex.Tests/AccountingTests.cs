@@ -82,6 +82,19 @@ namespace TorteBex.Tests
         }
 
         [Fact]
+        public void SelectedCompanySummarisedPutsEachInvoiceOnOneLine()
+        {
+            Report lReport = new TestDatabase(cCloses + cClosedTransactions).Run("SelectedCompany", "SelectedCompanyReport", "2", "true", "2026-04-30", "1000", "0");
+
+            Assert.Equal(new[]
+            {
+                "20/04/2026|501|10|\"Acme Tours\"|||||165.00|R 1,100.00|R 1,265.00",
+                "25/04/2026|502|11|\"Tom Reed\"|||||75.00|R 500.00|R 575.00",
+                "|||||||||Total|R 1,840.00"
+            }, rows(lReport).Skip(2).Take(3));
+        }
+
+        [Fact]
         public void SelectedCompanyForOneAccountTakesItsTransactionsOfAllClosesInDetail()
         {
             Report lReport = new TestDatabase(cCloses + cClosedTransactions).Run("SelectedCompany", "SelectedCompanyReport", "2", "false", "2026-04-30", "1000", "2");

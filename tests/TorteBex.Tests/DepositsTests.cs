@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Xunit;
 using static TorteBex.Tests.TestDatabase;
@@ -80,6 +81,25 @@ namespace TorteBex.Tests
             Assert.Equal(new[] { "11", "0", "Guest", "Tom Reed", "Reed Party", "R 500.00", "R 0.00", "R 500.00" }, Cells(lSection.Rows[1]).Where((c, i) => i < 5 || i > 7));
             Assert.Equal(new[] { "Totals", "R 1,500.00", "R -400.00", "R 1,100.00" }, Cells(lSection.Rows[2]).Where((c, i) => i == 0 || i > 7));
             Assert.Equal(3, lSection.Rows.Count);
+        }
+
+        [Fact]
+        public void OutstandingTakesTheDepositsDueByTodayOrWithAllEveryFutureArrival()
+        {
+            Func<int, string> lDay = d => DateTime.Today.AddDays(d).ToString("yyyy-MM-dd HH:mm:ss");
+            TestDatabase lDatabase = new TestDatabase(
+                "INSERT INTO SdContacts (ContactID, Firstname, Lastname) VALUES (5, 'Jane', 'Smith'), (6, 'Tom', 'Reed'), (7, 'Ann', 'Lee');" +
+                "INSERT INTO SdReservations (ReservationID, VenueID, ContactID, DateArrival, DateDepart, IsActive, IsConference, IsConfRoom, ReservationStatusID, ChargeMaster, DepositAmount, DepositDate) VALUES " +
+                "(10, 1, 5, '" + lDay(30) + "', '" + lDay(32) + "', 1, 0, 0, 0, 0, 500, '" + lDay(-5) + "')," +
+                "(11, 1, 6, '" + lDay(40) + "', '" + lDay(42) + "', 1, 0, 0, 0, 0, 300, '" + lDay(10) + "')," +
+                "(12, 1, 7, '" + lDay(-3) + "', '" + lDay(2) + "', 1, 0, 0, 0, 0, 200, '" + lDay(-10) + "');");
+
+            Report lOutstanding = lDatabase.Run("Outstanding", "OutstandingReport", "2027-03-01", "false", "true", "false");
+            Report lAll = lDatabase.Run("Outstanding", "OutstandingReport", "2027-03-01", "true", "false", "false");
+
+            Assert.Equal(new[] { "10", "Totals" }, lOutstanding.Sections[0].Rows.Select(r => r.Cells[0].Text));
+            Assert.Equal(new[] { "10", "11", "Totals" }, lAll.Sections[0].Rows.Select(r => r.Cells[0].Text));
+            Assert.Equal("R 800.00", lAll.Sections[0].Rows[2].Cells[10].Text);
         }
     }
 }
