@@ -1,4 +1,7 @@
+using System;
+using System.Data;
 using System.Linq;
+using SqlServer;
 using Xunit;
 using static TorteBex.Tests.TestDatabase;
 
@@ -22,6 +25,62 @@ namespace TorteBex.Tests
             "(16, 1, 103, 1, 1, '2026-03-30 00:00:00', '2026-04-02 00:00:00', 1, 0, 2, 0, 0, 0, 1, 1, 0, 0)," +
             "(17, 1, 102, 1, NULL, '2026-03-20 00:00:00', '2026-03-22 00:00:00', 1, 0, 2, 0, 0, 0, 1, 2, 0, 0)," +
             "(18, 1, 103, 1, NULL, '2026-03-25 00:00:00', '2026-03-27 00:00:00', 1, 0, 3, 1, 0, 0, 0, 1, 0, 0);";
+
+        private const string cIncome =
+            "INSERT INTO SdContacts (ContactID, Firstname, Lastname, CountryID) VALUES (1, 'Anna', 'Smith', 1), (2, 'Ben', 'Jones', 2), (3, 'Carla', 'Brown', 1), (4, 'Dan', 'White', NULL);" +
+            "INSERT INTO SlCountries (CountryID, Name) VALUES (1, 'South Africa'), (2, 'Germany');" +
+            "UPDATE SdReservations SET ContactID = 1 WHERE ReservationID IN (10, 11); UPDATE SdReservations SET ContactID = 2 WHERE ReservationID IN (12, 15, 18);" +
+            "UPDATE SdReservations SET ContactID = 3 WHERE ReservationID IN (13, 16); UPDATE SdReservations SET ContactID = 4 WHERE ReservationID IN (14, 17);" +
+            "INSERT INTO SdTransactions (TransactionID, ReservationID, TransferedFrom_ReservationID, ProductID, VenueID, Amount, DateEffective) VALUES " +
+            "(20, 10, 10, 101, 1, 1000, '2026-03-02 00:00:00'), (21, 10, 10, 101, 1, 1000, '2026-03-03 00:00:00'), (22, 12, 12, 101, 1, 600, '2026-03-15 00:00:00')," +
+            "(23, 16, 16, 103, 1, 1500, '2026-03-30 00:00:00'), (24, 16, 16, 103, 1, 1500, '2026-04-01 00:00:00'), (25, 17, 17, 102, 1, 700, '2026-03-20 00:00:00')," +
+            "(26, 11, 11, 102, 1, 400, '2026-03-10 00:00:00'), (27, 13, 13, 102, 1, 900, '2026-03-15 00:00:00');";
+
+        [Fact]
+        public void KeyStatsYearlyGivesTheAccommodationIncomeOfEachNationalityPerMonth()
+        {
+            Report lReport = new TestDatabase(cStays + cIncome).Run("KeyStatsYearly", "KeyStatsYearlyReport", "2026-03-10", "false", "false", "false", "false", "false", "false", "false", "true", "[{\"TypeID\":1},{\"TypeID\":2}]");
+
+            Assert.Equal("Nationality from March 2026 to February 2027", lReport.SubHeaders.Single());
+            var lRows = lReport.Sections.Single().Rows.Select(Cells).ToList();
+            Assert.Equal(new[] { "", "Amount", "% C.", "Amount", "% C." }, lRows[0].Take(5));
+            Assert.Equal(new[] { "South Africa", "R 3,900", "87", "R 1,500", "100" }, lRows[1].Take(5));
+            Assert.Equal(new[] { "R 5,400", "90" }, lRows[1].Skip(25));
+            Assert.Equal(new[] { "Germany", "R 600", "13", "", "" }, lRows[2].Take(5));
+            Assert.Equal(new[] { "Total", "R 4,500", "100", "R 1,500", "100" }, lRows[3].Take(5));
+            Assert.Equal(new[] { "R 6,000", "100" }, lRows[3].Skip(25));
+            Assert.Equal(4, lRows.Count);
+        }
+
+        [Fact]
+        public void KeyStatsYearlyWithComplimentaryTypesCountsTheirIncomeToo()
+        {
+            Report lReport = new TestDatabase(cStays + cIncome).Run("KeyStatsYearly", "KeyStatsYearlyReport", "2026-03-01", "true", "false", "false", "false", "false", "false", "false", "true", "[{\"TypeID\":1},{\"TypeID\":2}]");
+
+            var lRows = lReport.Sections.Single().Rows.Select(Cells).ToList();
+            Assert.Equal(new[] { "Unspecified", "R 700", "13" }, lRows[2].Take(3));
+            Assert.Equal(new[] { "Total", "R 5,200", "100" }, lRows[4].Take(3));
+        }
+
+        [Fact]
+        public void StandInConvertsTextToDatesAndTakesDateParts()
+        {
+            using (IDbConnection lConnection = new SqlServerConnection(new TestDatabase().mFile))
+            using (IDbCommand lCommand = lConnection.CreateCommand())
+            {
+                lCommand.CommandText = "SELECT CONVERT(DATETIME, CONVERT(VARCHAR, YEAR('2026-03-05')) + '-' + CONVERT(VARCHAR, MONTH('2026-03-05')) + '-1'), CAST('2026-3-9 10:30' AS DATETIME), " +
+                    "DATEPART(dayofyear, '2026-03-05'), DATEPART(weekday, '2026-03-01'), DATEPART(dd, '2026-03-05')";
+                using (IDataReader lReader = lCommand.ExecuteReader())
+                {
+                    Assert.True(lReader.Read());
+                    Assert.Equal(new DateTime(2026, 3, 1), lReader.GetDateTime(0));
+                    Assert.Equal(new DateTime(2026, 3, 9, 10, 30, 0), lReader.GetDateTime(1));
+                    Assert.Equal(64, lReader.GetInt32(2));
+                    Assert.Equal(1, lReader.GetInt32(3));
+                    Assert.Equal(5, lReader.GetInt32(4));
+                }
+            }
+        }
 
         [Fact]
         public void OccupancyRateGivesEachRateItsShareOfTheRoomNightsPerMonth()

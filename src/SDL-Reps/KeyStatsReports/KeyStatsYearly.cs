@@ -7,8 +7,11 @@ using DatabaseHandlers;
 using SBase;
 using TorteBex.ReportConverter;
 using TorteBex;
-using SdlUtils;
-using SdlUtils.Structs;
+using GarletorUtils;
+using GarletorUtils.Structs;
+using ProductTypes = GarletorUtils.Enums.ProductTypeTypes;
+using ReservationStatus = GarletorUtils.Enums.ReservationStatusEnum;
+using ReservationType = GarletorUtils.Enums.ReservationTypes;
 
 namespace TorteBex.Key_Statistics
 {
@@ -35,8 +38,8 @@ namespace TorteBex.Key_Statistics
 			if (pNationality)
 			{
 				xTableName = "Nationality";
-				xFiltersName = SdlCache.GetSharedTableName("SdContacts") + ".CountryID";
-				xSqlFilter = "isnull((select name from slcountries WITH (NOLOCK) where CountryID=" + SdlCache.GetSharedTableName("SdContacts") + ".CountryID), 'Unspecified')";
+				xFiltersName = GarletorCache.GetSharedTableName("SdContacts") + ".CountryID";
+				xSqlFilter = "isnull((select name from slcountries WITH (NOLOCK) where CountryID=" + GarletorCache.GetSharedTableName("SdContacts") + ".CountryID), 'Unspecified')";
 			}
 			else if (pBusSource)
 			{
@@ -54,17 +57,17 @@ namespace TorteBex.Key_Statistics
 			{
 				xTableName = "Booked By";
 				xFiltersName = "X.Other_AccountID";
-				xSqlFilter = "isnull((select name from " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) where accountID=X.Other_AccountID), 'Guest')";
+				xSqlFilter = "isnull((select name from " + GarletorCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) where accountID=X.Other_AccountID), 'Guest')";
 			}
 			else if (pPayResp)
 			{
 				xTableName = "Payment Responsibility";
 				xFiltersName = "X.Agent_AccountID";
-				xSqlFilter = "isnull((select name from " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) where accountID=X.Agent_AccountID), 'Guest')";
+				xSqlFilter = "isnull((select name from " + GarletorCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) where accountID=X.Agent_AccountID), 'Guest')";
 			}
 			else if (pResText1)
 			{
-				xTableName = SdlCache.ActiveVenue.ReservationText1.Trim();
+				xTableName = GarletorCache.ActiveVenue.ReservationText1.Trim();
 				xFiltersName = "X.MarketCategoryID";
 				xSqlFilter = "isnull((select Name from SdlMarketCategories WITH (NOLOCK) where MarketCategoryID=X.MarketCategoryID), 'Unspecified')";
 			}
@@ -116,7 +119,7 @@ namespace TorteBex.Key_Statistics
 					" AND SdTransactions.TransferedFrom_ReservationID " +
 					"in (select Z.reservationid " +
 					"from sdreservations Z WITH (NOLOCK) " +
-					"INNER JOIN " + SdlCache.GetSharedTableName("SdContacts") +
+					"INNER JOIN " + GarletorCache.GetSharedTableName("SdContacts") +
 					" C WITH (NOLOCK) ON C.ContactID = Z.ContactID " +
 					"where Z.IsActive=" + DatabaseHandler.SQLBoolean(true) +
 					" AND Z.NoShow=" + DatabaseHandler.SQLBoolean(false) +
@@ -136,7 +139,7 @@ namespace TorteBex.Key_Statistics
 				"AND SdTransactions.IsTransferred=" + DatabaseHandler.SQLBoolean(false) +
 				" AND SdTransactions.TransferedFrom_ReservationID " +
 				"in (select Z.reservationid from sdreservations Z WITH (NOLOCK) " +
-				"INNER JOIN " + SdlCache.GetSharedTableName("SdContacts") +
+				"INNER JOIN " + GarletorCache.GetSharedTableName("SdContacts") +
 					" C WITH (NOLOCK) ON C.ContactID = Z.ContactID " +
 				"where Z.IsActive=" + DatabaseHandler.SQLBoolean(true) +
 				" AND Z.NoShow=" + DatabaseHandler.SQLBoolean(false) +
@@ -159,22 +162,22 @@ namespace TorteBex.Key_Statistics
 						"AND SdTransactions.IsTransferred=" + DatabaseHandler.SQLBoolean(false) +
 						" AND SdTransactions.TransferedFrom_ReservationID " +
 						"in (select Z.reservationid from sdreservations Z WITH (NOLOCK) " +
-						"INNER JOIN " + SdlCache.GetSharedTableName("SdContacts") +
+						"INNER JOIN " + GarletorCache.GetSharedTableName("SdContacts") +
 						" C WITH (NOLOCK) ON C.ContactID = Z.ContactID " +
 						"where Z.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND Z.NoShow=" + DatabaseHandler.SQLBoolean(false) +
 						" and Z.ReservationStatusID<>" + ((int)ReservationStatus.CheckedOut) +
 						" and Z.IsConference=" + DatabaseHandler.SQLBoolean(false) + getSelectedParametersString("Z", pProductTypes) +
 						" AND SdTransactions.DateEffective >= CONVERT(DATETIME, CONVERT(VARCHAR, " + xYear + ") + '-' + CONVERT(VARCHAR, " + xMonth + ") + '-1') AND SdTransactions.DateEffective <= DATEADD(DAY, -1, DATEADD(MONTH, 1, (CONVERT(DATETIME, CONVERT(VARCHAR, " + xYear + ") + '-' + CONVERT(VARCHAR, " + xMonth + ") + '-1')))) and (" +
-						"(" + xFiltersName.Replace(SdlCache.GetSharedTableName("SdContacts") + ".", "C.").Replace("X.", "Z.") + " is null and " + xFiltersName + " is null) or " +
-						"(" + xFiltersName.Replace(SdlCache.GetSharedTableName("SdContacts") + ".", "C.").Replace("X.", "Z.") + " is not null and " + xFiltersName + " is not null and " +
-						xFiltersName.Replace(SdlCache.GetSharedTableName("SdContacts") + ".", "C.").Replace("X.", "Z.") + "=" + xFiltersName + "))))";
+						"(" + xFiltersName.Replace(GarletorCache.GetSharedTableName("SdContacts") + ".", "C.").Replace("X.", "Z.") + " is null and " + xFiltersName + " is null) or " +
+						"(" + xFiltersName.Replace(GarletorCache.GetSharedTableName("SdContacts") + ".", "C.").Replace("X.", "Z.") + " is not null and " + xFiltersName + " is not null and " +
+						xFiltersName.Replace(GarletorCache.GetSharedTableName("SdContacts") + ".", "C.").Replace("X.", "Z.") + "=" + xFiltersName + "))))";
 
 			xSql += "," + xSqlFilter +
 						" FROM mycte " +
 							"INNER JOIN SdTransactions T WITH (NOLOCK) ON ((MONTH(mycte.DateValue)=(CASE WHEN ((MONTH(T.DateEffective) < MONTH(@Date)) " +
 							"AND (YEAR(T.DateEffective) = YEAR(@Date))) THEN MONTH(@Date) ELSE MONTH(T.DateEffective) END)) AND (YEAR(mycte.DateValue)=(CASE WHEN YEAR(T.DateEffective) < YEAR(@Date) THEN YEAR(@Date) ELSE YEAR(T.DateEffective) END))) " +
 							"INNER JOIN SdReservations X WITH (NOLOCK) ON X.ReservationID=T.ReservationID " +
-							"INNER JOIN " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) ON " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID = X.ContactID " +
+							"INNER JOIN " + GarletorCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID = X.ContactID " +
 			                "where X.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND X.NoShow=" + DatabaseHandler.SQLBoolean(false)
 							+ " and X.ReservationStatusID<>" + ((int)ReservationStatus.CheckedOut) + " and X.IsConference=" + DatabaseHandler.SQLBoolean(false)
 							+ " and T.DateEffective <= DATEADD(YEAR, 1, @Date) and T.DateEffective >= @Date " + getSelectedParametersString("X", pProductTypes) +
@@ -334,9 +337,9 @@ namespace TorteBex.Key_Statistics
 
 			if (pProductTypes.Count > 0)
 			{
-				foreach (SdhProduct Prod in SdlCache.Products)
+				foreach (SdhProduct Prod in GarletorCache.Products)
 				{
-					if (Prod.IsActive && SdlCache.IsTypeAccommodation(Prod.ProductTypeID))
+					if (Prod.IsActive && GarletorCache.IsTypeAccommodation(Prod.ProductTypeID))
 					{
 						TypeStruct xP = pProductTypes.Find(delegate(TypeStruct PT) { return PT.TypeID == Prod.ProductTypeID; });
 
