@@ -62,6 +62,37 @@ namespace TorteBex.Tests
             Assert.Equal(new[] { "Total", "R 5,200", "100" }, lRows[4].Take(3));
         }
 
+        private const string cEarlierYears =
+            "INSERT INTO SdReservations (ReservationID, VenueID, ProductID, ContactID, Other_AccountID, DateArrival, DateDepart, IsActive, NoShow, Adults, Child1, Child2, Child3, ReservationStatusID, ReservationTypeID, IsConference, IsConfRoom) VALUES " +
+            "(30, 1, 101, 1, 1, '2024-03-05 00:00:00', '2024-03-08 00:00:00', 1, 0, 2, 0, 0, 0, 4, 1, 0, 0), (31, 1, 102, 3, 1, '2025-03-10 00:00:00', '2025-03-12 00:00:00', 1, 0, 2, 0, 0, 0, 4, 1, 0, 0)," +
+            "(32, 1, 101, 2, NULL, '2025-03-01 00:00:00', '2025-03-03 00:00:00', 1, 0, 1, 0, 0, 0, 4, 1, 0, 0);";
+
+        [Fact]
+        public void ReservationAnalysisComparesTheBedNightsOfEachBookerWithTwoEarlierYears()
+        {
+            Report lReport = new TestDatabase(cStays + cIncome + cEarlierYears).Run("ReservationAnalysis", "ReservationAnalysisReport", "2026-03-01", "2026-03-31", "false", "[{\"TypeID\":1},{\"TypeID\":2}]");
+
+            Assert.Equal(new[] { "Booked By", "BusinessSource", "Nationality" }, lReport.Pages.Select(p => p.Name));
+            var lRows = lReport.Pages[0].Sections.Single().Rows.Select(Cells).ToList();
+            Assert.Equal(new[] { "Guest", "2", "2", "0.81%", "R 400.00", "8.89%", "", "", "", "", "", "11", "Room 2" }, lRows[1]);
+            Assert.Equal(new[] { "Guest", "2", "8", "3.23%", "R 0.00", "0.00%" }, lRows[3].Take(6));
+            Assert.Equal(new[] { "Guest", "5", "13", "5.24%", "R 1,000.00", "22.22%", "0", "2", "100.00%", "550.00%", "650.00%" }, lRows[4].Take(11));
+            Assert.Equal(new[] { "Acme Tours", "5", "10", "4.03%", "R 3,500.00", "77.78%", "6", "4", "-33.33%", "150.00%", "116.67%" }, lRows[7].Take(11));
+            Assert.Equal(new[] { "Grand Total", "10", "23", "9.27%", "R 4,500.00", "100.00%", "6", "6", "0.00%", "283.33%", "283.33%" }, lRows[8].Take(11));
+            Assert.Equal(9, lRows.Count);
+            Assert.Equal(new[] { "Germany", "South Africa", "Grand Total" }, lReport.Pages[2].Sections.Single().Rows.Select(Cells).Where(r => r[11] == "").Select(r => r[0]));
+        }
+
+        [Fact]
+        public void ReservationAnalysisWithComplimentaryTypesCountsTheirStays()
+        {
+            Report lReport = new TestDatabase(cStays + cIncome + cEarlierYears).Run("ReservationAnalysis", "ReservationAnalysisReport", "2026-03-01", "2026-03-31", "true", "[{\"TypeID\":1},{\"TypeID\":2}]");
+
+            var lRows = lReport.Pages[0].Sections.Single().Rows.Select(Cells).ToList();
+            Assert.Equal(new[] { "Guest", "2", "4", "1.61%", "R 700.00" }, lRows[3].Take(5));
+            Assert.Equal(new[] { "Guest", "7", "17", "6.85%", "R 1,700.00" }, lRows[5].Take(5));
+        }
+
         [Fact]
         public void StandInConvertsTextToDatesAndTakesDateParts()
         {

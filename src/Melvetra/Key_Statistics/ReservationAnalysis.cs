@@ -5,9 +5,12 @@ using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 using DatabaseHandlers;
 using SBase;
-using SdlUtils;
-using SdlUtils.Enums;
-using SdlUtils.Structs;
+using GarletorUtils;
+using GarletorUtils.Enums;
+using GarletorUtils.Structs;
+using ExpenseTypeType = GarletorUtils.Enums.ExpenseTypes;
+using ReservationStatusEnumType = GarletorUtils.Enums.ReservationStatusEnum;
+using TypeOfProductEnumType = GarletorUtils.Enums.ProductTypeTypes;
 
 namespace TorteBex.Key_Statistics
 {
@@ -77,13 +80,13 @@ namespace TorteBex.Key_Statistics
 
                 int xAvaDays =((int)(mEndDate - mStartDate).TotalDays + 1);
 
-                if (SdlCache.ProductTypes != null && SdlCache.Products != null)
+                if (GarletorCache.ProductTypes != null && GarletorCache.Products != null)
                 {
-                    foreach (SdhProductType xPType in SdlCache.ProductTypes)
+                    foreach (SdhProductType xPType in GarletorCache.ProductTypes)
                     {
                         if (xPType.IsActive && xPType.IsAccommodation)
                         {
-                            foreach (SdhProduct xProdRow in SdlCache.Products)
+                            foreach (SdhProduct xProdRow in GarletorCache.Products)
                             {
                                 if (xProdRow.IsActive && !xProdRow.IsHidden)
                                 {
@@ -164,13 +167,13 @@ namespace TorteBex.Key_Statistics
             mExcelView.setColWidth(mCol, 20);
             mExcelView.setCellValue(mRow, mCol++, pTypeName);
 
-            mExcelView.setColFormat(mCol, "@");
+            mExcelView.setColFormat(mCol, "0");
             mExcelView.setColFontSize(mCol, 8);
             mExcelView.setColAlignment(mCol, HorizontalAlignment.Left);
             mExcelView.setColWidth(mCol, 10);
             mExcelView.setCellValue(mRow, mCol++, "Room Nights");
              
-            mExcelView.setColFormat(mCol, "@");
+            mExcelView.setColFormat(mCol, "0");
             mExcelView.setColFontSize(mCol, 8);
             mExcelView.setColAlignment(mCol, HorizontalAlignment.Left);
             mExcelView.setColWidth(mCol, 10);
@@ -197,14 +200,14 @@ namespace TorteBex.Key_Statistics
             mRow--;
             mExcelView.setCellValue(mRow, mCol, "BN");
             mRow++;
-            mExcelView.setColFormat(mCol, "@");
+            mExcelView.setColFormat(mCol, "0");
             mExcelView.setColFontSize(mCol, 8);
             mExcelView.setColAlignment(mCol, HorizontalAlignment.Left);
             mExcelView.setColWidth(mCol, 10);
             xPreviousYear = mStartDate.Year - 2;
             mExcelView.setCellValue(mRow, mCol++, xPreviousYear.ToString());
 
-            mExcelView.setColFormat(mCol, "@");
+            mExcelView.setColFormat(mCol, "0");
             mExcelView.setColFontSize(mCol, 8);
             mExcelView.setColAlignment(mCol, HorizontalAlignment.Left);
             mExcelView.setColWidth(mCol, 10);
@@ -273,12 +276,12 @@ namespace TorteBex.Key_Statistics
             DateTime xCompare2YearEndDate = new DateTime(xEndTemp.Year - 2, xEndTemp.Month, xCurrentAdjustedDay);
             
 
-            String xNationalitySQL = "(SELECT " + SdlCache.GetSharedTableName("SlCountries") + ".Name " +
-                     "FROM " + SdlCache.GetSharedTableName("SlCountries") + " (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SlCountries") + ".CountryID = " +
-                     "(SELECT TOP 1 " + SdlCache.GetSharedTableName("SdContacts") + ".CountryID FROM " + SdlCache.GetSharedTableName("SdContacts") + " (NOLOCK)" +
-                     " WHERE " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID = y.ContactID and " +SdlCache.GetSharedTableName("SdContacts") + ".ContactID IS NOT NULL))";
+            String xNationalitySQL = "(SELECT " + GarletorCache.GetSharedTableName("SlCountries") + ".Name " +
+                     "FROM " + GarletorCache.GetSharedTableName("SlCountries") + " (NOLOCK) WHERE " + GarletorCache.GetSharedTableName("SlCountries") + ".CountryID = " +
+                     "(SELECT TOP 1 " + GarletorCache.GetSharedTableName("SdContacts") + ".CountryID FROM " + GarletorCache.GetSharedTableName("SdContacts") + " (NOLOCK)" +
+                     " WHERE " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID = y.ContactID and " +GarletorCache.GetSharedTableName("SdContacts") + ".ContactID IS NOT NULL))";
             String xBusinessSourceSQL = "(SELECT SdlReferals.Name FROM SdlReferals (NOLOCK) WHERE SdlReferals.ReferalID = y.ReferalID AND y.ReferalID IS NOT NULL)";
-            String xBookedBySQL = "(SELECT " + SdlCache.GetSharedTableName("SdAccounts") + ".Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountID = y.Other_AccountID)";
+            String xBookedBySQL = "(SELECT " + GarletorCache.GetSharedTableName("SdAccounts") + ".Name FROM " + GarletorCache.GetSharedTableName("SdAccounts") + " (NOLOCK) WHERE " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountID = y.Other_AccountID)";
 
             string xSQLSelection = "SELECT y.ReservationID,y.ProductID";
             if (pType == SuReservationAnalysisReportType.Nationality)
@@ -334,10 +337,10 @@ namespace TorteBex.Key_Statistics
                         "AND (Year1Res.IsActive = 1) AND (Year1Res.ReservationStatusID <> " + ((int)ReservationStatusEnumType.Cancelled).ToString() + ") AND (Year1Res.IsConfRoom = 0)";
             if (pType == SuReservationAnalysisReportType.Nationality)
             {
-                xSQLSelection = xSQLSelection + " AND (SELECT " + SdlCache.GetSharedTableName("SlCountries") + ".Name " +
-                     "FROM " + SdlCache.GetSharedTableName("SlCountries") + " (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SlCountries") + ".CountryID = " +
-                     "(SELECT TOP 1 " + SdlCache.GetSharedTableName("SdContacts") + ".CountryID FROM " + SdlCache.GetSharedTableName("SdContacts") + " (NOLOCK)" +
-                     " WHERE " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID = Year1Res.ContactID and " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID IS NOT NULL)) = " + xNationalitySQL;
+                xSQLSelection = xSQLSelection + " AND (SELECT " + GarletorCache.GetSharedTableName("SlCountries") + ".Name " +
+                     "FROM " + GarletorCache.GetSharedTableName("SlCountries") + " (NOLOCK) WHERE " + GarletorCache.GetSharedTableName("SlCountries") + ".CountryID = " +
+                     "(SELECT TOP 1 " + GarletorCache.GetSharedTableName("SdContacts") + ".CountryID FROM " + GarletorCache.GetSharedTableName("SdContacts") + " (NOLOCK)" +
+                     " WHERE " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID = Year1Res.ContactID and " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID IS NOT NULL)) = " + xNationalitySQL;
             }
             else if (pType == SuReservationAnalysisReportType.BusinessSource)
             {
@@ -366,10 +369,10 @@ namespace TorteBex.Key_Statistics
                         "AND (Year2Res.IsActive = 1) AND (Year2Res.ReservationStatusID <> " + ((int)ReservationStatusEnumType.Cancelled).ToString() + ") AND (Year2Res.IsConfRoom = 0)";
             if (pType == SuReservationAnalysisReportType.Nationality)
             {
-                xSQLSelection = xSQLSelection + " AND (SELECT " + SdlCache.GetSharedTableName("SlCountries") + ".Name " +
-                     "FROM " + SdlCache.GetSharedTableName("SlCountries") + " (NOLOCK) WHERE " + SdlCache.GetSharedTableName("SlCountries") + ".CountryID = " +
-                     "(SELECT TOP 1 " + SdlCache.GetSharedTableName("SdContacts") + ".CountryID FROM " + SdlCache.GetSharedTableName("SdContacts") + " (NOLOCK)" +
-                     " WHERE " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID = Year2Res.ContactID and " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID IS NOT NULL)) = " + xNationalitySQL;
+                xSQLSelection = xSQLSelection + " AND (SELECT " + GarletorCache.GetSharedTableName("SlCountries") + ".Name " +
+                     "FROM " + GarletorCache.GetSharedTableName("SlCountries") + " (NOLOCK) WHERE " + GarletorCache.GetSharedTableName("SlCountries") + ".CountryID = " +
+                     "(SELECT TOP 1 " + GarletorCache.GetSharedTableName("SdContacts") + ".CountryID FROM " + GarletorCache.GetSharedTableName("SdContacts") + " (NOLOCK)" +
+                     " WHERE " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID = Year2Res.ContactID and " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID IS NOT NULL)) = " + xNationalitySQL;
             }
             else if (pType == SuReservationAnalysisReportType.BusinessSource)
             {
@@ -394,7 +397,7 @@ namespace TorteBex.Key_Statistics
                         "((y.DateDepart > @startDate) AND (y.DateArrival <= @endDate)) AND y.IsActive=" + DatabaseHandler.SQLBoolean(true) + " " +
                         "AND y.IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND y.IsConfRoom=" + DatabaseHandler.SQLBoolean(false) + " " +
                         "AND y.Conf_ReservationID IS NULL AND y.NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND y.TempStorage=" + DatabaseHandler.SQLBoolean(false) + " " +
-                        "AND y.VenueID=" + SdlCache.ActiveVenue.VenueID.ToString() + " AND y.ReservationStatusID <> " + ((int)ReservationStatusEnumType.Cancelled).ToString() +
+                        "AND y.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString() + " AND y.ReservationStatusID <> " + ((int)ReservationStatusEnumType.Cancelled).ToString() +
                         getSelectedParametersString("y", pProductTypes) +
                         " GROUP BY y.ReservationID, y.ProductID, y.DateArrival, y.DateDepart,";
             if (pType == SuReservationAnalysisReportType.Nationality)
@@ -512,9 +515,9 @@ namespace TorteBex.Key_Statistics
 
             if (pProductTypes.Count > 0)
             {
-                foreach (SdhProduct Prod in SdlCache.Products)
+                foreach (SdhProduct Prod in GarletorCache.Products)
                 {
-                    if (Prod.IsActive && (SdlCache.IsAccommodation(Prod.ProductID) || SdlCache.IsConference(Prod.ProductID)))
+                    if (Prod.IsActive && (GarletorCache.IsAccommodation(Prod.ProductID) || GarletorCache.IsConference(Prod.ProductID)))
                     {
                         if (pProductTypes.Find(PT => PT.TypeID == Prod.ProductTypeID).TypeID > 0)
                         {
@@ -547,13 +550,13 @@ namespace TorteBex.Key_Statistics
 
             int xAvaDays = ((int)(mEndDate - mStartDate).TotalDays + 1);
 
-            if (SdlCache.ProductTypes != null && SdlCache.Products != null)
+            if (GarletorCache.ProductTypes != null && GarletorCache.Products != null)
             {
-                foreach (SdhProductType xPType in SdlCache.ProductTypes)
+                foreach (SdhProductType xPType in GarletorCache.ProductTypes)
                 {
                     if (xPType.IsActive && xPType.IsAccommodation)
                     {
-                        foreach (SdhProduct xProdRow in SdlCache.Products)
+                        foreach (SdhProduct xProdRow in GarletorCache.Products)
                         {
                             if (xProdRow.IsActive && !xProdRow.IsHidden)
                             {
