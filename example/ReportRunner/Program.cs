@@ -51,6 +51,11 @@ namespace ReportRunner
                 File.WriteAllBytes(lClassName + ".bin", (byte[])lResult);
                 Console.WriteLine("Written " + lClassName + ".bin (" + ((byte[])lResult).Length + " bytes)");
             }
+            else if (lResult != null && lResult.ToString() == lResult.GetType().ToString())
+            {
+                // A value that does not describe itself (a struct of totals) is shown with its fields.
+                Console.WriteLine(JsonConvert.SerializeObject(lResult, Formatting.Indented));
+            }
             else
             {
                 Console.WriteLine(lResult);

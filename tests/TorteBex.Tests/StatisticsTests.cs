@@ -1,6 +1,9 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
+using ClosedXML.Excel;
+using DocumentFormat.OpenXml.Packaging;
 using SqlServer;
 using Xunit;
 using static TorteBex.Tests.TestDatabase;
@@ -91,6 +94,48 @@ namespace TorteBex.Tests
             var lRows = lReport.Pages[0].Sections.Single().Rows.Select(Cells).ToList();
             Assert.Equal(new[] { "Guest", "2", "4", "1.61%", "R 700.00" }, lRows[3].Take(5));
             Assert.Equal(new[] { "Guest", "7", "17", "6.85%", "R 1,700.00" }, lRows[5].Take(5));
+        }
+
+        private const string cGraphFilter = "{\"Product\":false,\"Complimentary\":false,\"Type\":-1,\"BusSource\":-1,\"Nationality\":-1,\"ReservationStatus\":-1," +
+            "\"BookedBy\":-1,\"PayResp\":-1,\"ResText1\":-1,\"Room\":-1,\"ProductTypes\":[{\"TypeID\":1},{\"TypeID\":2}]}";
+
+        [Fact]
+        public void OccupancyGraphWritesTheDaysAndTwoOccupancyChartsIntoItsWorkbook()
+        {
+            TestDatabase lDatabase = new TestDatabase(cStays + cIncome + "UPDATE SdVenues SET Child1Text = 'Children 2-12';");
+            Directory.SetCurrentDirectory(RepositoryRoot);
+            byte[] lBytes = (byte[])ReportRunner.Program.Run(new[] { lDatabase.mFile, "OccupancyGraph", "2026-03-01", "2026-03-31", cGraphFilter, "GetBytes" });
+
+            using (XLWorkbook lWorkbook = new XLWorkbook(new MemoryStream(lBytes)))
+            {
+                IXLWorksheet lSheet = lWorkbook.Worksheet(1);
+                Assert.Equal("Lakeside Lodge", lSheet.Cell(1, 1).GetString());
+                Assert.Equal(new[] { "Date", "Room Nights", "", "Bed Nights", "", "Adults Per Night", "Children 2-12" }, Enumerable.Range(1, 7).Select(c => lSheet.Cell(47, c).GetString()));
+                Assert.Equal(new[] { "02/03/2026", "1", "2", "2", "6", "2", "0" }, Enumerable.Range(1, 7).Select(c => lSheet.Cell(49, c).GetString()));
+                Assert.Equal(new[] { "Grand Totals", "10", "", "23", "", "20", "3", "0", "0", "10.75", "9.27", "6100" }, Enumerable.Range(1, 12).Select(c => lSheet.Cell(79, c).GetString()));
+                Assert.True(lSheet.Column(3).IsHidden);
+                Assert.True(lSheet.Column(5).IsHidden);
+            }
+            using (SpreadsheetDocument lDocument = SpreadsheetDocument.Open(new MemoryStream(lBytes), false))
+            {
+                var lCharts = lDocument.WorkbookPart.WorksheetParts.Single().DrawingsPart.ChartParts.Select(p => new StreamReader(p.GetStream()).ReadToEnd()).ToList();
+                Assert.Equal(2, lCharts.Count);
+                Assert.Contains(lCharts, c => c.Contains("Room Occupancy for 01 March 2026 - 31 March 2026") && c.Contains("$B$48:$B$78") && c.Contains("percentStacked"));
+                Assert.Contains(lCharts, c => c.Contains("Bed Occupancy for 01 March 2026 - 31 March 2026") && c.Contains("$E$48:$E$78"));
+            }
+        }
+
+        [Fact]
+        public void OccupancyGraphTotalsCountComplimentaryStaysWhenAskedTo()
+        {
+            TestDatabase lDatabase = new TestDatabase(cStays + cIncome);
+            Directory.SetCurrentDirectory(RepositoryRoot);
+            string lWithComplimentary = cGraphFilter.Replace("\"Complimentary\":false", "\"Complimentary\":true");
+            var lTotals = (TorteBex.Key_Statistics.OccupancyGraph.OccGraphStruct)ReportRunner.Program.Run(new[] { lDatabase.mFile, "OccupancyGraph", "2026-03-01", "2026-03-31", cGraphFilter, "CalcOccupancyGraph", "2026-03-01", "2026-03-31", lWithComplimentary });
+
+            Assert.Equal(new[] { 3, 8, 12, 27, 24, 3 }, new[] { lTotals.TotalRooms, lTotals.TotalBeds, lTotals.RoomNights, lTotals.BedNights, lTotals.AdultNight, lTotals.ChildrenNight });
+            Assert.Equal(6100m, lTotals.AccValue);
+            Assert.Equal(12.90m, decimal.Round(lTotals.RoomOcc, 2));
         }
 
         [Fact]

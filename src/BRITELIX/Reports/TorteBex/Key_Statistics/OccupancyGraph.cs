@@ -1,11 +1,10 @@
 using SBase;
 using DatabaseHandlers;
-using SHDClasses;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using SdlUtils;
-using SdlUtils.Structs;
+using GarletorUtils;
+using GarletorUtils.Structs;
 
 namespace TorteBex.Key_Statistics
 {
@@ -51,7 +50,7 @@ namespace TorteBex.Key_Statistics
 
         #region Attributes
         //Excel Attributes
-        ExcelApplication mExcelView = null;
+        ClosedXML mExcelView = null;
         int mCol = 1;
         int mRow = 1;
 
@@ -74,7 +73,7 @@ namespace TorteBex.Key_Statistics
             columnHeads.Add("Occupancy Graph");
             
             //set up global excel object to specifications and size
-            mExcelView = new ExcelApplication("OccupancyGraph");
+            mExcelView = new ClosedXML("OccupancyGraph");
 
             //if view only flag is set then just refresh list without row data
             mViewOnly = false;
@@ -125,7 +124,7 @@ namespace TorteBex.Key_Statistics
 
                     if (pOccGraphStruct.Nationality > -1)
                     {
-                        condStr = condStr + " SdReservations.ContactID IN (SELECT ContactID FROM " + SdlCache.GetSharedTableName("SdContacts") + " (NOLOCK) LEFT OUTER JOIN " + SdlCache.GetSharedTableName("SlCountries") + " (NOLOCK) ON " + SdlCache.GetSharedTableName("SdContacts") + ".CountryID = " + SdlCache.GetSharedTableName("SlCountries") + ".CountryID WHERE " + SdlCache.GetSharedTableName("SdContacts") + ".CountryID = " + pOccGraphStruct.Nationality.ToString() + " )";
+                        condStr = condStr + " SdReservations.ContactID IN (SELECT ContactID FROM " + GarletorCache.GetSharedTableName("SdContacts") + " (NOLOCK) LEFT OUTER JOIN " + GarletorCache.GetSharedTableName("SlCountries") + " (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdContacts") + ".CountryID = " + GarletorCache.GetSharedTableName("SlCountries") + ".CountryID WHERE " + GarletorCache.GetSharedTableName("SdContacts") + ".CountryID = " + pOccGraphStruct.Nationality.ToString() + " )";
                     }
 
                     if (pOccGraphStruct.Type > -1)
@@ -152,7 +151,7 @@ namespace TorteBex.Key_Statistics
                         {
                             condStr += " AND";
                         }
-                        condStr = condStr + " SdReservations.ContactID IN (SELECT ContactID FROM " + SdlCache.GetSharedTableName("SdContacts") + " (NOLOCK) LEFT OUTER JOIN SdlMarketCategories (NOLOCK) ON " + SdlCache.GetSharedTableName("SdContacts") + ".MarketCategoryID = SdlMarketCategories.MarketCategoryID WHERE " + SdlCache.GetSharedTableName("SdContacts") + ".MarketCategoryID= " + pOccGraphStruct.ResText1.ToString() + " )";
+                        condStr = condStr + " SdReservations.ContactID IN (SELECT ContactID FROM " + GarletorCache.GetSharedTableName("SdContacts") + " (NOLOCK) LEFT OUTER JOIN SdlMarketCategories (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdContacts") + ".MarketCategoryID = SdlMarketCategories.MarketCategoryID WHERE " + GarletorCache.GetSharedTableName("SdContacts") + ".MarketCategoryID= " + pOccGraphStruct.ResText1.ToString() + " )";
                     }
 
                     if (pOccGraphStruct.BusSource > -1)
@@ -207,16 +206,16 @@ namespace TorteBex.Key_Statistics
                     sqlStr = " SELECT COUNT(*),SUM(SdReservations.Adults),SUM(SdReservations.Child1),SUM(SdReservations.Child2),SUM(SdReservations.Child3)";
                     if (!pOccGraphStruct.Complimentary)
                     {
-                        sqlStr = sqlStr + ",(SELECT COUNT(*) FROM SdReservations AS subR (NOLOCK) WHERE ((subR.DateDepart>@Date AND subR.DateArrival<=@Date) OR (subR.DateDepart=@Date AND subR.DateArrival=@Date)) AND subR.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND subR.VenueID=" + SdlCache.ActiveVenue.VenueID.ToString() + " AND subR.NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND subR.ReservationStatusID<>" + 5 + pResWhereStr.Replace("SdReservations.", "subR.");
+                        sqlStr = sqlStr + ",(SELECT COUNT(*) FROM SdReservations AS subR (NOLOCK) WHERE ((subR.DateDepart>@Date AND subR.DateArrival<=@Date) OR (subR.DateDepart=@Date AND subR.DateArrival=@Date)) AND subR.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND subR.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString() + " AND subR.NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND subR.ReservationStatusID<>" + 5 + pResWhereStr.Replace("SdReservations.", "subR.");
                         sqlStr = sqlStr + " AND subR.ReservationTypeID IN (SELECT SdlReservationTypes.ReservationTypeID FROM SdlReservationTypes (NOLOCK) WHERE SdlReservationTypes.IsComplimentary=" + DatabaseHandler.SQLBoolean(true) + " AND SdlReservationTypes.IsActive=" + DatabaseHandler.SQLBoolean(true) + ")),";
 
                         //get number of beds and rooms
                         sqlStr = sqlStr + "(SELECT SUM(maxBN) FROM (SELECT (SELECT MaxPax FROM SdlProductTypes (NOLOCK) WHERE ProductTypeID = (SELECT p.ProductTypeID FROM SdlProducts AS p (NOLOCK) WHERE p.ProductID = subR.ProductID)) AS maxBN ";
-                        sqlStr = sqlStr + " FROM SdReservations AS subR (NOLOCK) WHERE ((subR.DateDepart>@Date AND subR.DateArrival<=@Date) OR (subR.DateDepart=@Date AND subR.DateArrival=@Date)) AND subR.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND subR.VenueID=" + SdlCache.ActiveVenue.VenueID.ToString() + " AND subR.NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND subR.ReservationStatusID<>" + 5 + pResWhereStr.Replace("SdReservations.", "subR.");
+                        sqlStr = sqlStr + " FROM SdReservations AS subR (NOLOCK) WHERE ((subR.DateDepart>@Date AND subR.DateArrival<=@Date) OR (subR.DateDepart=@Date AND subR.DateArrival=@Date)) AND subR.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND subR.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString() + " AND subR.NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND subR.ReservationStatusID<>" + 5 + pResWhereStr.Replace("SdReservations.", "subR.");
                         sqlStr = sqlStr + " AND subR.ReservationTypeID IN (SELECT SdlReservationTypes.ReservationTypeID FROM SdlReservationTypes (NOLOCK) WHERE SdlReservationTypes.IsComplimentary=" + DatabaseHandler.SQLBoolean(true) + " AND SdlReservationTypes.IsActive=" + DatabaseHandler.SQLBoolean(true) + ")) AS bedsData)";
                     }
 
-                    sqlStr = sqlStr + " FROM SdReservations (NOLOCK) WHERE ((SdReservations.DateDepart>@Date AND SdReservations.DateArrival<=@Date) OR (SdReservations.DateDepart=@Date AND SdReservations.DateArrival=@Date)) AND SdReservations.VenueID=" + SdlCache.ActiveVenue.VenueID.ToString() + " AND SdReservations.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.ReservationStatusID<>" + 5 + " AND SdReservations.NoShow=" + DatabaseHandler.SQLBoolean(false) + pResWhereStr;
+                    sqlStr = sqlStr + " FROM SdReservations (NOLOCK) WHERE ((SdReservations.DateDepart>@Date AND SdReservations.DateArrival<=@Date) OR (SdReservations.DateDepart=@Date AND SdReservations.DateArrival=@Date)) AND SdReservations.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString() + " AND SdReservations.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.ReservationStatusID<>" + 5 + " AND SdReservations.NoShow=" + DatabaseHandler.SQLBoolean(false) + pResWhereStr;
                     if (!pOccGraphStruct.Complimentary)
                     {
                         sqlStr = sqlStr + " AND SdReservations.ReservationTypeID IN (SELECT SdlReservationTypes.ReservationTypeID FROM SdlReservationTypes (NOLOCK) WHERE SdlReservationTypes.IsComplimentary=" + DatabaseHandler.SQLBoolean(false) + " AND SdlReservationTypes.IsActive=" + DatabaseHandler.SQLBoolean(true) + ")";
@@ -290,7 +289,7 @@ namespace TorteBex.Key_Statistics
 
             if (pOccGraphStruct.Nationality > -1)
             {
-                condStr = condStr + " AND SdReservations.ContactID IN (SELECT ContactID FROM " + SdlCache.GetSharedTableName("SdContacts") + " (NOLOCK) LEFT OUTER JOIN " + SdlCache.GetSharedTableName("SlCountries") + " (NOLOCK) ON " + SdlCache.GetSharedTableName("SdContacts") + ".CountryID = " + SdlCache.GetSharedTableName("SlCountries") + ".CountryID WHERE " + SdlCache.GetSharedTableName("SdContacts") + ".CountryID = " + pOccGraphStruct.Nationality.ToString() + " )";
+                condStr = condStr + " AND SdReservations.ContactID IN (SELECT ContactID FROM " + GarletorCache.GetSharedTableName("SdContacts") + " (NOLOCK) LEFT OUTER JOIN " + GarletorCache.GetSharedTableName("SlCountries") + " (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdContacts") + ".CountryID = " + GarletorCache.GetSharedTableName("SlCountries") + ".CountryID WHERE " + GarletorCache.GetSharedTableName("SdContacts") + ".CountryID = " + pOccGraphStruct.Nationality.ToString() + " )";
             }
 
             if (pOccGraphStruct.Type > -1)
@@ -305,7 +304,7 @@ namespace TorteBex.Key_Statistics
 
             if (pOccGraphStruct.ResText1 > -1)
             {
-                condStr = condStr + " AND SdReservations.ContactID IN (SELECT ContactID FROM " + SdlCache.GetSharedTableName("SdContacts") + " (NOLOCK) LEFT OUTER JOIN SdlMarketCategories (NOLOCK) ON " + SdlCache.GetSharedTableName("SdContacts") + ".MarketCategoryID = SdlMarketCategories.MarketCategoryID WHERE " + SdlCache.GetSharedTableName("SdContacts") + ".MarketCategoryID= " + pOccGraphStruct.ResText1.ToString() + " )";
+                condStr = condStr + " AND SdReservations.ContactID IN (SELECT ContactID FROM " + GarletorCache.GetSharedTableName("SdContacts") + " (NOLOCK) LEFT OUTER JOIN SdlMarketCategories (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdContacts") + ".MarketCategoryID = SdlMarketCategories.MarketCategoryID WHERE " + GarletorCache.GetSharedTableName("SdContacts") + ".MarketCategoryID= " + pOccGraphStruct.ResText1.ToString() + " )";
             }
 
             if (pOccGraphStruct.BusSource > -1)
@@ -436,11 +435,11 @@ namespace TorteBex.Key_Statistics
             totalRooms = 0;
             totalMaxPax = 0;
 
-            if (SdlCache.Products != null)
+            if (GarletorCache.Products != null)
             {
-                foreach (SdhProduct P in SdlCache.Products)
+                foreach (SdhProduct P in GarletorCache.Products)
                 {
-                    if (P.IsActive && SdlCache.IsAccommodation(P.ProductID) && (!P.IsHidden))
+                    if (P.IsActive && GarletorCache.IsAccommodation(P.ProductID) && (!P.IsHidden))
                     {
                         if (pOccGraphStruct.Product)
                         {
@@ -459,7 +458,7 @@ namespace TorteBex.Key_Statistics
 
                         totalRooms++;
 
-                        foreach (var productType in SdlCache.ProductTypes)
+                        foreach (var productType in GarletorCache.ProductTypes)
                         {
                             if (productType.ProductTypeID == P.ProductTypeID && productType.IsActive)
                             {
@@ -559,7 +558,7 @@ namespace TorteBex.Key_Statistics
             mExcelView.setPageOrientation(true);
 
             mExcelView.setRowFontBold(mRow);
-            mExcelView.setCellValue(mRow, mCol, SdlCache.ActiveVenue.Name);
+            mExcelView.setCellValue(mRow, mCol, GarletorCache.ActiveVenue.Name);
             mRow++;
             mExcelView.setRowFontBold(mRow);
             mExcelView.setCellValue(mRow, mCol, "Occupancy for " + mStartDate.Date.ToString("dd/MM/yyyy") + " to " + mEndDate.Date.ToString("dd/MM/yyyy"));
@@ -604,19 +603,19 @@ namespace TorteBex.Key_Statistics
             mExcelView.setColWidth(mCol++, 16);
 
             mExcelView.setCellFormatText(mRow, mCol);
-            mExcelView.setCellValue(mRow, mCol, SdlCache.ActiveVenue.Child1Text);
+            mExcelView.setCellValue(mRow, mCol, GarletorCache.ActiveVenue.Child1Text);
             mExcelView.setColFontSize(mCol, 8);
             mExcelView.setColAlignment(mCol, System.Windows.Forms.HorizontalAlignment.Right);
             mExcelView.setColWidth(mCol++, 17);
 
             mExcelView.setCellFormatText(mRow, mCol);
-            mExcelView.setCellValue(mRow, mCol, SdlCache.ActiveVenue.Child2Text);
+            mExcelView.setCellValue(mRow, mCol, GarletorCache.ActiveVenue.Child2Text);
             mExcelView.setColFontSize(mCol, 8);
             mExcelView.setColAlignment(mCol, System.Windows.Forms.HorizontalAlignment.Right);
             mExcelView.setColWidth(mCol++, 17);
 
             mExcelView.setCellFormatText(mRow, mCol);
-            mExcelView.setCellValue(mRow, mCol, SdlCache.ActiveVenue.Child3Text);
+            mExcelView.setCellValue(mRow, mCol, GarletorCache.ActiveVenue.Child3Text);
             mExcelView.setColFontSize(mCol, 8);
             mExcelView.setColAlignment(mCol, System.Windows.Forms.HorizontalAlignment.Right);
             mExcelView.setColWidth(mCol++, 17);
@@ -688,8 +687,8 @@ namespace TorteBex.Key_Statistics
 
         private void printGraph()
         {
-            mExcelView.CreateChart(5, 60, 650, 450, "48", Convert.ToString(mRow - 2), "A", "B", "C", "Room Occupancy for " + mStartDate.ToString("dd MMMM yyyy") + " - " + mEndDate.ToString("dd MMMM yyyy"), ExcelApplication.ChartTypes.xlLineStacked100);
-            mExcelView.CreateChart(650, 60, 650, 450, "48", Convert.ToString(mRow - 2), "A", "D", "E", "Bed Occupancy for " + mStartDate.ToString("dd MMMM yyyy") + " - " + mEndDate.ToString("dd MMMM yyyy"), ExcelApplication.ChartTypes.xlLineStacked100);
+            mExcelView.CreateChart(5, 60, 650, 450, "48", Convert.ToString(mRow - 2), "A", "B", "C", "Room Occupancy for " + mStartDate.ToString("dd MMMM yyyy") + " - " + mEndDate.ToString("dd MMMM yyyy"), ClosedXML.ChartTypes.xlLineStacked100);
+            mExcelView.CreateChart(650, 60, 650, 450, "48", Convert.ToString(mRow - 2), "A", "D", "E", "Bed Occupancy for " + mStartDate.ToString("dd MMMM yyyy") + " - " + mEndDate.ToString("dd MMMM yyyy"), ClosedXML.ChartTypes.xlLineStacked100);
         }
 
         public Byte[] GetBytes()
