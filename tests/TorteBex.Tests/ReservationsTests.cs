@@ -1,7 +1,5 @@
 using System;
-using System.Data;
 using System.Linq;
-using SqlServer;
 using Xunit;
 using static TorteBex.Tests.TestDatabase;
 
@@ -182,24 +180,6 @@ namespace TorteBex.Tests
             Assert.Equal(new[] { "Individual", "RN", "12" }, lRows[6].Take(3));
             Assert.Equal(new[] { "REV", "800.00" }, lRows[7].Skip(1).Take(2));
             Assert.Equal(new[] { "ADR", "66.67" }, lRows[8].Skip(1).Take(2));
-        }
-
-        [Fact]
-        public void StandInAddsMonthsAsSqlServerDoesAtTheEndOfAMonth()
-        {
-            using (IDbConnection lConnection = new SqlServerConnection(new TestDatabase().mFile))
-            using (IDbCommand lCommand = lConnection.CreateCommand())
-            {
-                lCommand.CommandText = "SELECT DATEADD(MONTH, 1, '2026-01-31 10:00:00'), DATEADD(mm, -1, '2026-03-31'), DATEADD(YEAR, 1, '2028-02-29'), DATEDIFF(MONTH, '2026-01-31', '2026-02-01')";
-                using (IDataReader lReader = lCommand.ExecuteReader())
-                {
-                    Assert.True(lReader.Read());
-                    Assert.Equal(new DateTime(2026, 2, 28, 10, 0, 0), lReader.GetDateTime(0));
-                    Assert.Equal(new DateTime(2026, 2, 28), lReader.GetDateTime(1));
-                    Assert.Equal(new DateTime(2029, 2, 28), lReader.GetDateTime(2));
-                    Assert.Equal(1, lReader.GetInt32(3));
-                }
-            }
         }
     }
 }

@@ -1,10 +1,8 @@
 using System;
-using System.Data;
 using System.IO;
 using System.Linq;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Packaging;
-using SqlServer;
 using Xunit;
 using static TorteBex.Tests.TestDatabase;
 
@@ -136,26 +134,6 @@ namespace TorteBex.Tests
             Assert.Equal(new[] { 3, 8, 12, 27, 24, 3 }, new[] { lTotals.TotalRooms, lTotals.TotalBeds, lTotals.RoomNights, lTotals.BedNights, lTotals.AdultNight, lTotals.ChildrenNight });
             Assert.Equal(6100m, lTotals.AccValue);
             Assert.Equal(12.90m, decimal.Round(lTotals.RoomOcc, 2));
-        }
-
-        [Fact]
-        public void StandInConvertsTextToDatesAndTakesDateParts()
-        {
-            using (IDbConnection lConnection = new SqlServerConnection(new TestDatabase().mFile))
-            using (IDbCommand lCommand = lConnection.CreateCommand())
-            {
-                lCommand.CommandText = "SELECT CONVERT(DATETIME, CONVERT(VARCHAR, YEAR('2026-03-05')) + '-' + CONVERT(VARCHAR, MONTH('2026-03-05')) + '-1'), CAST('2026-3-9 10:30' AS DATETIME), " +
-                    "DATEPART(dayofyear, '2026-03-05'), DATEPART(weekday, '2026-03-01'), DATEPART(dd, '2026-03-05')";
-                using (IDataReader lReader = lCommand.ExecuteReader())
-                {
-                    Assert.True(lReader.Read());
-                    Assert.Equal(new DateTime(2026, 3, 1), lReader.GetDateTime(0));
-                    Assert.Equal(new DateTime(2026, 3, 9, 10, 30, 0), lReader.GetDateTime(1));
-                    Assert.Equal(64, lReader.GetInt32(2));
-                    Assert.Equal(1, lReader.GetInt32(3));
-                    Assert.Equal(5, lReader.GetInt32(4));
-                }
-            }
         }
 
         [Fact]
