@@ -45,12 +45,7 @@ namespace GarletorUtils
         /// </summary>
         public static string GetName(int pAccountID)
         {
-            List<DBParam> lParams = new List<DBParam> { new DBParam { Name = "@AccountID", DBType = DbType.Int32, Value = pAccountID } };
-            foreach (DataRow lRow in HelperClass.GetDataSetTable(HelperClass.GetDataSet2("SELECT Name FROM " + GarletorCache.GetSharedTableName("SdAccounts") + " WHERE AccountID = @AccountID", lParams)).Rows)
-            {
-                return Utils.SQLObjectGetString(lRow[0]);
-            }
-            return "";
+            return GarletorCache.GetAccountName(pAccountID);
         }
     }
 }

@@ -582,7 +582,10 @@ namespace GarletorUtils
             return pValue == DBNull.Value ? (int?)null : Convert.ToInt32(pValue);
         }
 
-        private static string firstString(string pSQL)
+        /// <summary>
+        /// The first value that pSQL gives, as text; "" when it gives no row.
+        /// </summary>
+        internal static string firstString(string pSQL)
         {
             DataRowCollection lRows = getRows(pSQL);
             return lRows.Count == 0 ? "" : Utils.SQLObjectGetString(lRows[0][0]);

@@ -1,7 +1,3 @@
-using System.Data;
-using SBase;
-using TorteBex;
-
 namespace GarletorUtils
 {
     public static class SdhRateNames
@@ -11,8 +7,7 @@ namespace GarletorUtils
         /// </summary>
         public static string getRateDescription(int pRateNameID)
         {
-            DataTable lTable = HelperClass.GetDataSetTable(HelperClass.GetDataSet1("SELECT Name FROM SdlRateNames WHERE RateNameID = " + pRateNameID.ToString()));
-            return lTable.Rows.Count == 0 ? "" : Utils.SQLObjectGetString(lTable.Rows[0][0]);
+            return GarletorCache.firstString("SELECT Name FROM SdlRateNames WHERE RateNameID = " + pRateNameID.ToString());
         }
     }
 }

@@ -1,7 +1,3 @@
-using System.Data;
-using SBase;
-using TorteBex;
-
 namespace GarletorUtils
 {
     /// <summary>
@@ -11,8 +7,7 @@ namespace GarletorUtils
     {
         public static string GetName(int pConferenceTypeID)
         {
-            DataTable lTable = HelperClass.GetDataSetTable(HelperClass.GetDataSet1("SELECT Name FROM SdlConferenceTypes WHERE ConferenceTypeID = " + pConferenceTypeID.ToString()));
-            return lTable.Rows.Count == 0 ? "" : Utils.SQLObjectGetString(lTable.Rows[0][0]);
+            return GarletorCache.firstString("SELECT Name FROM SdlConferenceTypes WHERE ConferenceTypeID = " + pConferenceTypeID.ToString());
         }
     }
 }

@@ -1,7 +1,4 @@
-using System.Data;
 using GarletorUtils.Structs;
-using SBase;
-using TorteBex;
 
 namespace GarletorUtils
 {
@@ -12,8 +9,7 @@ namespace GarletorUtils
         /// </summary>
         public static SubCategoryInfo GetSubCategory(int pSubCategoryID)
         {
-            DataTable lTable = HelperClass.GetDataSetTable(HelperClass.GetDataSet1("SELECT Name FROM GarletorSubCategories WHERE SubCategoryID = " + pSubCategoryID.ToString()));
-            return new SubCategoryInfo { Name = lTable.Rows.Count == 0 ? "" : Utils.SQLObjectGetString(lTable.Rows[0][0]) };
+            return new SubCategoryInfo { Name = GarletorCache.firstString("SELECT Name FROM GarletorSubCategories WHERE SubCategoryID = " + pSubCategoryID.ToString()) };
         }
     }
 }
