@@ -43,12 +43,7 @@ namespace GarletorUtils
         /// </summary>
         public static string GetConferenceName(int pConfReservationID)
         {
-            List<DBParam> lParams = new List<DBParam> { new DBParam { Name = "@ReservationID", DBType = DbType.Int32, Value = pConfReservationID } };
-            foreach (DataRow lRow in HelperClass.GetDataSetTable(HelperClass.GetDataSet2("SELECT GroupName FROM SdReservations WHERE ReservationID = @ReservationID", lParams)).Rows)
-            {
-                return Utils.SQLObjectGetString(lRow[0]).Trim();
-            }
-            return "";
+            return GarletorCache.firstString("SELECT GroupName FROM SdReservations WHERE ReservationID = " + pConfReservationID.ToString()).Trim();
         }
     }
 }
