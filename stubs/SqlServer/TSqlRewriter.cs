@@ -35,9 +35,9 @@ namespace SqlServer
             new CastRule(),
             new GetDateRule(),
             new TempTableRule(),
-            new DatePartFunctionRule("YEAR", "%Y"),
-            new DatePartFunctionRule("MONTH", "%m"),
-            new DatePartFunctionRule("DAY", "%d")
+            new DatePartFunctionRule("YEAR", "year"),
+            new DatePartFunctionRule("MONTH", "month"),
+            new DatePartFunctionRule("DAY", "day")
         };
 
         public List<Token> Rewrite(List<Token> pTokens, RewriteContext pContext)
@@ -274,7 +274,6 @@ namespace SqlServer
             var type = pContext.Types.Infer(pTokens, pStart, pEnd, pScope);
             return type == SqlType.Decimal || type == SqlType.Float;
         }
-
     }
 
     /// <summary>Base of the rules that replace one T-SQL function call, innermost first, given its arguments.</summary>
@@ -464,16 +463,16 @@ namespace SqlServer
         }
     }
 
-    /// <summary>YEAR(date), MONTH(date) and DAY(date) become that part of the date as an integer.</summary>
+    /// <summary>YEAR(date), MONTH(date) and DAY(date) become that part of the date as an integer, as DATEPART gives it.</summary>
     internal class DatePartFunctionRule : FunctionRule
     {
         private readonly string mFunctionName;
-        private readonly string mFormat;
+        private readonly string mPart;
 
-        public DatePartFunctionRule(string pFunctionName, string pFormat)
+        public DatePartFunctionRule(string pFunctionName, string pPart)
         {
             this.mFunctionName = pFunctionName;
-            this.mFormat = pFormat;
+            this.mPart = pPart;
         }
 
         protected override string FunctionName
@@ -484,7 +483,7 @@ namespace SqlServer
         protected override List<Token> Replace(List<List<Token>> pArguments, RewriteContext pContext)
         {
             this.RequireArguments(pArguments, 1);
-            return Sql("CAST(strftime('" + this.mFormat + "', {0}) AS INTEGER)", DateParts.DateArgument(pArguments[0]));
+            return DatePartRule.Part(this.mPart, DateParts.DateArgument(pArguments[0]));
         }
     }
 
@@ -502,29 +501,34 @@ namespace SqlServer
         protected override List<Token> Replace(List<List<Token>> pArguments, RewriteContext pContext)
         {
             this.RequireArguments(pArguments, 2);
-            var date = DateParts.DateArgument(pArguments[1]);
-            switch (DateParts.Canonical(pArguments[0]))
+            return Part(DateParts.Canonical(pArguments[0]), DateParts.DateArgument(pArguments[1]));
+        }
+
+        /// <summary>The canonical date part pPart of the date expression pDate, as an integer.</summary>
+        public static List<Token> Part(string pPart, List<Token> pDate)
+        {
+            switch (pPart)
             {
                 case "year":
-                    return Sql("CAST(strftime('%Y', {0}) AS INTEGER)", date);
+                    return Sql("CAST(strftime('%Y', {0}) AS INTEGER)", pDate);
                 case "quarter":
-                    return Sql("((CAST(strftime('%m', {0}) AS INTEGER) + 2) / 3)", date);
+                    return Sql("((CAST(strftime('%m', {0}) AS INTEGER) + 2) / 3)", pDate);
                 case "month":
-                    return Sql("CAST(strftime('%m', {0}) AS INTEGER)", date);
+                    return Sql("CAST(strftime('%m', {0}) AS INTEGER)", pDate);
                 case "dayofyear":
-                    return Sql("CAST(strftime('%j', {0}) AS INTEGER)", date);
+                    return Sql("CAST(strftime('%j', {0}) AS INTEGER)", pDate);
                 case "day":
-                    return Sql("CAST(strftime('%d', {0}) AS INTEGER)", date);
+                    return Sql("CAST(strftime('%d', {0}) AS INTEGER)", pDate);
                 case "weekday":
-                    return Sql("(CAST(strftime('%w', {0}) AS INTEGER) + 1)", date);
+                    return Sql("(CAST(strftime('%w', {0}) AS INTEGER) + 1)", pDate);
                 case "hour":
-                    return Sql("CAST(strftime('%H', {0}) AS INTEGER)", date);
+                    return Sql("CAST(strftime('%H', {0}) AS INTEGER)", pDate);
                 case "minute":
-                    return Sql("CAST(strftime('%M', {0}) AS INTEGER)", date);
+                    return Sql("CAST(strftime('%M', {0}) AS INTEGER)", pDate);
                 case "second":
-                    return Sql("CAST(strftime('%S', {0}) AS INTEGER)", date);
+                    return Sql("CAST(strftime('%S', {0}) AS INTEGER)", pDate);
                 default:
-                    throw new NotSupportedException("DATEPART(" + Tokenizer.ToSql(pArguments[0]) + ", …) is not supported by the SQL Server stand-in yet.");
+                    throw new NotSupportedException("DATEPART(" + pPart + ", …) is not supported by the SQL Server stand-in yet.");
             }
         }
     }
