@@ -68,10 +68,7 @@ namespace GarletorUtils
         {
             pFailReason = "";
             string lSQL = "SELECT t.PaymentTypeID, t.ExpenseTypeID, t.DateCreated, t.DateEffective, t.BankDate, " +
-                          "(SELECT TOP 1 x.InvoiceID FROM SxInvoiceTransaction x (NOLOCK) INNER JOIN SdInvoices i (NOLOCK) ON i.InvoiceID = x.InvoiceID " +
-                          "WHERE x.TransactionID = t.TransactionID AND x.IsCancelled = " + DatabaseHandler.SQLBoolean(false) + " AND i.IsCancelled = " + DatabaseHandler.SQLBoolean(false) + "), " +
-                          "(SELECT TOP 1 i.IssueDate FROM SxInvoiceTransaction x (NOLOCK) INNER JOIN SdInvoices i (NOLOCK) ON i.InvoiceID = x.InvoiceID " +
-                          "WHERE x.TransactionID = t.TransactionID AND x.IsCancelled = " + DatabaseHandler.SQLBoolean(false) + " AND i.IsCancelled = " + DatabaseHandler.SQLBoolean(false) + "), " +
+                          liveInvoiceSQL("i.InvoiceID") + ", " + liveInvoiceSQL("i.IssueDate") + ", " +
                           "t.ReservationID, t.AccountID, " + debtorSQL("t") + ", " + cGLCodeSQL + ", " + cGLDescriptionSQL + ", t.Comments, t.Quantity, t.Amount " +
                           "FROM SdTransactions t (NOLOCK) " + cGLJoinSQL +
                           " WHERE (t.PaymentTypeID IS NOT NULL OR t.ExpenseTypeID IS NOT NULL) AND t.CreditNote_InvoiceID IS NULL AND " + exportedSQL("t", "t", pAccountID) +
@@ -203,6 +200,15 @@ namespace GarletorUtils
         internal const string cGLCodeSQL = "COALESCE(p.GLCode, l.GLCode, e.GLCode, y.GLCode)";
 
         internal const string cGLDescriptionSQL = "COALESCE(p.Name, l.Name, e.Name, y.Description)";
+
+        /// <summary>
+        /// A column of the live invoice that takes up transaction t; NULL when none does.
+        /// </summary>
+        internal static string liveInvoiceSQL(string pColumn)
+        {
+            return "(SELECT TOP 1 " + pColumn + " FROM SxInvoiceTransaction x (NOLOCK) INNER JOIN SdInvoices i (NOLOCK) ON i.InvoiceID = x.InvoiceID " +
+                   "WHERE x.TransactionID = t.TransactionID AND x.IsCancelled = " + DatabaseHandler.SQLBoolean(false) + " AND i.IsCancelled = " + DatabaseHandler.SQLBoolean(false) + ")";
+        }
 
         /// <summary>
         /// The debtor of a document: its account, else the guest of its reservation, else "".

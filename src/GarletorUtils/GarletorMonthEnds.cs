@@ -70,8 +70,7 @@ namespace GarletorUtils
 
             string lSQL = "SELECT t.TransactionID, t.MonthEndID, t.Reversed_MonthEndID, t.ReservationID, t.AccountID, t.PaymentTypeID, t.ExpenseTypeID, t.LevyID, " +
                           "t.DateEffective, t.BankDate, t.DateCreated, t.Amount, t.Tax1, t.Tax1Perc, " + GarletorAccountingExports.cGLCodeSQL + ", " + GarletorAccountingExports.cGLDescriptionSQL + ", " +
-                          "(SELECT TOP 1 x.InvoiceID FROM SxInvoiceTransaction x (NOLOCK) INNER JOIN SdInvoices i (NOLOCK) ON i.InvoiceID = x.InvoiceID " +
-                          "WHERE x.TransactionID = t.TransactionID AND x.IsCancelled = " + DatabaseHandler.SQLBoolean(false) + " AND i.IsCancelled = " + DatabaseHandler.SQLBoolean(false) + ") " +
+                          GarletorAccountingExports.liveInvoiceSQL("i.InvoiceID") + " " +
                           "FROM SdTransactions t (NOLOCK) " + GarletorAccountingExports.cGLJoinSQL +
                           " WHERE t.MonthEndID = @MonthEndID OR t.Reversed_MonthEndID = @MonthEndID ORDER BY t.TransactionID";
             foreach (DataRow lRow in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(lSQL, lParams)).Rows)
