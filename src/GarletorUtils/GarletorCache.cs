@@ -177,9 +177,6 @@ namespace GarletorUtils
         }
 
         /// <summary>
-        /// Whether a product is a room: its product type is of the accommodation kind.
-        /// </summary>
-        /// <summary>
         /// The reservation types (complimentary, full board …), by code.
         /// </summary>
         public static List<SdlReservationType> ResTypes
@@ -222,8 +219,7 @@ namespace GarletorUtils
         /// </summary>
         public static bool IsConference(int pProductID)
         {
-            SdhProduct lProduct = Products.Find(p => p.ProductID == pProductID);
-            return lProduct != null && ProductTypes.Exists(t => t.ProductTypeID == lProduct.ProductTypeID && t.ProductTypeType == ProductTypeTypes.Conference);
+            return isProductOfKind(pProductID, ProductTypeTypes.Conference);
         }
 
         public static string GetExpenseTypeName(int pExpenseTypeID)
@@ -256,10 +252,12 @@ namespace GarletorUtils
             return new Country { CountryID = lCountryID, Name = firstString("SELECT Name FROM " + GetSharedTableName("SlCountries") + " WHERE CountryID = " + lCountryID.ToString()) };
         }
 
+        /// <summary>
+        /// Whether a product is a room: its product type is of the accommodation kind.
+        /// </summary>
         public static bool IsAccommodation(int pProductID)
         {
-            SdhProduct lProduct = Products.Find(p => p.ProductID == pProductID);
-            return lProduct != null && ProductTypes.Exists(t => t.ProductTypeID == lProduct.ProductTypeID && t.ProductTypeType == ProductTypeTypes.Accommodation);
+            return isProductOfKind(pProductID, ProductTypeTypes.Accommodation);
         }
 
         /// <summary>
@@ -345,7 +343,6 @@ namespace GarletorUtils
             mResTypes = null;
             mReferals = null;
             mCurrencies = null;
-            mExpenseTypes = null;
             foreach (DataRow lRow in getRows("SELECT VenueID, Name, CurrencySymbol, DefaultRateNameID, ContactText1, ContactText2, ReservationText1, ReservationText2, ReservationText3, ReservationText4, ExportPath, PastelDepositCode, Child1Text, Child2Text, Child3Text FROM SdVenues WHERE VenueID = " + pVenueID.ToString()))
             {
                 mActiveVenue = new GarletorVenue
@@ -409,7 +406,7 @@ namespace GarletorUtils
         public static string GetIsDepositString(string pTableName)
         {
             return "(" + pTableName + ".PaymentTypeID IS NOT NULL AND " + pTableName + ".Amount < 0 AND " +
-                "DATEADD(dd, DATEDIFF(dd, 0, " + pTableName + ".DateEffective), 0) > DATEADD(dd, DATEDIFF(dd, 0, " + pTableName + ".DateCreated), 0))";
+                Utils.SQLSetDateNoTimeStr(pTableName + ".DateEffective") + " > " + Utils.SQLSetDateNoTimeStr(pTableName + ".DateCreated") + ")";
         }
 
         /// <summary>
@@ -575,6 +572,12 @@ namespace GarletorUtils
         {
             string lName = GetUserFirstLastName(pUserID);
             return lName.Length > 0 ? lName : firstString("SELECT Username FROM SdUsers WHERE UserID = " + pUserID.ToString());
+        }
+
+        private static bool isProductOfKind(int pProductID, ProductTypeTypes pKind)
+        {
+            SdhProduct lProduct = Products.Find(p => p.ProductID == pProductID);
+            return lProduct != null && ProductTypes.Exists(t => t.ProductTypeID == lProduct.ProductTypeID && t.ProductTypeType == pKind);
         }
 
         private static int? nullableId(object pValue)
