@@ -117,7 +117,7 @@ namespace GarletorUtils
         }
 
         /// <summary>
-        /// The products, in their display order.
+        /// The products of the active venue and those of no venue, in their display order.
         /// </summary>
         public static List<SdhProduct> Products
         {
@@ -126,7 +126,7 @@ namespace GarletorUtils
                 if (mProducts == null)
                 {
                     mProducts = new List<SdhProduct>();
-                    foreach (DataRow lRow in getRows("SELECT ProductID, Name, Description, IsActive, ProductTypeID, CostPerc, IsHidden, VenueID FROM GarletorProducts ORDER BY DispSequence, ProductID"))
+                    foreach (DataRow lRow in getRows("SELECT ProductID, Name, Description, IsActive, ProductTypeID, CostPerc, IsHidden, VenueID FROM GarletorProducts WHERE VenueID IS NULL OR VenueID = " + ActiveVenue.VenueID.ToString() + " ORDER BY DispSequence, ProductID"))
                     {
                         mProducts.Add(new SdhProduct { ProductID = Utils.SQLObjectGetId(lRow[0]), Name = Utils.SQLObjectGetString(lRow[1]), Description = Utils.SQLObjectGetString(lRow[2]), IsActive = Utils.SQLGetObjectBoolean(lRow[3]), ProductTypeID = Utils.SQLObjectGetId(lRow[4]), CostPerc = Utils.SQLObjectGetDecimal(lRow[5]), IsHidden = Utils.SQLGetObjectBoolean(lRow[6]), VenueID = Utils.SQLObjectGetId(lRow[7]) });
                     }

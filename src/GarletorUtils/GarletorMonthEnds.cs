@@ -15,7 +15,7 @@ namespace GarletorUtils
     public static class GarletorMonthEnds
     {
         /// <summary>
-        /// The live payments and expenses recorded on a debtor account (an account, no reservation) that invoices do not
+        /// The active venue's live payments and expenses recorded on a debtor account (an account, no reservation) that invoices do not
         /// take up in full: each with its amount and the part of it no live invoice line allocates.
         /// </summary>
         public static List<DebtorsUnallocatedStruct> GetUnallocatedPaymentsOrExpenses()
@@ -24,7 +24,7 @@ namespace GarletorUtils
                           "(SELECT SUM(x.Amount) FROM SxInvoiceTransaction x (NOLOCK) INNER JOIN SdInvoices i (NOLOCK) ON i.InvoiceID = x.InvoiceID " +
                           "WHERE x.TransactionID = t.TransactionID AND x.IsCancelled = " + DatabaseHandler.SQLBoolean(false) + " AND i.IsCancelled = " + DatabaseHandler.SQLBoolean(false) + ") " +
                           "FROM SdTransactions t (NOLOCK) INNER JOIN " + GarletorCache.GetSharedTableName("SdAccounts") + " a (NOLOCK) ON a.AccountID = t.AccountID " +
-                          "WHERE t.ReservationID IS NULL AND t.Cancel_TransactionID IS NULL AND (t.PaymentTypeID IS NOT NULL OR t.ExpenseTypeID IS NOT NULL) " +
+                          "WHERE t.VenueID = " + GarletorCache.ActiveVenue.VenueID.ToString() + " AND t.ReservationID IS NULL AND t.Cancel_TransactionID IS NULL AND (t.PaymentTypeID IS NOT NULL OR t.ExpenseTypeID IS NOT NULL) " +
                           "ORDER BY a.Name, t.DateEffective, t.TransactionID";
 
             List<DebtorsUnallocatedStruct> lList = new List<DebtorsUnallocatedStruct>();

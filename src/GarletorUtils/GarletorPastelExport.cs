@@ -15,8 +15,8 @@ namespace GarletorUtils
     /// with the GL code, date, reference, description and amount. The Get…SQLWhere clauses select the transactions of
     /// each kind from SdTransactions; each starts with WHERE and names the table's columns as SdTransactions.Column.
     /// A month end holds the transactions with its MonthEndID and reverses those with its Reversed_MonthEndID; a day end
-    /// holds the transactions effective on its day and reverses those cancelled on it. A sale takes the GL code of its
-    /// product's type; a levy, expense or payment the GL code of its levy, expense type or payment type.
+    /// holds the active venue's transactions effective on its day and reverses those cancelled on it. A sale takes the GL
+    /// code of its product's type; a levy, expense or payment the GL code of its levy, expense type or payment type.
     /// </summary>
     public class GarletorPastelExport
     {
@@ -166,7 +166,7 @@ namespace GarletorUtils
 
         private static string onDay(string pColumn)
         {
-            return pColumn + ">=@DateChanged AND " + pColumn + "<DATEADD(dd, 1, @DateChanged)";
+            return pColumn + ">=@DateChanged AND " + pColumn + "<DATEADD(dd, 1, @DateChanged) AND SdTransactions.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString();
         }
 
         private List<PastelLine> getLines(string pWhere, int pSign, bool pGroupAccounts)

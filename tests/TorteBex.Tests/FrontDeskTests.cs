@@ -126,6 +126,15 @@ namespace TorteBex.Tests
         }
 
         [Fact]
+        public void AvailabilityByProductLeavesAnotherVenuesRoomsOut()
+        {
+            Report lReport = new TestDatabase(cRooms, "INSERT INTO GarletorProducts (ProductID, Name, ProductTypeID, IsActive, VenueID, DispSequence) VALUES (109, 'Hill Room', 1, 1, 2, 8)")
+                .Run("AvailabilityByProduct", "AvailabilityByProductReport", "2026-03-01", "2026-03-05", "2026-02-11", "false");
+
+            Assert.Equal("Totals|4|3|2|0|3|4", string.Join("|", Cells(lReport.Sections.Single().Rows[4])));
+        }
+
+        [Fact]
         public void AvailabilityByProductTypeHighlightsTheDaysChangedSinceTheCompareDate()
         {
             TestDatabase lDatabase = new TestDatabase(cRooms);

@@ -44,7 +44,14 @@ namespace TorteBex.Tests
             "(22, 11, NULL, 6, NULL, NULL, NULL, 2, -300, '2026-02-10 09:00:00', '2026-05-02 00:00:00', '2026-02-11 00:00:00', NULL, 1, NULL, NULL, 0, NULL)," +
             "(23, 10, NULL, 5, NULL, NULL, NULL, 1, -400, '2026-02-15 09:00:00', '2026-03-10 00:00:00', '2026-02-15 00:00:00', NULL, 1, NULL, NULL, 0, 'Deposit for March');" +
             "INSERT INTO SdInvoices (InvoiceID, IssueDate, DateCreated, UserID, ReservationID, AccountID, IsCancelled) VALUES (900, '2026-03-31 00:00:00', '2026-03-31 00:00:00', 7, NULL, 1, 0), (901, '2026-03-31 00:00:00', '2026-03-31 00:00:00', 7, NULL, 2, 0), (902, '2026-03-31 00:00:00', '2026-03-31 00:00:00', 7, NULL, 1, 1);" +
-            "INSERT INTO SxInvoiceTransaction (InvoiceID, TransactionID, Amount, IsCancelled) VALUES (900, 5, -300, 0), (901, 15, -250, 0), (902, 5, -200, 0);";
+            "INSERT INTO SxInvoiceTransaction (InvoiceID, TransactionID, Amount, IsCancelled) VALUES (900, 5, -300, 0), (901, 15, -250, 0), (902, 5, -200, 0);" +
+            "UPDATE SdTransactions SET VenueID = 1;";
+
+        // Venue 2's receipt on Acme Tours and its breakfast sale on the day of day end 70.
+        private const string cOtherVenue =
+            "INSERT INTO SdVenues (VenueID, Name, CurrencySymbol) VALUES (2, 'Hilltop Inn', 'R');" +
+            "INSERT INTO SdTransactions (TransactionID, VenueID, AccountID, ProductID, PaymentTypeID, Amount, DateCreated, DateEffective, MonthEndID) VALUES " +
+            "(40, 2, 1, NULL, 2, -600, '2026-03-10 09:00:00', '2026-03-10 00:00:00', NULL), (41, 2, NULL, 200, NULL, 90, '2026-03-10 09:00:00', '2026-03-10 00:00:00', NULL);";
 
         // Invoice 950 was issued in March and created in April, 953 the other way round; 952 is cancelled.
         private const string cTaxInvoices =
@@ -200,13 +207,24 @@ namespace TorteBex.Tests
         {
             string lFolder = newFolder();
             TestDatabase lDatabase = new TestDatabase(cMonthEnds, "UPDATE SdVenues SET ExportPath = '" + lFolder + "'",
-                "INSERT INTO SdTransactions (TransactionID, ReservationID, ProductID, Amount, DateCreated, DateEffective, DateChanged, Cancel_TransactionID, MonthEndID) VALUES (30, 10, 200, 80, '2026-03-09 08:00:00', '2026-03-09 00:00:00', '2026-03-10 16:00:00', 31, 2)");
+                "INSERT INTO SdTransactions (TransactionID, VenueID, ReservationID, ProductID, Amount, DateCreated, DateEffective, DateChanged, Cancel_TransactionID, MonthEndID) VALUES (30, 1, 10, 200, 80, '2026-03-09 08:00:00', '2026-03-09 00:00:00', '2026-03-10 16:00:00', 31, 2)");
 
             ReportRunner.Program.Run(new[] { lDatabase.mFile, "ExportToPastel", "70", "false", "false", "0", "true", "DownloadZipFile" });
 
             Assert.Equal(new[] { "DE70_20260310_Levies.csv", "DE70_20260310_Payments.csv", "DE70_20260310_Reversals.csv", "DE70_20260310_Sales.csv" }, Directory.GetFiles(lFolder).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal(new[] { "\"8400\",10/03/2026,\"Casual Sales\",\"Cash\",-150.00", "\"8400\",10/03/2026,\"10\",\"Cash\",-400.00" }, File.ReadAllLines(Path.Combine(lFolder, "DE70_20260310_Payments.csv")));
             Assert.Equal(new[] { "\"1010\",09/03/2026,\"10\",\"Breakfast\",-80.00" }, File.ReadAllLines(Path.Combine(lFolder, "DE70_20260310_Reversals.csv")));
+        }
+
+        [Fact]
+        public void OutstandingAllocationsAndTheDayEndExportLeaveAnotherVenuesTransactionsOut()
+        {
+            string lFolder = newFolder();
+            TestDatabase lDatabase = new TestDatabase(cMonthEnds, "UPDATE SdVenues SET ExportPath = '" + lFolder + "'", cOtherVenue);
+
+            Assert.Equal(3, lDatabase.Run("MonthEndOutstandingAllocations", "GetMonthOutstandingAllocationsReport").Sections.Single().Rows.Count);
+            ReportRunner.Program.Run(new[] { lDatabase.mFile, "ExportToPastel", "70", "false", "false", "0", "true", "DownloadZipFile" });
+            Assert.Equal(new[] { "\"1000\",10/03/2026,\"10\",\"Room 12\",2000.00", "\"1010\",10/03/2026,\"Casual Sales\",\"Breakfast\",150.00" }, File.ReadAllLines(Path.Combine(lFolder, "DE70_20260310_Sales.csv")));
         }
 
         private static string newFolder()
