@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Data;
 using GarletorUtils.Structs;
@@ -20,7 +19,7 @@ namespace GarletorUtils
         public int CountryID;
 
         /// <summary>
-        /// Reads the contact; throws when there is no such contact.
+        /// Reads the contact; no such contact (a conference booking has none) gives an empty one: no names, no country.
         /// </summary>
         public GarletorContact(int pContactID)
         {
@@ -28,7 +27,9 @@ namespace GarletorUtils
             DataTable lRows = HelperClass.GetDataSetTable(HelperClass.GetDataSet2("SELECT Firstname, Lastname, TelNumberWork, FaxNumberWork, EmailAddress, CountryID FROM " + GarletorCache.GetSharedTableName("SdContacts") + " WHERE ContactID = @ContactID", lParams));
             if (lRows.Rows.Count == 0)
             {
-                throw new ArgumentException("There is no contact " + pContactID.ToString() + ".");
+                this.Firstname = this.Lastname = this.TelNumberWork = this.FaxNumberWork = this.EmailAddress = "";
+                this.CountryID = -1;
+                return;
             }
             this.Firstname = Utils.SQLObjectGetString(lRows.Rows[0][0]).Trim();
             this.Lastname = Utils.SQLObjectGetString(lRows.Rows[0][1]).Trim();

@@ -150,5 +150,13 @@ namespace TorteBex.Tests
             Assert.Equal(new[] { "50", "51", "70" }, lByArrival.Take(3).Select(r => r.Split('|')[2]));
             Assert.Equal(new[] { "70" }, lByDeparture.Where(r => r.Split('|')[2] != "").Select(r => r.Split('|')[2]));
         }
+
+        [Fact]
+        public void SummarisedByResDateListsAConferenceBookingWithoutAGuestContact()
+        {
+            TestDatabase lDatabase = new TestDatabase(cVenueData, "UPDATE SdReservations SET ContactID = NULL WHERE ReservationID = 50");
+
+            Assert.Contains(rows(lDatabase.Run("SummarisedByResDate", "SummarisedByResDateReport", "2026-03-03", "2026-03-03", "false")), r => r.Split('|')[2] == "50");
+        }
     }
 }
