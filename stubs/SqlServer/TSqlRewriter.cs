@@ -37,7 +37,8 @@ namespace SqlServer
             new TempTableRule(),
             new DatePartFunctionRule("YEAR", "year"),
             new DatePartFunctionRule("MONTH", "month"),
-            new DatePartFunctionRule("DAY", "day")
+            new DatePartFunctionRule("DAY", "day"),
+            new OrderByCollationRule()
         };
 
         public List<Token> Rewrite(List<Token> pTokens, RewriteContext pContext)
@@ -611,6 +612,37 @@ namespace SqlServer
                 if (pTokens[i].Kind != TokenKind.TempName) continue;
                 pTokens[i] = new Token(TokenKind.QuotedName, "\"" + pTokens[i].Text.Replace("\"", "\"\"") + "\"", pTokens[i].SpaceBefore);
                 if (i >= 2 && pTokens[i - 1].IsWord("TABLE") && pTokens[i - 2].IsWord("CREATE")) pTokens.Insert(i - 1, new Token(TokenKind.Word, "TEMP"));
+            }
+            return pTokens;
+        }
+    }
+
+    /// <summary>
+    /// Text orders without regard to case, as under SQL Server's default collation: each ORDER BY term takes COLLATE NOCASE
+    /// (numbers and dates order as before).
+    /// </summary>
+    internal class OrderByCollationRule : IRewriteRule
+    {
+        private static readonly HashSet<string> mClauseEnds = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "LIMIT", "OFFSET", "FOR", "OPTION", "UNION", "EXCEPT", "INTERSECT" };
+
+        public List<Token> Apply(List<Token> pTokens, RewriteContext pContext)
+        {
+            for (int i = pTokens.Count - 2; i >= 0; i--)
+            {
+                if (!pTokens[i].IsWord("ORDER") || !pTokens[i + 1].IsWord("BY")) continue;
+                int end = i + 2;
+                while (end < pTokens.Count && pTokens[end].Kind != TokenKind.CloseParen && pTokens[end].Kind != TokenKind.Semicolon && !mClauseEnds.Contains(pTokens[end].Upper))
+                {
+                    if (pTokens[end].Kind == TokenKind.OpenParen) end = TSqlSyntax.MatchParen(pTokens, end);
+                    end++;
+                }
+                var terms = TSqlSyntax.SplitTopLevel(pTokens, i + 2, end);
+                for (int t = terms.Count - 1; t >= 0; t--)
+                {
+                    int termEnd = terms[t].Value;
+                    if (pTokens[termEnd - 1].IsWord("ASC") || pTokens[termEnd - 1].IsWord("DESC")) termEnd--;
+                    if (TSqlSyntax.FindTopLevelWord(pTokens, terms[t].Key, termEnd, "COLLATE") < 0) pTokens.InsertRange(termEnd, TSqlSyntax.Words("COLLATE", "NOCASE"));
+                }
             }
             return pTokens;
         }

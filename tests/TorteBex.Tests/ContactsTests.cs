@@ -33,6 +33,17 @@ namespace TorteBex.Tests
         }
 
         [Fact]
+        public void CRMMergesOneEmailAddressWrittenInTwoCases()
+        {
+            Report lReport = new TestDatabase(cContacts, "UPDATE SdContacts SET EmailAddress = 'Ben@example.com' WHERE ContactID = 2",
+                "INSERT INTO SdContacts (ContactID, Firstname, Lastname, EmailAddress) VALUES (5, 'Anna', 'Smith', 'Anna@Example.com')",
+                "INSERT INTO SdReservations (ReservationID, VenueID, ProductID, ContactID, DateArrival, DateDepart, IsActive, NoShow) VALUES (15, 1, 101, 5, '2026-03-20 14:00:00', '2026-03-21 10:00:00', 1, 0)")
+                .Run("CRM", "CRMReport", "2026-03-01", "2026-03-31");
+
+            Assert.Equal(new[] { "6|3", "1|1" }, lReport.Sections.Single().Rows.Select(r => r.Cells[4].Text + "|" + r.Cells[5].Text));
+        }
+
+        [Fact]
         public void BirthdaysAndAnniversariesFallOnTheDaysOfTheYearInTheRange()
         {
             Report lReport = new TestDatabase(cContacts).Run("BirthdayAnniversary", "BirthdayAnniversaryReport", "2026-03-01", "2026-03-31", "true", "true", "1");
