@@ -137,5 +137,21 @@ namespace TorteBex.Tests
 
             Assert.Equal(new[] { "900", "902", "" }, lReport.Sections[0].Rows.Select(r => r.Cells[0].Text));
         }
+
+        [Fact]
+        public void AllInvoicesGiveAnInvoiceOfTheLastDayOrFoundByArrivalItsAmountColumns()
+        {
+            TestDatabase lDatabase = new TestDatabase(cInvoices, "INSERT INTO SdInvoices (InvoiceID, IssueDate, DateCreated, UserID, ReservationID, IsCancelled) VALUES (906, '2026-04-02 09:00:00', '2026-04-02 09:00:00', 7, 10, 0)",
+                "INSERT INTO SxInvoiceTransaction (InvoiceID, TransactionID, Amount, IsCancelled) VALUES (906, 6, -120, 0)");
+
+            Assert.Equal("R -230.00", amount(lDatabase.Run("AlInvoices", "GetAllInvoicesReport", "2026-03-01", "2026-03-06", "{\"ByDate\":0,\"Entity\":0,\"SummarisedBy\":0}"), "902", "Card"));
+            Assert.Equal("R -120.00", amount(lDatabase.Run("AlInvoices", "GetAllInvoicesReport", "2026-03-01", "2026-03-31", "{\"ByDate\":2,\"Entity\":0,\"SummarisedBy\":0}"), "906", "Commission"));
+        }
+
+        private static string amount(Report pReport, string pInvoiceID, string pColumn)
+        {
+            Report.Section lSection = pReport.Sections.Single();
+            return lSection.Rows.Single(r => r.Cells[0].Text == pInvoiceID).Cells[lSection.Columns.FindIndex(c => c.Text == pColumn)].Text;
+        }
     }
 }

@@ -511,6 +511,10 @@ namespace TorteBex.Invoices
 			{
 				vWhereDates = " AND SdInvoices.IssueDate  >=@StartDate AND SdInvoices.IssueDate  <=@EndDate ";
 			}
+			else if(mByDates ==  (int) ByDate.Cancelled)
+			{
+				vWhereDates = " AND ((SdInvoices.ReservationID IS NULL AND SdInvoices.DateCreated  >=@StartDate AND SdInvoices.DateCreated  <=@EndDate) OR SdInvoices.ReservationID in (Select ReservationID From SdReservations (NOLOCK) Where  SdReservations.DateArrival  >=@StartDate AND SdReservations.DateArrival  <=@EndDate)) ";
+			}
 			else
 			{
 				vWhereDates = " AND SdInvoices.DateCreated  >=@StartDate AND SdInvoices.DateCreated  <=@EndDate ";
@@ -536,7 +540,7 @@ namespace TorteBex.Invoices
 
 				param.Name	    = "@EndDate";
 				param.DBType    = DbType.DateTime;
-				param.Value	    = pEndDate;
+				param.Value	    = pEndDate.Date.AddDays(1).AddSeconds(-1);
 				vDBParamList.Add(param);
 
 				vReader     = HelperClass.GetDataSetTable(HelperClass.GetDataSet2(vSqlString, vDBParamList));
@@ -572,7 +576,7 @@ namespace TorteBex.Invoices
 
 					param.Name	    = "@EndDate";
 					param.DBType    = DbType.DateTime;
-					param.Value	    = pEndDate;
+					param.Value	    = pEndDate.Date.AddDays(1).AddSeconds(-1);
 					vDBParamList.Add(param);
 					
 					DataTable		    vReader     = HelperClass.GetDataSetTable(HelperClass.GetDataSet2(vSqlString, vDBParamList));
