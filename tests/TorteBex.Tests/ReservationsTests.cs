@@ -181,5 +181,17 @@ namespace TorteBex.Tests
             Assert.Equal(new[] { "REV", "800.00" }, lRows[7].Skip(1).Take(2));
             Assert.Equal(new[] { "ADR", "66.67" }, lRows[8].Skip(1).Take(2));
         }
+
+        [Fact]
+        public void ThreeMonthForecastCountsTheGuestsOfAStayOverTheMonthEndForEachNightInTheMonth()
+        {
+            Report lReport = new TestDatabase(cReservations, "INSERT INTO SdReservations (ReservationID, VenueID, ProductID, Adults, Child1, Child2, Child3, DateArrival, DateDepart, IsActive, IsConference, IsConfRoom, NoShow, ReservationStatusID, ReservationTypeID) " +
+                "VALUES (16, 1, 103, 2, 0, 0, 0, '2026-03-30 00:00:00', '2026-04-02 00:00:00', 1, 0, 0, 0, 0, 1)").Run("ThreeMonthForecast", "ThreeMonthForecastReport", "2", "false", "2026");
+
+            var lRows = lReport.Sections.SelectMany(s => new[] { s.Columns.Select(c => c.Text).ToArray() }.Concat(s.Rows.Select(Cells))).Where(r => r.Any(c => c != "")).ToList();
+            Assert.Equal(new[] { "Individual", "RN", "14" }, lRows[6].Take(3));
+            Assert.Equal(new[] { "No. of Guests", "33" }, lRows[14].Where((c, i) => i == 0 || i == 2));
+            Assert.Equal(new[] { "Non-Deduct Rooms", "9" }, lRows[17].Where((c, i) => i == 0 || i == 2));
+        }
     }
 }

@@ -220,7 +220,7 @@ namespace TorteBex.Reservations
                         //Guests
                         gQuery.Append("(SELECT ISNULL(SUM((Adults + Child1 + Child2 + Child3) * (DATEDIFF(DAY,");
                         gQuery.Append("(CASE WHEN (DateArrival < @StartDate) THEN (@StartDate) ELSE (DateArrival) END),");
-                        gQuery.Append("(CASE WHEN (DateDepart > DATEADD(DAY,1,@EndDate)) THEN (@EndDate) ELSE (DateDepart) END)))),0) ");
+                        gQuery.Append("(CASE WHEN (DateDepart > DATEADD(DAY,1,@EndDate)) THEN (DATEADD(DAY,1,@EndDate)) ELSE (DateDepart) END)))),0) ");
                         gQuery.Append("FROM SdReservations WITH (NOLOCK) WHERE DateArrival <= @EndDate AND DateDepart >= @StartDate");
                         gQuery.Append(clause + " AND ReservationTypeID = ");
                         gQuery.Append("SR.ReservationTypeID ");
@@ -230,7 +230,7 @@ namespace TorteBex.Reservations
                         // Non-Deduct rooms
                         gQuery.Append("(SELECT ISNULL(SUM((DATEDIFF(DAY,");
                         gQuery.Append("(CASE WHEN (DateArrival < @StartDate) THEN (@StartDate) ELSE (DateArrival) END),");
-                        gQuery.Append("(CASE WHEN (DateDepart > DATEADD(DAY,1,@EndDate)) THEN (@EndDate) ELSE (DateDepart) END)))),0) ");
+                        gQuery.Append("(CASE WHEN (DateDepart > DATEADD(DAY,1,@EndDate)) THEN (DATEADD(DAY,1,@EndDate)) ELSE (DateDepart) END)))),0) ");
                         gQuery.Append("FROM SdReservations WITH (NOLOCK) WHERE DateArrival <= @EndDate");
                         gQuery.Append(" AND DateDepart >= @StartDate AND ReservationStatusID = ");
                         gQuery.Append(0);
@@ -252,7 +252,7 @@ namespace TorteBex.Reservations
                         // Double Occupanancy
                         gQuery.Append("(SELECT ISNULL(SUM((DATEDIFF(DAY,");
                         gQuery.Append("(CASE WHEN (DateArrival < @StartDate) THEN (@StartDate) ELSE (DateArrival) END),");
-                        gQuery.Append("(CASE WHEN (DateDepart > DATEADD(DAY,1,@EndDate)) THEN (@EndDate) ELSE (DateDepart) END)))),0) ");
+                        gQuery.Append("(CASE WHEN (DateDepart > DATEADD(DAY,1,@EndDate)) THEN (DATEADD(DAY,1,@EndDate)) ELSE (DateDepart) END)))),0) ");
                         gQuery.Append("FROM SdReservations WITH (NOLOCK) WHERE DateArrival <= @EndDate AND DateDepart >= @StartDate");
                         gQuery.Append(" AND ((Adults + Child1 + Child2 + Child3) > 1)  AND ReservationTypeID = ");
                         gQuery.Append("SR.ReservationTypeID" + clause + ") AS 'dbl OCC'");
