@@ -43,6 +43,17 @@ namespace TorteBex.Tests
         }
 
         [Fact]
+        public void CashupConsolidatedShowsAForexSaleInRedAndAVoidNot()
+        {
+            Report lReport = new TestDatabase(cCashups, "INSERT INTO GarletorCurrencies (CurrencyID, Symbol) VALUES (1, '$')",
+                "INSERT INTO SdTransactions (TransactionID, CashUpNumber, DateCreated, DateEffective, ProductID, Comments, Amount, UserID, Cancel_TransactionID, ForexCurrencyID, ForexAmount) VALUES " +
+                "(18, 31, '2026-03-05 13:00:00', '2026-03-05 00:00:00', 200, 'Dollar burger', 120, 7, NULL, 1, 8), (19, 31, '2026-03-05 13:05:00', '2026-03-05 00:00:00', 200, 'Voided burger', -120, 7, 11, NULL, NULL)")
+                .Run("CashupConsolidated", "GetCashupConsolidatedReport", "7", "900", "false");
+
+            Assert.Equal(new[] { false, true }, new[] { "Dollar burger", "Voided burger" }.Select(c => lReport.Sections[0].Rows.Single(r => r.Cells[7].Text == c).Cells[7].Style.FontColor == "Black"));
+        }
+
+        [Fact]
         public void CashupConsolidatedOfAnUnknownNumberTakesWhatIsNotCashedUpAndCanShowPaymentsOnly()
         {
             TestDatabase lDatabase = new TestDatabase(cCashups);

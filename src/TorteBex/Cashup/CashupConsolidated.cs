@@ -255,7 +255,7 @@ namespace TorteBex.Cashup
                     mExcel.setCellValue(mRow, mCol++, mAcctStr); //UserStr
                     mExcel.setCellValue(mRow, mCol++, mChargedByUserName); //ChargedByUser
 
-                    if (Utils.SQLObjectGetId(mDataRow[8]) > 0)//Red text for outlet forex sales
+                    if (Utils.SQLObjectGetId(mDataRow[9]) > 0)//Red text for outlet forex sales
                     {
                         mExcel.setRowFontColor(mRow, Color.Red);
                     }
