@@ -699,7 +699,7 @@ namespace TorteBex.ReportConverter
 
         public byte[] GetBytes()
         {
-            return new byte[] { };
+            return this.getAsPdfBytes();
         }
     }
 

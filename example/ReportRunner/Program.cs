@@ -45,6 +45,8 @@ namespace ReportRunner
                 printReport((Report)lResult);
                 File.WriteAllBytes(lClassName + ".xlsx", Converter.ConvertToExcel((Report)lResult));
                 Console.WriteLine("Written " + lClassName + ".xlsx");
+                File.WriteAllBytes(lClassName + ".pdf", Converter.ConvertToPDF((Report)lResult));
+                Console.WriteLine("Written " + lClassName + ".pdf");
             }
             else if (lResult is byte[])
             {

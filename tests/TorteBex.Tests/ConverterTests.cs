@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using ClosedXML.Excel;
 using TorteBex.ReportConverter;
 using Xunit;
@@ -51,6 +52,20 @@ namespace TorteBex.Tests
                 Assert.Equal(XLDataType.Number, lAmount.DataType);
                 Assert.Equal(1250m, lAmount.GetValue<decimal>());
             }
+        }
+
+        [Fact]
+        public void ConvertToPDFWritesTheHeaderAndEachPagesColumnsAndRows()
+        {
+            Report lReport = new TestDatabase(DepositsTests.cDeposits).Run("OnHandAtMonthEnd", "OnHandAtMonthEndReport", "2026-03-10");
+
+            string lPdf = Encoding.GetEncoding(28591).GetString(Converter.ConvertToPDF(lReport));
+            Assert.StartsWith("%PDF-", lPdf);
+            Assert.EndsWith("%%EOF", lPdf.TrimEnd());
+            Assert.Contains("(MonthlyDeposits)", lPdf);
+            Assert.Contains("(Deposits BF)", lPdf);
+            Assert.Contains("(Deposits Brought Forward)", lPdf);
+            Assert.Contains("(Mrs Smith)", lPdf);
         }
 
         [Fact]

@@ -7,7 +7,7 @@ namespace TorteBex.Tests
 {
     public class DepositsTests
     {
-        private const string cDeposits =
+        internal const string cDeposits =
             "INSERT INTO SdAccounts (AccountID, Name, AccountTypeID, IsActive) VALUES (1, 'Lodge Refunds', 2, 1), (2, 'Acme Tours', 2, 1);" +
             "INSERT INTO SdUsers (UserID, Firstname, Lastname) VALUES (7, 'Sam', 'Cook');" +
             "INSERT INTO SdContacts (ContactID, Firstname, Lastname, Title) VALUES (5, 'Jane', 'Smith', 'Mrs'), (6, 'Tom', 'Reed', 'Mr'), (7, 'Ann', 'Lee', 'Ms');" +
