@@ -126,7 +126,10 @@ namespace TorteBex.Tests
         [Fact]
         public void OccupancyGraphTotalsCountComplimentaryStaysWhenAskedTo()
         {
-            TestDatabase lDatabase = new TestDatabase(cStays + cIncome);
+            // Another venue's room and its revenue count in neither the capacity nor the accommodation value.
+            TestDatabase lDatabase = new TestDatabase(cStays + cIncome + "INSERT INTO GarletorProducts (ProductID, Name, ProductTypeID, IsActive, VenueID) VALUES (901, 'Hill Room', 1, 1, 2);" +
+                "INSERT INTO SdReservations (ReservationID, VenueID, ProductID, DateArrival, DateDepart, IsActive, NoShow, Adults, ReservationStatusID, ReservationTypeID) VALUES (90, 2, 901, '2026-03-09 00:00:00', '2026-03-11 00:00:00', 1, 0, 2, 1, 1);" +
+                "INSERT INTO SdTransactions (TransactionID, ReservationID, ProductID, VenueID, Amount, DateEffective) VALUES (90, 90, 901, 2, 800, '2026-03-10 00:00:00');");
             Directory.SetCurrentDirectory(RepositoryRoot);
             string lWithComplimentary = cGraphFilter.Replace("\"Complimentary\":false", "\"Complimentary\":true");
             var lTotals = (TorteBex.Key_Statistics.OccupancyGraph.OccGraphStruct)ReportRunner.Program.Run(new[] { lDatabase.mFile, "OccupancyGraph", "2026-03-01", "2026-03-31", cGraphFilter, "CalcOccupancyGraph", "2026-03-01", "2026-03-31", lWithComplimentary });

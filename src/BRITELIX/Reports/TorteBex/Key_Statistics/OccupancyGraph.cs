@@ -119,7 +119,7 @@ namespace TorteBex.Key_Statistics
                 for (int i = 0; i < occItemArray.Length; i++)
                 {
 
-                    strAndCond = "SELECT SUM(Amount) FROM SdTransactions (NOLOCK) WHERE Cancel_TransactionID IS NULL AND DateEffective=@Date AND ProductID IS NOT NULL AND ReservationID IS NOT NULL";
+                    strAndCond = "SELECT SUM(Amount) FROM SdTransactions (NOLOCK) WHERE Cancel_TransactionID IS NULL AND DateEffective=@Date AND ProductID IS NOT NULL AND ReservationID IS NOT NULL AND VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString();
                     string condStr = string.Empty;
 
                     if (pOccGraphStruct.Nationality > -1)
