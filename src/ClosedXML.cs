@@ -185,7 +185,8 @@ namespace TorteBex
 
         public void setCellSumFormula(int pRow, int pCol, int pFromRow, int pFromCol, int pToRow, int pToCol, int pUnused = 0)
         {
-            setFormula(pRow, pCol, "SUM(" + getCellName(pFromRow, pFromCol) + ":" + getCellName(pToRow, pToCol) + ")");
+            // Excel reads a range from its corners in either order (K9:K8 is K8:K9); ClosedXML takes them top-left first.
+            setFormula(pRow, pCol, "SUM(" + getCellName(Math.Min(pFromRow, pToRow), Math.Min(pFromCol, pToCol)) + ":" + getCellName(Math.Max(pFromRow, pToRow), Math.Max(pFromCol, pToCol)) + ")");
         }
 
         public void setCellSumFormula1(int pRow, int pCol, string pFormula)

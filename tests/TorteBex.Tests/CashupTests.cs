@@ -113,5 +113,20 @@ namespace TorteBex.Tests
                 "||||||||||R 3,460.00"
             }, lReport.Sections.Single().Rows.Select(r => string.Join("|", Cells(r))).Where(r => r.EndsWith(".00")));
         }
+
+        [Fact]
+        public void CashFlowForecastTotalsASectionWithNoRowsAsNought()
+        {
+            TestDatabase lDatabase = new TestDatabase(
+                "INSERT INTO GarletorProductTypes (ProductTypeID, Name, ProductTypeType) VALUES (1, 'Rooms', 0);" +
+                "INSERT INTO GarletorProducts (ProductID, Name, ProductTypeID) VALUES (100, 'Room 12', 1);" +
+                "INSERT INTO SdReservations (ReservationID, VenueID, ContactID, DateCreated, DateArrival, DateDepart, ReservationStatusID, IsConference, IsActive, NoShow, DepositAmount, DepositPercentage) VALUES " +
+                "(20, 1, 5, '2026-02-01 10:00:00', '2026-03-10 14:00:00', '2026-03-12 10:00:00', 1, 0, 1, 0, 0, 50);" +
+                "INSERT INTO SdTransactions (TransactionID, ReservationID, ContactID, ProductID, Amount, DateCreated, DateEffective) VALUES (30, 20, 5, 100, 2000, '2026-02-01 10:00:00', '2026-03-10 00:00:00');");
+
+            Report lReport = lDatabase.Run("CashFlowForecast", "CashFlowForecastReport", "2026-03-01", "2026-03-31");
+
+            Assert.Equal(new[] { "R 1,000.00", "R 1,000.00", "R 0.00", "R 0.00", "R 0.00", "R 1,000.00" }, lReport.Sections.Single().Rows.Select(r => r.Cells[10].Text).Where(c => c.StartsWith("R ")));
+        }
     }
 }
