@@ -44,7 +44,7 @@ namespace TorteBex.Tests
             Report lReport = new TestDatabase(cInvoices).Run("InvoiceDetails", "GetInvoiceDetailsReport", "2026-03-01", "2026-03-31", "0");
 
             Report.Section lSection = lReport.Sections.Single();
-            Assert.Equal(new[] { "900", "03/04/2026 10:00:00", "03/04/2026 10:00:00", "Sam", "10", "03/01/2026 00:00:00", "03/04/2026 00:00:00", "3", "Smith - Jane", "Guest", "R 1,045.00", "R 0.00", "R -500.00", "R 545.00" }, Cells(lSection.Rows[0]));
+            Assert.Equal(new[] { "900", "04/03/2026", "04/03/2026", "Sam", "10", "01/03/2026", "04/03/2026", "3", "Smith - Jane", "Guest", "R 1,045.00", "R 0.00", "R -500.00", "R 545.00" }, Cells(lSection.Rows[0]));
             Assert.Equal(new[] { "901", "Lee", "11", "Reed - Tom", "Acme Tours", "R 1,200.00", "R -120.00", "R 0.00", "R 1,080.00" }, Cells(lSection.Rows[1]).Where((c, i) => i == 0 || i == 3 || i == 4 || i >= 8));
             Assert.Equal(new[] { "902", "", "", "POS", "Big Corp", "R 0.00" }, Cells(lSection.Rows[2]).Where((c, i) => i == 0 || i == 4 || i == 7 || i == 8 || i == 9 || i == 13));
             Assert.Equal(new[] { "Total", "R 2,475.00", "R -120.00", "R -730.00", "R 1,625.00" }, Cells(lSection.Rows[3]).Where(c => c != ""));

@@ -105,13 +105,22 @@ namespace TorteBex.Tests
             Report lReport = new TestDatabase(cReservations).Run("Hospitality", "HospitalityReport", "2026-03-02", "2026-03-02");
 
             var lRows = lReport.Sections.SelectMany(s => s.Rows.Select(Cells)).Where(r => r.Any(c => c != "")).ToList();
-            Assert.Equal(new DateTime(2026, 3, 2).ToString(), lRows[0][0]);
+            Assert.Equal("Monday", lRows[0][0]);
             Assert.Equal(new[] { "Room 1", "Rooms", "Smith", "3" }, lRows[1].Skip(2).Take(4));
             Assert.Equal(new[] { "scook", "Late arrival", "Acme Tours 021 555 0101" }, lRows[1].Skip(7).Select(c => c.Trim()));
             Assert.Equal(new[] { "Room 2", "Rooms", "Brown", "2" }, lRows[2].Skip(2).Take(4));
             Assert.Equal("Tom Brown 083 333 4444", lRows[2][9]);
-            Assert.Equal(new[] { "Hall A", "Seminar", "Sales Summit", "20", new DateTime(2026, 3, 2, 9, 0, 0).ToString(), "lward", "Projector needed" }, lRows[3].Skip(2).Take(7));
+            Assert.Equal(new[] { "Hall A", "Seminar", "Sales Summit", "20", "9:00", "lward", "Projector needed" }, lRows[3].Skip(2).Take(7));
             Assert.Equal(4, lRows.Count);
+        }
+
+        [Fact]
+        public void HospitalityHeadsEachDayWithItsWeekdayAndDate()
+        {
+            Report lReport = new TestDatabase().Run("Hospitality", "HospitalityReport", "2026-03-02", "2026-03-03");
+
+            var lDays = lReport.Sections.SelectMany(s => s.Rows.Select(Cells)).Where(r => r[0] != "").Select(r => r[0] + " " + r[1]);
+            Assert.Equal(new[] { "Monday 02/03/2026", "Tuesday 03/03/2026" }, lDays);
         }
 
         [Fact]

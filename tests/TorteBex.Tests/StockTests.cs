@@ -165,8 +165,8 @@ INSERT INTO GarletorRecipeProducts (RecipeID, ProductID, Qty, DateEffective) VAL
                 "08/03/2026|Vodka Cola|Vodka and cola|1 x Units||Voided|R -18.00",
                 "08/03/2026|Cola|330 ml can|3 x Units||Damaged cans|R -30.00",
                 "||||||", "Total Value:||||||R -58.00", "||||||", "Stock Take Variances||||||",
-                "03/31/2026 20:00:00|Red Wine|Merlot 750 ml|1 x 750 ml||Stock Variance|R -90.00",
-                "03/31/2026 20:30:00|Flour|Cake flour by the kg|0.5 x 1 kg||Weevils|R -10.00",
+                "31/03/2026|Red Wine|Merlot 750 ml|1 x 750 ml||Stock Variance|R -90.00",
+                "31/03/2026|Flour|Cake flour by the kg|0.5 x 1 kg||Weevils|R -10.00",
                 "||||||", "Total Value:||||||R -100.00"
             }, lRows);
         }
