@@ -628,23 +628,29 @@ namespace TorteBex
 
         // A string goes in as text when the cell is formatted "@" or it has a leading zero (a telephone number, a code),
         // as a number when it reads as one (invariant culture), as a date or a time of day when it is a DateTime's text in
-        // the current culture with its time (ToString) or its time alone (ToShortTimeString), else as text. A date's
-        // leading zero is its pattern's (dd, MM, HH). A date alone stays text: the reports write it as dd/MM/yyyy, which a
-        // month-first culture would read with day and month swapped.
+        // the current culture (ToString, ToShortDateString, ToShortTimeString …), else as text. A date's leading zero is its
+        // pattern's (dd, MM, HH). A date in a cell of no number format takes the pattern it was written in, as Excel gives
+        // a date typed into a General cell a date format.
         private static void setCellText(global::ClosedXML.Excel.IXLCell pCell, string pText)
         {
             double lNumber;
-            DateTime lDate;
+            DateTime lDate = DateTime.MinValue;
             var lIsText = isTextFormat(pCell) || Regex.IsMatch(pText, @"^\s*0\d");
             var lFormat = CultureInfo.CurrentCulture.DateTimeFormat;
+            string lPattern;
             if (!lIsText && double.TryParse(pText, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out lNumber)
                 && !double.IsNaN(lNumber) && !double.IsInfinity(lNumber))
             {
                 pCell.SetValue(lNumber);
             }
-            else if (!isTextFormat(pCell) && DateTime.TryParseExact(pText, "GgtT".SelectMany(f => lFormat.GetAllDateTimePatterns(f)).ToArray(), lFormat, DateTimeStyles.NoCurrentDateDefault, out lDate))
+            else if (!isTextFormat(pCell) && (lPattern = "GgdtT".SelectMany(f => lFormat.GetAllDateTimePatterns(f)).FirstOrDefault(p => DateTime.TryParseExact(pText, p, lFormat, DateTimeStyles.NoCurrentDateDefault, out lDate))) != null)
             {
+                var lIsGeneral = pCell.Style.NumberFormat.NumberFormatId == 0 && string.IsNullOrEmpty(pCell.Style.NumberFormat.Format);
                 pCell.SetValue(lDate.Year == 1 ? (global::ClosedXML.Excel.XLCellValue)lDate.TimeOfDay : (global::ClosedXML.Excel.XLCellValue)lDate);
+                if (lIsGeneral)
+                {
+                    pCell.Style.NumberFormat.Format = lPattern;
+                }
             }
             else
             {

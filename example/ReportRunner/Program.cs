@@ -74,6 +74,8 @@ namespace ReportRunner
             {
                 DatabaseHandler.Connection.Dispose();
             }
+            // The PMS runs in its users' day-first culture: a DateTime's text is dd/MM/yyyy, as the reports write dates themselves.
+            System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
             DatabaseHandler.Connection = new SqlServerConnection(pArgs[0]);
             GarletorCache.SetActiveVenue(Convert.ToInt32(HelperClass.GetDataSetTable(HelperClass.GetDataSet1("SELECT MIN(VenueID) FROM SdVenues")).Rows[0][0]));
 

@@ -109,7 +109,7 @@ namespace TorteBex.Tests
                 IXLWorksheet lSheet = lWorkbook.Worksheet(1);
                 Assert.Equal("Lakeside Lodge", lSheet.Cell(1, 1).GetString());
                 Assert.Equal(new[] { "Date", "Room Nights", "", "Bed Nights", "", "Adults Per Night", "Children 2-12" }, Enumerable.Range(1, 7).Select(c => lSheet.Cell(47, c).GetString()));
-                Assert.Equal(new[] { "02/03/2026", "1", "2", "2", "6", "2", "0" }, Enumerable.Range(1, 7).Select(c => lSheet.Cell(49, c).GetString()));
+                Assert.Equal(new[] { "02/03/2026", "1", "2", "2", "6", "2", "0" }, Enumerable.Range(1, 7).Select(c => lSheet.Cell(49, c).GetFormattedString()));
                 Assert.Equal(new[] { "Grand Totals", "10", "", "23", "", "20", "3", "0", "0", "10.75", "9.27", "6100" }, Enumerable.Range(1, 12).Select(c => lSheet.Cell(79, c).GetString()));
                 Assert.True(lSheet.Column(3).IsHidden);
                 Assert.True(lSheet.Column(5).IsHidden);
