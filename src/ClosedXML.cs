@@ -629,8 +629,8 @@ namespace TorteBex
         // A string goes in as text when the cell is formatted "@" or it has a leading zero (a telephone number, a code),
         // as a number when it reads as one (invariant culture), as a date or a time of day when it is a DateTime's text in
         // the current culture (ToString, ToShortDateString, ToShortTimeString …), else as text. A date's leading zero is its
-        // pattern's (dd, MM, HH). A date in a cell of no number format takes the pattern it was written in, as Excel gives
-        // a date typed into a General cell a date format.
+        // pattern's (dd, MM, HH). A date before 1900, which Excel has no serial number for, stays text. A date in a cell of
+        // no number format takes the pattern it was written in, as Excel gives a date typed into a General cell a date format.
         private static void setCellText(global::ClosedXML.Excel.IXLCell pCell, string pText)
         {
             double lNumber;
@@ -643,7 +643,7 @@ namespace TorteBex
             {
                 pCell.SetValue(lNumber);
             }
-            else if (!isTextFormat(pCell) && (lPattern = "GgdtT".SelectMany(f => lFormat.GetAllDateTimePatterns(f)).FirstOrDefault(p => DateTime.TryParseExact(pText, p, lFormat, DateTimeStyles.NoCurrentDateDefault, out lDate))) != null)
+            else if (!isTextFormat(pCell) && (lPattern = "GgdtT".SelectMany(f => lFormat.GetAllDateTimePatterns(f)).FirstOrDefault(p => DateTime.TryParseExact(pText, p, lFormat, DateTimeStyles.NoCurrentDateDefault, out lDate) && (lDate.Year == 1 || lDate.Year >= 1900))) != null)
             {
                 var lIsGeneral = pCell.Style.NumberFormat.NumberFormatId == 0 && string.IsNullOrEmpty(pCell.Style.NumberFormat.Format);
                 pCell.SetValue(lDate.Year == 1 ? (global::ClosedXML.Excel.XLCellValue)lDate.TimeOfDay : (global::ClosedXML.Excel.XLCellValue)lDate);

@@ -44,7 +44,8 @@ namespace TorteBex.Tests
                 "Deposits Applied (Received after 31/03/2026)|Plus|R 0.00", "Deposits Applied|Minus|R -500.00", "Deposits Carried Forward|Equals|R -650.00"
             }, summary(lReport));
             Report.Section lBroughtForward = lReport.Pages[1].Sections[0];
-            Assert.Equal(new[] { "10", "Acme Tours", "Mrs Smith", "R -500.00", "Sam Cook", "Confirmed" }, Cells(lBroughtForward.Rows[2]).Where((c, i) => new[] { 0, 4, 5, 9, 10, 11 }.Contains(i)));
+            // A date before 1900, Excel's first, stays the text it was written as.
+            Assert.Equal(new[] { "10", "10/02/2026", "01/01/1753 00:00:00", "Acme Tours", "Mrs Smith", "R -500.00", "Sam Cook", "Confirmed" }, Cells(lBroughtForward.Rows[2]).Where((c, i) => new[] { 0, 1, 2, 4, 5, 9, 10, 11 }.Contains(i)));
             Assert.Equal(new[] { "12", "Guest", "Ms Lee", "R -200.00", "Cancelled", "R 100.00", "R 0.00" }, Cells(lBroughtForward.Rows[3]).Where((c, i) => new[] { 0, 4, 5, 9, 11, 12, 13 }.Contains(i)));
         }
 
