@@ -145,10 +145,28 @@ namespace TorteBex.ReportConverter
             }
         }
 
+        /// <summary>
+        /// Prints a line of text from the margin, going on at the next line where it is wider than the page.
+        /// </summary>
         private void printText(string pText, bool pBold)
         {
+            int lineLength = (int)((cPageWidth - 2 * cMargin) / (cCharWidth * this.mFontSize));
+            string line = "";
+            foreach (string word in (pText ?? "").Split(' '))
+            {
+                if (line.Length > 0 && line.Length + 1 + word.Length > lineLength)
+                {
+                    this.newLine();
+                    this.printAt(cMargin, line, pBold);
+                    line = word;
+                }
+                else
+                {
+                    line = line.Length > 0 ? line + " " + word : word;
+                }
+            }
             this.newLine();
-            this.printAt(cMargin, pText, pBold);
+            this.printAt(cMargin, line, pBold);
         }
 
         private void newLine()
