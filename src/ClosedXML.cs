@@ -635,7 +635,8 @@ namespace TorteBex
         {
             double lNumber;
             DateTime lDate = DateTime.MinValue;
-            var lIsText = isTextFormat(pCell) || Regex.IsMatch(pText, @"^\s*0\d");
+            var lIsTextFormat = isTextFormat(pCell);
+            var lIsText = lIsTextFormat || Regex.IsMatch(pText, @"^\s*0\d");
             var lFormat = CultureInfo.CurrentCulture.DateTimeFormat;
             string lPattern;
             if (!lIsText && double.TryParse(pText, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out lNumber)
@@ -643,7 +644,7 @@ namespace TorteBex
             {
                 pCell.SetValue(lNumber);
             }
-            else if (!isTextFormat(pCell) && (lPattern = "GgdtT".SelectMany(f => lFormat.GetAllDateTimePatterns(f)).FirstOrDefault(p => DateTime.TryParseExact(pText, p, lFormat, DateTimeStyles.NoCurrentDateDefault, out lDate) && (lDate.Year == 1 || lDate.Year >= 1900))) != null)
+            else if (!lIsTextFormat && (lPattern = "GgdtT".SelectMany(f => lFormat.GetAllDateTimePatterns(f)).FirstOrDefault(p => DateTime.TryParseExact(pText, p, lFormat, DateTimeStyles.NoCurrentDateDefault, out lDate) && (lDate.Year == 1 || lDate.Year >= 1900))) != null)
             {
                 var lIsGeneral = pCell.Style.NumberFormat.NumberFormatId == 0 && string.IsNullOrEmpty(pCell.Style.NumberFormat.Format);
                 pCell.SetValue(lDate.Year == 1 ? (global::ClosedXML.Excel.XLCellValue)lDate.TimeOfDay : (global::ClosedXML.Excel.XLCellValue)lDate);
