@@ -14,7 +14,6 @@ namespace TorteBex.ReportConverter
         private const double cPageHeight = 842;
         private const double cMargin = 40;
         private const double cFontSize = 9;
-        private const double cMinFontSize = 4;
         private const double cCharWidth = 0.6;
 
         private List<StringBuilder> mPages = new List<StringBuilder>();
@@ -130,7 +129,7 @@ namespace TorteBex.ReportConverter
                 }
             }
 
-            this.mFontSize = Math.Max(cMinFontSize, Math.Min(cFontSize, (cPageWidth - 2 * cMargin) / (Math.Max(1, widths.Sum()) * cCharWidth)));
+            this.mFontSize = Math.Min(cFontSize, (cPageWidth - 2 * cMargin) / (Math.Max(1, widths.Sum()) * cCharWidth));
             this.mColumnX = widths.Select((w, i) => cMargin + widths.Take(i).Sum() * cCharWidth * this.mFontSize).ToList();
         }
 

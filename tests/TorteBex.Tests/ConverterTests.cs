@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using TorteBex.ReportConverter;
 using Xunit;
@@ -66,6 +68,20 @@ namespace TorteBex.Tests
             Assert.Contains("(Deposits BF)", lPdf);
             Assert.Contains("(Deposits Brought Forward)", lPdf);
             Assert.Contains("(Mrs Smith)", lPdf);
+        }
+
+        [Fact]
+        public void ConvertToPDFSetsASectionWiderThanThePageInTypeThatKeepsItsLastColumnOnThePage()
+        {
+            Report lReport = new TestDatabase(InvoicesTests.cInvoices, "UPDATE GarletorProducts SET Description = 'Sea view, double bed, balcony and a lounge' WHERE ProductID = 100;")
+                .Run("AlInvoices", "GetAllInvoicesReport", "2026-03-01", "2026-03-31", "{\"ByDate\":0,\"Entity\":0,\"SummarisedBy\":0}");
+
+            string lPdf = Encoding.GetEncoding(28591).GetString(Converter.ConvertToPDF(lReport));
+            // Each text's end, at Helvetica's average character width of 0.6 text sizes.
+            double lRightmost = Regex.Matches(lPdf, @"([\d.]+) Tf ([\d.]+) [\d.]+ Td \((.*?)\) Tj").Cast<Match>()
+                .Max(m => double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) + m.Groups[3].Value.Length * 0.6 * double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture));
+            Assert.Contains("(Card)", lPdf);
+            Assert.InRange(lRightmost, 0, 595);
         }
 
         [Fact]

@@ -6,7 +6,7 @@ namespace TorteBex.Tests
 {
     public class InvoicesTests
     {
-        private const string cInvoices =
+        internal const string cInvoices =
             "INSERT INTO SdUsers (UserID, Firstname, Lastname) VALUES (7, 'Sam', 'Cook'), (8, 'Lee', 'Ward');" +
             "INSERT INTO SdContacts (ContactID, Firstname, Lastname) VALUES (5, 'Jane', 'Smith'), (6, 'Tom', 'Reed');" +
             "INSERT INTO SdAccounts (AccountID, Name, AccountTypeID, IsActive) VALUES (1, 'Acme Tours', 2, 1), (2, 'Big Corp', 3, 1);" +
