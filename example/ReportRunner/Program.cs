@@ -114,7 +114,7 @@ namespace ReportRunner
             }
             if (pType == typeof(DateTime))
             {
-                return DateTime.Parse(pText, CultureInfo.InvariantCulture);
+                return DateTime.Parse(pText, CultureInfo.CurrentCulture);
             }
             if (pType.IsEnum)
             {
