@@ -134,6 +134,7 @@ namespace TorteBex.Conference
             int countFunctionProducts = 0;
             //Print the column HEADINGS for ALL, even if the user has no accom detail selected
             printConfDetailsHeader(isConf, ardNonAccProdIDsArray);
+            accCostCol = mRow - 1;
             //GET LISTING OF ENABLED CONF PRODUCTS
 
             foreach (SdhProduct curProduct in GarletorCache.Products)
@@ -744,9 +745,9 @@ namespace TorteBex.Conference
 
                         if (mIncludeCostOfSale)
                         {
-                            mRow--;
-                            mExcelView.setCellValue(mRow, mCol, curProduct.CostPerc / 100);
                             mRow++;
+                            mExcelView.setCellValue(mRow, mCol, curProduct.CostPerc / 100);
+                            mRow--;
                             mExcelView.setColFontSize(mCol, 8);
                             mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat());
                             mExcelView.setColWidth(mCol, 12);
@@ -787,6 +788,7 @@ namespace TorteBex.Conference
                 mExcelView.setColColor(mCol, Color.LightSeaGreen);
                 mExcelView.setColAlignment(mCol, HorizontalAlignment.Right);
                 mExcelView.setCellValue(mRow, mCol++, "Profit %");
+                mRow++;
             }
             mRow++;
         }

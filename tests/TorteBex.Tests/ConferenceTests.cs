@@ -78,11 +78,11 @@ namespace TorteBex.Tests
         [Fact]
         public void SalesRevByInvoicesRESGivesEachInvoicedStayWithItsCostOfSale()
         {
-            Report lReport = new TestDatabase(cVenueData).Run("SalesRevByInvoicesCMS", "SalesRevByInvoicesRESReport", "2026-03-01", "2026-04-30", "true");
+            Report lReport = new TestDatabase(cVenueData, "UPDATE GarletorProducts SET CostPerc = 25 WHERE ProductID = 200").Run("SalesRevByInvoicesCMS", "SalesRevByInvoicesRESReport", "2026-03-01", "2026-04-30", "true");
 
-            string[] lStay = Cells(lReport.Sections[0].Rows.First());
+            string[] lStay = Cells(lReport.Sections[0].Rows[1]);
             Assert.Equal(new[] { "73", "", "Acme Tours", "Tom Reed" }, lStay.Skip(2).Take(4));
-            Assert.Equal(new[] { "R 20.00", "R 1,000.00", "R 0.00", "R 240.00", "R 0.00", "R 1,260.00", "R 20.00", "R 1,240.00", "R 98.41" }, lStay.Skip(14));
+            Assert.Equal(new[] { "R 20.00", "R 1,000.00", "R 0.00", "R 240.00", "R 60.00", "R 1,260.00", "R 80.00", "R 1,180.00", "R 93.65" }, lStay.Skip(14));
             Assert.DoesNotContain(lReport.Sections[0].Rows, r => r.Cells[2].Text == "74");
         }
 
