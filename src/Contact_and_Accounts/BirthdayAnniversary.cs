@@ -104,7 +104,7 @@ namespace TorteBex.Contact_And_Accounts
         {
             try
             {
-                string sql = @"SELECT Firstname,Lastname,Birthdate,EmailAddress FROM " + GarletorCache.GetSharedTableName("SdContacts") + " WHERE Birthdate IS NOT NULL AND (DATEPART(dayofyear, Birthdate) between DATEPART(dayofyear, @Start) and DATEPART(dayofyear, @End))";
+                string sql = @"SELECT Firstname,Lastname,Birthdate,EmailAddress FROM " + GarletorCache.GetSharedTableName("SdContacts") + " WHERE Birthdate IS NOT NULL AND (DATEADD(year, 1, @Start) <= DATEADD(day, 1, @End) OR (MONTH(@Start)*100+DAY(@Start) <= MONTH(@End)*100+DAY(@End) AND MONTH(Birthdate)*100+DAY(Birthdate) between MONTH(@Start)*100+DAY(@Start) and MONTH(@End)*100+DAY(@End)) OR (MONTH(@Start)*100+DAY(@Start) > MONTH(@End)*100+DAY(@End) AND (MONTH(Birthdate)*100+DAY(Birthdate) >= MONTH(@Start)*100+DAY(@Start) OR MONTH(Birthdate)*100+DAY(Birthdate) <= MONTH(@End)*100+DAY(@End))))";
                 List<DBParam> parameters = new List<DBParam>() 
                 {
                     new DBParam(){Name="@Start",DBType=DbType.DateTime,Value=pStartDate.Date }, 
@@ -135,7 +135,7 @@ namespace TorteBex.Contact_And_Accounts
         {
             try
             {
-                string sql = @"SELECT Firstname,Lastname,AnniversaryDate,EmailAddress FROM " + GarletorCache.GetSharedTableName("SdContacts") + " WHERE AnniversaryDate IS NOT NULL AND (DATEPART(dayofyear, AnniversaryDate) between DATEPART(dayofyear, @Start) and DATEPART(dayofyear, @End))";
+                string sql = @"SELECT Firstname,Lastname,AnniversaryDate,EmailAddress FROM " + GarletorCache.GetSharedTableName("SdContacts") + " WHERE AnniversaryDate IS NOT NULL AND (DATEADD(year, 1, @Start) <= DATEADD(day, 1, @End) OR (MONTH(@Start)*100+DAY(@Start) <= MONTH(@End)*100+DAY(@End) AND MONTH(AnniversaryDate)*100+DAY(AnniversaryDate) between MONTH(@Start)*100+DAY(@Start) and MONTH(@End)*100+DAY(@End)) OR (MONTH(@Start)*100+DAY(@Start) > MONTH(@End)*100+DAY(@End) AND (MONTH(AnniversaryDate)*100+DAY(AnniversaryDate) >= MONTH(@Start)*100+DAY(@Start) OR MONTH(AnniversaryDate)*100+DAY(AnniversaryDate) <= MONTH(@End)*100+DAY(@End))))";
                 List<DBParam> parameters = new List<DBParam>() 
                 {
                     new DBParam(){Name="@Start",DBType=DbType.DateTime,Value=pStartDate.Date }, 
