@@ -190,11 +190,7 @@ namespace TorteBex.Contact_And_Accounts
                     decimal totalSpentTotal = 0;
                     string rowEmail = "";
                     string emailNext = "";
-                    CRMReportData oldArrayEntry = new CRMReportData();
-                    if (filteredArray.Count > 0)
-                    {
-                        oldArrayEntry = filteredArray.Last();
-                    }
+                    int position = 0;
 
                     foreach (CRMReportData r in filteredArray)
                     {
@@ -256,7 +252,7 @@ namespace TorteBex.Contact_And_Accounts
                             firstRow = false;
                         }
 
-                        if (r.Equals(oldArrayEntry))
+                        if (++position == filteredArray.Count)
                         {
                             newRow.RoomNights = roomNightsTotal;
                             newRow.NoOfRes = noOfResTotal.ToString();
