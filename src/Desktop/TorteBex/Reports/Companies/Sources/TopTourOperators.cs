@@ -288,8 +288,8 @@ namespace TorteBex.Companies
                     mExcelView.setRowFontSize(mRow, 12);
                     mExcelView.setCellFontBold(mRow, CompColumn);
                     mExcelView.setCellValue(mRow, CompColumn, "Average Rate p/p");
-                    var fColumnLetter = mExcelView.getCellName(fStartRow, CompColumn + 1);
-                    var fColumnLetter2 = mExcelView.getCellName(fEndRow, CompColumn + 1);
+                    var fColumnLetter = mExcelView.getCellName(fStartRow, CompColumn);
+                    var fColumnLetter2 = mExcelView.getCellName(fEndRow, CompColumn);
                     mExcelView.setCellFormula1(mRow, CompColumn + 1, "=SUM(" + fColumnLetter + ":" + fColumnLetter2 + ")/" + fColName);
 
                     mExcelView.setBordersThin(mRow, CompColumn, mRow, CompColumn + 1, System.Drawing.Color.Black, ClosedXML.BorderSide.All);
