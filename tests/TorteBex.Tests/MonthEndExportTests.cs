@@ -48,11 +48,11 @@ namespace TorteBex.Tests
                 "DEP01|8400|Cash||||||-300",
                 "  DEP01|8400|Cash|11|||||-300",
                 "General Expenses|Suppliers||||3|||23",
-                "||Fresh Foods|||3||23|",
+                "||Fresh Foods|||3|23||",
                 "C.O.S. (Incl Tax)|Suppliers||||7.5|||57.5",
-                "||Fresh Foods|||7.5||57.5|",
+                "||Fresh Foods|||7.5|57.5||",
                 "Delivery Fee|Suppliers||||0|||30",
-                "||Fresh Foods|||0||30|"
+                "||Fresh Foods|||0|30||"
             }, lReport.Sections.Single().Rows.Select(r => string.Join("|", Cells(r).Take(4).Concat(Cells(r).Skip(7)))));
         }
     }

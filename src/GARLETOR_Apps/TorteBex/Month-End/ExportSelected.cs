@@ -178,6 +178,10 @@ namespace TorteBex.Month_End
                     }
                     countRow += 1;
                 }
+                if (groupStart > 0)
+                {
+                    excelview.group(groupStart, countRow - 1);
+                }
             }
             catch (Exception ex)
             {
@@ -545,8 +549,8 @@ namespace TorteBex.Month_End
                                                 nextRow.ExclTax = string.Empty;
                                                 nextRow.Tax = balance2.ToString("0.00");
                                                 nextRow.InclTax = string.Empty;
-                                                nextRow.InclTax = string.Empty;
-                                                nextRow.TaxPercentage = balance.ToString("0.00");
+                                                nextRow.InclTax = balance.ToString("0.00");
+                                                nextRow.TaxPercentage = string.Empty;
 
                                                 pItems.Add(nextRow);
                                             }
@@ -591,25 +595,7 @@ namespace TorteBex.Month_End
                                 item.Tag.IsExpense)
                             {
 
-                                if ((pItem.TaxPercentage == null || (
-                                                            (string.IsNullOrEmpty(pItem.TaxPercentage) && item.TaxPercentage == null) ||
-                                                            (string.IsNullOrEmpty(pItem.TaxPercentage) || pItem.TaxPercentage == null) ||
-                                                            (string.IsNullOrEmpty(pItem.TaxPercentage) && item.TaxPercentage != null) ||
-                                                            (!string.IsNullOrEmpty(pItem.TaxPercentage) && item.TaxPercentage == "0.00") ||
-                                                            (pItem.TaxPercentage != null) ||
-                                                            (!string.IsNullOrEmpty(pItem.TaxPercentage) && item.TaxPercentage != null) ||
-                                                            (!string.IsNullOrEmpty(pItem.TaxPercentage) && pItem.TaxPercentage == item.TaxPercentage) ||
-                                                            (pItem.TaxPercentage != null) ||
-                                                            (!string.IsNullOrEmpty(pItem.TaxPercentage) && item.TaxPercentage != null) ||
-                                                            (!string.IsNullOrEmpty(pItem.TaxPercentage) && string.IsNullOrEmpty(pItem.TaxPercentage) && item.TaxPercentage == "0.00") ||
-                                                            (pItem.TaxPercentage != null) ||
-                                                            (!string.IsNullOrEmpty(pItem.TaxPercentage) && item.TaxPercentage != null) ||
-                                                            (!string.IsNullOrEmpty(pItem.TaxPercentage) && string.IsNullOrEmpty(item.TaxPercentage) && pItem.TaxPercentage == "0.00") ||
-                                                            (pItem.TaxPercentage != null) ||
-                                                            (!string.IsNullOrEmpty(pItem.TaxPercentage) && item.TaxPercentage == null) ||
-                                                            (string.IsNullOrEmpty(pItem.TaxPercentage) && string.IsNullOrEmpty(pItem.TaxPercentage))
-                                                            )
-                                                            ))
+                                if (string.IsNullOrEmpty(pItem.TaxPercentage) || pItem.TaxPercentage == item.TaxPercentage)
                                 {
                                     if (tag.IsPayment && itemTag.IsPayment && itemTag.IsDeposit != tag.IsDeposit) //Payments & Deposits
                                     {
