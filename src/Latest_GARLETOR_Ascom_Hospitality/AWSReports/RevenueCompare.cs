@@ -222,7 +222,7 @@ namespace TorteBex.Revenue
 
                     decimal lYearVariance = lYearBudget - lMTD;
                     
-                    if (lTotal + lTotalBudget != 0)
+                    if (lTotal != 0 || lTotalBudget != 0 || lMTD != 0)
                     {
                         mExcelView.setCellValue(mRow, mCol++, lRevenueName);
                         mExcelView.setCellValue(mRow, mCol++, (lTerminal == "" ? "Unspecified" : lTerminal.Trim()));
