@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 using DatabaseHandlers;
@@ -141,7 +142,7 @@ namespace TorteBex.Key_Statistics
                     mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat());
                     mExcelView.setCellValue(mRow, mCol++, xRepInfoRow.NetAmount);
                     mExcelView.setColFormat(mCol, "0.00%");
-                    mExcelView.setCellFormula1(mRow, mCol, "=" + mExcelView.getCellName(mRow, mCol - 1) + "/" + (mGrandTotalNetAmount <= 0 ? 1 : mGrandTotalNetAmount).ToString());
+                    mExcelView.setCellFormula1(mRow, mCol, "=" + mExcelView.getCellName(mRow, mCol - 1) + "/" + (mGrandTotalNetAmount <= 0 ? 1 : mGrandTotalNetAmount).ToString(CultureInfo.InvariantCulture));
                     mCol += 6;
                     mExcelView.setCellValue(mRow, mCol++, xRepInfoRow.ReservationID);
                     mExcelView.setCellValue(mRow, mCol++, SdhProducts.GetProductName(xRepInfoRow.ProductID));
@@ -337,14 +338,14 @@ namespace TorteBex.Key_Statistics
                         "AND (Year1Res.IsActive = 1) AND (Year1Res.ReservationStatusID <> " + ((int)ReservationStatusEnumType.Cancelled).ToString() + ") AND (Year1Res.IsConfRoom = 0)";
             if (pType == SuReservationAnalysisReportType.Nationality)
             {
-                xSQLSelection = xSQLSelection + " AND (SELECT " + GarletorCache.GetSharedTableName("SlCountries") + ".Name " +
+                xSQLSelection = xSQLSelection + " AND ISNULL((SELECT " + GarletorCache.GetSharedTableName("SlCountries") + ".Name " +
                      "FROM " + GarletorCache.GetSharedTableName("SlCountries") + " (NOLOCK) WHERE " + GarletorCache.GetSharedTableName("SlCountries") + ".CountryID = " +
                      "(SELECT TOP 1 " + GarletorCache.GetSharedTableName("SdContacts") + ".CountryID FROM " + GarletorCache.GetSharedTableName("SdContacts") + " (NOLOCK)" +
-                     " WHERE " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID = Year1Res.ContactID and " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID IS NOT NULL)) = " + xNationalitySQL;
+                     " WHERE " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID = Year1Res.ContactID and " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID IS NOT NULL)), '') = ISNULL(" + xNationalitySQL + ", '')";
             }
             else if (pType == SuReservationAnalysisReportType.BusinessSource)
             {
-                xSQLSelection = xSQLSelection + " AND (SELECT SdlReferals.Name FROM SdlReferals (NOLOCK) WHERE SdlReferals.ReferalID = Year1Res.ReferalID AND Year1Res.ReferalID IS NOT NULL) = " + xBusinessSourceSQL;
+                xSQLSelection = xSQLSelection + " AND ISNULL((SELECT SdlReferals.Name FROM SdlReferals (NOLOCK) WHERE SdlReferals.ReferalID = Year1Res.ReferalID AND Year1Res.ReferalID IS NOT NULL), '') = ISNULL(" + xBusinessSourceSQL + ", '')";
             }
             else if (pType == SuReservationAnalysisReportType.BookedBy)
             {
@@ -369,14 +370,14 @@ namespace TorteBex.Key_Statistics
                         "AND (Year2Res.IsActive = 1) AND (Year2Res.ReservationStatusID <> " + ((int)ReservationStatusEnumType.Cancelled).ToString() + ") AND (Year2Res.IsConfRoom = 0)";
             if (pType == SuReservationAnalysisReportType.Nationality)
             {
-                xSQLSelection = xSQLSelection + " AND (SELECT " + GarletorCache.GetSharedTableName("SlCountries") + ".Name " +
+                xSQLSelection = xSQLSelection + " AND ISNULL((SELECT " + GarletorCache.GetSharedTableName("SlCountries") + ".Name " +
                      "FROM " + GarletorCache.GetSharedTableName("SlCountries") + " (NOLOCK) WHERE " + GarletorCache.GetSharedTableName("SlCountries") + ".CountryID = " +
                      "(SELECT TOP 1 " + GarletorCache.GetSharedTableName("SdContacts") + ".CountryID FROM " + GarletorCache.GetSharedTableName("SdContacts") + " (NOLOCK)" +
-                     " WHERE " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID = Year2Res.ContactID and " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID IS NOT NULL)) = " + xNationalitySQL;
+                     " WHERE " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID = Year2Res.ContactID and " + GarletorCache.GetSharedTableName("SdContacts") + ".ContactID IS NOT NULL)), '') = ISNULL(" + xNationalitySQL + ", '')";
             }
             else if (pType == SuReservationAnalysisReportType.BusinessSource)
             {
-                xSQLSelection = xSQLSelection + " AND (SELECT SdlReferals.Name FROM SdlReferals (NOLOCK) WHERE SdlReferals.ReferalID = Year2Res.ReferalID AND Year2Res.ReferalID IS NOT NULL) = " + xBusinessSourceSQL;
+                xSQLSelection = xSQLSelection + " AND ISNULL((SELECT SdlReferals.Name FROM SdlReferals (NOLOCK) WHERE SdlReferals.ReferalID = Year2Res.ReferalID AND Year2Res.ReferalID IS NOT NULL), '') = ISNULL(" + xBusinessSourceSQL + ", '')";
             }
             else if (pType == SuReservationAnalysisReportType.BookedBy)
             {
@@ -596,7 +597,7 @@ namespace TorteBex.Key_Statistics
                 mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat());
                 mExcelView.setCellValue(mRow, mCol++, mGrandTotalNetAmount);
                 mExcelView.setColFormat(mCol, "0.00%");
-                mExcelView.setCellFormula1(mRow, mCol, "=" + mExcelView.getCellName(mRow, mCol - 1) + "/" + (mGrandTotalNetAmount <= 0 ? 1 : mGrandTotalNetAmount).ToString());
+                mExcelView.setCellFormula1(mRow, mCol, "=" + mExcelView.getCellName(mRow, mCol - 1) + "/" + (mGrandTotalNetAmount <= 0 ? 1 : mGrandTotalNetAmount).ToString(CultureInfo.InvariantCulture));
                 mCol++;
             }
             else
