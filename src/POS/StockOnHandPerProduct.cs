@@ -190,7 +190,11 @@ namespace TorteBex.POS_And_Stock
                     if (lProd.SmallUnitsProductID > 0)
                     {
                         pAdjProd = GarletorCache.GetProduct(lProd.SmallUnitsProductID);
-                        if (lProd.SalesQuantity > 0)
+                        if (pAdjProd.SalesQuantity <= 0)
+                        {
+                            lBalanceAvailSI = lBalanceAvail;
+                        }
+                        else if (lProd.SalesQuantity > 0)
                         {
                             lBalanceAvailSI = (lBalanceAvail * lProd.SalesQuantity) / pAdjProd.SalesQuantity;
                         }
@@ -316,7 +320,7 @@ namespace TorteBex.POS_And_Stock
                         case MeasurementTypes.Grams:
                             if (!GarletorCache.GetProduct(lProd.ProductID).IsBulkProduct)
                             {
-                                BalanceAvailCost = lBalanceAvail0 / lProd.SalesQuantity;
+                                BalanceAvailCost = lProd.SalesQuantity > 0 ? lBalanceAvail0 / lProd.SalesQuantity : lBalanceAvail0;
                             }
                             else
                             {
