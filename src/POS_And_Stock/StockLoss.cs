@@ -167,7 +167,7 @@ namespace TorteBex.POS_And_Stock
                                         lMasterProdQty = lMasterProd.SalesQuantity;
                                         break;
                                 }
-                                lTransValue += (lProductRecipe.CostPrice) * (lProductRecipe.SalesQuantity / lMasterProdQty) * lSaleUnits * Convert.ToInt32(lTransaction[3]);
+                                lTransValue += (lMasterProd.CostPrice) * (lProductRecipe.SalesQuantity / lMasterProdQty) * lSaleUnits * Convert.ToInt32(lTransaction[3]);
                             }
                             else
                             {
