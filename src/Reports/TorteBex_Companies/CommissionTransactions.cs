@@ -157,7 +157,7 @@ namespace TorteBex.Companies
                 GarletorCache.GetSharedTableName("SdContacts") +
                 " (NOLOCK) WHERE " +
                 GarletorCache.GetSharedTableName("SdContacts") +
-                ".ContactID = (SELECT SdReservations.ContactID FROM SdReservations (NOLOCK) WHERE SdReservations.ReservationID = SdTransactions.ReservationID)), (SdTransactions.Tax1), SdTransactions.Amount, (SELECT (SdUsers.Firstname + ' ' + SdUsers.Lastname) FROM SdUsers (NOLOCK) WHERE SdUsers.UserID = SdTransactions.UserID ) AS UserName, (SELECT T.ExpenseTypeID from SdTransactions T (NOLOCK) where T.Comm_TransactionID=SdTransactions.TransactionID AND T.Cancel_TransactionID is null) AS ExpenseTypeID FROM SdTransactions (NOLOCK) LEFT OUTER JOIN SdReservations (NOLOCK) ON SdTransactions.ReservationID = SdReservations.ReservationID WHERE  SdTransactions.VenueID = " + 
+                ".ContactID = (SELECT SdReservations.ContactID FROM SdReservations (NOLOCK) WHERE SdReservations.ReservationID = SdTransactions.ReservationID)), (SdTransactions.Tax1), SdTransactions.Amount, (SELECT (SdUsers.Firstname + ' ' + SdUsers.Lastname) FROM SdUsers (NOLOCK) WHERE SdUsers.UserID = SdTransactions.UserID ) AS UserName, (SELECT TOP 1 T.ExpenseTypeID from SdTransactions T (NOLOCK) where T.Comm_TransactionID=SdTransactions.TransactionID AND T.Cancel_TransactionID is null ORDER BY T.DateCreated DESC, T.TransactionID DESC) AS ExpenseTypeID FROM SdTransactions (NOLOCK) LEFT OUTER JOIN SdReservations (NOLOCK) ON SdTransactions.ReservationID = SdReservations.ReservationID WHERE  SdTransactions.VenueID = " + 
                 GarletorCache.ActiveVenue.VenueID + 
                 " AND SdReservations.Conf_ReservationID IS NULL";
             if (pIsCancelled)
