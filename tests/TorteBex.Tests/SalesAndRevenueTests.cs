@@ -91,9 +91,9 @@ namespace TorteBex.Tests
             string[] lRows = rows(lReport);
             Assert.StartsWith("< None >||Lee Ward|", lRows[0]);
             Assert.Contains("Pool Bar|4|Lee Ward|06/03/2026||Beverages|Wines|Red Wine|2|R 100.00|R 230.00|R 200.00|R 400.00|460.00|R 200.00|50.00", lRows);
-            Assert.Contains("|||||||Total: |5002|R 100.00|R 230.05|R 200.04|R 600.00|R 690.00|R 200.00| 0.02 % ", lRows);
+            Assert.Contains("|||||||Total: |5002|R 100.00|R 230.05|R 200.04|R 600.00|R 690.00|R 200.00| 33.33 % ", lRows);
             Assert.Contains("Restaurant|3|Sam Cook|12/03/2026||Food|Mains|Burger special|2|R 40.00|R 103.50|R 90.00|R 180.00|207.00|R 100.00|55.56", lRows);
-            Assert.Equal("|||||||Grand Total :|5013|R 220.00|R 644.05|R 560.04|R 1,400.00|R 1,610.00|R 540.00|0.02 % ", lRows.Last());
+            Assert.Equal("|||||||Grand Total :|5013|R 220.00|R 644.05|R 560.04|R 1,400.00|R 1,610.00|R 540.00|38.57 % ", lRows.Last());
         }
 
         [Fact]

@@ -139,7 +139,7 @@ namespace TorteBex.Revenue
                             ", ISNULL(CAST((((T.Amount / NULLIF((T.CostPrice * T.Quantity), 0)) - 1) * 100) AS NVARCHAR) + '%', 'No Cost Price') " +
                             ",(SELECT tx.Percentage FROM GarletorTaxes tx (NOLOCK) WHERE tx.TaxID = (SELECT pt.TaxID FROM SxProductTypeTax pt (NOLOCK) WHERE pt.ProductTypeID = T.CategoryID)) " +
                             ",(SELECT p.IsTaxable FROM GarletorProducts p (NOLOCK) WHERE p.ProductID = T.ProductID) " +
-                            ",(T.Amount - T.Tax1) / T.Quantity " +
+                            ",ISNULL((T.Amount - T.Tax1) / NULLIF(T.Quantity, 0), 0) " +
                             ",T.Amount" +
                             " FROM SdTransactions T WITH (NOLOCK)" +
                             " WHERE T.DateEffective>=@Start" +
@@ -231,7 +231,7 @@ namespace TorteBex.Revenue
                             mExcelView.setCellValue(mRow, lUnitExcl_Col, lUnitExcl);
                             mExcelView.setCellValue(mRow, lTSales_Excl_Col, lTSales_Excl);
                             mExcelView.setCellValue(mRow, lTSales_Incl_Col, lTSales_Incl);
-                            mExcelView.setCellValue(mRow, lGP_Col, getPercentage(lGP_Excl, lQty, lUnitExcl));
+                            mExcelView.setCellValue(mRow, lGP_Col, getPercentage(lGP_Excl, 1, lTSales_Excl));
 
                             lGP_Excl_Tot += lGP_Excl;
                             lQty_Tot += lQty;
@@ -332,7 +332,7 @@ namespace TorteBex.Revenue
                 mExcelView.setCellValue(mRow, lUnitExcl_Col, lUnitExcl);
                 mExcelView.setCellValue(mRow, lTSales_Excl_Col, lTSales_Excl);
                 mExcelView.setCellValue(mRow, lTSales_Incl_Col, lTSales_Incl);
-                mExcelView.setCellValue(mRow, lGP_Col, getPercentage(lGP_Excl, lQty, lUnitExcl));
+                mExcelView.setCellValue(mRow, lGP_Col, getPercentage(lGP_Excl, 1, lTSales_Excl));
 
                 lGP_Excl_Tot += lGP_Excl;
                 lQty_Tot += lQty;
@@ -365,7 +365,7 @@ namespace TorteBex.Revenue
             mExcelView.setCellValue(mRow, lUnitExcl_Col, lUnitExcl_Tot);
             mExcelView.setCellValue(mRow, lTSales_Excl_Col, lTSales_Excl_Tot);
             mExcelView.setCellValue(mRow, lTSales_Incl_Col, lTSales_Incl_Tot);
-            mExcelView.setCellValue(mRow, lGP_Col, getPercentage(lGP_Excl_Tot, lQty_Tot, lUnitExcl_Tot));
+            mExcelView.setCellValue(mRow, lGP_Col, getPercentage(lGP_Excl_Tot, 1, lTSales_Excl_Tot));
 
             }
             catch (Exception ex)
