@@ -77,6 +77,7 @@ INSERT INTO GarletorRecipeProducts (RecipeID, ProductID, Qty, DateEffective) VAL
                 "||||||||||||||", "Non-Bulk Products||||||||||||||",
                 "Cola|330 ml can|Main Bar|24 x Units|0|24 Units|R 192.00|R 8.00|R 7.50|R 20.00|R 480.00|R 0.00|R 12.50|0.00%|62.50%",
                 "Red Wine|Merlot 750 ml|Main Bar|3 x 750 ml|0 x 250 ml|9 x Wine Glass|R 270.00|R 90.00|R 90.00|R 100.00|R 900.00|R 70.00|R 170.00|70.00%|65.38%",
+                "Bulk Products||||||||||||||",
                 "Flour|Cake flour by the kg|Kitchen|2.5 x 1 kg|0|2.5 x 1 kg|R 50.00|R 20.00|R 20.00|Not Specified|Not Specified|R 0.00|R 0.00|0.00%|0.00%",
                 "Vodka|Vodka by the litre|Main Bar|3 x 1 litre|0 x 25 ml|120 x Vodka Tot|R 607.50|R 202.50|R 210.00|R 20.00|R 2,400.00|R 14.75|R 0.00|73.75%|0.00%",
                 "Vodka|Vodka by the litre|Store Room|3 x 1 litre|0 x 25 ml|120 x Vodka Tot|R 630.00|R 210.00|R 210.00|R 20.00|R 2,400.00|R 14.75|R 0.00|73.75%|0.00%",

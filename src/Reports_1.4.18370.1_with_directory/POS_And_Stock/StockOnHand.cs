@@ -54,6 +54,7 @@ namespace TorteBex.POS_And_Stock
 
             //Loads Column Headers
             bool isFirst = true;
+            bool isFirstBulk = true;
             Decimal totValue = 0;
             Decimal totSellValue = 0;
             Decimal totGPValue = 0;
@@ -181,9 +182,9 @@ namespace TorteBex.POS_And_Stock
                             row++;
                         }
                         //bulk listing in full unities displaytype (enum)
-                        else if (isFirst && product.IsBulkProduct == true)
+                        else if (isFirstBulk && product.IsBulkProduct == true)
                         {
-                            isFirst = false;
+                            isFirstBulk = false;
                             excelView.setRowFontBold(row);
                             excelView.setCellValue(row, col, "Bulk Products");
                             row++;
@@ -199,7 +200,11 @@ namespace TorteBex.POS_And_Stock
                             if (product.SmallUnitsProductID > 0)
                             {
                                 smallProd = GarletorCache.GetProduct(product.SmallUnitsProductID);
-                                if (product.SalesQuantity > 0)
+                                if (smallProd.SalesQuantity <= 0)
+                                {
+                                    totalSmallUnits = stockAvail;
+                                }
+                                else if (product.SalesQuantity > 0)
                                 {
                                     totalSmallUnits = ((stockAvail * product.SalesQuantity) / smallProd.SalesQuantity);
                                 }
@@ -444,7 +449,7 @@ namespace TorteBex.POS_And_Stock
                 case GarletorUtils.Enums.MeasurementTypes.Millilitres:
                 case GarletorUtils.Enums.MeasurementTypes.Milligrams:
                     if (GarletorCache.GetProduct(pProduct.ProductID).IsBulkProduct == false)
-                        totalSmallUnits = SdhProducts.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID) / GarletorCache.GetProduct(pProduct.ProductID).SalesQuantity;
+                        totalSmallUnits = SdhProducts.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID) / (GarletorCache.GetProduct(pProduct.ProductID).SalesQuantity > 0 ? GarletorCache.GetProduct(pProduct.ProductID).SalesQuantity : 1);
                     else
                         totalSmallUnits = SdhProducts.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID) /
                             ((GarletorCache.GetProduct(pProduct.ProductID).MeasurementTypeID == ((int)GarletorUtils.Enums.MeasurementTypes.Millilitres))
