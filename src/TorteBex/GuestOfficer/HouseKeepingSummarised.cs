@@ -226,6 +226,10 @@ namespace TorteBex.FrontDesk
                 lPrntParams.Add(lPrntParam);
 
                 System.Data.DataTable lDT = HelperClass.GetDataSetTable(HelperClass.GetDataSet2(lSQL, lPrntParams));
+                if (lDT.Rows.Count > lArr.Length)
+                {
+                    lArr = new ProductDetailsStruct[lDT.Rows.Count];
+                }
                 {
                     foreach (System.Data.DataRow lRow in lDT.Rows)
                     {
