@@ -86,7 +86,7 @@ namespace TorteBex.POS_And_Stock
             theQuery += " AND trans.StorageAreaID IS NOT NULL       " +
                      "  AND trans.Cancel_TransactionID IS NULL  " +
                      "  AND (trans.AccountID <> 1 OR AccountID IS NULL) " +
-                     "  GROUP BY trans.ProductID,prod.ProductID,prod.ProfitMargin,prod.IsSmallProduct,trans.CostPrice  " +
+                     "  GROUP BY trans.ProductID,prod.ProductID,prod.ProfitMargin,prod.IsSmallProduct  " +
                     "   ORDER BY prod.IsSmallProduct ASC,Profit2 DESC, profit DESC";
 
 
