@@ -196,7 +196,7 @@ namespace TorteBex.POS_And_Stock
                 }
                 else
                 {
-                    lCostPrice += lCost > 0 && lSmallerProduct != null ? lCost * ((lSmallerProduct.SalesQuantity * lFraction) / lProduct.SalesQuantity) : 0;
+                    lCostPrice += lCost > 0 && lSmallerProduct != null ? lCost * ((lSmallerProduct.SalesQuantity * lFraction) / (lProduct.SalesQuantity > 0 ? lProduct.SalesQuantity : 1)) : 0;
                 }
                 lRunningTotal += (lCostPrice);
                 lGrandTotal += (lCostPrice);
