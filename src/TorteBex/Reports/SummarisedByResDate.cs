@@ -333,15 +333,16 @@ namespace TorteBex.Transactions
                             else
                             {
                                 //Rate
+                                mDataRow[mCol] = "Unspecified";
                                 foreach (SdhRateName rn in GarletorCache.RateNames)
                                 {
                                     if (rn.RateNameID == SBase.Utils.SQLObjectGetId(fu[4]))
                                     {                                        
                                         mDataRow[mCol] = rn.Name;
-                                        mCol++;
                                         break;
                                     }
                                 }
+                                mCol++;
                             }
                             if (SBase.Utils.SQLObjectGetId(fu[5]) <= -1)
                             {
@@ -352,15 +353,16 @@ namespace TorteBex.Transactions
                             else
                             {
                                 //Booking Type
+                                mDataRow[mCol] = "Unspecified";
                                 foreach (SdlReservationType rT in GarletorCache.ResTypes)
                                 {
                                     if (rT.ReservationTypeID == SBase.Utils.SQLObjectGetId(fu[5]))
                                     {
                                         mDataRow[mCol] = rT.Code;
-                                        mCol++;
                                         break;
                                     }
                                 }
+                                mCol++;
                             }
                             if (SBase.Utils.SQLObjectGetId(fu[6]) <= 0)
                             {
@@ -370,15 +372,16 @@ namespace TorteBex.Transactions
                             }
                             else
                             {
+                                mDataRow[mCol] = "Unspecified";
                                 foreach (SdlReferal sR in GarletorCache.Referals)
                                 {
                                     if (sR.ReferalID == SBase.Utils.SQLObjectGetId(fu[6]))
                                     {
                                         mDataRow[mCol] = sR.Name;
-                                        mCol++;
                                         break;
                                     }
                                 }
+                                mCol++;
                             }
                             //Reservation Status
                             mDataRow[mCol] = SBase.Utils.SQLObjectGetId(fu[7]);
