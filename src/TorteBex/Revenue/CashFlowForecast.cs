@@ -68,7 +68,7 @@ namespace TorteBex.Revenue
                 lParam = new DBParam();
                 lParam.Name = "@EndDate";
                 lParam.DBType = DbType.DateTime;
-                lParam.Value = mEnd.Date;
+                lParam.Value = mEnd;
                 lParms.Add(lParam);
                 string q = "";
                 int totalstart = 0;
