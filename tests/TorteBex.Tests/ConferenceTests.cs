@@ -107,10 +107,10 @@ namespace TorteBex.Tests
             string[] lWeek = rows(lDatabase.Run("WeeklyFunctionSummary", "WeeklyFunctionSummaryReport", "2026-03-02", "false"));
             string[] lWithBlocks = rows(lDatabase.Run("WeeklyFunctionSummary", "WeeklyFunctionSummaryReport", "2026-03-02", "true"));
 
-            Assert.Equal(new[] { "Main hall||Ref No - 50|Ref No - 50|||||", "||Smith Wedding|Smith Wedding|||||", "||80 - Wedding|80 - Wedding|||||" }, lWeek.Take(3));
+            Assert.Equal(new[] { "Main hall||Ref No - 50|Ref No - 50||||", "||Smith Wedding|Smith Wedding||||", "||80 - Wedding|80 - Wedding||||" }, lWeek.Take(3));
             Assert.DoesNotContain(lWeek, r => r.Contains("Out of Service"));
-            Assert.Contains("Boardroom||||||||", lWeek);
-            Assert.Contains("|||||Out of Service|||", lWithBlocks);
+            Assert.Contains("Boardroom|||||||", lWeek);
+            Assert.Contains("|||||Out of Service||", lWithBlocks);
         }
 
         [Fact]

@@ -61,7 +61,7 @@ namespace TorteBex.Conference
            venDetail venTemp;                        
            List<venDetail> fList = new List<venDetail>();
            DataTable reservations;
-           var sql = "SELECT ProductID,Conf_ReservationID,Adults,(SELECT TOP 1 Responsible_UserID FROM SdReservations Rb (NOLOCK) WHERE Rb.Conf_ReservationID=Ra.Conf_ReservationID AND Rb.IsConference="+DatabaseHandler.SQLBoolean(true) + " AND Rb.IsConfRoom <>" +DatabaseHandler.SQLBoolean(false)+" AND Rb.ReservationStatusID="+ 5 + "),DateArrival,DateDepart,(select ConferenceTypeID from sdreservations (NOLOCK) where reservationID=Ra.Conf_ReservationID),Ra.ReservationStatusID,StartTime,EndTime"
+           var sql = "SELECT ProductID,Conf_ReservationID,Adults,(SELECT TOP 1 Responsible_UserID FROM SdReservations Rb (NOLOCK) WHERE Rb.Conf_ReservationID=Ra.Conf_ReservationID AND Rb.IsConference="+DatabaseHandler.SQLBoolean(true) + " AND Rb.IsConfRoom <>" +DatabaseHandler.SQLBoolean(false)+" AND Rb.ReservationStatusID<>"+ 5 + "),DateArrival,DateDepart,(select ConferenceTypeID from sdreservations (NOLOCK) where reservationID=Ra.Conf_ReservationID),Ra.ReservationStatusID,StartTime,EndTime"
                         + " FROM SdReservations Ra (NOLOCK)" 
                         + " WHERE IsActive="+ DatabaseHandler.SQLBoolean(true) +" AND IsConfRoom=" + DatabaseHandler.SQLBoolean(true) + (!mInclOutOfService ? " AND Ra.ReservationStatusID <> " + 5 : "") 
                         + " AND DateDepart>=@DateArrivalStart AND DateArrival<=@DateArrivalEnd";
@@ -95,7 +95,7 @@ namespace TorteBex.Conference
                venTemp.endTime = Utils.SQLObjectGetString(dr[9]);
                if (Utils.SQLObjectGetId(dr[7]) != 5)
                {
-                   lPax = Convert.ToInt16(dr[2]).ToString();
+                   lPax = dr[2] == DBNull.Value ? "" : Convert.ToInt16(dr[2]).ToString();
                    if (!string.IsNullOrEmpty(Utils.SQLObjectGetString(dr[2])))
                    {
                        lPax = lPax + " - " + SdlConferenceType.GetName(lConfID);
@@ -131,7 +131,7 @@ namespace TorteBex.Conference
 
                for (int i = -1; i < confProducts.Count; i++)
                {
-                   for (int j = 1; j < 10; j ++)
+                   for (int j = 1; j < 9; j ++)
                    {
                        mCol = j;                    
                        if (i == -1)
@@ -169,7 +169,7 @@ namespace TorteBex.Conference
                     {
                         lRow = lMaxRow;
                     }
-                    for (int j = 1; j < 10; j++)
+                    for (int j = 1; j < 9; j++)
                     {
                         mCol = j;
                         mRow = lRow;
@@ -185,7 +185,7 @@ namespace TorteBex.Conference
                                                           where
                                                             B.prodID == confProducts[i].ProductID &&
                                                             B.date.Date == currentDate.Date
-                                                          orderby Convert.ToDateTime(B.startTime)
+                                                          orderby (string.IsNullOrEmpty(B.startTime) ? DateTime.MinValue : Convert.ToDateTime(B.startTime))
                                                           select B).ToList();
                             if (lvenDetail.Count > 0)
                             {
@@ -228,7 +228,7 @@ namespace TorteBex.Conference
                     }
                     if (lMaxRow > lRow)
                     {
-                        for (int j = 1; j < 10; j++)
+                        for (int j = 1; j < 9; j++)
                         {
                             mExcelView.setBorderOutside(lRow, j, lMaxRow - 1, j, Color.Black);
                         }
