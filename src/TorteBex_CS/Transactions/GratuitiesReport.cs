@@ -28,6 +28,8 @@ namespace TorteBex.Transactions
         {
             // Init
             mExcelView = new ClosedXML("Gratuities Report");
+            mCol = 1;
+            mRow = 1;
             decimal staffTotTips = 0;
             decimal tipTot = 0;
             int startRow = 0;
