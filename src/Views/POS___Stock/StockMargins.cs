@@ -226,7 +226,7 @@ namespace TorteBex.POS_And_Stock
                     if(_product.SmallUnitsProductID > 0)
                     {
                         _smallProduct = GarletorCache.GetProduct(_product.SmallUnitsProductID);
-                        if(_smallProduct != null)
+                        if(_smallProduct != null && _smallProduct.SalesQuantity > 0)
                         {
                             if(_product.SalesQuantity > 0)
                                 _availablePortions = (_availableUnits * _product.SalesQuantity) / _smallProduct.SalesQuantity;
