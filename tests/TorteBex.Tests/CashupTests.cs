@@ -123,6 +123,7 @@ namespace TorteBex.Tests
                 "|602 , 603||||Acme Tours|||||R 660.00", "||||||||||R 660.00",
                 "||||||||||R 3,460.00"
             }, lReport.Sections.Single().Rows.Select(r => string.Join("|", Cells(r))).Where(r => r.EndsWith(".00")));
+            Assert.Contains(lDatabase.Run("CashFlowForecast", "CashFlowForecastReport", "2026-03-01", "2026-03-12").Sections.Single().Rows, r => r.Cells[0].Text == "20");
         }
 
         [Fact]

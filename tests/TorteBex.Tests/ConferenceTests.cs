@@ -73,6 +73,8 @@ namespace TorteBex.Tests
             string[] lFunction = Cells(lReport.Sections[0].Rows.First());
             Assert.Equal(new[] { "50", "Smith Wedding", "Acme Tours", "Jane Smith", "011 555", "jane@example.com", "Wedding", "Confirmed", "Lee" }, lFunction.Skip(2).Take(9));
             Assert.Equal(new[] { "R 5,000.00", "R 30.00", "R 1,500.00", "R 6,530.00" }, lFunction.Skip(16).Take(4));
+            Report lWithoutAdults = new TestDatabase(cVenueData, "UPDATE SdReservations SET Adults = NULL WHERE ReservationID = 50").Run("SalesRevByInvoicesCMS", "SalesRevByInvoicesCMSReport", "2026-03-01", "2026-03-31", "false");
+            Assert.Equal(new[] { "50", "0" }, Cells(lWithoutAdults.Sections[0].Rows.First()).Where((c, i) => i == 2 || i == 13));
         }
 
         [Fact]
@@ -111,6 +113,8 @@ namespace TorteBex.Tests
             Assert.DoesNotContain(lWeek, r => r.Contains("Out of Service"));
             Assert.Contains("Boardroom|||||||", lWeek);
             Assert.Contains("|||||Out of Service||", lWithBlocks);
+            Assert.Equal(new[] { "Main hall||Ref No - 50|Ref No - 50||||", "||Smith Wedding|Smith Wedding||||", "|||||||" },
+                rows(new TestDatabase(cVenueData, "UPDATE SdReservations SET Adults = NULL, StartTime = NULL WHERE ReservationID = 51").Run("WeeklyFunctionSummary", "WeeklyFunctionSummaryReport", "2026-03-02", "false")).Take(3));
         }
 
         [Fact]
@@ -149,6 +153,9 @@ namespace TorteBex.Tests
             Assert.Equal(new[] { "R 1,500.00", "R 120.00", "R 0.00", "R 1,620.00", "R 30.00", "R 30.00", "R -1,665.00", "R -1,665.00", "R 15.00", "R 15.00" }, lFolio70.Skip(17));
             Assert.Equal(new[] { "50", "51", "70" }, lByArrival.Take(3).Select(r => r.Split('|')[2]));
             Assert.Equal(new[] { "70" }, lByDeparture.Where(r => r.Split('|')[2] != "").Select(r => r.Split('|')[2]));
+
+            string[] lUnknownRate = rows(new TestDatabase(cVenueData, "UPDATE SdReservations SET RateNameID = 9, Adults = NULL WHERE ReservationID = 70").Run("SummarisedByResDate", "SummarisedByResDateReport", "2026-03-03", "2026-03-03", "false"));
+            Assert.Equal(new[] { "Unspecified", "STD", "Website", "3", "0" }, lUnknownRate.Single(r => r.Split('|')[2] == "70").Split('|').Skip(8).Take(5));
         }
 
         [Fact]

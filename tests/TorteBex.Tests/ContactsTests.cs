@@ -30,6 +30,13 @@ namespace TorteBex.Tests
             Assert.Equal(new[] { "Anna", "Smith", "anna@example.com", "Acme Tours", "5", "2", "R -2,300.00" }, Cells(lSection.Rows[0]));
             Assert.Equal(new[] { "Ben", "Jones", "ben@example.com", "", "1", "1", "R -650.00" }, Cells(lSection.Rows[1]));
             Assert.Equal(2, lSection.Rows.Count);
+
+            Report lTwoRooms = new TestDatabase(cContacts,
+                "INSERT INTO SdContacts (ContactID, Firstname, Lastname, EmailAddress) VALUES (6, 'Zoe', 'Adams', 'zoe@example.com')",
+                "INSERT INTO SdReservations (ReservationID, VenueID, ProductID, ContactID, DateArrival, DateDepart, IsActive, NoShow) VALUES (17, 1, 101, 6, '2026-03-20 14:00:00', '2026-03-21 10:00:00', 1, 0), (18, 1, 102, 6, '2026-03-20 14:00:00', '2026-03-21 10:00:00', 1, 0)",
+                "INSERT INTO SdTransactions (TransactionID, ReservationID, VenueID, PaymentTypeID, Amount) VALUES (7, 17, 1, 1, -300), (8, 18, 1, 1, -300)")
+                .Run("CRM", "CRMReport", "2026-03-01", "2026-03-31");
+            Assert.Equal(new[] { "Zoe", "Adams", "zoe@example.com", "", "2", "2", "R -600.00" }, Cells(lTwoRooms.Sections.Single().Rows.Last()));
         }
 
         [Fact]
@@ -56,6 +63,10 @@ namespace TorteBex.Tests
             Assert.Equal(new[] { "Anna Smith", "20/03/2010", (DateTime.Now.Year - 2010).ToString(), "anna@example.com" }, lRows[4]);
             Assert.Equal(new[] { "Carla Brown", "10/03/2015", (DateTime.Now.Year - 2015).ToString(), "carla@example.com" }, lRows[5]);
             Assert.Equal(6, lRows.Count);
+
+            Report lNewYear = new TestDatabase(cContacts, "INSERT INTO SdContacts (ContactID, Firstname, Lastname, EmailAddress, Birthdate) VALUES (6, 'Eva', 'Green', 'eva@example.com', '1985-01-03 00:00:00')")
+                .Run("BirthdayAnniversary", "BirthdayAnniversaryReport", "2026-12-20", "2027-01-10", "true", "false", "1");
+            Assert.Equal(new[] { "Eva Green" }, lNewYear.Sections.SelectMany(s => s.Rows).Select(r => r.Cells[0].Text).Where(t => t != ""));
         }
 
         [Fact]

@@ -100,6 +100,11 @@ namespace TorteBex.Tests
                 "Departures|||", "|Room 1 - Garden view|Room 3 - Sea view|", "|Room 2 - Sea view||", "|||",
                 "Available Products|||", "Room 1|Garden view||", "Room 2|Sea view||", "Room 3|Sea view||"
             }, lSection.Rows.Select(r => string.Join("|", Cells(r))));
+
+            Report lSuiteGroup = new TestDatabase(cRooms, "INSERT INTO SdReservations (ReservationID, VenueID, ProductID, ContactID, DateArrival, DateDepart, IsActive, NoShow, ReservationStatusID) VALUES " +
+                "(20, 1, 201, 5, '2026-03-03 00:00:00', '2026-03-04 00:00:00', 1, 0, 3), (21, 1, 201, 6, '2026-03-03 00:00:00', '2026-03-04 00:00:00', 1, 0, 3), (22, 1, 201, 6, '2026-03-02 00:00:00', '2026-03-04 00:00:00', 1, 0, 3)")
+                .Run("HouseKeepingSummarised", "HouseKeepingSummarisedReport", "2026-03-04", "true", "true", "true", "true", "false");
+            Assert.Equal(3, lSuiteGroup.Sections.Single().Rows.Count(r => r.Cells[2].Text == "Suite 1 - Honeymoon"));
         }
 
         [Fact]

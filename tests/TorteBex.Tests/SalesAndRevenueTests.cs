@@ -54,6 +54,10 @@ namespace TorteBex.Tests
             Report lReport = new TestDatabase(cSales).Run("HighestProfitItems", "HighestProfitItemsReport", "2026-03-01", "2026-03-31", "false", "5");
 
             Assert.Equal(new[] { "Burger|5 x Units|R 280.00", "Red Wine|2 x 750 ml|R 200.00", "Smaller Unit Product||", "Red Wine Glass|4 x 250 ml|R 96.67" }, rows(lReport).Where(r => r != "||"));
+
+            Report lTwoCosts = new TestDatabase(cSales, "INSERT INTO SdTransactions (TransactionID, ProductID, DateCreated, DateEffective, Quantity, Amount, Tax1, CostPrice, StorageAreaID) VALUES (20, 200, '2026-03-13 12:00:00', '2026-03-13 12:00:00', 1, 115, 15, 50, 1)")
+                .Run("HighestProfitItems", "HighestProfitItemsReport", "2026-03-01", "2026-03-31", "false", "5");
+            Assert.Equal(new[] { "Burger|6 x Units" }, rows(lTwoCosts).Where(r => r.StartsWith("Burger|")).Select(r => string.Join("|", r.Split('|').Take(2))));
         }
 
         [Fact]

@@ -84,6 +84,7 @@ INSERT INTO GarletorRecipeProducts (RecipeID, ProductID, Qty, DateEffective) VAL
                 "||||||||||||||", "||||||||||||||",
                 "|||||Total Cost Value :|R 1,749.50|||Total Selling Value : |R 6,960.00|Total Gross Profit (Excl.) : |R 282.00||"
             }, lRows);
+            Assert.Contains(rows(stockDatabase("UPDATE GarletorProducts SET SalesQuantity = 0 WHERE ProductID = 4").Run("StockOnHand", "StockOnHandReport", "-1", "-1", "-1")), r => r.StartsWith("Red Wine|Merlot 750 ml|Main Bar|3 x 750 ml|"));
         }
 
         [Fact]
@@ -111,6 +112,7 @@ INSERT INTO GarletorRecipeProducts (RecipeID, ProductID, Qty, DateEffective) VAL
             Assert.Equal("Vodka|Vodka by the litre|6.00 x 1 litre|0.00 x 25 ml|240 x Vodka Tot|R 1,237.50|R 206.25|R 210.00|R 4,800.00|R 20.00|Not Specified|Not Specified|R 14.75|R 0.00|73.75%|0.00%", lRows[9]);
             Assert.Equal("||||Total Cost Value: R 1794.50||Total Selling Value: R 6960.00||Total Gross Profit (Excl.): R 267.25|||||||", lRows.Last());
             Assert.DoesNotContain(lRows, r => r.StartsWith("Tonic"));
+            Assert.Contains(rows(stockDatabase("UPDATE GarletorProducts SET SalesQuantity = 0 WHERE ProductID = 4").Run("StockOnHandPerProduct", "StockOnHandPerProductReport")), r => r.StartsWith("Red Wine|Merlot 750 ml|3.00 x 750 ml|"));
         }
 
         [Fact]
@@ -126,6 +128,7 @@ INSERT INTO GarletorRecipeProducts (RecipeID, ProductID, Qty, DateEffective) VAL
             Assert.Equal("Vodka Tot|25 ml tot|Beverages|Spirits|||||||Main Bar|R 5.25|R 20.00|R 23.00|R 14.75|73.75%", lStock[6]);
             Assert.Equal("Ice Bucket|Bucket of ice|Mixers||||||||Main Bar|R 0.00|Not Specified|Not Specified|Not Specified|Not Specified", lAll[2]);
             Assert.Equal(9, lAll.Length);
+            Assert.Contains(rows(stockDatabase("UPDATE GarletorProducts SET SalesQuantity = 0 WHERE ProductID = 4").Run("StockMargins", "StockMarginsReport", "-1", "0", "false")), r => r.StartsWith("Red Wine|Merlot 750 ml|"));
         }
 
         [Fact]
@@ -218,6 +221,7 @@ INSERT INTO GarletorRecipeProducts (RecipeID, ProductID, Qty, DateEffective) VAL
                 "||||||||Sam Cook Total :|R 198.00|", "||||||||||",
                 "||||||||Grand Total :|R 388.00|"
             }, lRows);
+            Assert.Contains(rows(stockDatabase("UPDATE GarletorProducts SET SalesQuantity = 0 WHERE ProductID = 3", "UPDATE GarletorIssuedStock SET CostPrice = 90 WHERE ProductID = 3").Run("IssuedStockPerUser", "IssuedStockPerUserReport", "2026-03-01", "2026-03-31")), r => r.StartsWith("Lee Ward|Red Wine|"));
         }
 
         [Fact]
