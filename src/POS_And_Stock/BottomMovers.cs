@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using GarletorUtils;
+using GarletorUtils.Enums;
 
 namespace TorteBex.POS_And_Stock
 {
@@ -94,7 +95,7 @@ namespace TorteBex.POS_And_Stock
                 decimal qty = Convert.ToDecimal(r.ItemArray[1]);
                 if (product.IsBulkProduct)
                 {
-                    if (product.MeasurementTypeID == 1) qty = qty / 1000;
+                    if (product.MeasurementTypeID == (int)MeasurementTypes.Millilitres) qty = qty / 1000;
                     else qty = qty / 1000000;
                 }
 

@@ -6,6 +6,7 @@ using DatabaseHandlers;
 using GarletorUtils.Structs;
 using System.Windows.Forms;
 using GarletorUtils;
+using GarletorUtils.Enums;
 using SBase;
 
 namespace TorteBex.POS_And_Stock
@@ -153,9 +154,9 @@ namespace TorteBex.POS_And_Stock
                     decimal divisionStockSmalll = 0;
                     if (masterProduct.IsBulkProduct)
                     {
-                        if (masterProduct.MeasurementTypeID == 1) // Convert KG to gram
+                        if (masterProduct.MeasurementTypeID == (int)MeasurementTypes.Millilitres) // Convert KG to gram
                             divisionStockBig = 1000;
-                        else if (masterProduct.MeasurementTypeID == 2)
+                        else if (masterProduct.MeasurementTypeID == (int)MeasurementTypes.Milligrams)
                             divisionStockBig = 1000000;
                             
                     }

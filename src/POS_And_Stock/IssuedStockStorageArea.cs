@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using SBase;
 using GarletorUtils;
 using GarletorUtils.Structs;
+using GarletorUtils.Enums;
 
 using TorteBex.ReportConverter;
 
@@ -159,11 +160,11 @@ namespace TorteBex.POS_And_Stock
                 excelView.setCellValue(row, 3, lProduct.Description + (lRecipe != null ? " (" + lRecipe.Name + ")" : ""));
                 if (lProduct.IsBulkProduct)
                 {
-                    if (lProduct.MeasurementTypeID == 1)
+                    if (lProduct.MeasurementTypeID == (int)MeasurementTypes.Millilitres)
                     {
                         lQuantity = lQuantity / 1000;
                     }
-                    else if (lProduct.MeasurementTypeID == 2)
+                    else if (lProduct.MeasurementTypeID == (int)MeasurementTypes.Milligrams)
                     {
                         lQuantity = lQuantity / 1000000;
                     }
@@ -173,7 +174,7 @@ namespace TorteBex.POS_And_Stock
                 {
                     lSmallerProduct = GarletorCache.GetProduct(lProduct.SmallUnitsProductID);
                 }
-                excelView.setCellValue(row, 4, (lProduct.MeasurementTypeID == 0 ? Math.Truncate(lQuantity) : lQuantity).ToString() + " x " + GarletorCache.GetProductMeasurementString(lProduct));
+                excelView.setCellValue(row, 4, (lProduct.MeasurementTypeID == (int)MeasurementTypes.Units ? Math.Truncate(lQuantity) : lQuantity).ToString() + " x " + GarletorCache.GetProductMeasurementString(lProduct));
                 excelView.setCellValue(row, 5, lFraction <= 0.0000m ? "" : lFraction.ToString("0.####") + (lSmallerProduct != null ? " x " + GarletorCache.GetProductMeasurementString(lSmallerProduct): ""));
                 excelView.setCellValue(row, 8, GarletorCache.GetStorageAreaName(lStorageID));
                 excelView.setCellValue(row, 9, Utils.SQLObjectGetDateTime(lRow[4]).ToString("dd/MM/yyyy  HH:mm"));
@@ -184,11 +185,11 @@ namespace TorteBex.POS_And_Stock
                     //If this is a bulk product that has been sold in fractions then determine 
                     //the value of the quantity and adjust the fraction accordingly
                     Decimal lTotalBulkFraction = 0;
-                    if (lProduct.MeasurementTypeID == 1)
+                    if (lProduct.MeasurementTypeID == (int)MeasurementTypes.Millilitres)
                     {
                         lTotalBulkFraction = lSmallerProduct.SalesQuantity / 1000;
                     }
-                    else if (lProduct.MeasurementTypeID == 2)
+                    else if (lProduct.MeasurementTypeID == (int)MeasurementTypes.Milligrams)
                     {
                         lTotalBulkFraction = lSmallerProduct.SalesQuantity / 1000000;
                     }
@@ -207,11 +208,11 @@ namespace TorteBex.POS_And_Stock
                 {
                     lTotalBalance /= lProduct.SalesQuantity > 0 ? lProduct.SalesQuantity : 1;
                 }
-                else if (lProduct.MeasurementTypeID == 1)
+                else if (lProduct.MeasurementTypeID == (int)MeasurementTypes.Millilitres)
                 {
                     lTotalBalance = lTotalBalance / 1000;
                 }
-                else if (lProduct.MeasurementTypeID == 2)
+                else if (lProduct.MeasurementTypeID == (int)MeasurementTypes.Milligrams)
                 {
                     lTotalBalance = lTotalBalance / 1000000;
                 }

@@ -212,11 +212,11 @@ namespace TorteBex.POS_And_Stock
                     #region Bulk Product Conversions
                     if (lProd.IsBulkProduct == true)
                     {
-                        if (lProd.MeasurementTypeID == 1)
+                        if (lProd.MeasurementTypeID == (int)MeasurementTypes.Millilitres)
                         {
                             lBalanceAvail = lBalanceAvail / 1000;
                         }
-                        else if (lProd.MeasurementTypeID == 2)
+                        else if (lProd.MeasurementTypeID == (int)MeasurementTypes.Milligrams)
                         {
                             lBalanceAvail = lBalanceAvail / 1000000;
                         }
@@ -257,7 +257,7 @@ namespace TorteBex.POS_And_Stock
                     }
 
                     #region Portions Available ~ Column
-                    if (lProd.MeasurementTypeID == 1 && lProd.SmallUnitsProductID < 0)
+                    if (lProd.MeasurementTypeID == (int)MeasurementTypes.Millilitres && lProd.SmallUnitsProductID < 0)
                     {
                         if (lProd.IsBulkProduct)
                         {
@@ -268,7 +268,7 @@ namespace TorteBex.POS_And_Stock
                             excelView.setCellValue(row, col++, lBalanceAvailSI + " x " + (lProd.SalesQuantity < 1000 ? lProd.SalesQuantity + " ml" : (lProd.SalesQuantity / 1000) + " litre"));
                         }
                     }
-                    else if (lProd.MeasurementTypeID == 2 && lProd.SmallUnitsProductID < 0)
+                    else if (lProd.MeasurementTypeID == (int)MeasurementTypes.Milligrams && lProd.SmallUnitsProductID < 0)
                     {
                         if (lProd.IsBulkProduct)
                         {
@@ -324,7 +324,7 @@ namespace TorteBex.POS_And_Stock
                             }
                             else
                             {
-                                BalanceAvailCost = lBalanceAvail0 / (lProd.MeasurementTypeID == 1 ? 1000 : 1000000);
+                                BalanceAvailCost = lBalanceAvail0 / (lProd.MeasurementTypeID == (int)MeasurementTypes.Millilitres ? 1000 : 1000000);
                             }
                             break;
                     }
