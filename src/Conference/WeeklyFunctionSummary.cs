@@ -10,6 +10,7 @@ using SBase;
 using TorteBex.ReportConverter;
 using GarletorUtils;
 using GarletorUtils.Structs;
+using GarletorUtils.Enums;
 using Utils = SBase.Utils;
 
 namespace TorteBex.Conference
@@ -61,9 +62,9 @@ namespace TorteBex.Conference
            venDetail venTemp;                        
            List<venDetail> fList = new List<venDetail>();
            DataTable reservations;
-           var sql = "SELECT ProductID,Conf_ReservationID,Adults,(SELECT TOP 1 Responsible_UserID FROM SdReservations Rb (NOLOCK) WHERE Rb.Conf_ReservationID=Ra.Conf_ReservationID AND Rb.IsConference="+DatabaseHandler.SQLBoolean(true) + " AND Rb.IsConfRoom <>" +DatabaseHandler.SQLBoolean(false)+" AND Rb.ReservationStatusID<>"+ 5 + "),DateArrival,DateDepart,(select ConferenceTypeID from sdreservations (NOLOCK) where reservationID=Ra.Conf_ReservationID),Ra.ReservationStatusID,StartTime,EndTime"
+           var sql = "SELECT ProductID,Conf_ReservationID,Adults,(SELECT TOP 1 Responsible_UserID FROM SdReservations Rb (NOLOCK) WHERE Rb.Conf_ReservationID=Ra.Conf_ReservationID AND Rb.IsConference="+DatabaseHandler.SQLBoolean(true) + " AND Rb.IsConfRoom <>" +DatabaseHandler.SQLBoolean(false)+" AND Rb.ReservationStatusID<>"+ (int)ReservationStatusEnum.Unavailable + "),DateArrival,DateDepart,(select ConferenceTypeID from sdreservations (NOLOCK) where reservationID=Ra.Conf_ReservationID),Ra.ReservationStatusID,StartTime,EndTime"
                         + " FROM SdReservations Ra (NOLOCK)" 
-                        + " WHERE IsActive="+ DatabaseHandler.SQLBoolean(true) +" AND IsConfRoom=" + DatabaseHandler.SQLBoolean(true) + (!mInclOutOfService ? " AND Ra.ReservationStatusID <> " + 5 : "") 
+                        + " WHERE IsActive="+ DatabaseHandler.SQLBoolean(true) +" AND IsConfRoom=" + DatabaseHandler.SQLBoolean(true) + (!mInclOutOfService ? " AND Ra.ReservationStatusID <> " + (int)ReservationStatusEnum.Unavailable : "") 
                         + " AND DateDepart>=@DateArrivalStart AND DateArrival<=@DateArrivalEnd";
 
            List<DBParam> lParam = new List<DBParam>();
@@ -88,12 +89,12 @@ namespace TorteBex.Conference
                venTemp.prodID = Utils.SQLObjectGetId(dr[0]);
                lTemp = Utils.SQLObjectGetId(dr[1]);
                lConfID = Utils.SQLObjectGetId(dr[6]);
-               venTemp.resID = Utils.SQLObjectGetId(dr[7]) == 5 ? -1 : lTemp;
-               venTemp.name = Utils.SQLObjectGetId(dr[7]) == 5 ? "Out of Service" : SdhReservation.GetConferenceName(lTemp);
+               venTemp.resID = Utils.SQLObjectGetId(dr[7]) == (int)ReservationStatusEnum.Unavailable ? -1 : lTemp;
+               venTemp.name = Utils.SQLObjectGetId(dr[7]) == (int)ReservationStatusEnum.Unavailable ? "Out of Service" : SdhReservation.GetConferenceName(lTemp);
                venTemp.pax = "";
                venTemp.startTime = Utils.SQLObjectGetString(dr[8]);
                venTemp.endTime = Utils.SQLObjectGetString(dr[9]);
-               if (Utils.SQLObjectGetId(dr[7]) != 5)
+               if (Utils.SQLObjectGetId(dr[7]) != (int)ReservationStatusEnum.Unavailable)
                {
                    lPax = dr[2] == DBNull.Value ? "" : Convert.ToInt16(dr[2]).ToString();
                    if (!string.IsNullOrEmpty(Utils.SQLObjectGetString(dr[2])))

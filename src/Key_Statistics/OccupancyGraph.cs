@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using GarletorUtils;
 using GarletorUtils.Structs;
+using GarletorUtils.Enums;
 
 namespace TorteBex.Key_Statistics
 {
@@ -206,16 +207,16 @@ namespace TorteBex.Key_Statistics
                     sqlStr = " SELECT COUNT(*),SUM(SdReservations.Adults),SUM(SdReservations.Child1),SUM(SdReservations.Child2),SUM(SdReservations.Child3)";
                     if (!pOccGraphStruct.Complimentary)
                     {
-                        sqlStr = sqlStr + ",(SELECT COUNT(*) FROM SdReservations AS subR (NOLOCK) WHERE ((subR.DateDepart>@Date AND subR.DateArrival<=@Date) OR (subR.DateDepart=@Date AND subR.DateArrival=@Date)) AND subR.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND subR.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString() + " AND subR.NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND subR.ReservationStatusID<>" + 5 + pResWhereStr.Replace("SdReservations.", "subR.");
+                        sqlStr = sqlStr + ",(SELECT COUNT(*) FROM SdReservations AS subR (NOLOCK) WHERE ((subR.DateDepart>@Date AND subR.DateArrival<=@Date) OR (subR.DateDepart=@Date AND subR.DateArrival=@Date)) AND subR.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND subR.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString() + " AND subR.NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND subR.ReservationStatusID<>" + (int)ReservationStatusEnum.Unavailable + pResWhereStr.Replace("SdReservations.", "subR.");
                         sqlStr = sqlStr + " AND subR.ReservationTypeID IN (SELECT SdlReservationTypes.ReservationTypeID FROM SdlReservationTypes (NOLOCK) WHERE SdlReservationTypes.IsComplimentary=" + DatabaseHandler.SQLBoolean(true) + " AND SdlReservationTypes.IsActive=" + DatabaseHandler.SQLBoolean(true) + ")),";
 
                         //get number of beds and rooms
                         sqlStr = sqlStr + "(SELECT SUM(maxBN) FROM (SELECT (SELECT MaxPax FROM SdlProductTypes (NOLOCK) WHERE ProductTypeID = (SELECT p.ProductTypeID FROM SdlProducts AS p (NOLOCK) WHERE p.ProductID = subR.ProductID)) AS maxBN ";
-                        sqlStr = sqlStr + " FROM SdReservations AS subR (NOLOCK) WHERE ((subR.DateDepart>@Date AND subR.DateArrival<=@Date) OR (subR.DateDepart=@Date AND subR.DateArrival=@Date)) AND subR.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND subR.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString() + " AND subR.NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND subR.ReservationStatusID<>" + 5 + pResWhereStr.Replace("SdReservations.", "subR.");
+                        sqlStr = sqlStr + " FROM SdReservations AS subR (NOLOCK) WHERE ((subR.DateDepart>@Date AND subR.DateArrival<=@Date) OR (subR.DateDepart=@Date AND subR.DateArrival=@Date)) AND subR.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND subR.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString() + " AND subR.NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND subR.ReservationStatusID<>" + (int)ReservationStatusEnum.Unavailable + pResWhereStr.Replace("SdReservations.", "subR.");
                         sqlStr = sqlStr + " AND subR.ReservationTypeID IN (SELECT SdlReservationTypes.ReservationTypeID FROM SdlReservationTypes (NOLOCK) WHERE SdlReservationTypes.IsComplimentary=" + DatabaseHandler.SQLBoolean(true) + " AND SdlReservationTypes.IsActive=" + DatabaseHandler.SQLBoolean(true) + ")) AS bedsData)";
                     }
 
-                    sqlStr = sqlStr + " FROM SdReservations (NOLOCK) WHERE ((SdReservations.DateDepart>@Date AND SdReservations.DateArrival<=@Date) OR (SdReservations.DateDepart=@Date AND SdReservations.DateArrival=@Date)) AND SdReservations.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString() + " AND SdReservations.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.ReservationStatusID<>" + 5 + " AND SdReservations.NoShow=" + DatabaseHandler.SQLBoolean(false) + pResWhereStr;
+                    sqlStr = sqlStr + " FROM SdReservations (NOLOCK) WHERE ((SdReservations.DateDepart>@Date AND SdReservations.DateArrival<=@Date) OR (SdReservations.DateDepart=@Date AND SdReservations.DateArrival=@Date)) AND SdReservations.VenueID=" + GarletorCache.ActiveVenue.VenueID.ToString() + " AND SdReservations.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.ReservationStatusID<>" + (int)ReservationStatusEnum.Unavailable + " AND SdReservations.NoShow=" + DatabaseHandler.SQLBoolean(false) + pResWhereStr;
                     if (!pOccGraphStruct.Complimentary)
                     {
                         sqlStr = sqlStr + " AND SdReservations.ReservationTypeID IN (SELECT SdlReservationTypes.ReservationTypeID FROM SdlReservationTypes (NOLOCK) WHERE SdlReservationTypes.IsComplimentary=" + DatabaseHandler.SQLBoolean(false) + " AND SdlReservationTypes.IsActive=" + DatabaseHandler.SQLBoolean(true) + ")";

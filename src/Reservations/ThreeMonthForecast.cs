@@ -7,6 +7,7 @@ using System.Drawing;
 using GarletorUtils;
 using DatabaseHandlers;
 using GarletorUtils.Structs;
+using GarletorUtils.Enums;
 using SBase;
 using VerticalAlignment = System.Windows.Forms.VisualStyles.VerticalAlignment;
 
@@ -182,7 +183,7 @@ namespace TorteBex.Reservations
 
                         string clause = " AND NoShow = " + DatabaseHandler.SQLBoolean(false)
                                         + " AND IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND ReservationStatusID <> "
-                                        + 5 + " AND IsConference=" + DatabaseHandler.SQLBoolean(false);
+                                        + (int)ReservationStatusEnum.Unavailable + " AND IsConference=" + DatabaseHandler.SQLBoolean(false);
 
                         StringBuilder gQuery = new StringBuilder();
                         gQuery.Append("SELECT SR.Description,");
@@ -199,7 +200,7 @@ namespace TorteBex.Reservations
                         gQuery.Append("IS NOT NULL AND SdTransactions.ProductID > 1 AND SdTransactions.Cancel_TransactionID IS NULL ");
                         gQuery.Append("AND SdTransactions.VenueID = " + GarletorUtils.GarletorCache.ActiveVenue.VenueID + " AND ");
                         gQuery.Append("SdReservations.ReservationStatusID <> ");
-                        gQuery.Append(5);
+                        gQuery.Append((int)ReservationStatusEnum.Unavailable);
                         gQuery.Append(" ");
                         gQuery.Append("AND SdReservations.IsActive = " + DatabaseHandler.SQLBoolean(true) + " ");
                         gQuery.Append("AND SdReservations.NoShow = " + DatabaseHandler.SQLBoolean(false) + " ");
@@ -233,7 +234,7 @@ namespace TorteBex.Reservations
                         gQuery.Append("(CASE WHEN (DateDepart > DATEADD(DAY,1,@EndDate)) THEN (DATEADD(DAY,1,@EndDate)) ELSE (DateDepart) END)))),0) ");
                         gQuery.Append("FROM SdReservations WITH (NOLOCK) WHERE DateArrival <= @EndDate");
                         gQuery.Append(" AND DateDepart >= @StartDate AND ReservationStatusID = ");
-                        gQuery.Append(0);
+                        gQuery.Append((int)ReservationStatusEnum.Provisional);
                         gQuery.Append(" AND NoShow = " + DatabaseHandler.SQLBoolean(false) + " ");
                         gQuery.Append("AND IsActive = " + DatabaseHandler.SQLBoolean(true) + " ");
                         gQuery.Append("AND ReservationTypeID = ");
