@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GarletorUtils;
+using GarletorUtils.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -440,7 +441,7 @@ namespace TorteBex.Accounting_Close_and_Post
                     if (mayShow(jObj2))
                     {
                         pExpenseTypeID = Convert.ToInt32(jObj2["ExpenseTypeID"]);
-                        if (Convert.ToInt32(jObj2["PaymentTypeID"]) <= 0 && pExpenseTypeID == 6)
+                        if (Convert.ToInt32(jObj2["PaymentTypeID"]) <= 0 && pExpenseTypeID == (int)ExpenseTypes.Commission)
                         {
                             mRow++;
                             mCol = 1;

@@ -760,7 +760,7 @@ namespace TorteBex.Month_End
             if (mAccountingType == ReportAccountingType.BestGuess)
             {
                 if (pTran.GLCode.EndsWith(" (Credit Note)") || pTran.ExpenseTypeID == 26 || !pTran.ExcludeFromOthers || pTran.IsReFund) { return false; }
-                if (pTran.ExpenseTypeID == 6) { return false; }
+                if (pTran.ExpenseTypeID == (int)ExpenseTypes.Commission) { return false; }
             }
             if (pTran.ExpenseTypeID == 24)
             {
