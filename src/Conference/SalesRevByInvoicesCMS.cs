@@ -120,7 +120,7 @@ namespace TorteBex.Conference
             int cntVenues = 0;
             int nonAccIndex = 0;
             int startCol = 2;
-            int accCostCol = 5;
+            int costPercRow;
             int startTotCol = 0;
             int endTotCol = 0;
             string totCell = "";
@@ -134,7 +134,7 @@ namespace TorteBex.Conference
             int countFunctionProducts = 0;
             //Print the column HEADINGS for ALL, even if the user has no accom detail selected
             printConfDetailsHeader(isConf, ardNonAccProdIDsArray);
-            accCostCol = mRow - 1;
+            costPercRow = mRow - 1;
             //GET LISTING OF ENABLED CONF PRODUCTS
 
             foreach (SdhProduct curProduct in GarletorCache.Products)
@@ -335,7 +335,7 @@ namespace TorteBex.Conference
                         totCostCell = "=(";
                         totCostCell += totCell;
                         totAccCell = mExcelView.getCellName(mRow, mCol);
-                        mExcelView.setCellFormula(mRow, mCol, accCostCol, mCol, "*", mRow, (mCol - 3));
+                        mExcelView.setCellFormula(mRow, mCol, costPercRow, mCol, "*", mRow, (mCol - 3));
                         mCol++;
                         totCostCell += totAccCell + "+";
                     }
@@ -365,7 +365,7 @@ namespace TorteBex.Conference
                                 {
                                     //COST CELL
                                     totAccCell = mExcelView.getCellName(mRow, mCol);
-                                    mExcelView.setCellFormula(mRow, mCol, accCostCol, mCol, "*", mRow, (--mCol));
+                                    mExcelView.setCellFormula(mRow, mCol, costPercRow, mCol, "*", mRow, (--mCol));
                                     mCol++;
                                     mCol++;
                                     totCostCell += totAccCell + "+";
