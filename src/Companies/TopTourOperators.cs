@@ -268,7 +268,7 @@ namespace TorteBex.Companies
 
                     mExcelView.setRowHeight(mRow, 15.75);
                     mExcelView.setRowFontSize(mRow, 12);
-                    var fColName = mExcelView.getCellName(mRow, mCol);
+                    var fPaxTotalCell = mExcelView.getCellName(mRow, mCol);
                     mExcelView.setCellSumFormula(mRow, mCol, fStartRow, mCol, fEndRow, mCol);
                     mCol++;
                     mExcelView.setCellSumFormula(mRow, mCol, fStartRow, mCol, fEndRow, mCol);
@@ -288,9 +288,9 @@ namespace TorteBex.Companies
                     mExcelView.setRowFontSize(mRow, 12);
                     mExcelView.setCellFontBold(mRow, CompColumn);
                     mExcelView.setCellValue(mRow, CompColumn, "Average Rate p/p");
-                    var fColumnLetter = mExcelView.getCellName(fStartRow, CompColumn);
-                    var fColumnLetter2 = mExcelView.getCellName(fEndRow, CompColumn);
-                    mExcelView.setCellFormula1(mRow, CompColumn + 1, "=SUM(" + fColumnLetter + ":" + fColumnLetter2 + ")/" + fColName);
+                    var fFirstRevenueCell = mExcelView.getCellName(fStartRow, CompColumn);
+                    var fLastRevenueCell = mExcelView.getCellName(fEndRow, CompColumn);
+                    mExcelView.setCellFormula1(mRow, CompColumn + 1, "=SUM(" + fFirstRevenueCell + ":" + fLastRevenueCell + ")/" + fPaxTotalCell);
 
                     mExcelView.setBordersThin(mRow, CompColumn, mRow, CompColumn + 1, System.Drawing.Color.Black, ClosedXML.BorderSide.All);
                     mExcelView.setBorderOutside(mRow, CompColumn, mRow, CompColumn + 1, System.Drawing.Color.Black);
