@@ -128,7 +128,7 @@ namespace TorteBex.Conference
                mExcelView.setPageOrientation(true);
                List<SdhProduct> confProducts = (from P in GarletorCache.Products where P.IsActive && GarletorCache.IsConference(P.ProductID) select P).ToList();
 
-                DateTime currentDate = Convert.ToDateTime(mStartDate);
+                DateTime currentDate = mStartDate;
 
                for (int i = -1; i < confProducts.Count; i++)
                {
@@ -165,7 +165,7 @@ namespace TorteBex.Conference
 
                 for (int i = 0; i < confProducts.Count; i++)
                 {
-                    currentDate = Convert.ToDateTime(mStartDate);
+                    currentDate = mStartDate;
                     if (lMaxRow > 0)
                     {
                         lRow = lMaxRow;
