@@ -548,7 +548,6 @@ namespace TorteBex.Month_End
                                                 nextRow.CaptureDate = string.Empty;
                                                 nextRow.ExclTax = string.Empty;
                                                 nextRow.Tax = balance2.ToString("0.00");
-                                                nextRow.InclTax = string.Empty;
                                                 nextRow.InclTax = balance.ToString("0.00");
                                                 nextRow.TaxPercentage = string.Empty;
 
