@@ -214,7 +214,7 @@ namespace TorteBex.Conference
                     nextConf.DateArrival = Utils.SQLObjectGetDateTime(dr[1]);
                     nextConf.DateDepart = Utils.SQLObjectGetDateTime(dr[2]);
                     nextConf.GroupName = Utils.SQLObjectGetString(dr[3]).Trim();
-                    nextConf.ConfPax = dr[4] == DBNull.Value ? 0 : Convert.ToInt16(dr[4]);
+                    nextConf.ConfPax = Utils.SQLGetObjectZeroId(dr[4]);
                     nextConf.BookedBy = Utils.SQLObjectGetString(dr[5]).Trim();
                     //Boooked by contact
                     int iContID = Utils.SQLObjectGetId(dr[10]) == -1 ? 0 : Convert.ToInt32(dr[10]);

@@ -136,7 +136,7 @@ namespace TorteBex.Reservations
                         mExcelView.setCellValue(mRow, mCol++, SBase.Utils.SQLObjectGetString(dr[2]));
                         mExcelView.setCellValue(mRow, mCol++, SBase.Utils.SQLObjectGetString(dr[3]));
                         mExcelView.setCellValue(mRow, mCol++, SBase.Utils.SQLObjectGetString(dr[4]));
-                        mExcelView.setCellValue(mRow, mCol++, dr[5] == DBNull.Value ? 0 : Convert.ToInt16(dr[5]));
+                        mExcelView.setCellValue(mRow, mCol++, SBase.Utils.SQLGetObjectZeroId(dr[5]));
                         mExcelView.setCellValue(mRow, mCol++, SBase.Utils.SQLObjectGetString(dr[6]));
                         mExcelView.setCellValue(mRow, mCol++, SBase.Utils.SQLObjectGetString(dr[7]));
                         mExcelView.setCellValue(mRow, mCol++, SBase.Utils.SQLObjectGetString(dr[8]));

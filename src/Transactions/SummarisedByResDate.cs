@@ -387,7 +387,7 @@ namespace TorteBex.Transactions
                             mDataRow[mCol] = SBase.Utils.SQLObjectGetId(fu[7]);
                             mCol++;
                             //Adults
-                            mDataRow[mCol] = fu[8] == DBNull.Value ? 0 : Convert.ToInt16(fu[8]);
+                            mDataRow[mCol] = SBase.Utils.SQLGetObjectZeroId(fu[8]);
                             mCol++;
                             //Child1                            
                             mDataRow[mCol] = Convert.ToInt16(fu[9]);
