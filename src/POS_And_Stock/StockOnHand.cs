@@ -449,7 +449,7 @@ namespace TorteBex.POS_And_Stock
                 case GarletorUtils.Enums.MeasurementTypes.Millilitres:
                 case GarletorUtils.Enums.MeasurementTypes.Milligrams:
                     if (GarletorCache.GetProduct(pProduct.ProductID).IsBulkProduct == false)
-                        totalSmallUnits = SdhProducts.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID) / (GarletorCache.GetProduct(pProduct.ProductID).SalesQuantity > 0 ? GarletorCache.GetProduct(pProduct.ProductID).SalesQuantity : 1);
+                        totalSmallUnits = SdhProducts.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID) / (pProduct.SalesQuantity > 0 ? pProduct.SalesQuantity : 1);
                     else
                         totalSmallUnits = SdhProducts.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID) /
                             ((GarletorCache.GetProduct(pProduct.ProductID).MeasurementTypeID == ((int)GarletorUtils.Enums.MeasurementTypes.Millilitres))
