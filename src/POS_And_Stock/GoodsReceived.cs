@@ -201,7 +201,7 @@ namespace TorteBex.POS_And_Stock
 
                     if (currNum > 0)
                     {
-                        excelView.setColFormat(12,excelView.getCurrencyFormat(currSymbol));
+                        excelView.setCellFormat(row, 12, excelView.getCurrencyFormat(currSymbol));
                         excelView.setCellValue(row, 12, Utils.SQLObjectGetDecimal(dr[8]) * Utils.SQLObjectGetDecimal(dr[14]));
                     }
 

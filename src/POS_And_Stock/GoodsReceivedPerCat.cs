@@ -100,7 +100,7 @@ namespace TorteBex.POS_And_Stock
                 numbers.Rows.Add(r);
                 if(iCurrencyNumber > 0)
                 {
-                    String symbol = GarletorCache.ActiveVenue.CurrencySymbol;
+                    String symbol = GarletorCache.Currencies.Find(c => c.CurrencyNumber == r.CurrencyNumber)?.Symbol ?? GarletorCache.ActiveVenue.CurrencySymbol;
                     if(GarletorCache.ListIsNullOrEmpty(numbers.Headers))
                         numbers.Headers = new List<GRVCategoryHeader>();
                     bool bFound = false;

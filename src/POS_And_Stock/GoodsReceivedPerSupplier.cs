@@ -104,7 +104,7 @@ namespace TorteBex.POS_And_Stock
 
                 if (grvs.CurrencyNumber > 0)
                 {
-                    symbol = GarletorCache.ActiveVenue.CurrencySymbol;
+                    symbol = GarletorCache.Currencies.Find(c => c.CurrencyNumber == grvs.CurrencyNumber)?.Symbol ?? GarletorCache.ActiveVenue.CurrencySymbol;
 
                     if (GarletorCache.ListIsNullOrEmpty(supplier.Headers))
                     {
@@ -313,7 +313,7 @@ namespace TorteBex.POS_And_Stock
                             continue;
                         }
 
-                        excelView.setColFormat(col, excelView.getCurrencyFormat(supplier.Headers[j].Symbol));
+                        excelView.setCellFormat(row, col, excelView.getCurrencyFormat(supplier.Headers[j].Symbol));
                         excelView.setCellValue(row, col, supplier.Rows[i].TotalIncl * supplier.Rows[i].ForeignRate);
                     }
                 }
@@ -340,6 +340,7 @@ namespace TorteBex.POS_And_Stock
                 for (var i = 0; i < supplier.Headers.Count; i++)
                 {
                     excelView.setCellAlignment(row, col, HorizontalAlignment.Right);
+                    excelView.setCellFormat(row, col, excelView.getCurrencyFormat(supplier.Headers[i].Symbol));
                     excelView.setCellValue(row, col, supplier.Headers[i].Total);
                     col++;
                 }

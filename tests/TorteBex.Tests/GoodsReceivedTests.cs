@@ -24,6 +24,13 @@ namespace TorteBex.Tests
             "('GRV001', 200, 10, 10, 0, 15), ('GRV002', 201, 100, 2.5, 1, 15), ('SEMPER VARIANCE 1', 200, 10, 4, 0, 0)," +
             "('LORDALIA VARIANCE 2', 201, 100, 1, 0, 0), ('GRV003', 200, 10, 2, 0, 0);";
 
+        private const string cSecondCurrency =
+            "INSERT INTO SdAccounts (AccountID, Name, AccountTypeID, IsActive) VALUES (22, 'Wine Imports', 5, 1);" +
+            "INSERT INTO GarletorCurrencies (CurrencyID, Symbol) VALUES (2, 'EUR');" +
+            "INSERT INTO GarletorGoodsReceivedHeader (OrderNumber, DateTimeReceived, InvoiceNumber, SupplierID, StorageAreaID, ReceivingUserID, DiscountAmount, DiscountIncTax, DeliveryCost, DeliveryCostInclTax, InvoiceAmount, InvTaxTotal, CurrencyNumber, ForeignRate) VALUES " +
+            "('GRV004', '2026-03-08 11:00:00', 'INV-14', 22, 2, 8, 0, 0, 0, 0, 230, 30, 2, 0.06);" +
+            "INSERT INTO GarletorGoodsReceivedDetail (OrderNumber, ProductID, UnitPrice, NumUnitsReceived, NumUnitsReturned, TaxPerc) VALUES ('GRV004', 201, 100, 2, 0, 15);";
+
         [Fact]
         public void GoodsReceivedShowsEachNoteWithItsProductLinesUnderItsOwnHeader()
         {
@@ -36,6 +43,9 @@ namespace TorteBex.Tests
             Assert.Equal(new[] { "GRV002", "Bev Co", "R 287.50", "$ 14.38" }, new[] { lRows[7][1], lRows[7][7], lRows[7][10], lRows[7][11] });
             Assert.Equal(new[] { "Red Wine", "2 x 750 ml", "1.5 x 250 ml", "R 37.50", "R 250.00", "1 x 750 ml" }, lRows[10].Take(3).Concat(lRows[10].Skip(5).Take(3)));
             Assert.DoesNotContain(lRows, r => r[1] == "SEMPER VARIANCE 1" || r[1] == "GRV003");
+
+            lRows = new TestDatabase(cGoodsReceived, cSecondCurrency).Run("GoodsReceived", "GoodsReceivedReport", "2026-03-01", "2026-03-31", "true", "false", "0").Sections.Single().Rows.Select(Cells).ToArray();
+            Assert.Equal(new[] { "$ 14.38", "EUR 13.80" }, lRows.Where(r => r[1] == "GRV002" || r[1] == "GRV004").Select(r => r[11]));
         }
 
         [Fact]
@@ -53,8 +63,9 @@ namespace TorteBex.Tests
             Report lReport = new TestDatabase(cGoodsReceived).Run("GoodsReceivedPerCat", "GoodsReceivedPerCatReport", "2026-03-01", "2026-03-31", "false", "0");
 
             string[] lRows = lReport.Sections.Single().Rows.Select(r => string.Join("|", Cells(r)).TrimEnd('|')).ToArray();
-            Assert.Contains("05/03/2026 14:30:00|GRV002|INV-12|Bev Co|Bar|Lee Ward|R 150.00|R 22.50|R 172.50|R 8.63", lRows);
+            Assert.Contains("05/03/2026 14:30:00|GRV002|INV-12|Bev Co|Bar|Lee Ward|R 150.00|R 22.50|R 172.50|$ 8.63", lRows);
             Assert.Contains("03/03/2026 10:00:00|GRV001|INV-11|Fresh Farms|Main Store|Sam Cook|R 100.00|R 15.00|R 115.00", lRows);
+            Assert.Contains("Date Received|Order Number|Invoice Number|Supplier|Storage Area|Receiving User|Category Total (Excl.)|Tax Total|Category Total (Incl.)|Category Total (Incl.)($)", lRows);
             Assert.Contains("|||||Totals :|R 140.00|R 15.00|R 155.00", lRows);
             Assert.Contains("Total Delivery Charges|R 10.00", lRows);
             Assert.Contains("Total Discount|R -5.00", lRows);
@@ -67,7 +78,7 @@ namespace TorteBex.Tests
             Report lReport = new TestDatabase(cGoodsReceived).Run("GoodsReceivedPerCat", "GoodsReceivedPerCatReport", "2026-03-01", "2026-03-31", "true", "6");
 
             string[] lRows = lReport.Sections.Single().Rows.Select(r => string.Join("|", Cells(r)).TrimEnd('|')).ToArray();
-            Assert.Contains("05/03/2026 14:30:00|GRV002|INV-12|Bev Co|Bar|Lee Ward|R 150.00|R 22.50|R 172.50|R 8.63", lRows);
+            Assert.Contains("05/03/2026 14:30:00|GRV002|INV-12|Bev Co|Bar|Lee Ward|R 150.00|R 22.50|R 172.50|$ 8.63", lRows);
             Assert.Contains("07/03/2026 08:00:00|LORDALIA VARIANCE 2|?|Bev Co|Bar|Lee Ward|R 100.00|R 0.00|R 100.00", lRows);
             Assert.DoesNotContain(lRows, r => r.Contains("Food") || r.Contains("Tomatoes") || r.Contains("GRV001"));
         }
@@ -84,6 +95,11 @@ namespace TorteBex.Tests
                 "||||||||Totals :|R 100.00|R 15.00|R 115.00"
             }, lRows.Skip(lRows.Length - 2));
             Assert.DoesNotContain(lRows, r => r.Contains("Bev Co") || r.Contains("SEMPER"));
+
+            lRows = new TestDatabase(cGoodsReceived, cSecondCurrency).Run("GoodsReceivedPerSupplier", "GoodsReceivedPerSupplierReport", "2026-03-01", "2026-03-31", "false", "0").Sections.Single().Rows.Select(r => string.Join("|", Cells(r).Skip(10))).ToArray();
+            Assert.Equal(new[] { "Invoice Total (Excl.)|Tax Amount|Invoice Total (Incl.)|Invoice Total (Incl.)($)", "R 250.00|R 37.50|R 287.50|$ 14.38" }, lRows.Skip(1).Take(2));
+            Assert.Contains("R 350.00|R 37.50|R 387.50|$ 14.38", lRows);
+            Assert.Contains("R 200.00|R 30.00|R 230.00|EUR 13.80", lRows);
         }
     }
 }
